@@ -1,0 +1,7 @@
+namespace DorbeVex.SAgent.BackupPerforming
+{
+    public interface IBackupPerformer
+    {
+        void RunBackup();
+    }
+}

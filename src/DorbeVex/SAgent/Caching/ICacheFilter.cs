@@ -1,0 +1,9 @@
+using SOS.Client.Core.Domain;
+
+namespace DorbeVex.SAgent.Caching
+{
+    public interface ICacheFilter
+    {
+        bool CanCache(DataUnit unit);
+    }
+}

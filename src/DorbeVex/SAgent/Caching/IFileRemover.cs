@@ -1,0 +1,7 @@
+namespace DorbeVex.SAgent.Caching
+{
+    public interface IFileRemover
+    {
+        void DeleteFile(string path);
+    }
+}

@@ -1,0 +1,15 @@
+using SOS.Client.Core.Exceptions;
+
+namespace DorbeVex.SAgent.Exceptions
+{
+    /// <summary>
+    /// Transfer exception raised for an invalid header.
+    /// </summary>
+    public class InvalidHeaderException : RestransferException
+    {
+        public InvalidHeaderException(string message)
+            : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DorbeVex.SAgent
+{
+    public interface ICallbackHook
+    {
+        void DoAction();
+    }
+}

@@ -1,0 +1,9 @@
+namespace DorbeVex.SAgent
+{
+    public interface IEmail
+    {
+        string Subject { get; set; }
+
+        string Body();
+    }
+}

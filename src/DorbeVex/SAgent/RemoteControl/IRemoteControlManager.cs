@@ -1,0 +1,9 @@
+namespace DorbeVex.SAgent.RemoteControl
+{
+    public interface IRemoteControlManager
+    {
+        void OpenConnections();
+
+        void CloseConnections();
+    }
+}
