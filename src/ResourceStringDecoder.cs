@@ -135,6 +135,9 @@ internal static class ResourceStringDecoder
                     chars = -1656110939 + seedA + seedB;
                     resourceName.Append((Char)(chars >> 16)).Append((Char)chars);
                     var stream = me.GetManifestResourceStream(resourceName.ToString());
+                    // Without the resource in the assembly there is nothing to read.
+                    if (stream == null)
+                        return null;
 
                     var frameIndex = 1;
                     var stackTrace = new StackTrace(frameIndex, false);

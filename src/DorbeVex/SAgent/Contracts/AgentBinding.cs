@@ -1,0 +1,43 @@
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using DorbeVex.Common;
+
+namespace DorbeVex.SAgent.Contracts
+{
+    /// <summary>
+    /// The binding of the agent's services: net.tcp with sessions, so callbacks reach the client and
+    /// messages arrive in order.
+    /// </summary>
+    public static class AgentBinding
+    {
+        public static Binding CreateBinding()
+        {
+            return new NetTcpBinding(SecurityMode.None)
+            {
+                MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferSize = int.MaxValue,
+                MaxBufferPoolSize = int.MaxValue,
+                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max,
+                SendTimeout = TimeSpan.FromMinutes(1),
+                ReceiveTimeout = TimeSpan.MaxValue
+            };
+        }
+    }
+
+    /// <summary>
+    /// Addresses of the agent's own services, from the config file (on this machine by default).
+    /// </summary>
+    public static class Urls
+    {
+        public static string UploadAgentUrl
+        {
+            get { return ApplicationSettings.Setting("UploadAgentUrl", "net.tcp://127.0.0.1:8733/SAgent/Agent"); }
+        }
+
+        public static string SdkUrl
+        {
+            get { return ApplicationSettings.Setting("SdkUrl", "net.tcp://127.0.0.1:8733/SAgent/Sdk"); }
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+
+namespace SOS.Client.Core.Exceptions
+{
+    public class SOSException : Exception
+    {
+        public SOSException()
+        {
+        }
+
+        public SOSException(string message)
+            : base(message)
+        {
+        }
+
+        public SOSException(string message, Exception inner)
+            : base(message, inner)
+        {
+        }
+    }
+
+    /// <summary>
+    /// A transfer failed in a way that a new attempt may mend.
+    /// </summary>
+    public class RestransferException : SOSException
+    {
+        public RestransferException(string message)
+            : base(message)
+        {
+        }
+
+        public RestransferException(string message, Exception inner)
+            : base(message, inner)
+        {
+        }
+    }
+}
