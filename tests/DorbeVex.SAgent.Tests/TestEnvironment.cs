@@ -1,6 +1,12 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using CloudServer;
+using DorbeVex.Client.Library.AppServices;
+using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Common;
+using SOS.Contracts.Infiniscale.UserAccount;
 using DorbeVex.SAgent;
 using Xunit;
 
@@ -15,6 +21,7 @@ namespace DorbeVex.SAgent.Tests
     {
         private static readonly object Sync = new object();
         private static ISAgentContext context;
+        private static CloudServerHost server;
 
         public static string DataFolder { get; private set; }
 
@@ -33,6 +40,46 @@ namespace DorbeVex.SAgent.Tests
                     return context;
                 }
             }
+        }
+
+        /// <summary>
+        /// The stand-in for the provider's servers, started once on a free port of this machine.
+        /// </summary>
+        public static CloudServerHost Server
+        {
+            get
+            {
+                lock (Sync)
+                {
+                    if (server == null)
+                    {
+                        var ignored = Context;
+                        server = new CloudServerHost(NewFolder("cloud"), "http://127.0.0.1:" + FreePort() + "/");
+                        server.Start();
+                        ApplicationSettings.ServerUrl = server.BaseUrl;
+                    }
+                    return server;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A new account on the server, signed in through the agent's own sign-in.
+        /// </summary>
+        public static Account SignIn(UserAccountInfo info = null)
+        {
+            var login = "user" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Server.Accounts.Add(login, "secret", info);
+            return new AuthService().Auth(new Credentials { Login = login, Password = "secret" });
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static string NewFolder(string name)

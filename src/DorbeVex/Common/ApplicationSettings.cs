@@ -46,6 +46,27 @@ namespace DorbeVex.Common
             get { return bool.Parse(Setting("IsNeedToCreateSDKChannel", "false")); }
         }
 
+        private static string serverUrl;
+
+        /// <summary>
+        /// The address under which the provider's services are found, each at its contract's name.
+        /// </summary>
+        public static string ServerUrl
+        {
+            get { return serverUrl ?? Setting("ServerUrl", "http://127.0.0.1:8734/"); }
+            set { serverUrl = value; }
+        }
+
+        /// <summary>
+        /// Whether files with this extension may be kept in the cache: all but those the
+        /// "NoCacheExtensions" setting lists (separated by ';').
+        /// </summary>
+        public static bool CanCacheExtension(string extension)
+        {
+            var excluded = Setting("NoCacheExtensions", string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            return !Array.Exists(excluded, e => string.Equals(e.Trim(), extension, StringComparison.OrdinalIgnoreCase));
+        }
+
         public static string Setting(string name, string defaultValue)
         {
             return ConfigurationManager.AppSettings[name] ?? defaultValue;

@@ -35,3 +35,24 @@ namespace SOS.SharedEverywhere
         }
     }
 }
+
+namespace SOS.SharedEverywhere
+{
+    public static class IntExtensions
+    {
+        public static long KB(this int kilobytes)
+        {
+            return kilobytes * 1024L;
+        }
+
+        public static long MB(this int megabytes)
+        {
+            return megabytes * 1024L * 1024;
+        }
+
+        public static long GB(this int gigabytes)
+        {
+            return gigabytes * 1024L * 1024 * 1024;
+        }
+    }
+}

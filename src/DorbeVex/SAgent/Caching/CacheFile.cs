@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using SOS.Client.Core;
 using SOS.Client.Core.Domain;
 using SOS.SharedContext.Logging;
 using DorbeVex.Client.Library;

@@ -14,6 +14,14 @@ namespace DorbeVex.Client.Library.Core.Backup
         }
 
         /// <summary>
+        /// Whether the path is on this machine: rooted and not a share.
+        /// </summary>
+        public static bool IsLocal(string path)
+        {
+            return !string.IsNullOrEmpty(path) && Path.IsPathRooted(path) && !IsUnc(path);
+        }
+
+        /// <summary>
         /// Whether the folder exists and its entries can be read.
         /// </summary>
         public static bool CanAccessFolder(string path)

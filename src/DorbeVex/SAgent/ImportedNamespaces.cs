@@ -1,0 +1,8 @@
+// Namespaces that first-commit files import although nothing they use lives there.
+namespace Common
+{
+}
+
+namespace SOS.SharedEverywhere.Localization
+{
+}

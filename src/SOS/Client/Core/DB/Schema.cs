@@ -1,0 +1,18 @@
+namespace SOS.Client.Core.DB
+{
+    /// <summary>
+    /// The tables of the local databases, created when a database is opened.
+    /// </summary>
+    internal static class Schema
+    {
+        public const string Config = @"
+CREATE TABLE IF NOT EXISTS accounts (login TEXT PRIMARY KEY COLLATE NOCASE, password TEXT, auth_token TEXT, info TEXT, last_backup_time INTEGER);
+CREATE TABLE IF NOT EXISTS cached_files (owner TEXT NOT NULL, path TEXT NOT NULL COLLATE NOCASE, cached_file TEXT, file_id INTEGER, hash TEXT, PRIMARY KEY (owner, path));
+CREATE TABLE IF NOT EXISTS files (account TEXT NOT NULL, originalPath TEXT NOT NULL COLLATE NOCASE, path TEXT, newCache INTEGER, sha256 TEXT, backupsetId INTEGER, PRIMARY KEY (account, originalPath));
+";
+
+        public const string Protect = @"
+CREATE TABLE IF NOT EXISTS fingerprints (path TEXT PRIMARY KEY COLLATE NOCASE, size INTEGER, hash TEXT, modified INTEGER);
+";
+    }
+}

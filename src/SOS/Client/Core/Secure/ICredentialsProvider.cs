@@ -1,0 +1,9 @@
+using DorbeVex.Client.Library.Core.User;
+
+namespace SOS.Client.Core.Secure
+{
+    public interface ICredentialsProvider
+    {
+        Credentials Credentials { get; }
+    }
+}

@@ -1,0 +1,48 @@
+// Stand-in for AlphaFS (Alphaleonis.Win32.Filesystem), the Win32 long-path file system library,
+// whose calls need Windows. The members the agent calls, over System.IO.
+namespace Alphaleonis.Win32.Filesystem
+{
+    public static class Directory
+    {
+        public static bool Exists(string path)
+        {
+            return System.IO.Directory.Exists(path);
+        }
+
+        public static System.IO.DirectoryInfo CreateDirectory(string path)
+        {
+            return System.IO.Directory.CreateDirectory(path);
+        }
+    }
+
+    public static class File
+    {
+        /// <summary>
+        /// Whether the file exists; unlike File.Exists a path with a trailing separator is not one.
+        /// </summary>
+        public static bool ExistsEx(string path)
+        {
+            return System.IO.File.Exists(path);
+        }
+    }
+
+    public static class Path
+    {
+        public static readonly char DirectorySeparatorChar = System.IO.Path.DirectorySeparatorChar;
+
+        public static string Combine(params string[] paths)
+        {
+            return System.IO.Path.Combine(paths);
+        }
+
+        public static string GetFileName(string path)
+        {
+            return System.IO.Path.GetFileName(path);
+        }
+
+        public static string GetDirectoryName(string path)
+        {
+            return System.IO.Path.GetDirectoryName(path);
+        }
+    }
+}
