@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using SOS.Contracts.BackupServer.RDSS;
 using SOS.Contracts.Infiniscale.UserAccount;
 
 namespace CloudServer
@@ -15,23 +16,39 @@ namespace CloudServer
     {
         private readonly List<ServiceHost> hosts = new List<ServiceHost>();
 
-        public CloudServerHost(string dataFolder, string baseUrl)
+        /// <summary>
+        /// The services under the base address; the upload server (plain HTTP) on an address of its
+        /// own.
+        /// </summary>
+        public CloudServerHost(string dataFolder, string baseUrl, string uploadUrl)
         {
             BaseUrl = baseUrl.TrimEnd('/') + "/";
             Accounts = new AccountStore(dataFolder);
+            Files = new FileStore(dataFolder);
+            UploadUrl = uploadUrl;
+            Uploads = new UploadEndpoint(uploadUrl, Files);
         }
 
         public string BaseUrl { get; private set; }
 
+        public string UploadUrl { get; private set; }
+
         public AccountStore Accounts { get; private set; }
+
+        public FileStore Files { get; private set; }
+
+        public UploadEndpoint Uploads { get; private set; }
 
         public void Start()
         {
             Host<IUserAccountService>(new UserAccountService(Accounts));
+            Host<IRdssService>(new RdssService(Accounts, Files));
+            Uploads.Start();
         }
 
         public void Dispose()
         {
+            Uploads.Dispose();
             foreach (var host in hosts)
             {
                 try

@@ -54,9 +54,10 @@ namespace DorbeVex.SAgent.Tests
                     if (server == null)
                     {
                         var ignored = Context;
-                        server = new CloudServerHost(NewFolder("cloud"), "http://127.0.0.1:" + FreePort() + "/");
+                        server = new CloudServerHost(NewFolder("cloud"), "http://127.0.0.1:" + FreePort() + "/", "http://127.0.0.1:" + FreePort() + "/upload/");
                         server.Start();
                         ApplicationSettings.ServerUrl = server.BaseUrl;
+                        ApplicationSettings.UploadUrl = server.UploadUrl;
                     }
                     return server;
                 }

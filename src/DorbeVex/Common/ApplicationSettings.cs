@@ -57,6 +57,17 @@ namespace DorbeVex.Common
             set { serverUrl = value; }
         }
 
+        private static string uploadUrl;
+
+        /// <summary>
+        /// The upload server's address.
+        /// </summary>
+        public static string UploadUrl
+        {
+            get { return uploadUrl ?? Setting("UploadUrl", "http://127.0.0.1:8735/upload/"); }
+            set { uploadUrl = value; }
+        }
+
         /// <summary>
         /// Whether files with this extension may be kept in the cache: all but those the
         /// "NoCacheExtensions" setting lists (separated by ';').
@@ -67,9 +78,70 @@ namespace DorbeVex.Common
             return !Array.Exists(excluded, e => string.Equals(e.Trim(), extension, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// How many files the server is asked about or told of in one call.
+        /// </summary>
+        public static int GetConfirmBatchSize()
+        {
+            return int.Parse(Setting("ConfirmBatchSize", "500"));
+        }
+
+        /// <summary>
+        /// Whether unchanged files are found from all fingerprints read at once.
+        /// </summary>
+        public static bool UseCacheOnCloudExclude
+        {
+            get { return bool.Parse(Setting("UseCacheOnCloudExclude", "true")); }
+        }
+
+        /// <summary>
+        /// How many files are hashed at once.
+        /// </summary>
+        public static int HashesThreadLimit
+        {
+            get { return int.Parse(Setting("HashesThreadLimit", "2")); }
+        }
+
+        public static string VersionString
+        {
+            get { return typeof(ApplicationSettings).Assembly.GetName().Version.ToString(); }
+        }
+
+        public static string VersionStringForHttp
+        {
+            get { return "SAgent/" + VersionString; }
+        }
+
         public static string Setting(string name, string defaultValue)
         {
             return ConfigurationManager.AppSettings[name] ?? defaultValue;
+        }
+    }
+
+    /// <summary>
+    /// What this build of the agent is.
+    /// </summary>
+    public static class BuildSettings
+    {
+        /// <summary>
+        /// Whether this is the build for the Managed Upload edition, which has no file retention.
+        /// </summary>
+        public static bool IsPmu
+        {
+            get { return bool.Parse(ApplicationSettings.Setting("IsPmu", "false")); }
+        }
+    }
+
+    public static class LocalizationManager
+    {
+        /// <summary>
+        /// Gives the current thread the culture of the "Culture" setting, else the machine's.
+        /// </summary>
+        public static void SetAppCultureToCurrentThread()
+        {
+            var name = ApplicationSettings.Setting("Culture", null);
+            if (!string.IsNullOrEmpty(name))
+                System.Threading.Thread.CurrentThread.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
         }
     }
 

@@ -15,6 +15,8 @@ namespace DorbeVex.Common
         public Config()
         {
             MaxChunkSize = 4 * 1024 * 1024;
+            MaxFailOverOffsetForUploadFile = 16 * 1024 * 1024;
+            MaxFailOverWaitForInactiveServerMin = 30;
         }
 
         /// <summary>
@@ -44,6 +46,16 @@ namespace DorbeVex.Common
         /// The largest upload batch, in bytes.
         /// </summary>
         public long MaxChunkSize { get; set; }
+
+        /// <summary>
+        /// Up to this many bytes into an upload, a long outage fails the upload rather than waiting.
+        /// </summary>
+        public long MaxFailOverOffsetForUploadFile { get; set; }
+
+        /// <summary>
+        /// How long an upload that stalled is waited for before it is cancelled.
+        /// </summary>
+        public int MaxFailOverWaitForInactiveServerMin { get; set; }
 
         public void Save()
         {

@@ -3,7 +3,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using DorbeVex.Client.Library.Core;
+using SOS.Client.Core.Domain;
 
 #endregion
 

@@ -6,3 +6,7 @@ namespace Common
 namespace SOS.SharedEverywhere.Localization
 {
 }
+
+namespace SOS.Client.Core.DB.Entities
+{
+}

@@ -102,6 +102,26 @@ namespace SOS.Operations
             Write(LogLevel.Warn, null, format, args);
         }
 
+        public void Warn(Exception exception)
+        {
+            Write(LogLevel.Warn, exception, exception.Message, null);
+        }
+
+        public void Warn(Exception exception, string format, params object[] args)
+        {
+            Write(LogLevel.Warn, exception, format, args);
+        }
+
+        public void Error(Exception exception)
+        {
+            Write(LogLevel.Error, exception, exception.Message, null);
+        }
+
+        public void Error(string format, params object[] args)
+        {
+            Write(LogLevel.Error, null, format, args);
+        }
+
         public void Error(Exception exception, string format, params object[] args)
         {
             Write(LogLevel.Error, exception, format, args);

@@ -80,15 +80,4 @@ namespace DorbeVex.Client.Library
 
         void Cleanup();
     }
-
-    public static class StringExtensions
-    {
-        /// <summary>
-        /// Whether the path names a share (\\server\share\...).
-        /// </summary>
-        public static bool IsUnc(this string path)
-        {
-            return Core.Backup.PathUtils.IsUnc(path);
-        }
-    }
 }

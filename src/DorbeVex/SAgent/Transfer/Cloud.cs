@@ -268,7 +268,6 @@ namespace DorbeVex.SAgent.Transfer {
                     ses.Bus.Event<FilesUnderRetentionPolicy>().Raise(excludedUnderRetentionPolicy, excludedSizeUnderRetentionPolicy);
                 }
                 return retVal;
-            }
 
             // This counts a unit as unchanged, keeps it in the cache and reports it. It updates
             // the totals of the enclosing call through the closure.
@@ -277,6 +276,7 @@ namespace DorbeVex.SAgent.Transfer {
                 unchangedSize += unit.Size;
                 Skip(unit);
                 ses.Bus.Event<FileUnchanged>().Raise(unit.ProtectPath(), unit.Size, unit.ModificationTime);
+            }
             }
         }
 

@@ -17,6 +17,7 @@ using DorbeVex.Common;
 using DorbeVex.SAgent.Contracts;
 using Ionic.Zip;
 using Ionic.Zlib;
+using BackupType = SOS.Contracts.BackupServer.RDSS.BackupType;
 
 namespace DorbeVex.SAgent.Transfer
 {

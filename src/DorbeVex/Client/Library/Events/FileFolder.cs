@@ -79,4 +79,53 @@ namespace DorbeVex.Client.Library.Events.FileFolder
     public class FileUploaded : Event<FileUploadedArgs>
     {
     }
+
+    /// <summary>
+    /// The server could not register an uploaded file.
+    /// </summary>
+    public class ProtectFileFailed : Event<FileArgs>
+    {
+    }
+
+    /// <summary>
+    /// A file was sent: its path and size.
+    /// </summary>
+    public class FileProcessed : Event<string, long>
+    {
+    }
+
+    /// <summary>
+    /// Files were dealt with without a full upload: their paths and total size.
+    /// </summary>
+    public class FilesProcessed : Event<System.Collections.Generic.IEnumerable<string>, long>
+    {
+    }
+
+    /// <summary>
+    /// Bytes of a file were read for upload: its path and the bytes of this chunk.
+    /// </summary>
+    public class BytesProgress : Event<string, long>
+    {
+    }
+
+    /// <summary>
+    /// A file had not changed: its path, size and modification time.
+    /// </summary>
+    public class FileUnchanged : Event<string, long, DateTime>
+    {
+    }
+
+    /// <summary>
+    /// Files had not changed: how many, and their size.
+    /// </summary>
+    public class FilesUnchanged : Event<long, long>
+    {
+    }
+
+    /// <summary>
+    /// Files left out because a retention policy removes them: how many, and their size.
+    /// </summary>
+    public class FilesUnderRetentionPolicy : Event<long, long>
+    {
+    }
 }

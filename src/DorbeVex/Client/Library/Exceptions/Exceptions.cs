@@ -25,3 +25,17 @@ namespace DorbeVex.Client.Library.Exceptions
         }
     }
 }
+
+namespace DorbeVex.Client.Library.Exceptions
+{
+    /// <summary>
+    /// Uploads keep failing even with the smallest packets.
+    /// </summary>
+    public class LowBandwidthConnectionException : System.Exception
+    {
+        public LowBandwidthConnectionException(string message)
+            : base(message)
+        {
+        }
+    }
+}

@@ -13,6 +13,7 @@ CREATE TABLE IF NOT EXISTS files (account TEXT NOT NULL, originalPath TEXT NOT N
 
         public const string Protect = @"
 CREATE TABLE IF NOT EXISTS fingerprints (path TEXT PRIMARY KEY COLLATE NOCASE, size INTEGER, hash TEXT, modified INTEGER);
+CREATE TABLE IF NOT EXISTS policy_notifications (path TEXT NOT NULL COLLATE NOCASE, policy TEXT NOT NULL, notified INTEGER, PRIMARY KEY (path, policy));
 ";
     }
 }

@@ -22,7 +22,7 @@ namespace SOS.Client.Core.Exceptions
     /// <summary>
     /// A transfer failed in a way that a new attempt may mend.
     /// </summary>
-    public class RestransferException : SOSException
+    public partial class RestransferException : SOSException
     {
         public RestransferException(string message)
             : base(message)

@@ -17,3 +17,35 @@ namespace SOS.Client.Core.Helpers
         }
     }
 }
+
+namespace SOS.Client.Core.Helpers
+{
+    public static class NetworkIOExceptionExtensions
+    {
+        private const int BadNetPath = 53;
+        private const int UnexpectedNetworkError = 59;
+        private const int NetworkNameDeleted = 64;
+        private const int BadNetName = 67;
+
+        public static bool NetworkDriveNotAvailable(this System.IO.IOException exception)
+        {
+            return Code(exception) == NetworkNameDeleted;
+        }
+
+        public static bool NetworkPathNotFound(this System.IO.IOException exception)
+        {
+            var code = Code(exception);
+            return code == BadNetPath || code == BadNetName;
+        }
+
+        public static bool UnexpectedNetworkErrorOccurred(this System.IO.IOException exception)
+        {
+            return Code(exception) == UnexpectedNetworkError;
+        }
+
+        private static int Code(System.IO.IOException exception)
+        {
+            return exception.HResult & 0xFFFF;
+        }
+    }
+}

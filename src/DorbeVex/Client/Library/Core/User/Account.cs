@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DorbeVex.Client.Library.AppServices;
 using SOS.Client.Core;
 using SOS.Client.Core.Secure;
+using SOS.Client.Core.Web;
 using SOS.Contracts.Infiniscale.UserAccount;
 
 namespace DorbeVex.Client.Library.Core.User
@@ -136,6 +137,19 @@ namespace DorbeVex.Client.Library.Core.User
         }
 
         public DateTime LastBackupTime { get; set; }
+
+        public IBackupServer BackupServer
+        {
+            get { return new BackupServer(this); }
+        }
+
+        /// <summary>
+        /// The key the account's data is encrypted with.
+        /// </summary>
+        public IEncKey GetEncKey()
+        {
+            return new EncKey(info.EncryptionKey);
+        }
 
         /// <summary>
         /// Reads the account again from the account service, unless it was read within the last

@@ -1,14 +1,14 @@
 using System;
 using SOS.Client.Core.Exceptions;
 
-namespace DorbeVex.SAgent.Exceptions
+namespace SOS.Client.Core.Exceptions
 {
 	/// <summary>
 	/// Transfer exception that wraps a communication failure.
 	/// </summary>
-	public class TransferCommunicationException : RestransferException
+	public class RestransferCommunicationException : RestransferException
 	{
-		public TransferCommunicationException(string message, Exception inner)
+		public RestransferCommunicationException(string message, Exception inner)
 			: base(message, inner)
 		{
 		}

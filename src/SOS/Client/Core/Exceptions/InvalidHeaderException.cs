@@ -1,6 +1,6 @@
 using SOS.Client.Core.Exceptions;
 
-namespace DorbeVex.SAgent.Exceptions
+namespace SOS.Client.Core.Exceptions
 {
     /// <summary>
     /// Transfer exception raised for an invalid header.

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+
+namespace SOS.Client.Core.DB
+{
+    /// <summary>
+    /// When the user was told that a policy will act on a file, by file and policy, in the
+    /// protect database.
+    /// </summary>
+    public static class PolicyNotifications
+    {
+        public const string RemoveUnchanged = "RemoveUnchanged";
+        public const string MoveToCloud = "MoveToCloud";
+
+        /// <summary>
+        /// Forgets the notifications of that policy for the files.
+        /// </summary>
+        public static void Reset(string policy, IEnumerable<string> paths)
+        {
+            var database = DB.ProtectSync();
+            using (var connection = database.NewConnection())
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = "DELETE FROM policy_notifications WHERE policy = ? AND path = ?";
+                using (var transaction = connection.BeginTransaction())
+                {
+                    foreach (var path in paths)
+                        database.ExecuteNonQuery(command, policy, path);
+                    transaction.Commit();
+                }
+            }
+        }
+    }
+}

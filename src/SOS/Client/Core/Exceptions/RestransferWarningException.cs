@@ -1,0 +1,15 @@
+using SOS.Client.Core.Exceptions;
+
+namespace SOS.Client.Core.Exceptions
+{
+	/// <summary>
+	/// Transfer exception used for warnings.
+	/// </summary>
+	public class RestransferWarningException : RestransferException
+	{
+		public RestransferWarningException(string message) :
+			base(message)
+		{
+		}
+	}
+}
