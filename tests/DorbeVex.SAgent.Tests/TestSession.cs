@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using DorbeVex.Client.Library;
@@ -12,6 +14,8 @@ using SOS.Client.Core.DB.Repositories.Protect.Interfaces;
 using SOS.Client.Core.Domain;
 using SOS.Client.Core.EventBus;
 using SOS.Client.Core.Web;
+using SOS.Contracts.Infiniscale.ImageStream;
+using DorbeVex.Client.Library.Core.FileFolderPolicy;
 
 namespace DorbeVex.SAgent.Tests
 {
@@ -80,5 +84,105 @@ namespace DorbeVex.SAgent.Tests
         public void Dispose()
         {
         }
+
+        public Guid BackupSessionId { get; } = Guid.NewGuid();
+
+        public string Id { get; set; }
+
+        public ScheduleTypes ScheduleType => ScheduleTypes.Legacy;
+
+        public DateTime StartTime { get; } = DateTime.Now;
+
+        public DateTime EndTime => default(DateTime);
+
+        public bool IgnorePolicy => false;
+
+        public string CurrentOSUser => null;
+
+        public string CallingProcessName => null;
+
+        public ImageStreamSettings ImageStreamSettings { get; set; }
+
+        public bool IsReportRequired { get; set; }
+
+        public IInfiniscaleServer InfiniscaleServer => null;
+
+        public IInstantSpeedCalculator InstantSpeedCalculator => null;
+
+        public event EventHandler OnServiceShutDown;
+
+        public string Name() => "test";
+
+        public BackupSummary GetSummary() => new BackupSummary();
+
+        public bool IsEndTimeReached(DateTime when) => false;
+
+        public TimeSpan EndTimeLeft(DateTime when) => TimeSpan.Zero;
+
+        public void StopUpload()
+        {
+        }
+
+        public void ResetCancellationToken()
+        {
+        }
+
+        public void ServiceShutDown() => OnServiceShutDown?.Invoke(this, EventArgs.Empty);
+
+        public int ProgressPercent => 0;
+
+        public bool IsProgressPercent => false;
+
+        public long UploadedFilesCount => 0;
+
+        public long UploadedFilesSize => 0;
+
+        public long UploadedFilesSizeTransfered => 0;
+
+        public long FailedFilesCount => 0;
+
+        public long FailedFilesSize => 0;
+
+        public long UnchangedFilesCount => 0;
+
+        public long UnchangedFilesSize => 0;
+
+        public long TotalFilesCount => 0;
+
+        public long TotalFilesSize => 0;
+
+        public long BackupsetFilesCount { get; set; }
+
+        public long BackupsetFilesSize { get; set; }
+
+        public long ModifiedFilesCount => 0;
+
+        public long ModifiedFilesSize => 0;
+
+        public bool IsBackupCanceled => false;
+
+        public bool IsBackupFailed => false;
+
+        public bool IsPolicyApplied => false;
+
+        public Exception Exception => null;
+
+        public DateTime DateCreated => StartTime;
+
+        public string BackupSummary => null;
+
+        public Tuple<string, List<string>>[] GetFailedFileGroups(int top = int.MaxValue) => new Tuple<string, List<string>>[0];
+
+        public Tuple<string, List<string>>[] GetWarningFileGroups(int top = int.MaxValue) => new Tuple<string, List<string>>[0];
+
+        public IEnumerable<KeyValuePair<string, FailedItemsDetails>> GetFailedFilesDetails() => new KeyValuePair<string, FailedItemsDetails>[0];
+
+        public IEnumerable<KeyValuePair<string, FailedItemsDetails>> GetWarningFilesDetails() => new KeyValuePair<string, FailedItemsDetails>[0];
+
+        public void AddFail(string itemName, string reason)
+        {
+        }
+
+        public BackupStateCounters GetCurrentState() => new BackupStateCounters();
     }
 }

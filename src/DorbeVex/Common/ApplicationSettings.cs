@@ -9,7 +9,7 @@ namespace DorbeVex.Common
     /// The program's settings, read from the appSettings of its config file; folders lie under the
     /// data folder unless the config names them.
     /// </summary>
-    public static class ApplicationSettings
+    public static partial class ApplicationSettings
     {
         private static string dataFolder;
 

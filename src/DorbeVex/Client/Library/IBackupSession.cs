@@ -8,6 +8,7 @@ using SOS.Client.Core.DB.Repositories.Protect.Interfaces;
 using SOS.Client.Core.Domain;
 using SOS.Client.Core.EventBus;
 using SOS.Client.Core.Web;
+using SOS.Contracts.Infiniscale.ImageStream;
 
 namespace DorbeVex.Client.Library
 {
@@ -16,25 +17,55 @@ namespace DorbeVex.Client.Library
     /// </summary>
     public interface IBackupSession : IDisposable
     {
+        Guid BackupSessionId { get; }
+
+        /// <summary>
+        /// The backup set of the run where a type has several (an Advanced Folder, say).
+        /// </summary>
+        string Id { get; set; }
+
         Account Account { get; }
-
-        IEventBus Bus { get; }
-
-        INetworkManager NetworkManager { get; }
-
-        IFingerprintCalculator FingerprintCalculator { get; }
 
         BackupType BackupType { get; }
 
         BackupOption BackupOption { get; }
 
+        ScheduleTypes ScheduleType { get; }
+
+        DateTime StartTime { get; }
+
+        /// <summary>
+        /// The end of the run's window; default when it has none.
+        /// </summary>
+        DateTime EndTime { get; }
+
+        bool IgnorePolicy { get; }
+
+        string CurrentOSUser { get; }
+
+        string CallingProcessName { get; }
+
+        ImageStreamSettings ImageStreamSettings { get; set; }
+
+        bool IsReportRequired { get; set; }
+
+        IEventBus Bus { get; }
+
         IBackupStatistics Statistics { get; }
 
         IBackupServer BackupServer { get; }
 
+        IInfiniscaleServer InfiniscaleServer { get; }
+
         IProtectRepository ProtectRepository { get; }
 
+        INetworkManager NetworkManager { get; }
+
         IFileReader FileReader { get; }
+
+        IFingerprintCalculator FingerprintCalculator { get; }
+
+        IInstantSpeedCalculator InstantSpeedCalculator { get; }
 
         IThrottler Throttler { get; }
 
@@ -62,9 +93,31 @@ namespace DorbeVex.Client.Library
         /// </summary>
         CancellationToken BackupTerminationToken { get; }
 
+        event EventHandler OnServiceShutDown;
+
+        string Name();
+
+        BackupSummary GetSummary();
+
         /// <summary>
         /// Whether that many more bytes would go past the account's storage space.
         /// </summary>
         bool Exceeds(long additional = 0);
+
+        bool IsEndTimeReached(DateTime when);
+
+        TimeSpan EndTimeLeft(DateTime when);
+
+        /// <summary>
+        /// Stops the uploads of the run.
+        /// </summary>
+        void StopUpload();
+
+        /// <summary>
+        /// A new agent cancelation for what follows.
+        /// </summary>
+        void ResetCancellationToken();
+
+        void ServiceShutDown();
     }
 }
