@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using SOS.Contracts.BackupServer.RDSS;
+using SOS.Contracts.BackupServer.Recovery;
 using SOS.Contracts.Infiniscale.UserAccount;
 
 namespace CloudServer
@@ -43,6 +44,7 @@ namespace CloudServer
         {
             Host<IUserAccountService>(new UserAccountService(Accounts));
             Host<IRdssService>(new RdssService(Accounts, Files));
+            Host<IRecoveryService>(new RecoveryListingService(Accounts, Files));
             Uploads.Start();
         }
 

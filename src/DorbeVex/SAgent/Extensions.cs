@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using DorbeVex.Client.Library.Core.Backup;
@@ -57,6 +58,17 @@ namespace DorbeVex.SAgent
         public static bool HasInnerException<T>(this AggregateException exception) where T : Exception
         {
             return exception.Flatten().InnerExceptions.Any(e => e is T);
+        }
+    }
+
+    public static class EnumerableExtensions
+    {
+        /// <summary>
+        /// Whether the sequence has items; false for null.
+        /// </summary>
+        public static bool AnySafe<T>(this IEnumerable<T> items)
+        {
+            return items != null && items.Any();
         }
     }
 }

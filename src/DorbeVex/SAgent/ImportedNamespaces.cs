@@ -10,3 +10,39 @@ namespace SOS.SharedEverywhere.Localization
 namespace SOS.Client.Core.DB.Entities
 {
 }
+
+namespace Common.DataTypes
+{
+}
+
+namespace DorbeVex.Common.Scheduler
+{
+}
+
+namespace DorbeVex.Client.Library.Common
+{
+}
+
+namespace DorbeVex.SAgent.SDK.WcfExportWriters
+{
+}
+
+namespace SOS.Common.Logging
+{
+}
+
+namespace SOS.Common.DataContracts
+{
+}
+
+namespace SOS.Common.Helpers
+{
+}
+
+namespace SOS.Client.Core.Recovery
+{
+}
+
+namespace SOS.Client.Core.DataContracts.Update
+{
+}

@@ -44,6 +44,14 @@ namespace DorbeVex.Client.Library.Repositories
             return fileset;
         }
 
+        /// <summary>
+        /// Whether the login's selection of that kind was set by a policy.
+        /// </summary>
+        public static bool IsSetByPolicy(string login, BackupOption option)
+        {
+            return DB.Config().ExecuteScalar<long>("SELECT COUNT(*) FROM backupset_items WHERE login = ? AND option = ? AND policy = ?", login, option, true) > 0;
+        }
+
         public static void Save(string login, BackupOption option, Fileset fileset, bool fromPolicy)
         {
             var database = DB.Config();

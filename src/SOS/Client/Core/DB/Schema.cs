@@ -10,6 +10,8 @@ CREATE TABLE IF NOT EXISTS accounts (login TEXT PRIMARY KEY COLLATE NOCASE, pass
 CREATE TABLE IF NOT EXISTS cached_files (owner TEXT NOT NULL, path TEXT NOT NULL COLLATE NOCASE, cached_file TEXT, file_id INTEGER, hash TEXT, PRIMARY KEY (owner, path));
 CREATE TABLE IF NOT EXISTS backupset_items (id INTEGER PRIMARY KEY AUTOINCREMENT, login TEXT NOT NULL COLLATE NOCASE, option INTEGER NOT NULL, kind TEXT NOT NULL, path TEXT NOT NULL, policy INTEGER);
 CREATE TABLE IF NOT EXISTS files (account TEXT NOT NULL, originalPath TEXT NOT NULL COLLATE NOCASE, path TEXT, newCache INTEGER, sha256 TEXT, backupsetId INTEGER, PRIMARY KEY (account, originalPath));
+CREATE TABLE IF NOT EXISTS recovery_items (login TEXT NOT NULL COLLATE NOCASE, folder TEXT NOT NULL COLLATE NOCASE, name TEXT NOT NULL COLLATE NOCASE, size INTEGER, modified INTEGER, version_id INTEGER, PRIMARY KEY (login, folder, name));
+CREATE TABLE IF NOT EXISTS network_connections (login TEXT NOT NULL COLLATE NOCASE, type INTEGER NOT NULL, remote_name TEXT NOT NULL COLLATE NOCASE, user TEXT, password TEXT, PRIMARY KEY (login, type, remote_name));
 ";
 
         public const string Protect = @"

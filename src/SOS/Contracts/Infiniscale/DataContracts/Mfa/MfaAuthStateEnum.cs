@@ -1,0 +1,7 @@
+namespace SOS.Contracts.Infiniscale.DataContracts.Mfa
+{
+    public enum MfaAuthStateEnum
+    {
+        DeviceNotAuthorized
+    }
+}
