@@ -114,6 +114,14 @@ namespace DorbeVex.SAgent.Tests
 
         private bool Protect(IEnumerable<string> paths)
         {
+            return Protect(account, paths);
+        }
+
+        /// <summary>
+        /// Backs the files up as the account, the way a files-and-folders backup uploads them.
+        /// </summary>
+        internal static bool Protect(Account account, IEnumerable<string> paths)
+        {
             var session = new TestSession(account);
             var units = paths.Select(p => (DataUnit)new BackupsetFile(p)).ToList();
             foreach (var unit in units)

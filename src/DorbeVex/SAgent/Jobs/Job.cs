@@ -188,7 +188,7 @@ namespace DorbeVex.SAgent.Jobs
 			}
 			else if(Session.State != SessionStateContract.Error)
 			{
-				Session.State = SessionStateContract.Success;
+				Session.State = string.IsNullOrEmpty(Session.ErrorMessage) ? SessionStateContract.Success : SessionStateContract.Error;
 			}
 
 			Session.CompletedUtc = DateTime.UtcNow;

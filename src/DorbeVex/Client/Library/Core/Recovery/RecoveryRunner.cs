@@ -171,8 +171,7 @@ namespace DorbeVex.Client.Library.Core.Recovery
                         throw new IOException(Strings.RecoveryRunner_FileExists);
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                using (var output = File.Create(part))
-                    Download(unit, output, file);
+                Download(unit, part, file);
                 File.Delete(target);
                 File.Move(part, target);
                 if (context.RestoreModificationTimes)
@@ -200,28 +199,53 @@ namespace DorbeVex.Client.Library.Core.Recovery
             }
         }
 
-        private void Download(DataUnit unit, Stream output, FileState file)
+        /// <summary>
+        /// Writes the file's content to the path. Zipped data is decrypted into a file beside it
+        /// first, since its entry is found from the zip's directory.
+        /// </summary>
+        private void Download(DataUnit unit, string path, FileState file)
         {
             var account = context.Account;
             using (var data = new VersionStream(account, unit.ID, cancel.Token))
             using (var decryptor = account.GetEncKey().GetDecryptor())
             using (var plain = new CryptoStream(data, decryptor, CryptoStreamMode.Read))
-            using (var zip = unit.CanZip ? new ZipInputStream(plain, true) : null)
             {
-                zip?.GetNextEntry();
-                var content = (Stream)zip ?? plain;
-                var buffer = new byte[64 * 1024];
-                var watch = Stopwatch.StartNew();
-                int read;
-                while ((read = content.Read(buffer, 0, buffer.Length)) > 0)
+                if (!unit.CanZip)
                 {
-                    output.Write(buffer, 0, read);
-                    state.Advance(file, read);
-                    if (watch.Elapsed >= ProgressInterval)
-                    {
-                        Progress?.Invoke(this, state);
-                        watch.Restart();
-                    }
+                    using (var output = File.Create(path))
+                        Copy(plain, output, file);
+                    return;
+                }
+                var zipped = path + ".zip";
+                try
+                {
+                    using (var archive = File.Create(zipped))
+                        plain.CopyTo(archive);
+                    using (var zip = ZipFile.Read(zipped))
+                    using (var entry = zip.Entries.Single().OpenReader())
+                    using (var output = File.Create(path))
+                        Copy(entry, output, file);
+                }
+                finally
+                {
+                    File.Delete(zipped);
+                }
+            }
+        }
+
+        private void Copy(Stream content, Stream output, FileState file)
+        {
+            var buffer = new byte[64 * 1024];
+            var watch = Stopwatch.StartNew();
+            int read;
+            while ((read = content.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                output.Write(buffer, 0, read);
+                state.Advance(file, read);
+                if (watch.Elapsed >= ProgressInterval)
+                {
+                    Progress?.Invoke(this, state);
+                    watch.Restart();
                 }
             }
         }
