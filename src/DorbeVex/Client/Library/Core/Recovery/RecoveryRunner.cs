@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
@@ -184,7 +183,7 @@ namespace DorbeVex.Client.Library.Core.Recovery
             {
                 if (File.Exists(part))
                     File.Delete(part);
-                if (cancel.IsCancellationRequested && (e is OperationCanceledException || e is CommunicationException))
+                if (cancel.IsCancellationRequested)
                 {
                     state.End(file, null);
                     throw new OperationCanceledException(cancel.Token);
@@ -208,8 +207,11 @@ namespace DorbeVex.Client.Library.Core.Recovery
             var account = context.Account;
             using (var data = new VersionStream(account, unit.ID, cancel.Token))
             using (var decryptor = account.GetEncKey().GetDecryptor())
-            using (var plain = new CryptoStream(data, decryptor, CryptoStreamMode.Read))
             {
+                // Left undisposed: disposing a decrypting CryptoStream that was not read to its end
+                // throws (under Mono), which would hide why the reading stopped. Its source and
+                // transform are disposed.
+                var plain = new CryptoStream(data, decryptor, CryptoStreamMode.Read);
                 if (!unit.CanZip)
                 {
                     using (var output = File.Create(path))
