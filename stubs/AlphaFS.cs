@@ -13,6 +13,11 @@ namespace Alphaleonis.Win32.Filesystem
         {
             return System.IO.Directory.CreateDirectory(path);
         }
+
+        public static System.Collections.Generic.IEnumerable<string> EnumerateFiles(string path, string searchPattern, System.IO.SearchOption searchOption)
+        {
+            return System.IO.Directory.EnumerateFiles(path, searchPattern, searchOption);
+        }
     }
 
     public static class File
@@ -24,11 +29,37 @@ namespace Alphaleonis.Win32.Filesystem
         {
             return System.IO.File.Exists(path);
         }
+
+        public static System.IO.FileAttributes GetAttributes(string path)
+        {
+            return System.IO.File.GetAttributes(path);
+        }
     }
 
     public static class Path
     {
+        private const string LongPathPrefix = @"\\?\";
+
         public static readonly char DirectorySeparatorChar = System.IO.Path.DirectorySeparatorChar;
+
+        /// <summary>
+        /// The path in the form that lifts the length limit; here paths have no such limit, so the
+        /// path itself.
+        /// </summary>
+        public static string GetLongPath(string path)
+        {
+            return path;
+        }
+
+        public static bool IsLongPath(string path)
+        {
+            return path != null && path.StartsWith(LongPathPrefix, System.StringComparison.Ordinal);
+        }
+
+        public static string GetRegularPath(string path)
+        {
+            return IsLongPath(path) ? path.Substring(LongPathPrefix.Length) : path;
+        }
 
         public static string Combine(params string[] paths)
         {

@@ -6,6 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
+using SOS.Contracts.CentralManagement.DataContracts;
+using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
+using SOS.Contracts.Infiniscale.ImageStream;
 using SOS.Contracts.Infiniscale.UserAccount;
 
 namespace CloudServer
@@ -21,6 +25,14 @@ namespace CloudServer
         public string AuthToken { get; set; }
 
         public UserAccountInfo Info { get; set; }
+
+        public RansomwareSettings Ransomware { get; set; }
+
+        public ImageStreamSettings ImageStream { get; set; }
+
+        public AccountBackupPolicyInfo Policy { get; set; }
+
+        public Settings CentralManagement { get; set; }
     }
 
     public class AccountStore
@@ -39,13 +51,15 @@ namespace CloudServer
         public string DataFolder { get; private set; }
 
         /// <summary>
-        /// Adds or replaces an account; one without a data key gets a new one, and paid features
-        /// stay off unless the info turns them on.
+        /// Adds or replaces an account; one without a data key gets a new one, one without a
+        /// storage space gets 10 GB, and paid features stay off unless the info turns them on.
         /// </summary>
         public StoredAccount Add(string login, string password, UserAccountInfo info = null, UserAccountStatus status = UserAccountStatus.OK)
         {
             info = info ?? new UserAccountInfo();
             info.EnabledFeatures = info.EnabledFeatures ?? new AccountFeatures();
+            if (info.AccountSize == 0)
+                info.AccountSize = 10L << 30;
             if (string.IsNullOrEmpty(info.EncryptionKey))
             {
                 var key = new byte[32];

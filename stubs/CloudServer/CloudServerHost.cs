@@ -4,7 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using SOS.Contracts.BackupServer.FMS.BackupDataService;
 using SOS.Contracts.BackupServer.RDSS;
+using SOS.Contracts.CentralManagement.ServiceContracts;
+using SOS.Contracts.Infiniscale;
 using SOS.Contracts.Infiniscale.UserAccount;
 
 namespace CloudServer
@@ -27,6 +30,7 @@ namespace CloudServer
             Files = new FileStore(dataFolder);
             UploadUrl = uploadUrl;
             Uploads = new UploadEndpoint(uploadUrl, Files);
+            Settings = new SettingsService(Accounts, Files);
         }
 
         public string BaseUrl { get; private set; }
@@ -39,10 +43,13 @@ namespace CloudServer
 
         public UploadEndpoint Uploads { get; private set; }
 
+        public SettingsService Settings { get; private set; }
+
         public void Start()
         {
             Host<IUserAccountService>(new UserAccountService(Accounts));
             Host<IRdssService>(new RdssService(Accounts, Files));
+            Host(Settings, typeof(IInfiniscaleService), typeof(IBackupDataService), typeof(ICentralManagementService));
             Uploads.Start();
         }
 
@@ -65,13 +72,21 @@ namespace CloudServer
 
         private void Host<TContract>(TContract service)
         {
+            Host(service, typeof(TContract));
+        }
+
+        private void Host(object service, params Type[] contracts)
+        {
             var host = new ServiceHost(service);
-            host.AddServiceEndpoint(typeof(TContract), new BasicHttpBinding
+            foreach (var contract in contracts)
             {
-                MaxReceivedMessageSize = int.MaxValue,
-                MaxBufferSize = int.MaxValue,
-                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
-            }, BaseUrl + typeof(TContract).Name);
+                host.AddServiceEndpoint(contract, new BasicHttpBinding
+                {
+                    MaxReceivedMessageSize = int.MaxValue,
+                    MaxBufferSize = int.MaxValue,
+                    ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
+                }, BaseUrl + contract.Name);
+            }
             host.Open();
             hosts.Add(host);
         }

@@ -1,11 +1,25 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using CloudServer;
+using DorbeVex.Client.Library;
 using DorbeVex.Client.Library.AppServices;
+using DorbeVex.Client.Library.Core.Backup;
+using DorbeVex.Client.Library.Core.Throttling;
 using DorbeVex.Client.Library.Core.User;
+using DorbeVex.Client.Library.Events;
 using DorbeVex.Common;
+using DorbeVex.Common.Exceptions;
+using DorbeVex.SAgent.Contracts;
+using DorbeVex.SAgent.FileFolder;
+using DorbeVex.SAgent.Transfer;
+using Ionic.Zip;
+using SOS.Client.Core.DB;
+using SOS.Client.Core.DB.Repositories.Protect;
+using SOS.Client.Core.EventBus;
 using SOS.Contracts.Infiniscale.UserAccount;
 using DorbeVex.SAgent;
 using Xunit;
@@ -72,6 +86,64 @@ namespace DorbeVex.SAgent.Tests
             var login = "user" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Server.Accounts.Add(login, "secret", info);
             return new AuthService().Auth(new Credentials { Login = login, Password = "secret" });
+        }
+
+        /// <summary>
+        /// A session for a backup request of the account, built as the Agent builds it.
+        /// </summary>
+        public static OnlineBackupSession NewSession(Account account, BackupType type, IEventBus bus = null, BackupPlayer player = null)
+        {
+            bus = bus ?? new EventBus();
+            var request = new Request { Credo = account.Credentials, Type = type, StartTime = DateTime.Now, BackupSessionId = Guid.NewGuid() };
+            var statistics = new BackupStatisticsFactory().Create(type, bus, false);
+            var speed = new InstantSpeedCalculator(bus);
+            return new OnlineBackupSession(account, request, new ExponentialGrowthBatcher(Config.Instance.MaxChunkSize, 32 * 1024, 128 * 1024, 2),
+                player ?? new BackupPlayer(), bus, new ProtectRepository(DB.ProtectSync()), statistics, speed, new Throttler(speed, account.Settings), request.BackupSessionId);
+        }
+
+        /// <summary>
+        /// Runs a files-and-folders backup of the account's selection as the Agent runs one, and
+        /// answers its statistics.
+        /// </summary>
+        public static IBackupStatistics RunFilesBackup(Account account, IEventBus bus = null, BackupPlayer player = null)
+        {
+            var session = NewSession(account, BackupType.FileAndFolder | BackupType.Manual, bus, player);
+            using (session)
+            {
+                session.Bus.Event<BackupStarted>().Raise(new BackupStartedArgs(session.BackupType, account.Login, string.Empty, session.BackupSessionId));
+                try
+                {
+                    new FileBackupPerformer(session, null).RunBackup();
+                    session.Bus.Event<BackupCompleted>().Raise(new BackupCompletedArgs(account.Login, session.BackupType));
+                }
+                catch (Exception e)
+                {
+                    session.Bus.Event<BackupCompleted>().Raise(new BackupCompletedArgs(account.Login, session.BackupType, e.AllMessages(), e));
+                }
+            }
+            return session.Statistics;
+        }
+
+        /// <summary>
+        /// The latest version of the file on the server, decrypted with the account's key and
+        /// unzipped where the file was zipped.
+        /// </summary>
+        public static byte[] StoredContent(Account account, string path)
+        {
+            var version = Server.Files.Versions(account.Login).Last(v => v.ClientFileName == Path.GetFileName(path));
+            var plain = new MemoryStream();
+            using (var blob = File.OpenRead(Server.Files.BlobFile(version.Blob)))
+            using (var decrypted = new CryptoStream(blob, account.GetEncKey().GetDecryptor(), CryptoStreamMode.Read))
+                decrypted.CopyTo(plain);
+            if (!new BackupsetFile(path).CanZip)
+                return plain.ToArray();
+            plain.Position = 0;
+            using (var zip = ZipFile.Read(plain))
+            {
+                var content = new MemoryStream();
+                zip.Single().Extract(content);
+                return content.ToArray();
+            }
         }
 
         public static int FreePort()

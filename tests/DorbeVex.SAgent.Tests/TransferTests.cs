@@ -2,15 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using CloudServer;
 using DorbeVex.Client.Library.Core.Backup;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Exceptions;
 using DorbeVex.SAgent.Caching;
+using DorbeVex.SAgent.Contracts;
 using DorbeVex.SAgent.Transfer;
-using Ionic.Zip;
 using SOS.Client.Core.Exceptions;
 using SOS.Client.Core.Upload;
 using SOS.Client.Core.Domain;
@@ -107,14 +106,14 @@ namespace DorbeVex.SAgent.Tests
         public void StreamRefusesAnAnswerWhoseCrcDiffers()
         {
             var channel = new WrongCrcChannel();
-            var stream = new CloudStream(channel, new TestSession(account), "http://127.0.0.1/", CancellationToken.None, new ManualResetEventSlim(true));
+            var stream = new CloudStream(channel, TestEnvironment.NewSession(account, BackupType.FileAndFolder), "http://127.0.0.1/", CancellationToken.None, new ManualResetEventSlim(true));
 
             Assert.Throws<CheckSumMismatchException>(() => stream.Write(new byte[200 * 1024], 0, 200 * 1024));
         }
 
         private bool Protect(IEnumerable<string> paths)
         {
-            var session = new TestSession(account);
+            var session = TestEnvironment.NewSession(account, BackupType.FileAndFolder);
             var units = paths.Select(p => (DataUnit)new BackupsetFile(p)).ToList();
             foreach (var unit in units)
                 unit.Fingerprint = session.FingerprintCalculator.Compute(unit);
@@ -123,26 +122,9 @@ namespace DorbeVex.SAgent.Tests
             return cloud.ProtectAndWaitForPendingUploads(units.Select(u => u.Fingerprint).ToList());
         }
 
-        /// <summary>
-        /// The latest version of the file on the server, decrypted with the account's key and
-        /// unzipped where the file was zipped.
-        /// </summary>
         private byte[] StoredContent(string path)
         {
-            var version = server.Files.Versions(account.Login).Last(v => v.ClientFileName == Path.GetFileName(path));
-            var plain = new MemoryStream();
-            using (var blob = File.OpenRead(server.Files.BlobFile(version.Blob)))
-            using (var decrypted = new CryptoStream(blob, account.GetEncKey().GetDecryptor(), CryptoStreamMode.Read))
-                decrypted.CopyTo(plain);
-            if (!new BackupsetFile(path).CanZip)
-                return plain.ToArray();
-            plain.Position = 0;
-            using (var zip = ZipFile.Read(plain))
-            {
-                var content = new MemoryStream();
-                zip.Single().Extract(content);
-                return content.ToArray();
-            }
+            return TestEnvironment.StoredContent(account, path);
         }
 
         private int BlobCount()

@@ -130,6 +130,14 @@ namespace DorbeVex.Common
         {
             get { return bool.Parse(ApplicationSettings.Setting("IsPmu", "false")); }
         }
+
+        /// <summary>
+        /// Whether accounts that ask for it get an email report of each backup.
+        /// </summary>
+        public static bool BackupReportsEnabled
+        {
+            get { return bool.Parse(ApplicationSettings.Setting("BackupReportsEnabled", "true")); }
+        }
     }
 
     public static class LocalizationManager

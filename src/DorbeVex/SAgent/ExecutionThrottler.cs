@@ -21,7 +21,7 @@ namespace DorbeVex.SAgent
         /// <summary>
         /// Runs the action if forced or if the interval has passed since the last run.
         /// </summary>
-        public void Execute(Action action, bool force)
+        public void Execute(Action action, bool force = false)
         {
             lock (sync)
             {

@@ -12,7 +12,6 @@ using DorbeVex.Client.Library.Core.Throttling;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Events.FileFolder;
 using DorbeVex.Client.Library.Events.Notifications;
-using DorbeVex.Client.Library.Global;
 using DorbeVex.Client.Library.Repositories;
 using DorbeVex.Common;
 using DorbeVex.Common.Localization;
@@ -572,11 +571,11 @@ namespace DorbeVex.SAgent
 		public string Name()
 		{
 			BackupType backupType = this.request.Type.FinalBackupType();
-			string text = (backupType == BackupType.FileFolderOnline) ? Resources.BackupTypes_FileFolderOnline : backupType.Description();
+			string text = (backupType == BackupType.FileAndFolder) ? Resources.BackupTypes_FileFolderOnline : backupType.Description();
 			string text2 = string.Format(Resources.OnlineBackupSession_Name__0__backup, text);
 			// Only image backups with an Id look up their folder units; the first unit's path is
 			// added to the name, and an empty list keeps the plain name.
-			bool flag = backupType == BackupType.VMImage && !string.IsNullOrEmpty(this.Id);
+			bool flag = backupType == BackupType.ImageStream && !string.IsNullOrEmpty(this.Id);
 			if (flag)
 			{
 				List<ImageStreamFolderUnit> list = this.imageStreamRepository.Load(this.Account, this.ImageStreamSettings, this.Id);

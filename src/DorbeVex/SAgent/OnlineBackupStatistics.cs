@@ -184,7 +184,7 @@ namespace DorbeVex.SAgent
             {
                 return BackupsetFilesSize <= 0
                     ? 0
-                    : (int)(
+                    : (int)Math.Round(
                           Math.Round(
                               (float)(UploadedFilesSize + FailedFilesSize + UnchangedFilesSize) / BackupsetFilesSize,
                               2) * 100);
@@ -406,7 +406,7 @@ namespace DorbeVex.SAgent
             state.BackupsetFilesCount = BackupsetFilesCount;
             state.BackupsetFilesSize = BackupsetFilesSize;
 
-            state.Fails = new List<SOS.Contracts.Pelnotia.EmailRelay.FailTypeInfo>();
+            state.Fails = new List<SOS.Contracts.Infiniscale.EmailRelay.FailTypeInfo>();
             state.ModifiedFilesCount = ModifiedFilesCount;
             state.ModifiedFilesSize = ModifiedFilesSize;
             // Copied once so the sum and FileStatuses are built from the same set of entries.
@@ -436,9 +436,9 @@ namespace DorbeVex.SAgent
 
         protected void AgentStateHandler(AgentState agentState)
         {
-            // Any state other than StoppingBackup sets the flag back to false, including one set
+            // Any state other than Cancelling sets the flag back to false, including one set
             // through the constructor.
-            IsBackupCanceled = agentState == AgentState.StoppingBackup;
+            IsBackupCanceled = agentState == AgentState.Cancelling;
         }
 
         protected void BackupCompletedHandler(BackupCompletedArgs args)

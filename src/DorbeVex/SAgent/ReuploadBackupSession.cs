@@ -6,7 +6,7 @@ using SOS.Client.Core.DB.Repositories.Protect.Interfaces;
 using SOS.Client.Core.Domain;
 using SOS.Client.Core.EventBus;
 using SOS.Client.Core.Web;
-using SOS.Contracts.Pelnotia.ImageStream;
+using SOS.Contracts.Infiniscale.ImageStream;
 using DorbeVex.Client.Library;
 using DorbeVex.Client.Library.Core.LocalBackup;
 using DorbeVex.Client.Library.Core.Throttling;
@@ -47,9 +47,9 @@ namespace DorbeVex.SAgent
             return _ownerSession.Name();
         }
 
-        public IPelnotiaServer PelnotiaServer
+        public IInfiniscaleServer InfiniscaleServer
         {
-            get { return _ownerSession.PelnotiaServer; }
+            get { return _ownerSession.InfiniscaleServer; }
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace DorbeVex.SAgent
 
         public BackupOption BackupOption
         {
-            get { return BackupOption.Reupload; }
+            get { return BackupOption.ReUpload; }
         }
 
         public DateTime StartTime

@@ -51,7 +51,7 @@ namespace SOS.Operations
         public Operation(string name, long count, ReportLogModes modes, LogLevel level, ILog log, Operation parent)
         {
             Name = name;
-            Count = count;
+            ItemsCount = count;
             this.modes = modes;
             this.level = level;
             this.parent = parent;
@@ -74,11 +74,16 @@ namespace SOS.Operations
 
         public string Name { get; private set; }
 
-        public long Count { get; private set; }
+        public long ItemsCount { get; set; }
 
         public int Depth { get; private set; }
 
         public ILog Log { get; private set; }
+
+        public bool IsDebugEnabled
+        {
+            get { return Log.IsDebugEnabled; }
+        }
 
         public TimeSpan Elapsed
         {
@@ -136,7 +141,7 @@ namespace SOS.Operations
             if ((modes & (ReportLogModes.ReportEnd | ReportLogModes.ReportExit | ReportLogModes.Duration)) != 0)
                 Write(level, null, "finished in {0}", new object[] { watch.Elapsed });
             if ((modes & ReportLogModes.Timing) != 0)
-                Statistics.Add(Name, Count, watch.Elapsed);
+                Statistics.Add(Name, ItemsCount, watch.Elapsed);
             if (WriteStatisticsOnFinished)
                 Write(LogLevel.Info, null, "statistics: {0}", new object[] { Statistics });
             if (current == this)
@@ -165,7 +170,7 @@ namespace SOS.Operations
         public virtual string Format(Operation operation, string message)
         {
             return string.Format("{0}[{1}{2}] {3}", new string(' ', operation.Depth * 2), operation.Name,
-                operation.Count > 0 ? " x" + operation.Count : string.Empty, message);
+                operation.ItemsCount > 0 ? " x" + operation.ItemsCount : string.Empty, message);
         }
     }
 

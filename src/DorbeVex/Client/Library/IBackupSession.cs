@@ -91,7 +91,7 @@ namespace DorbeVex.Client.Library
         /// <summary>
         /// Canceled when the run ends early; cancels the calls to the servers.
         /// </summary>
-        CancellationToken BackupTerminationToken { get; }
+        CancellationToken BackupTerminationToken { get; set; }
 
         event EventHandler OnServiceShutDown;
 

@@ -860,7 +860,7 @@ namespace DorbeVex.SAgent.FileFolder
 		{
 			// Scan settings are loaded one way when the run is neither scheduled nor under a
 			// remote policy, and the other way otherwise.
-			SmartScannerSettings smartScannerSettings = new ScanSettingsRepository(backupSession.Account, SOS.Client.Core.DB.DB.Config()).Load(!remotePolicyApplied && (backupSession.BackupType & BackupType.ScheduledBackup) != BackupType.ScheduledBackup);
+			SmartScannerSettings smartScannerSettings = new ScanSettingsRepository(backupSession.Account, SOS.Client.Core.DB.DB.Config()).Load(!remotePolicyApplied && (backupSession.BackupType & BackupType.Scheduled) != BackupType.Scheduled);
 			SmartScanner smartScanner = (smartScannerSettings == null) ? null : new SmartScanner(smartScannerSettings);
 			if (smartScanner == null || smartScanner.SmartScannerSettings.DoNotScan)
 			{

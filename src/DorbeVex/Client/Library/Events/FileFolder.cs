@@ -128,4 +128,23 @@ namespace DorbeVex.Client.Library.Events.FileFolder
     public class FilesUnderRetentionPolicy : Event<long, long>
     {
     }
+
+    /// <summary>
+    /// Files were protected in the local backup: how many, and their size.
+    /// </summary>
+    public class FileProtectedLocally : Event<long, long>
+    {
+    }
+
+    /// <summary>
+    /// A file will be removed by a retention policy: its path, the days left, when the user was
+    /// told and the policy.
+    /// </summary>
+    public class FileToRemoveByRetentionPolicy : Event<string, int, DateTime, DorbeVex.Client.Library.Core.FileFolderPolicy.RetentionPolicyType>
+    {
+    }
+
+    public class FileDeletedByRetentionPolicy : Event<string, DorbeVex.Client.Library.Core.FileFolderPolicy.FileDeletedByRetentionPolicyLocation>
+    {
+    }
 }

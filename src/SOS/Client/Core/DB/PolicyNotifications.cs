@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SOS.Client.Core.DB
 {
@@ -29,6 +31,24 @@ namespace SOS.Client.Core.DB
                     transaction.Commit();
                 }
             }
+        }
+
+        /// <summary>
+        /// When the user was told of that policy for each file: the earlier date, or now for a file
+        /// not told of before.
+        /// </summary>
+        public static Dictionary<string, DateTime> Notify(string policy, IEnumerable<string> paths)
+        {
+            var database = DB.ProtectSync();
+            var now = DateTime.UtcNow;
+            var result = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+            foreach (var path in paths)
+            {
+                database.ExecuteNonQuery("INSERT OR IGNORE INTO policy_notifications (path, policy, notified) VALUES (?, ?, ?)", path, policy, now);
+                result[path] = database.ExecuteReader("SELECT notified FROM policy_notifications WHERE path = ? AND policy = ?", path, policy)
+                    .Select(r => r.As<DateTime>("notified")).First();
+            }
+            return result;
         }
     }
 }

@@ -10,11 +10,14 @@ CREATE TABLE IF NOT EXISTS accounts (login TEXT PRIMARY KEY COLLATE NOCASE, pass
 CREATE TABLE IF NOT EXISTS cached_files (owner TEXT NOT NULL, path TEXT NOT NULL COLLATE NOCASE, cached_file TEXT, file_id INTEGER, hash TEXT, PRIMARY KEY (owner, path));
 CREATE TABLE IF NOT EXISTS backupset_items (id INTEGER PRIMARY KEY AUTOINCREMENT, login TEXT NOT NULL COLLATE NOCASE, option INTEGER NOT NULL, kind TEXT NOT NULL, path TEXT NOT NULL, policy INTEGER);
 CREATE TABLE IF NOT EXISTS files (account TEXT NOT NULL, originalPath TEXT NOT NULL COLLATE NOCASE, path TEXT, newCache INTEGER, sha256 TEXT, backupsetId INTEGER, PRIMARY KEY (account, originalPath));
+CREATE TABLE IF NOT EXISTS os_user (sid TEXT, personal_folders TEXT);
+CREATE TABLE IF NOT EXISTS scan_settings (login TEXT PRIMARY KEY COLLATE NOCASE, do_not_scan INTEGER, folders TEXT, extensions TEXT);
 ";
 
         public const string Protect = @"
 CREATE TABLE IF NOT EXISTS fingerprints (path TEXT PRIMARY KEY COLLATE NOCASE, size INTEGER, hash TEXT, modified INTEGER);
 CREATE TABLE IF NOT EXISTS policy_notifications (path TEXT NOT NULL COLLATE NOCASE, policy TEXT NOT NULL, notified INTEGER, PRIMARY KEY (path, policy));
+CREATE TABLE IF NOT EXISTS cloud_deleted (id INTEGER PRIMARY KEY, last_id INTEGER, last_date INTEGER);
 ";
     }
 }

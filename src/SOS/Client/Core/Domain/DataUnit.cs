@@ -25,11 +25,11 @@ namespace SOS.Client.Core.Domain
         public DataUnit Parent { get; protected set; }
 
         /// <summary>
-        /// The last part of the path.
+        /// The name within the parent; for a unit without a parent, its full path.
         /// </summary>
         public string Name
         {
-            get { return System.IO.Path.GetFileName((name ?? string.Empty).TrimEnd('\\', '/')); }
+            get { return name; }
         }
 
         public string Extension

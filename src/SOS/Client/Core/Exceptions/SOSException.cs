@@ -35,3 +35,17 @@ namespace SOS.Client.Core.Exceptions
         }
     }
 }
+
+namespace SOS.Client.Core.Exceptions
+{
+    /// <summary>
+    /// The server refused the account's token.
+    /// </summary>
+    public class InvalidAuthTokenException : SOSException
+    {
+        public InvalidAuthTokenException()
+            : base("The authentication token is not valid.")
+        {
+        }
+    }
+}

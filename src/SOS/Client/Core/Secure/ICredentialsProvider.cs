@@ -5,5 +5,10 @@ namespace SOS.Client.Core.Secure
     public interface ICredentialsProvider
     {
         Credentials Credentials { get; }
+
+        /// <summary>
+        /// Signs in again for a new token.
+        /// </summary>
+        void Renew();
     }
 }

@@ -1,3 +1,9 @@
+using System;
+using System.Threading;
+using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
+using SOS.Contracts.Infiniscale.ImageStream;
+
 namespace SOS.Client.Core.Web
 {
     /// <summary>
@@ -5,5 +11,10 @@ namespace SOS.Client.Core.Web
     /// </summary>
     public interface IInfiniscaleServer
     {
+        RansomwareSettings GetRansomwareSettings(Func<string> authToken, Action renewToken, CancellationToken token);
+
+        ImageStreamSettings GetImageStreamSettings(Func<string> authToken, Action renewToken, CancellationToken token);
+
+        AccountBackupPolicyInfo GetBackupPolicy(Func<string> authToken, Action renewToken, CancellationToken token);
     }
 }

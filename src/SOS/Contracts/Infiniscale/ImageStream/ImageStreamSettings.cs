@@ -26,5 +26,17 @@ namespace SOS.Contracts.Infiniscale.ImageStream
         public string PathHashId { get; set; }
 
         public string Path { get; set; }
+
+        /// <summary>
+        /// Only files changed within that many days are backed up; null for all.
+        /// </summary>
+        public int? BackupWithinDays { get; set; }
+
+        /// <summary>
+        /// The share account for a folder on a share.
+        /// </summary>
+        public string UserName { get; set; }
+
+        public string Password { get; set; }
     }
 }

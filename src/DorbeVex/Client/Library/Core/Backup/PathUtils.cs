@@ -36,5 +36,30 @@ namespace DorbeVex.Client.Library.Core.Backup
                 return false;
             }
         }
+
+        /// <summary>
+        /// Whether the path is on a drive letter mapped to a share.
+        /// </summary>
+        public static bool IsMapped(string path)
+        {
+            if (string.IsNullOrEmpty(path) || path.Length < 2 || path[1] != ':')
+                return false;
+            try
+            {
+                return new DriveInfo(path.Substring(0, 1)).DriveType == DriveType.Network;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Reads the folder's entries, so that a folder that cannot be read fails with its error.
+        /// </summary>
+        public static void AccessFolder(string path)
+        {
+            Directory.GetFileSystemEntries(path);
+        }
     }
 }

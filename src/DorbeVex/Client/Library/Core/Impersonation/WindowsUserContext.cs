@@ -48,7 +48,17 @@ namespace DorbeVex.Client.Library.Core.Impersonation
         private static string CurrentSid()
         {
             using (var identity = WindowsIdentity.GetCurrent())
-                return identity.User == null ? null : identity.User.Value;
+            {
+                try
+                {
+                    return identity.User == null ? null : identity.User.Value;
+                }
+                catch (NotImplementedException)
+                {
+                    // No SIDs outside Windows: there the system account is root.
+                    return identity.Name == "root" ? LocalSystemSid : null;
+                }
+            }
         }
 
         private sealed class UserContext : IWindowsUserContext

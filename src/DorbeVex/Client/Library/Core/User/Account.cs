@@ -143,6 +143,11 @@ namespace DorbeVex.Client.Library.Core.User
             get { return new BackupServer(this); }
         }
 
+        public IInfiniscaleServer InfiniscaleServer
+        {
+            get { return new SOS.Client.Core.Web.Impl.InfiniscaleServer(Credentials); }
+        }
+
         /// <summary>
         /// The key the account's data is encrypted with.
         /// </summary>
@@ -167,6 +172,11 @@ namespace DorbeVex.Client.Library.Core.User
             var fresh = auth.Auth(Credentials);
             Credentials.AuthToken = fresh.AuthToken;
             Update(fresh.info);
+        }
+
+        public void Renew()
+        {
+            RefreshInformation(true);
         }
 
         /// <summary>

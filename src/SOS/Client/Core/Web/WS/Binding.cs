@@ -1,4 +1,5 @@
 using System;
+using DorbeVex.Client.Library;
 using DorbeVex.Common;
 
 namespace SOS.Client.Core.Web.WS

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SOS.Client.Core.DB.Repositories.Protect.Interfaces;
+using SOS.Client.Core.DB.Repositories.Protect.Items;
 using SOS.Client.Core.Domain;
 
 namespace SOS.Client.Core.DB.Repositories.Protect
@@ -42,6 +43,27 @@ namespace SOS.Client.Core.DB.Repositories.Protect
                     transaction.Commit();
                 }
             }
+        }
+
+        public long GetFilesCount()
+        {
+            return database.ExecuteScalar<long>("SELECT COUNT(*) FROM fingerprints");
+        }
+
+        public IFingerprintCleaner OpenCleaner()
+        {
+            return new Cleaner(database);
+        }
+
+        public CloudDeletedFileInfo LoadProtectedDbConfig()
+        {
+            var row = database.ExecuteReader("SELECT last_id, last_date FROM cloud_deleted").FirstOrDefault();
+            return row == null ? new CloudDeletedFileInfo() : new CloudDeletedFileInfo { CloudDeletedLastId = row.As<long>("last_id"), CloudDeletedLastDate = row.As<DateTime>("last_date") };
+        }
+
+        public void StoreProtectedDbConfig(CloudDeletedFileInfo info)
+        {
+            database.ExecuteNonQuery("INSERT OR REPLACE INTO cloud_deleted (id, last_id, last_date) VALUES (1, ?, ?)", info.CloudDeletedLastId, info.CloudDeletedLastDate);
         }
 
         private Fingerprint ToFingerprint(DataUnit unit, DatabaseRow row)
@@ -96,6 +118,49 @@ namespace SOS.Client.Core.DB.Repositories.Protect
 
             public void Dispose()
             {
+            }
+        }
+
+        private sealed class Cleaner : IFingerprintCleaner
+        {
+            private readonly IDatabase database;
+
+            public Cleaner(IDatabase database)
+            {
+                this.database = database;
+            }
+
+            public int DeleteFiles(List<string> paths, bool inTransaction)
+            {
+                return Delete("DELETE FROM fingerprints WHERE path = ?", paths, p => p, inTransaction);
+            }
+
+            public int DeleteFilesInsideFolders(List<string> folders, bool inTransaction)
+            {
+                return Delete("DELETE FROM fingerprints WHERE path LIKE ? ESCAPE '!'", folders,
+                    f => f.TrimEnd('\\', '/').Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + System.IO.Path.DirectorySeparatorChar + "%", inTransaction);
+            }
+
+            public void Dispose()
+            {
+            }
+
+            private int Delete(string sql, List<string> values, Func<string, string> parameter, bool inTransaction)
+            {
+                using (var connection = database.NewConnection())
+                using (var command = connection.CreateCommand())
+                {
+                    connection.Open();
+                    command.CommandText = sql;
+                    var transaction = inTransaction ? connection.BeginTransaction() : null;
+                    var count = values.Sum(v => database.ExecuteNonQuery(command, parameter(v)));
+                    if (transaction != null)
+                    {
+                        transaction.Commit();
+                        transaction.Dispose();
+                    }
+                    return count;
+                }
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SOS.Client.Core.DB.Repositories.Protect.Items;
 using SOS.Client.Core.Domain;
 
 namespace SOS.Client.Core.DB.Repositories.Protect.Interfaces
@@ -14,6 +15,27 @@ namespace SOS.Client.Core.DB.Repositories.Protect.Interfaces
         IFingerprintWriter OpenFingerprintWriter();
 
         void Write(IEnumerable<Fingerprint> fingerprints);
+
+        long GetFilesCount();
+
+        IFingerprintCleaner OpenCleaner();
+
+        CloudDeletedFileInfo LoadProtectedDbConfig();
+
+        void StoreProtectedDbConfig(CloudDeletedFileInfo info);
+    }
+
+    /// <summary>
+    /// Forgets the fingerprints of removed files.
+    /// </summary>
+    public interface IFingerprintCleaner : IDisposable
+    {
+        /// <summary>
+        /// Forgets the files; with inTransaction, all at once. Answers how many it forgot.
+        /// </summary>
+        int DeleteFiles(List<string> paths, bool inTransaction);
+
+        int DeleteFilesInsideFolders(List<string> folders, bool inTransaction);
     }
 
     public interface IFingerprintReader : IDisposable

@@ -2,7 +2,7 @@ using System;
 using System.ServiceModel;
 using DorbeVex.Common;
 
-namespace SOS.Client.Core.Web
+namespace DorbeVex.Client.Library
 {
     /// <summary>
     /// A channel to one of the provider's services; disposing it closes the channel.

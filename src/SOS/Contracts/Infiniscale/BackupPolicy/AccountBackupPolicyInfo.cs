@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+
+namespace SOS.Contracts.Infiniscale.BackupPolicy
+{
+    /// <summary>
+    /// The backup an administrator set for an account: what it backs up.
+    /// </summary>
+    public class AccountBackupPolicyInfo
+    {
+        public List<string> Folders { get; set; }
+
+        public List<string> Exclusions { get; set; }
+
+        /// <summary>
+        /// The user's documents, desktop, pictures and the like are backed up too.
+        /// </summary>
+        public bool BackupPersonalFolders { get; set; }
+
+        /// <summary>
+        /// The personal folders are found under the system account, from the user kept for it.
+        /// </summary>
+        public bool UseSystemAccountForScanningUserPersonalFolders { get; set; }
+    }
+}

@@ -1,0 +1,102 @@
+// Part of the stand-in for the backup provider's servers: what the provider keeps for an account
+// besides its files (ransomware and Advanced Folder settings, the backup policy), the files it
+// asks to have uploaded again, and Central Management, which records the events it gets.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using SOS.Contracts.BackupServer.FMS.BackupDataService;
+using SOS.Contracts.CentralManagement.DataContracts;
+using SOS.Contracts.CentralManagement.ServiceContracts;
+using SOS.Contracts.Infiniscale;
+using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
+using SOS.Contracts.Infiniscale.ImageStream;
+
+namespace CloudServer
+{
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class SettingsService : IInfiniscaleService, IBackupDataService, ICentralManagementService
+    {
+        private readonly AccountStore accounts;
+        private readonly FileStore files;
+        private readonly List<Event> events = new List<Event>();
+
+        public SettingsService(AccountStore accounts, FileStore files)
+        {
+            this.accounts = accounts;
+            this.files = files;
+        }
+
+        /// <summary>
+        /// The events Central Management got, oldest first.
+        /// </summary>
+        public List<Event> Events
+        {
+            get { lock (events) return events.ToList(); }
+        }
+
+        public RansomwareSettings GetRansomwareSettings(string login, string authToken)
+        {
+            return Check(login, authToken).Ransomware ?? new RansomwareSettings();
+        }
+
+        public ImageStreamSettings GetImageStreamSettings(string login, string authToken)
+        {
+            return Check(login, authToken).ImageStream ?? new ImageStreamSettings { ImageStreamFolders = new List<ImageStreamFolder>() };
+        }
+
+        public AccountBackupPolicyInfo GetBackupPolicy(string login, string authToken)
+        {
+            return Check(login, authToken).Policy;
+        }
+
+        /// <summary>
+        /// The account's files whose last version lost its stored data, after the given id.
+        /// </summary>
+        public GetReuploadFilesResult GetReuploadFiles(GetReuploadFilesRequest request)
+        {
+            var account = accounts.Find(request.UserName);
+            if (account == null || account.AuthToken != request.Token)
+                return new GetReuploadFilesResult { Result = GetReuploadFilesResultEnum.InvalidAuthToken };
+            var lost = files.Versions(request.UserName)
+                .GroupBy(v => Path.Combine(v.ClientFolderPath ?? string.Empty, v.ClientFileName ?? string.Empty), StringComparer.OrdinalIgnoreCase)
+                .Select(g => g.Last())
+                .Where(v => v.Id > request.FileId && !File.Exists(files.BlobFile(v.Blob)))
+                .Take(request.FilesCount)
+                .Select(v => new ReuploadFileInfo { Id = v.Id, FileName = Path.Combine(v.ClientFolderPath, v.ClientFileName) })
+                .ToList();
+            return new GetReuploadFilesResult { Result = GetReuploadFilesResultEnum.Success, Files = lost };
+        }
+
+        /// <summary>
+        /// Null for an invalid token.
+        /// </summary>
+        public Settings GetSettings(string systemName, string login, string authToken)
+        {
+            var account = accounts.Find(login);
+            return account == null || account.AuthToken != authToken ? null : account.CentralManagement ?? new Settings();
+        }
+
+        public void LogEvent(Event e, string authToken)
+        {
+            if (accounts.FindByToken(authToken) == null)
+                throw new FaultException("Invalid authentication token.");
+            lock (events)
+            {
+                events.Add(e);
+                File.AppendAllText(Path.Combine(accounts.DataFolder, "CentralManagement.log"),
+                    string.Format("{0:o} {1} {2} {3} {4}%{5}", e.ClientDate, e.AccountName, e.BackupId, e.EventType, e.Progress, Environment.NewLine));
+            }
+        }
+
+        private StoredAccount Check(string login, string authToken)
+        {
+            var account = accounts.Find(login);
+            if (account == null || account.AuthToken == null || account.AuthToken != authToken)
+                throw new FaultException("Invalid authentication token.");
+            return account;
+        }
+    }
+}
