@@ -4,11 +4,9 @@ using System.IO;
 using DorbeVex.Client.Library.Core;
 using DorbeVex.Client.Library.Core.Backup;
 using DorbeVex.Client.Library.Core.BackupsetFilter;
-using DorbeVex.Client.Library.Core.FileSet;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Events.FileFolder;
 using DorbeVex.Client.Library.Events.Notifications;
-using DorbeVex.Client.Library.Repositories;
 using DorbeVex.Common;
 using DorbeVex.Common.Events;
 using DorbeVex.SAgent.FileFolder;
@@ -22,13 +20,11 @@ namespace DorbeVex.SAgent.Tests
     public class BackupTests
     {
         private readonly Account account = TestEnvironment.SignIn();
-        private readonly string folder = TestEnvironment.NewFolder("selection");
+        private readonly string folder;
 
         public BackupTests()
         {
-            var fileset = new Fileset();
-            fileset.IncludedDirs.Add(folder);
-            BackupsetRepository.Save(account.Login, BackupOption.Files, fileset, false);
+            folder = TestEnvironment.SelectNewFolder(account);
         }
 
         [Fact]
@@ -156,10 +152,7 @@ namespace DorbeVex.SAgent.Tests
 
         private string Write(string name, string content)
         {
-            var path = Path.Combine(folder, name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content);
-            return path;
+            return TestEnvironment.WriteFile(folder, name, content);
         }
     }
 }

@@ -8,9 +8,11 @@ using CloudServer;
 using DorbeVex.Client.Library;
 using DorbeVex.Client.Library.AppServices;
 using DorbeVex.Client.Library.Core.Backup;
+using DorbeVex.Client.Library.Core.FileSet;
 using DorbeVex.Client.Library.Core.Throttling;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Events;
+using DorbeVex.Client.Library.Repositories;
 using DorbeVex.Common;
 using DorbeVex.Common.Exceptions;
 using DorbeVex.SAgent.Contracts;
@@ -19,6 +21,7 @@ using DorbeVex.SAgent.Transfer;
 using Ionic.Zip;
 using SOS.Client.Core.DB;
 using SOS.Client.Core.DB.Repositories.Protect;
+using SOS.Client.Core.Domain;
 using SOS.Client.Core.EventBus;
 using SOS.Contracts.Infiniscale.UserAccount;
 using DorbeVex.SAgent;
@@ -144,6 +147,26 @@ namespace DorbeVex.SAgent.Tests
                 zip.Single().Extract(content);
                 return content.ToArray();
             }
+        }
+
+        /// <summary>
+        /// A new folder that is the account's whole files-and-folders selection.
+        /// </summary>
+        public static string SelectNewFolder(Account account)
+        {
+            var folder = NewFolder("selection");
+            var fileset = new Fileset();
+            fileset.IncludedDirs.Add(folder);
+            BackupsetRepository.Save(account.Login, BackupOption.Files, fileset, false);
+            return folder;
+        }
+
+        public static string WriteFile(string folder, string name, string content)
+        {
+            var path = Path.Combine(folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            return path;
         }
 
         public static int FreePort()

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace DorbeVex.Common
 {
     /// <summary>
@@ -43,6 +45,30 @@ namespace DorbeVex.Common
         public static string LogoUrl()
         {
             return Setting("LogoUrl", string.Empty);
+        }
+    
+        /// <summary>
+        /// Where the backup set reports of a user's runs are written.
+        /// </summary>
+        public static string CsvReportsFolderFor(string username)
+        {
+            return Path.Combine(Setting("CsvReportsFolder", Path.Combine(DataFolder, "Reports")), username);
+        }
+
+        /// <summary>
+        /// Where the error reports of a user's runs are written.
+        /// </summary>
+        public static string CsvErrorReportsFolderFor(string username)
+        {
+            return Path.Combine(Setting("CsvErrorReportsFolder", Path.Combine(DataFolder, "ErrorReports")), username);
+        }
+
+        /// <summary>
+        /// For how many days the backup set reports are kept.
+        /// </summary>
+        public static int CsvReportsKeepLast
+        {
+            get { return int.Parse(Setting("CsvReportsKeepLast", "30")); }
         }
     }
 }

@@ -8,6 +8,7 @@ namespace DorbeVex.SAgent
     using SOS.SharedEverywhere;
     using DorbeVex.Client.Library.Repositories;
     using DorbeVex.Common;
+    using DorbeVex.Common.Events;
     using Client.Library.Events;
     using DorbeVex.SAgent.Contracts;
 
@@ -156,6 +157,7 @@ namespace DorbeVex.SAgent
                 // Dispose only once even for multiple calls
                 if (unsavedBytes > 0)
                     Save();
+                eventBus?.Unsubscribe(this);
             }
 
             isDisposed = true;

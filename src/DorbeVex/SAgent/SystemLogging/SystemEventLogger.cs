@@ -160,9 +160,9 @@ namespace DorbeVex.SAgent.SystemLogging
 
         private void HandleAgentStateChanged(AgentState e)
         {
-            // The traffic monitor raises this state when the daily limit is hit, so the backup is
-            // logged as cancelled rather than failed.
-            if (e == AgentState.WaitingForInternetCompleting)
+            // A user cancel, and the state the traffic monitor raises when the daily limit is hit,
+            // are logged as cancelled rather than failed.
+            if (e == AgentState.WaitingForInternetCompleting || e == AgentState.Cancelling)
                 isCanceled = true;
         }
 
