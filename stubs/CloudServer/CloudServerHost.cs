@@ -8,6 +8,7 @@ using SOS.Contracts.BackupServer.FMS.BackupDataService;
 using SOS.Contracts.BackupServer.RDSS;
 using SOS.Contracts.CentralManagement.ServiceContracts;
 using SOS.Contracts.Infiniscale;
+using SOS.Contracts.BackupServer.Recovery;
 using SOS.Contracts.Infiniscale.UserAccount;
 
 namespace CloudServer
@@ -50,6 +51,7 @@ namespace CloudServer
             Host<IUserAccountService>(new UserAccountService(Accounts));
             Host<IRdssService>(new RdssService(Accounts, Files));
             Host(Settings, typeof(IInfiniscaleService), typeof(IBackupDataService), typeof(ICentralManagementService));
+            Host<IRecoveryService>(new RecoveryListingService(Accounts, Files));
             Uploads.Start();
         }
 

@@ -34,3 +34,39 @@ namespace DorbeVex.Client.Library.Model
 namespace SOS.Client.DebugLogging
 {
 }
+
+namespace Common.DataTypes
+{
+}
+
+namespace DorbeVex.Common.Scheduler
+{
+}
+
+namespace DorbeVex.Client.Library.Common
+{
+}
+
+namespace DorbeVex.SAgent.SDK.WcfExportWriters
+{
+}
+
+namespace SOS.Common.Logging
+{
+}
+
+namespace SOS.Common.DataContracts
+{
+}
+
+namespace SOS.Common.Helpers
+{
+}
+
+namespace SOS.Client.Core.Recovery
+{
+}
+
+namespace SOS.Client.Core.DataContracts.Update
+{
+}

@@ -13,6 +13,8 @@ CREATE TABLE IF NOT EXISTS files (account TEXT NOT NULL, originalPath TEXT NOT N
 CREATE TABLE IF NOT EXISTS daily_uploads (login TEXT NOT NULL COLLATE NOCASE, day INTEGER NOT NULL, bytes INTEGER, PRIMARY KEY (login, day));
 CREATE TABLE IF NOT EXISTS os_user (sid TEXT, personal_folders TEXT);
 CREATE TABLE IF NOT EXISTS scan_settings (login TEXT PRIMARY KEY COLLATE NOCASE, do_not_scan INTEGER, folders TEXT, extensions TEXT);
+CREATE TABLE IF NOT EXISTS recovery_items (login TEXT NOT NULL COLLATE NOCASE, folder TEXT NOT NULL COLLATE NOCASE, name TEXT NOT NULL COLLATE NOCASE, size INTEGER, modified INTEGER, version_id INTEGER, PRIMARY KEY (login, folder, name));
+CREATE TABLE IF NOT EXISTS network_connections (login TEXT NOT NULL COLLATE NOCASE, type INTEGER NOT NULL, remote_name TEXT NOT NULL COLLATE NOCASE, user TEXT, password TEXT, PRIMARY KEY (login, type, remote_name));
 ";
 
         public const string Protect = @"
