@@ -24,6 +24,11 @@ namespace Alphaleonis.Win32.Filesystem
         {
             return System.IO.File.Exists(path);
         }
+
+        public static void Delete(string path)
+        {
+            System.IO.File.Delete(path);
+        }
     }
 
     public static class Path
@@ -43,6 +48,34 @@ namespace Alphaleonis.Win32.Filesystem
         public static string GetDirectoryName(string path)
         {
             return System.IO.Path.GetDirectoryName(path);
+        }
+
+        /// <summary>
+        /// Whether the path is a share path (\\server\share...).
+        /// </summary>
+        public static bool IsUnc(string path)
+        {
+            return path != null && (path.StartsWith(@"\\", System.StringComparison.Ordinal) || path.StartsWith("//", System.StringComparison.Ordinal));
+        }
+    }
+
+    public class FileInfo
+    {
+        private readonly System.IO.FileInfo info;
+
+        public FileInfo(string fileName)
+        {
+            info = new System.IO.FileInfo(fileName);
+        }
+
+        public bool Exists
+        {
+            get { return info.Exists; }
+        }
+
+        public System.IO.FileStream Create()
+        {
+            return info.Create();
         }
     }
 }

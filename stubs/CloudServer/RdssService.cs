@@ -132,11 +132,25 @@ namespace CloudServer
             File.Delete(files.BlobFile(path));
         }
 
+        public int DeleteFolder(string login, string authToken, string clientFolderPath)
+        {
+            Check(login, authToken);
+            var folder = Normalized(clientFolderPath);
+            var removed = files.Versions(login).Where(v => Normalized(v.ClientFolderPath) == folder || Normalized(v.ClientFolderPath).StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase)).ToList();
+            files.Remove(removed);
+            return removed.Count;
+        }
+
         private void Check(string login, string authToken)
         {
             var account = accounts.Find(login);
             if (account == null || account.AuthToken == null || account.AuthToken != authToken)
                 throw new FaultException("Invalid authentication token.");
+        }
+
+        private static string Normalized(string folder)
+        {
+            return (folder ?? string.Empty).Replace('\\', '/').TrimEnd('/').ToUpperInvariant();
         }
 
         private static bool SamePath(FileVersion version, string folder, string name)

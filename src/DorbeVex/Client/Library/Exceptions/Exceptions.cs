@@ -39,3 +39,42 @@ namespace DorbeVex.Client.Library.Exceptions
         }
     }
 }
+
+namespace DorbeVex.Client.Library.Exceptions
+{
+    /// <summary>
+    /// A server the agent backs up refused the credentials it was given.
+    /// </summary>
+    public class CredentialException : System.Exception
+    {
+        public CredentialException(string message, System.Exception inner)
+            : base(message, inner)
+        {
+        }
+    }
+
+    /// <summary>
+    /// A server the agent backs up cannot be used.
+    /// </summary>
+    public class ServerException : System.Exception
+    {
+        public ServerException(string message, System.Exception inner)
+            : base(message, inner)
+        {
+        }
+    }
+}
+
+namespace DorbeVex.Client.Library.Exceptions
+{
+    /// <summary>
+    /// The user canceled the backup while it was being prepared.
+    /// </summary>
+    public class BackupCanceledException : System.OperationCanceledException
+    {
+        public BackupCanceledException()
+            : base("The backup was canceled.")
+        {
+        }
+    }
+}

@@ -9,6 +9,7 @@ namespace SOS.Client.Core.DB
 CREATE TABLE IF NOT EXISTS accounts (login TEXT PRIMARY KEY COLLATE NOCASE, password TEXT, auth_token TEXT, info TEXT, last_backup_time INTEGER);
 CREATE TABLE IF NOT EXISTS cached_files (owner TEXT NOT NULL, path TEXT NOT NULL COLLATE NOCASE, cached_file TEXT, file_id INTEGER, hash TEXT, PRIMARY KEY (owner, path));
 CREATE TABLE IF NOT EXISTS backupset_items (id INTEGER PRIMARY KEY AUTOINCREMENT, login TEXT NOT NULL COLLATE NOCASE, option INTEGER NOT NULL, kind TEXT NOT NULL, path TEXT NOT NULL, policy INTEGER);
+CREATE TABLE IF NOT EXISTS server_databases (login TEXT NOT NULL COLLATE NOCASE, kind TEXT NOT NULL, server TEXT NOT NULL COLLATE NOCASE, name TEXT NOT NULL COLLATE NOCASE, selected INTEGER, temp_folder TEXT, schedule INTEGER, retention_days INTEGER, keep_latest INTEGER, keep_local INTEGER, last_full INTEGER, last_incremental INTEGER, last_backup INTEGER, pending_folder TEXT, last_full_folder TEXT, PRIMARY KEY (login, kind, server, name));
 CREATE TABLE IF NOT EXISTS files (account TEXT NOT NULL, originalPath TEXT NOT NULL COLLATE NOCASE, path TEXT, newCache INTEGER, sha256 TEXT, backupsetId INTEGER, PRIMARY KEY (account, originalPath));
 ";
 

@@ -24,6 +24,11 @@ namespace SOS.Client.Core.Web
         IReadOnlyCollection<ProtectFileInfoResult> Protect(IReadOnlyCollection<ProtectFileInfo> files, CancellationToken token);
 
         IReadOnlyCollection<ProtectByHashFileInfoResult> ProtectByHash(List<ProtectByHashFileInfo> files, CancellationToken token);
+
+        /// <summary>
+        /// Deletes every version of the account's files in the folder or below it.
+        /// </summary>
+        void DeleteFolder(string clientFolderPath, CancellationToken token);
     }
 
     /// <summary>
@@ -74,6 +79,11 @@ namespace SOS.Client.Core.Web
         public IReadOnlyCollection<ProtectByHashFileInfoResult> ProtectByHash(List<ProtectByHashFileInfo> files, CancellationToken token)
         {
             return Call(s => s.ProtectByHash(account.Login, account.AuthToken, files), token);
+        }
+
+        public void DeleteFolder(string clientFolderPath, CancellationToken token)
+        {
+            Call(s => s.DeleteFolder(account.Login, account.AuthToken, clientFolderPath), token);
         }
 
         /// <summary>

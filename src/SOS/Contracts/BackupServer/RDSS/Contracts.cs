@@ -34,6 +34,13 @@ namespace SOS.Contracts.BackupServer.RDSS
 
         [OperationContract]
         void DeleteFile(string login, string authToken, string path);
+
+        /// <summary>
+        /// Deletes every version of the account's files in the client's folder or below it; how
+        /// many were deleted.
+        /// </summary>
+        [OperationContract]
+        int DeleteFolder(string login, string authToken, string clientFolderPath);
     }
 
     public class ProtectFault
