@@ -1,5 +1,6 @@
 // Part of the stand-in for the backup provider's servers: sign-in and account information.
 using System;
+using System.Collections.Generic;
 using System.ServiceModel;
 using SOS.Contracts.Infiniscale.UserAccount;
 
@@ -34,6 +35,17 @@ namespace CloudServer
                 accounts.Save();
             }
             return new AuthenticateResult { Authenticated = true, Status = UserAccountStatus.OK, AuthToken = account.AuthToken, Info = account.Info };
+        }
+
+        /// <summary>
+        /// No account holds a licence of another product here.
+        /// </summary>
+        public List<License> GetLicenses(string login, string authToken)
+        {
+            var account = accounts.Find(login);
+            if (account == null || account.AuthToken == null || account.AuthToken != authToken)
+                return null;
+            return new List<License>();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Exceptions;
@@ -16,6 +17,11 @@ namespace DorbeVex.Client.Library.AppServices
         /// The account as the agent last knew it, without signing in.
         /// </summary>
         Account GetAccountForUser(Credentials credentials);
+
+        /// <summary>
+        /// The licences of other products that the account holds.
+        /// </summary>
+        IEnumerable<License> GetLicenses(Credentials credentials);
     }
 
     /// <summary>
@@ -48,6 +54,16 @@ namespace DorbeVex.Client.Library.AppServices
             AccountRepository.Save(account);
             Global.Account = account;
             return account;
+        }
+
+        public IEnumerable<License> GetLicenses(Credentials credentials)
+        {
+            List<License> licenses;
+            using (var service = WS.Init<IUserAccountService>())
+                licenses = service.Channel.GetLicenses(credentials.Login, credentials.AuthToken);
+            if (licenses == null)
+                throw new AuthException("Invalid authentication token.", UserAccountStatus.OK);
+            return licenses;
         }
 
         public Account GetAccountForUser(Credentials credentials)

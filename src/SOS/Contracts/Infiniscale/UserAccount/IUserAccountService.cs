@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ServiceModel;
 
 namespace SOS.Contracts.Infiniscale.UserAccount
@@ -10,6 +11,35 @@ namespace SOS.Contracts.Infiniscale.UserAccount
     {
         [OperationContract]
         AuthenticateResult Authenticate(AuthenticateRequest request);
+
+        /// <summary>
+        /// The licences of other products that the account holds; null for an invalid token.
+        /// </summary>
+        [OperationContract]
+        List<License> GetLicenses(string login, string authToken);
+    }
+
+    /// <summary>
+    /// Products whose licences an account can hold.
+    /// </summary>
+    public enum Products
+    {
+        /// <summary>
+        /// ShadowProtect Server Edition.
+        /// </summary>
+        SPE,
+
+        /// <summary>
+        /// ShadowProtect Small Business Edition.
+        /// </summary>
+        SBE
+    }
+
+    public class License
+    {
+        public Products Product { get; set; }
+
+        public string SerialNumber { get; set; }
     }
 
     public enum UserAccountStatus
