@@ -2,10 +2,11 @@
 // database is a folder in the server's data folder holding its data and log files; the
 // database's state and its last full backup are noted in files of that folder beginning with a
 // dot. A backup copies the database's files (a differential one, those changed since the last
-// full backup) into the folder it is given.
+// full backup) into the backup file it is given, a zip file.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 
 namespace Microsoft.SqlServer
@@ -59,29 +60,28 @@ namespace Microsoft.SqlServer
         }
 
         /// <summary>
-        /// BACKUP DATABASE: copies the database's files into the folder, telling the bytes
-        /// written so far; the files written.
+        /// BACKUP DATABASE ... TO DISK: copies the database's files into the backup file, telling
+        /// the bytes of the database read so far.
         /// </summary>
-        public IList<string> Backup(string name, string toFolder, bool differential, Action<long> progress)
+        public void Backup(string name, string toFile, bool differential, Action<long> progress)
         {
             var database = GetDatabases().FirstOrDefault(d => d.Name == name);
             if (database == null || !database.Online)
                 throw new InvalidOperationException("Database '" + name + "' cannot be opened. It is offline.");
-            Directory.CreateDirectory(toFolder);
+            Directory.CreateDirectory(Path.GetDirectoryName(toFile));
             var started = DateTime.UtcNow;
-            var written = new List<string>();
             long bytes = 0;
-            foreach (var file in database.Files().Where(f => !differential || File.GetLastWriteTimeUtc(f) >= database.LastFullBackup))
+            using (var archive = ZipFile.Open(toFile, ZipArchiveMode.Create))
             {
-                var target = Path.Combine(toFolder, Path.GetFileName(file));
-                File.Copy(file, target, true);
-                bytes += new FileInfo(target).Length;
-                written.Add(target);
-                progress(bytes);
+                foreach (var file in database.Files().Where(f => !differential || File.GetLastWriteTimeUtc(f) >= database.LastFullBackup))
+                {
+                    archive.CreateEntryFromFile(file, Path.GetFileName(file));
+                    bytes += new FileInfo(file).Length;
+                    progress(bytes);
+                }
             }
             if (!differential)
                 File.WriteAllText(Path.Combine(database.Folder, FullBackupFile), started.Ticks.ToString());
-            return written;
         }
 
         /// <summary>

@@ -132,11 +132,12 @@ namespace CloudServer
             File.Delete(files.BlobFile(path));
         }
 
-        public int DeleteFolder(string login, string authToken, string clientFolderPath)
+        public int DeleteVersions(string login, string authToken, string clientPath)
         {
             Check(login, authToken);
-            var folder = Normalized(clientFolderPath);
-            var removed = files.Versions(login).Where(v => Normalized(v.ClientFolderPath) == folder || Normalized(v.ClientFolderPath).StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase)).ToList();
+            var path = Normalized(clientPath);
+            var removed = files.Versions(login).Where(v => Normalized(v.ClientFolderPath) == path || Normalized(v.ClientFolderPath).StartsWith(path + "/", StringComparison.Ordinal)
+                || Normalized(v.ClientFolderPath + "/" + v.ClientFileName) == path).ToList();
             files.Remove(removed);
             return removed.Count;
         }

@@ -26,9 +26,10 @@ namespace SOS.Client.Core.Web
         IReadOnlyCollection<ProtectByHashFileInfoResult> ProtectByHash(List<ProtectByHashFileInfo> files, CancellationToken token);
 
         /// <summary>
-        /// Deletes every version of the account's files in the folder or below it.
+        /// Deletes every version of the account's file at the path, or of the files in the folder
+        /// at the path and below it.
         /// </summary>
-        void DeleteFolder(string clientFolderPath, CancellationToken token);
+        void DeleteVersions(string clientPath, CancellationToken token);
     }
 
     /// <summary>
@@ -81,9 +82,9 @@ namespace SOS.Client.Core.Web
             return Call(s => s.ProtectByHash(account.Login, account.AuthToken, files), token);
         }
 
-        public void DeleteFolder(string clientFolderPath, CancellationToken token)
+        public void DeleteVersions(string clientPath, CancellationToken token)
         {
-            Call(s => s.DeleteFolder(account.Login, account.AuthToken, clientFolderPath), token);
+            Call(s => s.DeleteVersions(account.Login, account.AuthToken, clientPath), token);
         }
 
         /// <summary>

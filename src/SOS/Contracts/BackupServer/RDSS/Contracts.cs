@@ -36,11 +36,11 @@ namespace SOS.Contracts.BackupServer.RDSS
         void DeleteFile(string login, string authToken, string path);
 
         /// <summary>
-        /// Deletes every version of the account's files in the client's folder or below it; how
-        /// many were deleted.
+        /// Deletes every version of the account's file at the client's path, or of the files in
+        /// the folder at that path and below it; how many were deleted.
         /// </summary>
         [OperationContract]
-        int DeleteFolder(string login, string authToken, string clientFolderPath);
+        int DeleteVersions(string login, string authToken, string clientPath);
     }
 
     public class ProtectFault

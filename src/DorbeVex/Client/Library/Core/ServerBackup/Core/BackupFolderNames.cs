@@ -6,30 +6,31 @@ using System.Linq;
 namespace DorbeVex.Client.Library.Core.ServerBackup.Core
 {
     /// <summary>
-    /// The folders a database's backups are staged in: one per run, named by the time the run
-    /// began (UTC), under the database's folder in its temp folder. The folder names travel to the
-    /// cloud with the files.
+    /// The names of a database's backups (runs): "MACHINE__", the time the run began (UTC,
+    /// yyyyMMddHHmmss), and "__T" for a full backup. They name the staging folders in the temp
+    /// folder and go to the cloud with the files, where retention reads the times back. Paths of
+    /// backups are relative to the temp folder (and the cloud's root).
     /// </summary>
     public static class BackupFolderNames
     {
+        public const string Prefix = "MACHINE__";
+        public const string FullSuffix = "__T";
         private const string Format = "yyyyMMddHHmmss";
 
-        public static string New(string suffix = "")
+        public static string New(bool full)
         {
-            return DateTime.UtcNow.ToString(Format, CultureInfo.InvariantCulture) + suffix;
+            return Prefix + DateTime.UtcNow.ToString(Format, CultureInfo.InvariantCulture) + (full ? FullSuffix : string.Empty);
         }
 
         public static bool IsRun(string name)
         {
-            return name != null && name.Length >= Format.Length && name.Take(Format.Length).All(char.IsDigit);
+            return name != null && name.StartsWith(Prefix, StringComparison.Ordinal) && name.Length >= Prefix.Length + Format.Length
+                && name.Skip(Prefix.Length).Take(Format.Length).All(char.IsDigit);
         }
 
-        /// <summary>
-        /// A path relative to the temp folder, beginning with a separator.
-        /// </summary>
         public static string Relative(params string[] parts)
         {
-            return Path.DirectorySeparatorChar + string.Join(Path.DirectorySeparatorChar.ToString(), parts);
+            return string.Join(Path.DirectorySeparatorChar.ToString(), parts);
         }
     }
 }

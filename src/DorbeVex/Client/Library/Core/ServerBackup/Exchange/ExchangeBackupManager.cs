@@ -11,12 +11,13 @@ namespace DorbeVex.Client.Library.Core.ServerBackup.Exchange
     /// <summary>
     /// One backup of a mailbox database: its files are copied from a shadow copy into a folder of
     /// the database's temp folder, which stays pending until the upload succeeds. A full backup
-    /// takes the database file and every log, in a folder of its own; an incremental one takes the
-    /// logs written since the last backup, in a folder inside the last full backup's.
+    /// takes the database file and every log, in a folder of its own under the database's; an
+    /// incremental one takes the logs written since the last backup, in a folder inside the last
+    /// full backup's. The files go to the cloud under the same folders.
     /// </summary>
     public class ExchangeBackupManager : IDisposable
     {
-        public const string FOLDER_NAME_SUFIX = "_Full";
+        public const string FOLDER_NAME_SUFIX = BackupFolderNames.FullSuffix;
         private const string LocalCopyFolder = "LocalCopy";
         private readonly IBackupSession session;
         private readonly ExchangeDatabase database;
@@ -76,7 +77,7 @@ namespace DorbeVex.Client.Library.Core.ServerBackup.Exchange
         /// </summary>
         public void PurgePendingBackupFolder(string path)
         {
-            session.Account.BackupServer.DeleteFolder(path, session.BackupTerminationToken);
+            session.Account.BackupServer.DeleteVersions(path, session.BackupTerminationToken);
             var folder = GetTempFolderPath(path, database);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
@@ -95,8 +96,8 @@ namespace DorbeVex.Client.Library.Core.ServerBackup.Exchange
             var lastFull = manager.Repository.LoadLastFullBackupFolder(database);
             IsFullBackup = IsFullBackup || string.IsNullOrEmpty(lastFull);
             CloudFolderPath = IsFullBackup
-                ? BackupFolderNames.Relative(database.Name, BackupFolderNames.New(FOLDER_NAME_SUFIX))
-                : Path.Combine(lastFull, BackupFolderNames.New());
+                ? BackupFolderNames.Relative(database.Name, BackupFolderNames.New(true))
+                : Path.Combine(lastFull, BackupFolderNames.New(false));
             var since = database.IncrementalBackupDateKnown > database.FullBackupDateKnown ? database.IncrementalBackupDateKnown : database.FullBackupDateKnown;
             var sources = IsFullBackup
                 ? mailboxDatabase.Files()

@@ -1,5 +1,6 @@
 using System;
 using DorbeVex.Client.Library.Core.ServerBackup.Core;
+using DorbeVex.Common;
 using SOS.Client.Core.DB;
 
 namespace DorbeVex.Client.Library.Core.ServerBackup.Exchange

@@ -60,7 +60,7 @@ namespace DorbeVex.Client.Library.Core.ServerBackup.Exchange
         {
             try
             {
-                return new ExchangeServer(ApplicationSettings.ExchangeDataFolder, Repository.Credentials.User, Repository.Credentials.Password);
+                return new ExchangeServer(ApplicationSettings.ExchangeDataFolder, Repository.Credentials.DomainAndLogin, Repository.Credentials.Password);
             }
             catch (UnauthorizedAccessException e)
             {

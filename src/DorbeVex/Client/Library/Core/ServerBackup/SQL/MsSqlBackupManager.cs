@@ -9,9 +9,9 @@ using SOS.Client.Core.Domain;
 namespace DorbeVex.Client.Library.Core.ServerBackup.SQL
 {
     /// <summary>
-    /// One backup of a SQL Server database: SQL Server writes it into a folder of the database's
-    /// temp folder, which stays pending until the upload succeeds. In the cloud the backup lies
-    /// under the instance and the database, in a folder named by the time it began.
+    /// One backup of a SQL Server database: SQL Server writes it into a file named after the run
+    /// in the database's folder of the temp folder, which stays pending until the upload
+    /// succeeds. The file goes to the cloud under the instance's and the database's folders.
     /// </summary>
     public class MsSqlBackupManager
     {
@@ -21,7 +21,7 @@ namespace DorbeVex.Client.Library.Core.ServerBackup.SQL
         private readonly MsSqlRepository repository;
         private readonly MsSqlManager manager;
         private readonly bool full;
-        private string cloudFolderPath;
+        private string cloudPath;
 
         public MsSqlBackupManager(IBackupSession session, Account account, MsSqlDatabase database, MsSqlRepository repository, MsSqlManager manager, bool full)
         {
@@ -45,35 +45,33 @@ namespace DorbeVex.Client.Library.Core.ServerBackup.SQL
         }
 
         /// <summary>
-        /// Drops a backup that was not wholly uploaded: its files in the cloud and on this machine.
+        /// Drops a backup that was not wholly uploaded: its file in the cloud and on this machine.
         /// </summary>
         public void PurgePendingBackupFolder(string path)
         {
-            account.BackupServer.DeleteFolder(path, session.BackupTerminationToken);
-            var folder = TempFolder(path);
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            account.BackupServer.DeleteVersions(path, session.BackupTerminationToken);
+            File.Delete(TempFile(path));
             repository.SavePendingBackupFolder(database, string.Empty);
         }
 
         /// <summary>
-        /// Has SQL Server back the database up (a differential backup unless full); the files of
-        /// the backup.
+        /// Has SQL Server back the database up (a differential backup unless full); the backup
+        /// file.
         /// </summary>
         public List<DataUnit> GetBackupsetFiles()
         {
-            cloudFolderPath = BackupFolderNames.Relative(database.InstanceName, database.Name, BackupFolderNames.New());
-            var folder = TempFolder(cloudFolderPath);
-            repository.SavePendingBackupFolder(database, cloudFolderPath);
+            cloudPath = BackupFolderNames.Relative(database.InstanceName, database.Name, BackupFolderNames.New(full));
+            var file = TempFile(cloudPath);
+            repository.SavePendingBackupFolder(database, cloudPath);
             Raise(OnPrepareBackupStarted, new PrepareBackupEventArgs(database.Name, database.Size));
             long reported = 0;
-            var written = manager.Server.Backup(database.Name, folder, !full, bytes =>
+            manager.Server.Backup(database.Name, file, !full, bytes =>
             {
                 Raise(OnPreparingBackupProgress, new BackupProgressEventArgs(bytes - reported));
                 reported = bytes;
             });
             Raise(OnPreparingCompleted, new PrepareBackupCompletedEventArgs(database.Name, reported));
-            return written.Select(f => (DataUnit)new MSSqlBackupsetFile(f, Path.Combine(cloudFolderPath, Path.GetFileName(f)))).ToList();
+            return new List<DataUnit> { new MSSqlBackupsetFile(file, cloudPath) };
         }
 
         /// <summary>
@@ -101,18 +99,18 @@ namespace DorbeVex.Client.Library.Core.ServerBackup.SQL
         }
 
         /// <summary>
-        /// Ends the backup: the files of a backup that is no longer pending are deleted from the
-        /// temp folder.
+        /// Ends the backup: the file of a backup that is no longer pending is deleted from the temp
+        /// folder.
         /// </summary>
         public void BackupCompleted()
         {
-            if (cloudFolderPath != null && string.IsNullOrEmpty(GetPendingBackupFolder()) && Directory.Exists(TempFolder(cloudFolderPath)))
-                Directory.Delete(TempFolder(cloudFolderPath), true);
+            if (cloudPath != null && string.IsNullOrEmpty(GetPendingBackupFolder()))
+                File.Delete(TempFile(cloudPath));
         }
 
-        private string TempFolder(string path)
+        private string TempFile(string path)
         {
-            return Path.Combine(database.TempBackupFolder, path.TrimStart(Path.DirectorySeparatorChar));
+            return Path.Combine(database.TempBackupFolder, path);
         }
 
         private void Raise<T>(EventHandler<T> handler, T args)
