@@ -132,11 +132,26 @@ namespace CloudServer
             File.Delete(files.BlobFile(path));
         }
 
+        public int DeleteVersions(string login, string authToken, string clientPath)
+        {
+            Check(login, authToken);
+            var path = Normalized(clientPath);
+            var removed = files.Versions(login).Where(v => Normalized(v.ClientFolderPath) == path || Normalized(v.ClientFolderPath).StartsWith(path + "/", StringComparison.Ordinal)
+                || Normalized(v.ClientFolderPath + "/" + v.ClientFileName) == path).ToList();
+            files.Remove(removed);
+            return removed.Count;
+        }
+
         private void Check(string login, string authToken)
         {
             var account = accounts.Find(login);
             if (account == null || account.AuthToken == null || account.AuthToken != authToken)
                 throw new FaultException("Invalid authentication token.");
+        }
+
+        private static string Normalized(string folder)
+        {
+            return (folder ?? string.Empty).Replace('\\', '/').TrimEnd('/').ToUpperInvariant();
         }
 
         private static bool SamePath(FileVersion version, string folder, string name)

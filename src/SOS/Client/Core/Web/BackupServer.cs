@@ -24,6 +24,12 @@ namespace SOS.Client.Core.Web
         IReadOnlyCollection<ProtectFileInfoResult> Protect(IReadOnlyCollection<ProtectFileInfo> files, CancellationToken token);
 
         IReadOnlyCollection<ProtectByHashFileInfoResult> ProtectByHash(List<ProtectByHashFileInfo> files, CancellationToken token);
+
+        /// <summary>
+        /// Deletes every version of the account's file at the path, or of the files in the folder
+        /// at the path and below it.
+        /// </summary>
+        void DeleteVersions(string clientPath, CancellationToken token);
     }
 
     /// <summary>
@@ -74,6 +80,11 @@ namespace SOS.Client.Core.Web
         public IReadOnlyCollection<ProtectByHashFileInfoResult> ProtectByHash(List<ProtectByHashFileInfo> files, CancellationToken token)
         {
             return Call(s => s.ProtectByHash(account.Login, account.AuthToken, files), token);
+        }
+
+        public void DeleteVersions(string clientPath, CancellationToken token)
+        {
+            Call(s => s.DeleteVersions(account.Login, account.AuthToken, clientPath), token);
         }
 
         /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SOS.Client.Core.Domain;
-using Vss;
+using VssSnapshot = Vss.ShadowCopy;
 
 namespace DorbeVex.Client.Library.Core.Backup
 {
@@ -50,7 +50,7 @@ namespace DorbeVex.Client.Library.Core.Backup
             Directory.CreateDirectory(result.folder);
             foreach (var volume in units.GroupBy(u => Path.GetPathRoot(u.Path()), StringComparer.OrdinalIgnoreCase))
             {
-                using (var snapshot = ShadowCopy.Create(volume.Key))
+                using (var snapshot = VssSnapshot.Create(volume.Key))
                 {
                     foreach (var unit in volume)
                     {
