@@ -8,6 +8,7 @@ using SOS.Contracts.BackupServer.FMS.BackupDataService;
 using SOS.Contracts.BackupServer.RDSS;
 using SOS.Contracts.CentralManagement.ServiceContracts;
 using SOS.Contracts.Infiniscale;
+using SOS.Contracts.RemoteControl;
 using SOS.Contracts.BackupServer.Recovery;
 using SOS.Contracts.Infiniscale.UserAccount;
 
@@ -50,7 +51,7 @@ namespace CloudServer
         {
             Host<IUserAccountService>(new UserAccountService(Accounts));
             Host<IRdssService>(new RdssService(Accounts, Files));
-            Host(Settings, typeof(IInfiniscaleService), typeof(IBackupDataService), typeof(ICentralManagementService));
+            Host(Settings, typeof(IInfiniscaleService), typeof(IBackupDataService), typeof(ICentralManagementService), typeof(IRemoteControlHost));
             Host<IRecoveryService>(new RecoveryListingService(Accounts, Files));
             Uploads.Start();
         }

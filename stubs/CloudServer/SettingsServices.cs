@@ -1,6 +1,7 @@
 // Part of the stand-in for the backup provider's servers: what the provider keeps for an account
 // besides its files (ransomware and Advanced Folder settings, the backup policy), the files it
-// asks to have uploaded again, and Central Management, which records the events it gets.
+// asks to have uploaded again, Central Management, which records the events it gets, and the
+// remote-control host, which keeps the computers registered for each account.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,15 +14,17 @@ using SOS.Contracts.Infiniscale;
 using SOS.Contracts.Infiniscale.BackupPolicy;
 using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
 using SOS.Contracts.Infiniscale.ImageStream;
+using SOS.Contracts.RemoteControl;
 
 namespace CloudServer
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class SettingsService : IInfiniscaleService, IBackupDataService, ICentralManagementService
+    public class SettingsService : IInfiniscaleService, IBackupDataService, ICentralManagementService, IRemoteControlHost
     {
         private readonly AccountStore accounts;
         private readonly FileStore files;
         private readonly List<Event> events = new List<Event>();
+        private readonly HashSet<string> registered = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public SettingsService(AccountStore accounts, FileStore files)
         {
@@ -89,6 +92,28 @@ namespace CloudServer
                 File.AppendAllText(Path.Combine(accounts.DataFolder, "CentralManagement.log"),
                     string.Format("{0:o} {1} {2} {3} {4}%{5}", e.ClientDate, e.AccountName, e.BackupId, e.EventType, e.Progress, Environment.NewLine));
             }
+        }
+
+        /// <summary>
+        /// The "login@computer" pairs registered for remote control.
+        /// </summary>
+        public List<string> Registered
+        {
+            get { lock (registered) return registered.ToList(); }
+        }
+
+        public void Register(string login, string authToken, string systemName)
+        {
+            Check(login, authToken);
+            lock (registered)
+                registered.Add(login + "@" + systemName);
+        }
+
+        public void Unregister(string login, string authToken, string systemName)
+        {
+            Check(login, authToken);
+            lock (registered)
+                registered.Remove(login + "@" + systemName);
         }
 
         private StoredAccount Check(string login, string authToken)

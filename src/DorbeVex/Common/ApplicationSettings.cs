@@ -132,6 +132,22 @@ namespace DorbeVex.Common
         }
 
         /// <summary>
+        /// Whether the agent checks the accounts' remote backup policies.
+        /// </summary>
+        public static bool PollRemotePolicy
+        {
+            get { return bool.Parse(ApplicationSettings.Setting("PollRemotePolicy", "true")); }
+        }
+
+        /// <summary>
+        /// Whether the agent checks the accounts' Advanced Folder settings for their schedules.
+        /// </summary>
+        public static bool PollAdvRemoteSettings
+        {
+            get { return bool.Parse(ApplicationSettings.Setting("PollAdvRemoteSettings", "true")); }
+        }
+
+        /// <summary>
         /// Whether accounts that ask for it get an email report of each backup.
         /// </summary>
         public static bool BackupReportsEnabled

@@ -70,3 +70,7 @@ namespace SOS.Client.Core.Recovery
 namespace SOS.Client.Core.DataContracts.Update
 {
 }
+
+namespace DorbeVex.Common.Settings
+{
+}

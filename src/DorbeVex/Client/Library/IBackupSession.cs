@@ -49,6 +49,11 @@ namespace DorbeVex.Client.Library
 
         bool IsReportRequired { get; set; }
 
+        /// <summary>
+        /// Why the account could not be signed in for the run, if it could not.
+        /// </summary>
+        Exception AuthentificationException { get; set; }
+
         IEventBus Bus { get; }
 
         IBackupStatistics Statistics { get; }

@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using DorbeVex.Client.Library.Core.Throttling;
 using DorbeVex.Common;
 
 namespace DorbeVex.Client.Library
@@ -35,6 +36,7 @@ namespace DorbeVex.Client.Library
                 OpenTimeout = timeout
             };
             factory = new ChannelFactory<T>(binding, new EndpointAddress(ApplicationSettings.ServerUrl.TrimEnd('/') + "/" + typeof(T).Name));
+            factory.Endpoint.Behaviors.Add(new ThrottlingMessageInspector());
             Channel = factory.CreateChannel();
         }
 

@@ -43,6 +43,14 @@ namespace DorbeVex.Client.Library.Repositories
         }
 
         /// <summary>
+        /// The login's folders in its settings.
+        /// </summary>
+        public List<ImageStreamFolder> GetFolders(string login, ImageStreamSettings settings)
+        {
+            return settings == null || settings.ImageStreamFolders == null ? new List<ImageStreamFolder>() : settings.ImageStreamFolders;
+        }
+
+        /// <summary>
         /// The folders of the settings (read from the provider when none are given), or only the
         /// one whose backup set is id.
         /// </summary>

@@ -10,6 +10,19 @@ namespace SOS.Client.Core.AppServices
     /// </summary>
     public static class InternetService
     {
+        private static IDisposable connection;
+
+        /// <summary>
+        /// Starts watching the connection, in place of an earlier watch.
+        /// </summary>
+        public static void Init(DorbeVex.Client.Library.Tools.Internet.SystemInternetConnection watch)
+        {
+            if (connection != null)
+                connection.Dispose();
+            connection = watch;
+            watch.Start();
+        }
+
         public static bool IsUp
         {
             get

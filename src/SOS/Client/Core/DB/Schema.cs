@@ -12,6 +12,7 @@ CREATE TABLE IF NOT EXISTS backupset_items (id INTEGER PRIMARY KEY AUTOINCREMENT
 CREATE TABLE IF NOT EXISTS server_databases (login TEXT NOT NULL COLLATE NOCASE, kind TEXT NOT NULL, server TEXT NOT NULL COLLATE NOCASE, name TEXT NOT NULL COLLATE NOCASE, selected INTEGER, temp_folder TEXT, schedule INTEGER, retention_days INTEGER, keep_latest INTEGER, keep_local INTEGER, last_full INTEGER, last_incremental INTEGER, last_backup INTEGER, pending_folder TEXT, last_full_folder TEXT, PRIMARY KEY (login, kind, server, name));
 CREATE TABLE IF NOT EXISTS files (account TEXT NOT NULL, originalPath TEXT NOT NULL COLLATE NOCASE, path TEXT, newCache INTEGER, sha256 TEXT, backupsetId INTEGER, PRIMARY KEY (account, originalPath));
 CREATE TABLE IF NOT EXISTS daily_uploads (login TEXT NOT NULL COLLATE NOCASE, day INTEGER NOT NULL, bytes INTEGER, PRIMARY KEY (login, day));
+CREATE TABLE IF NOT EXISTS last_backups (login TEXT NOT NULL COLLATE NOCASE, type INTEGER NOT NULL, date INTEGER, PRIMARY KEY (login, type));
 CREATE TABLE IF NOT EXISTS os_user (sid TEXT, personal_folders TEXT);
 CREATE TABLE IF NOT EXISTS scan_settings (login TEXT PRIMARY KEY COLLATE NOCASE, do_not_scan INTEGER, folders TEXT, extensions TEXT);
 CREATE TABLE IF NOT EXISTS recovery_items (login TEXT NOT NULL COLLATE NOCASE, folder TEXT NOT NULL COLLATE NOCASE, name TEXT NOT NULL COLLATE NOCASE, size INTEGER, modified INTEGER, version_id INTEGER, PRIMARY KEY (login, folder, name));

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace SOS.Contracts.Infiniscale.ImageStream
@@ -38,5 +39,10 @@ namespace SOS.Contracts.Infiniscale.ImageStream
         public string UserName { get; set; }
 
         public string Password { get; set; }
+
+        /// <summary>
+        /// The folder is backed up every day at this time; not on a schedule when none.
+        /// </summary>
+        public DateTime? BackupTime { get; set; }
     }
 }

@@ -28,6 +28,18 @@ namespace DorbeVex.Client.Library.Core.Impersonation
             return new UserContext(() => Logons.LogonUser(windowsUser, callingProcessName));
         }
 
+        /// <summary>
+        /// Acts as the Windows user that asked for the work, when one is known, until the result
+        /// is disposed.
+        /// </summary>
+        public static IDisposable ImpersonateToUserIfNecessary(string windowsUser, string callingProcessName)
+        {
+            var context = GetMultipleImpersonationContext(windowsUser, callingProcessName);
+            if (!string.IsNullOrEmpty(windowsUser) || !string.IsNullOrEmpty(callingProcessName))
+                context.Logon();
+            return context;
+        }
+
         public static IWindowsUserContext LogonAsNetworkService()
         {
             var context = new UserContext(() => Logons.LogonUser(@"NT AUTHORITY\NetworkService", null));

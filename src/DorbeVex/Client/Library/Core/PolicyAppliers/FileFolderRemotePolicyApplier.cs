@@ -1,9 +1,12 @@
+using System;
 using System.Linq;
 using System.Threading;
 using DorbeVex.Client.Library.Core.FileSet;
+using DorbeVex.Client.Library.Core.TaskSheduler;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Events;
 using DorbeVex.Client.Library.Repositories;
+using DorbeVex.Common;
 using SOS.Client.Core.Domain;
 using SOS.Client.Core.EventBus;
 using SOS.Contracts.Infiniscale.BackupPolicy;
@@ -55,6 +58,34 @@ namespace DorbeVex.Client.Library.Core.PolicyAppliers
             if (bus != null)
                 bus.Event<PolicyApplied>().Raise();
             return policy;
+        }
+
+        /// <summary>
+        /// The Windows account the policy's backup runs as, if it names one.
+        /// </summary>
+        public WindowsCredentials GetCredentialsFrom(AccountBackupPolicyInfo policy)
+        {
+            return string.IsNullOrEmpty(policy.RunAsUsername) ? null : new WindowsCredentials(policy.RunAsUsername, policy.RunAsPassword);
+        }
+
+        /// <summary>
+        /// Makes the account's scheduled backup task what the policy says: run as the credentials
+        /// (else as the system account when the policy scans the user's folders from there, else
+        /// as the current account), or no task when the policy has no schedule.
+        /// </summary>
+        public void RefreshScheduledTask(AccountBackupPolicyInfo policy, WindowsCredentials credentials)
+        {
+            if (policy.ScheduleStartTime == null)
+            {
+                TaskService.DeleteTask(TaskService.GetOnlineBackupTaskName(account.Login));
+                return;
+            }
+            var days = policy.ScheduleDays ?? new DayOfWeek[0];
+            var time = new TaskTime { Frequency = days.Length == 0 ? TaskFrequency.Daily : TaskFrequency.Weekly, StartTime = policy.ScheduleStartTime.Value, DaysOfWeek = days };
+            var identity = credentials != null ? ScheduledTaskIdentity.FromCredentials(credentials)
+                : policy.UseSystemAccountForScanningUserPersonalFolders ? ScheduledTaskIdentity.FromPrincipalName("SYSTEM")
+                : ScheduledTaskIdentity.Current();
+            TaskService.SaveOnlineBackupTask(account.Login, time, identity, false);
         }
     }
 }
