@@ -11,6 +11,30 @@ namespace SOS.Client.Core.DB.Entities
 {
 }
 
+namespace DorbeVex.Common.Localization
+{
+}
+
+namespace DorbeVex.Common.Migrations
+{
+}
+
+namespace SOS.Operations.EventBusExtensions
+{
+}
+
+namespace DorbeVex.Client.Library.Core.Extensions
+{
+}
+
+namespace DorbeVex.Client.Library.Model
+{
+}
+
+namespace SOS.Client.DebugLogging
+{
+}
+
 namespace Common.DataTypes
 {
 }
@@ -44,5 +68,9 @@ namespace SOS.Client.Core.Recovery
 }
 
 namespace SOS.Client.Core.DataContracts.Update
+{
+}
+
+namespace DorbeVex.Common.Settings
 {
 }

@@ -49,6 +49,11 @@ namespace DorbeVex.Client.Library
 
         bool IsReportRequired { get; set; }
 
+        /// <summary>
+        /// Why the account could not be signed in for the run, if it could not.
+        /// </summary>
+        Exception AuthentificationException { get; set; }
+
         IEventBus Bus { get; }
 
         IBackupStatistics Statistics { get; }
@@ -91,7 +96,7 @@ namespace DorbeVex.Client.Library
         /// <summary>
         /// Canceled when the run ends early; cancels the calls to the servers.
         /// </summary>
-        CancellationToken BackupTerminationToken { get; }
+        CancellationToken BackupTerminationToken { get; set; }
 
         event EventHandler OnServiceShutDown;
 

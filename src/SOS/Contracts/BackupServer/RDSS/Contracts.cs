@@ -34,6 +34,13 @@ namespace SOS.Contracts.BackupServer.RDSS
 
         [OperationContract]
         void DeleteFile(string login, string authToken, string path);
+
+        /// <summary>
+        /// Deletes every version of the account's file at the client's path, or of the files in
+        /// the folder at that path and below it; how many were deleted.
+        /// </summary>
+        [OperationContract]
+        int DeleteVersions(string login, string authToken, string clientPath);
     }
 
     public class ProtectFault

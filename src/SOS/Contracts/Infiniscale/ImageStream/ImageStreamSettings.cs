@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace SOS.Contracts.Infiniscale.ImageStream
@@ -26,5 +27,22 @@ namespace SOS.Contracts.Infiniscale.ImageStream
         public string PathHashId { get; set; }
 
         public string Path { get; set; }
+
+        /// <summary>
+        /// Only files changed within that many days are backed up; null for all.
+        /// </summary>
+        public int? BackupWithinDays { get; set; }
+
+        /// <summary>
+        /// The share account for a folder on a share.
+        /// </summary>
+        public string UserName { get; set; }
+
+        public string Password { get; set; }
+
+        /// <summary>
+        /// The folder is backed up every day at this time; not on a schedule when none.
+        /// </summary>
+        public DateTime? BackupTime { get; set; }
     }
 }

@@ -1,8 +1,9 @@
 using System;
 using System.ServiceModel;
+using DorbeVex.Client.Library.Core.Throttling;
 using DorbeVex.Common;
 
-namespace SOS.Client.Core.Web
+namespace DorbeVex.Client.Library
 {
     /// <summary>
     /// A channel to one of the provider's services; disposing it closes the channel.
@@ -35,6 +36,7 @@ namespace SOS.Client.Core.Web
                 OpenTimeout = timeout
             };
             factory = new ChannelFactory<T>(binding, new EndpointAddress(ApplicationSettings.ServerUrl.TrimEnd('/') + "/" + typeof(T).Name));
+            factory.Endpoint.Behaviors.Add(new ThrottlingMessageInspector());
             Channel = factory.CreateChannel();
         }
 
