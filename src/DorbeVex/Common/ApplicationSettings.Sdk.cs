@@ -1,4 +1,3 @@
-using System;
 using System.Reflection;
 
 namespace DorbeVex.Common
@@ -15,12 +14,12 @@ namespace DorbeVex.Common
         }
 
         /// <summary>
-        /// The program's name where it is shown to the user, as in the names of its scheduled
-        /// tasks.
+        /// The program's name in what it makes for the system, as its scheduled tasks: the
+        /// "ApplicationCaption" setting, as ApplicationCaptionBranded.
         /// </summary>
         public static string ApplicationCaptionEmbedded
         {
-            get { return Setting("ApplicationCaptionEmbedded", "DorbeVex Backup"); }
+            get { return Setting("ApplicationCaption", "Online Backup"); }
         }
 
         /// <summary>
