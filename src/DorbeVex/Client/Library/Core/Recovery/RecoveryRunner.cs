@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
@@ -171,8 +170,7 @@ namespace DorbeVex.Client.Library.Core.Recovery
                         throw new IOException(Strings.RecoveryRunner_FileExists);
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                using (var output = File.Create(part))
-                    Download(unit, output, file);
+                Download(unit, part, file);
                 File.Delete(target);
                 File.Move(part, target);
                 if (context.RestoreModificationTimes)
@@ -185,7 +183,7 @@ namespace DorbeVex.Client.Library.Core.Recovery
             {
                 if (File.Exists(part))
                     File.Delete(part);
-                if (cancel.IsCancellationRequested && (e is OperationCanceledException || e is CommunicationException))
+                if (cancel.IsCancellationRequested)
                 {
                     state.End(file, null);
                     throw new OperationCanceledException(cancel.Token);
@@ -200,28 +198,56 @@ namespace DorbeVex.Client.Library.Core.Recovery
             }
         }
 
-        private void Download(DataUnit unit, Stream output, FileState file)
+        /// <summary>
+        /// Writes the file's content to the path. Zipped data is decrypted into a file beside it
+        /// first, since its entry is found from the zip's directory.
+        /// </summary>
+        private void Download(DataUnit unit, string path, FileState file)
         {
             var account = context.Account;
             using (var data = new VersionStream(account, unit.ID, cancel.Token))
             using (var decryptor = account.GetEncKey().GetDecryptor())
-            using (var plain = new CryptoStream(data, decryptor, CryptoStreamMode.Read))
-            using (var zip = unit.CanZip ? new ZipInputStream(plain, true) : null)
             {
-                zip?.GetNextEntry();
-                var content = (Stream)zip ?? plain;
-                var buffer = new byte[64 * 1024];
-                var watch = Stopwatch.StartNew();
-                int read;
-                while ((read = content.Read(buffer, 0, buffer.Length)) > 0)
+                // Left undisposed: disposing a decrypting CryptoStream that was not read to its end
+                // throws (under Mono), which would hide why the reading stopped. Its source and
+                // transform are disposed.
+                var plain = new CryptoStream(data, decryptor, CryptoStreamMode.Read);
+                if (!unit.CanZip)
                 {
-                    output.Write(buffer, 0, read);
-                    state.Advance(file, read);
-                    if (watch.Elapsed >= ProgressInterval)
-                    {
-                        Progress?.Invoke(this, state);
-                        watch.Restart();
-                    }
+                    using (var output = File.Create(path))
+                        Copy(plain, output, file);
+                    return;
+                }
+                var zipped = path + ".zip";
+                try
+                {
+                    using (var archive = File.Create(zipped))
+                        plain.CopyTo(archive);
+                    using (var zip = ZipFile.Read(zipped))
+                    using (var entry = zip.Entries.Single().OpenReader())
+                    using (var output = File.Create(path))
+                        Copy(entry, output, file);
+                }
+                finally
+                {
+                    File.Delete(zipped);
+                }
+            }
+        }
+
+        private void Copy(Stream content, Stream output, FileState file)
+        {
+            var buffer = new byte[64 * 1024];
+            var watch = Stopwatch.StartNew();
+            int read;
+            while ((read = content.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                output.Write(buffer, 0, read);
+                state.Advance(file, read);
+                if (watch.Elapsed >= ProgressInterval)
+                {
+                    Progress?.Invoke(this, state);
+                    watch.Restart();
                 }
             }
         }
