@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Xml.Serialization;
 using SOS.Contracts.CentralManagement.DataContracts;
 using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.BareMetal.Business;
 using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
 using SOS.Contracts.Infiniscale.ImageStream;
 using SOS.Contracts.Infiniscale.UserAccount;
@@ -31,6 +32,8 @@ namespace CloudServer
         public ImageStreamSettings ImageStream { get; set; }
 
         public AccountBackupPolicyInfo Policy { get; set; }
+
+        public BareMetalSettings BareMetal { get; set; }
 
         public Settings CentralManagement { get; set; }
     }

@@ -11,6 +11,7 @@ using SOS.Contracts.CentralManagement.DataContracts;
 using SOS.Contracts.CentralManagement.ServiceContracts;
 using SOS.Contracts.Infiniscale;
 using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.BareMetal.Business;
 using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
 using SOS.Contracts.Infiniscale.ImageStream;
 
@@ -50,6 +51,11 @@ namespace CloudServer
         public AccountBackupPolicyInfo GetBackupPolicy(string login, string authToken)
         {
             return Check(login, authToken).Policy;
+        }
+
+        public BareMetalSettings GetBareMetalSettings(string login, string authToken)
+        {
+            return Check(login, authToken).BareMetal ?? new BareMetalSettings { SourceVolumes = new List<string>() };
         }
 
         /// <summary>

@@ -45,5 +45,18 @@ namespace DorbeVex.Common
             var attribute = field == null ? null : field.GetCustomAttribute<DescriptionAttribute>();
             return attribute == null ? value.ToString() : attribute.Description;
         }
+
+        public static string GetEnumDescription(this Enum value)
+        {
+            return value.Description();
+        }
+
+        /// <summary>
+        /// The name of the value, or its number when it has none.
+        /// </summary>
+        public static string Name(this Enum value)
+        {
+            return Enum.GetName(value.GetType(), value) ?? value.ToString();
+        }
     }
 }

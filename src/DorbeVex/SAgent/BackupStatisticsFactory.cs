@@ -14,7 +14,7 @@ namespace DorbeVex.SAgent
     {
       // This is checked first, so a type that combines a database flag with BareMetal gets
       // database statistics. Any other type falls back to online statistics.
-      if (type.HasAny(BackupType.Database | BackupType.Hyperv | BackupType.SqlServer))
+      if (type.HasAny(BackupType.Database | BackupType.Hyperv | BackupType.SqlServer | BackupType.Exchange))
       {
         return new DatabaseBackupStatistics(ebus, isCanceled);
       }

@@ -70,3 +70,27 @@ namespace SOS.Client.Core.Recovery
 namespace SOS.Client.Core.DataContracts.Update
 {
 }
+
+namespace DorbeVex.Client.Library.Core.AccountPlanService
+{
+}
+
+namespace SOS.Client.Core.Domain.Exceptions
+{
+}
+
+namespace SOS.Client.Core.Domain.Utils
+{
+}
+
+namespace DorbeVex.SAgent.GlobalEvents
+{
+}
+
+namespace DorbeVex.SAgent.GlobalEvents.Items
+{
+}
+
+namespace SOS.Contracts.Exceptions
+{
+}

@@ -177,14 +177,14 @@ namespace DorbeVex.SAgent
                     // logs a warning and returns.
                     switch (session.BackupOption)
                     {
-                        case BackupOption.System:
+                        case BackupOption.Exchange:
                             backupset = asset.Children()
                                 .FirstOrDefault(e => e.Name.Equals(database.Name,
                                     StringComparison.OrdinalIgnoreCase));
 
 
                             break;
-                        case BackupOption.File:
+                        case BackupOption.Sql:
                             var serverUnitBackupset = asset.Children()
                                 .FirstOrDefault(e => e.Name.Equals(database.ServerUnit.Name,
                                     StringComparison.OrdinalIgnoreCase));

@@ -139,7 +139,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 			BackupType type = backupType.FinalBackupType();
 			switch (type)
 			{
-				case BackupType.Files:
+				case BackupType.FileAndFolder:
 					taskName = TaskService.GetOnlineBackupTaskName(Global.Account.Login);
 					break;
 				case BackupType.ImageStream:
@@ -149,7 +149,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 					taskName = ScheduledTaskNaming.GetExchangeTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, false);
 					exchangeTaskName = ScheduledTaskNaming.GetExchangeTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
 					break;
-				case BackupType.SQLServer:
+				case BackupType.SqlServer:
 					taskName = ScheduledTaskNaming.GetMsSqlTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, false);
 					exchangeTaskName = ScheduledTaskNaming.GetMsSqlTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
 					break;

@@ -491,7 +491,7 @@ namespace DorbeVex.SAgent.MSExchange
 
             if (isPurgeRequired)
             {
-                string warnMessage = string.Format(Resources.MSExchangeBackupPerformer_Upload_Couldn_t_upload_all__0__data___1_EventMsg, BackupType.MSExchange.Description(), failReason.FriendlyMessage());
+                string warnMessage = string.Format(Resources.MSExchangeBackupPerformer_Upload_Couldn_t_upload_all__0__data___1_EventMsg, BackupType.Exchange.Description(), failReason.FriendlyMessage());
                 Session.Bus.Event<Warn>().Raise(warnMessage);
             }
 
@@ -994,7 +994,7 @@ namespace DorbeVex.SAgent.MSExchange
                     // The destination keeps the pending folder path with only the file name
                     // carried over.
                     string dest = Path.Combine(path, Path.GetFileName(file));
-                    ExchangeBackupsetFile backupsetFile = new ExchangeBackupsetFile(file, dest, backupManager.Vss) { BackupOption = BackupOption.MSExchange };
+                    ExchangeBackupsetFile backupsetFile = new ExchangeBackupsetFile(file, dest, backupManager.Vss) { BackupOption = BackupOption.Exchange };
                     backupsetFilesList.Add(backupsetFile);
                 }
 

@@ -20,7 +20,7 @@ using DorbeVex.Common;
 using DorbeVex.Common.Events;
 using DorbeVex.Common.Exceptions;
 using DorbeVex.Common.Localization;
-using DorbeVex.Common.Resources;
+using CommonResources = DorbeVex.Common.Resources;
 using DorbeVex.SAgent.BackupPerforming;
 using DorbeVex.SAgent.Contracts;
 using SOS.Client.Core.Domain.Exceptions;
@@ -80,12 +80,12 @@ namespace DorbeVex.SAgent.MSSql
             Log.Debug("Preparing backup for database '{0}'", database.Name);
             // A database already on Contract scheduling keeps it; any other database takes the
             // session's schedule type.
-            database.ScheduleType = database.ScheduleType == ScheduleTypes.Contract ? ScheduleTypes.Contract : Session.ScheduleType;
+            database.ScheduleType = database.ScheduleType == ScheduleTypes.OnceOnly ? ScheduleTypes.OnceOnly : Session.ScheduleType;
             // Differential is tested as a flag, so a BackupType that combines several flags still
             // takes this branch.
-            if ((Session.BackupType & BackupTypes.Differential) == BackupTypes.Differential)
+            if ((Session.BackupType & BackupType.Incremental) == BackupType.Incremental)
             {
-                if (database.ScheduleType == ScheduleTypes.OldScheduleSystem)
+                if (database.ScheduleType == ScheduleTypes.Legacy)
                 {
                     Session.Bus.Event<Warn>().Raise(Resources.OldServerBackupSchedulingFound);
                 }
@@ -111,7 +111,7 @@ namespace DorbeVex.SAgent.MSSql
             {
                 // Only databases on the old scheduling system decide for themselves whether this
                 // run is due; null skips them.
-                if (database.ScheduleType == ScheduleTypes.OldScheduleSystem)
+                if (database.ScheduleType == ScheduleTypes.Legacy)
                 {
                     if (!database.IsBackupRequired(Session.BackupType))
                     {
@@ -129,7 +129,7 @@ namespace DorbeVex.SAgent.MSSql
 
             Session.IsReportRequired = true;
 
-            var isFull = database.ScheduleType == ScheduleTypes.Contract || database.IsFullBackup(Session.BackupType);
+            var isFull = database.ScheduleType == ScheduleTypes.OnceOnly || database.IsFullBackup(Session.BackupType);
             _backupManager = PrepareBackupManager(_vssBackup, database, isFull);
             try
             {
@@ -181,7 +181,7 @@ namespace DorbeVex.SAgent.MSSql
                     Session.Bus.Event<Error>().Raise(string.Format(Resources.MSSqlBackupPerformer_Cant_Perform_Differential_Backup, database.Name));
                     // Contract forces isFull on the retry, so the LSN branch cannot match again
                     // and the recursion ends after one extra call.
-                    database.ScheduleType = ScheduleTypes.Contract;
+                    database.ScheduleType = ScheduleTypes.OnceOnly;
                     return PrepareFolder(database);
                 }
                 else

@@ -1,5 +1,6 @@
 using System.ServiceModel;
 using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.BareMetal.Business;
 using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
 using SOS.Contracts.Infiniscale.ImageStream;
 
@@ -23,5 +24,8 @@ namespace SOS.Contracts.Infiniscale
         /// </summary>
         [OperationContract]
         AccountBackupPolicyInfo GetBackupPolicy(string login, string authToken);
+
+        [OperationContract]
+        BareMetalSettings GetBareMetalSettings(string login, string authToken);
     }
 }

@@ -27,7 +27,7 @@ namespace SOS.Client.Core.Domain
         /// <summary>
         /// The name within the parent; for a unit without a parent, its full path.
         /// </summary>
-        public string Name
+        public virtual string Name
         {
             get { return name; }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.BareMetal.Business;
 using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
 using SOS.Contracts.Infiniscale.ImageStream;
 
@@ -16,5 +17,7 @@ namespace SOS.Client.Core.Web
         ImageStreamSettings GetImageStreamSettings(Func<string> authToken, Action renewToken, CancellationToken token);
 
         AccountBackupPolicyInfo GetBackupPolicy(Func<string> authToken, Action renewToken, CancellationToken token);
+
+        BareMetalSettings GetBareMetalSettings(Func<string> authToken, Action renewToken);
     }
 }

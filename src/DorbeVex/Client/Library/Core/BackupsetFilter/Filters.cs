@@ -5,7 +5,7 @@ using System.Linq;
 using SOS.Client.Core;
 using SOS.Client.Core.Domain;
 
-namespace DorbeVex.Client.Library.Core.BackupsetFilter
+namespace DorbeVex.Client.Library.Core
 {
     /// <summary>
     /// Which files of a backup set are backed up.
@@ -19,7 +19,10 @@ namespace DorbeVex.Client.Library.Core.BackupsetFilter
 
         bool IsAllowed(DataUnit file);
     }
+}
 
+namespace DorbeVex.Client.Library.Core.BackupsetFilter
+{
     public class NullBackupFilter : IBackupsetFilter
     {
         public string Description()

@@ -24,7 +24,9 @@ namespace DorbeVex.Client.Library.Core.Paragon
         /// </summary>
         public void RunBackup(ParagonStorageUnit storage)
         {
+            session.Bus.Event<ParagonBackupProgressEvent>().Raise(new ParagonBackupProgress());
             new ImagingEngine(ApplicationSettings.BareMetalVolumesFolder).Backup(storage.Settings.SourceVolumes, storage.Path());
+            session.Bus.Event<ParagonBackupProgressEvent>().Raise(new ParagonBackupProgress { Progress = 100, IsCompleted = true });
         }
 
         /// <summary>

@@ -44,6 +44,31 @@ namespace DorbeVex.Client.Library.Core.Recovery
         public IEventAggregator Events { get; private set; }
 
         /// <summary>
+        /// Refreshes the account's index, each try stopped after the timeout, trying again after a
+        /// failure until that many tries were made; whether a refresh succeeded.
+        /// </summary>
+        public static bool TryRefresh(Account account, TimeSpan timeout, int tries)
+        {
+            var service = Get(account);
+            for (var attempt = 0; attempt < tries; attempt++)
+            {
+                var outcome = new RefreshOutcome();
+                service.Events.Subscribe(outcome);
+                try
+                {
+                    service.StartRefresh(timeout).Wait();
+                }
+                finally
+                {
+                    service.Events.Unsubscribe(outcome);
+                }
+                if (outcome.Succeeded)
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Starts a refresh, or gives the one running; a timeout given stops it after that long.
         /// The task ends when the refresh does, failed or not: the finished message tells how.
         /// </summary>
@@ -100,6 +125,16 @@ namespace DorbeVex.Client.Library.Core.Recovery
             catch (Exception e)
             {
                 Finished(RecoveryServiceFinishedMessage.OperationTypes.Error, e.Message);
+            }
+        }
+
+        private sealed class RefreshOutcome : IHandle<RecoveryServiceFinishedMessage>
+        {
+            public bool Succeeded { get; private set; }
+
+            public void Handle(RecoveryServiceFinishedMessage message)
+            {
+                Succeeded = message.OperationType == RecoveryServiceFinishedMessage.OperationTypes.Refresh;
             }
         }
 

@@ -85,6 +85,24 @@ namespace DorbeVex.Client.Library.Core.Recovery
             return Files().Any() ? new DataUnit[] { new RecoverySystem(Environment.MachineName, this) } : new DataUnit[0];
         }
 
+        /// <summary>
+        /// The backed-up system of that name, or all of them with no name given.
+        /// </summary>
+        public IEnumerable<DataUnit> GetSystems(string name)
+        {
+            return GetSystems(false, name);
+        }
+
+        /// <summary>
+        /// Like GetSystems(name); with includeEmpty, this machine is given even when the index holds
+        /// no file of it.
+        /// </summary>
+        public IEnumerable<DataUnit> GetSystems(bool includeEmpty, string name)
+        {
+            var systems = includeEmpty ? new DataUnit[] { new RecoverySystem(Environment.MachineName, this) } : GetSystems();
+            return systems.Where(s => name == null || string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
         internal IList<RecoveryUnit> Under(string folder, bool recursive, IList<RecoveryUnit> files = null)
         {
             var root = RecoveryPaths.Trim(folder);
@@ -131,6 +149,14 @@ namespace DorbeVex.Client.Library.Core.Recovery
         public override bool IsContainer
         {
             get { return isFolder; }
+        }
+
+        /// <summary>
+        /// The last part of the path.
+        /// </summary>
+        public override string Name
+        {
+            get { return RecoveryPaths.Name(this.Path()); }
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using DorbeVex.Client.Library;
 using DorbeVex.Client.Library.Core.User;
 using SOS.Contracts.Infiniscale;
 using SOS.Contracts.Infiniscale.BackupPolicy;
+using SOS.Contracts.Infiniscale.DataContracts.BareMetal.Business;
 using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
 using SOS.Contracts.Infiniscale.ImageStream;
 using SOS.SharedContext.Logging;
@@ -42,6 +43,11 @@ namespace SOS.Client.Core.Web.Impl
         /// A call refused with a fault (for the token) is made once more after the token is
         /// renewed.
         /// </summary>
+        public BareMetalSettings GetBareMetalSettings(Func<string> authToken, Action renewToken)
+        {
+            return Call(s => s.GetBareMetalSettings(credentials.Login, authToken()), renewToken, CancellationToken.None);
+        }
+
         protected static T Call<T>(Func<IInfiniscaleService, T> call, Action renewToken, CancellationToken token)
         {
             for (var attempt = 0; ; attempt++)

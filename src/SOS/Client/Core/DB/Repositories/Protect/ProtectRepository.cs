@@ -96,6 +96,12 @@ namespace SOS.Client.Core.DB.Repositories.Protect
                 return all.TryGetValue(unit.Path(), out row) ? repository.ToFingerprint(unit, row) : null;
             }
 
+            public RetentionPolicyFingerprintData ReadData(DataUnit unit)
+            {
+                var row = repository.database.ExecuteReader("SELECT path FROM fingerprints WHERE path = ?", unit.Path()).FirstOrDefault();
+                return row == null ? null : new RetentionPolicyFingerprintData { Path = row.As<string>("path") };
+            }
+
             public void Dispose()
             {
                 all = null;

@@ -49,6 +49,11 @@ namespace SOS.Client.Core.DB.Repositories.Protect.Interfaces
         /// Like Read, from all fingerprints read at once on first use.
         /// </summary>
         Fingerprint ReadWithCache(DataUnit unit);
+
+        /// <summary>
+        /// The unit's record, or null when it was not protected.
+        /// </summary>
+        RetentionPolicyFingerprintData ReadData(DataUnit unit);
     }
 
     public interface IFingerprintWriter : IDisposable
