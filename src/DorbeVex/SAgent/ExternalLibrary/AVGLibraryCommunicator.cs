@@ -13,6 +13,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 	using DorbeVex.Client.Library.Tools;
 	using DorbeVex.Common;
 	using DorbeVex.SAgent.Contracts;
+	using NativeMethods = Avg.AvgSos;
 
 	/// <summary>
 	/// Reports backup sessions to the native avgsos.dll; file scanning is not done by this class.
@@ -218,7 +219,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 		/// Each entry point is imported under a name ending in 2 so it does not clash with the
 		/// public wrapper methods.
 		/// </summary>
-		private static class NativeMethods
+		private static class AvgsosImports
 		{
 			[DllImport("avgsos.dll", EntryPoint = "Initialize", CharSet = CharSet.Unicode)]
 			public static extern UInt32 Initialize2();

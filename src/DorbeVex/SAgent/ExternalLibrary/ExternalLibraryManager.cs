@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using DorbeVex.Client.Library;
+using DorbeVex.Client.Library.Events;
 using SOS.Client.Core.EventBus;
 
 namespace DorbeVex.SAgent.ExternalLibrary
@@ -16,7 +17,9 @@ namespace DorbeVex.SAgent.ExternalLibrary
     }
 
     /// <summary>
-    /// Drives the antivirus library for the agent: it scans files before their upload.
+    /// Drives the antivirus library for the agent: it tells the library when a backup begins and
+    /// ends (with its statistics), cancels a backup the library does not allow, and scans files
+    /// before their upload.
     /// </summary>
     public class ExternalLibraryManager
     {
@@ -37,6 +40,17 @@ namespace DorbeVex.SAgent.ExternalLibrary
 
         public string BackupsetId { get; set; }
 
+        /// <summary>
+        /// Loads the library and follows the backups on the agent's bus.
+        /// </summary>
+        public void Initialize()
+        {
+            scanner = new AVGLibraryCommunicator();
+            scanner.Initialize();
+            eventBus.Event<BackupStarted>().Subscribe(BackupStarted);
+            eventBus.Event<BackupCompleted>().Subscribe(BackupCompleted);
+        }
+
         public LibScanResult ScanFile(string path)
         {
             var details = new StringBuilder(1024);
@@ -46,9 +60,22 @@ namespace DorbeVex.SAgent.ExternalLibrary
 
         public void Uninitialize()
         {
+            eventBus.Unsubscribe(this);
             if (scanner != null)
                 scanner.Uninitialize();
             scanner = null;
+        }
+
+        private void BackupStarted(BackupStartedArgs args)
+        {
+            scanner.BackupSessionBegin(args.Type, BackupsetId);
+            if (!scanner.IsBackupAllowed(args.Login))
+                cancelBackup();
+        }
+
+        private void BackupCompleted(BackupCompletedArgs args)
+        {
+            scanner.BackupSessionEnd(args.Type, Statistics, args.Error);
         }
     }
 }
