@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using CloudServer;
+using DorbeVex.Client.Library;
 using DorbeVex.Client.Library.Core.ServerBackup.Core;
 using DorbeVex.Client.Library.Core.ServerBackup.Exchange;
 using DorbeVex.Client.Library.Core.ServerBackup.SQL;
@@ -21,6 +22,7 @@ using DorbeVex.SAgent.ShadowProtect;
 using Microsoft.Exchange;
 using Microsoft.SqlServer;
 using ShadowProtect.Api;
+using SOS.Client.Core.Domain;
 using SOS.Client.Core.EventBus;
 using SOS.Contracts.CentralManagement.DataContracts;
 using SOS.Contracts.Infiniscale.DataContracts.BareMetal.Business;
@@ -47,12 +49,14 @@ namespace DorbeVex.SAgent.Tests
             var unavailable = new List<string>();
             bus.Event<DatabaseUnavailable>().Subscribe(unavailable.Add);
 
-            using (var session = TestEnvironment.NewSession(account, BackupType.Exchange | BackupType.Manual, bus))
+            var session = TestEnvironment.NewSession(account, BackupType.Exchange | BackupType.Manual, bus);
+            using (session)
                 new MSExchangeBackupPerformer(session).RunBackup();
 
             foreach (var file in files)
                 Assert.Equal(File.ReadAllBytes(file), TestEnvironment.StoredContent(account, file));
             Assert.Equal(new[] { "Archive" }, unavailable);
+            Assert.Equal(1, ((IDatabaseBackupStatistics)session.Statistics).UnavailableDatabasesCount);
         }
 
         [Fact]
@@ -96,6 +100,41 @@ namespace DorbeVex.SAgent.Tests
             var run = server.Files.Versions(account.Login).Single();
             Assert.Equal(folder, run.ClientFolderPath);
             Assert.NotEqual("MACHINE__20200101000000__T", run.ClientFileName);
+        }
+
+        [Fact]
+        public void ABackupLeftPendingIsPurgedFromTheCloudBeforeTheNextOne()
+        {
+            var account = TestEnvironment.SignIn(new UserAccountInfo { EnabledFeatures = new AccountFeatures { Sql = true } });
+            ApplicationSettings.SqlServerDataFolder = TestEnvironment.NewFolder("sqlserver");
+            TestEnvironment.WriteFile(ApplicationSettings.SqlServerDataFolder, "Sales/Sales.mdf", "rows");
+            var repository = new MsSqlRepository(account.Login);
+            var database = new MsSqlDatabase(new ServerUnit(Environment.MachineName), "Sales");
+            Select(repository, database);
+            var pending = Path.Combine(Environment.MachineName, "Sales", "MACHINE__20240101000000__T");
+            var staged = TestEnvironment.WriteFile(database.TempBackupFolder, pending, "part of a backup");
+            repository.SavePendingBackupFolder(database, pending);
+            server.Files.Add(new FileVersion { Login = account.Login, ClientFolderPath = Path.GetDirectoryName(pending), ClientFileName = Path.GetFileName(pending), Size = 16 });
+
+            RunSqlBackup(account, new EventBus());
+
+            Assert.NotEqual(Path.GetFileName(pending), server.Files.Versions(account.Login).Single().ClientFileName);
+            Assert.False(File.Exists(staged));
+            Assert.Equal(string.Empty, repository.LoadPendingBackupFolder(database));
+        }
+
+        [Fact]
+        public void RetentionTakesTheRunsOlderThanTheDaysOrAllButTheLatestAndNeverTheLatest()
+        {
+            var recent = "MACHINE__" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "__T";
+            var oldFull = new Run("MACHINE__20200101000000__T", new Run("MACHINE__20200102000000"));
+            var oldFullWithRecentChange = new Run("MACHINE__20200201000000__T", new Run(recent.Replace("__T", string.Empty)));
+            var latest = new Run(recent);
+            var database = new Run("Sales", oldFull, oldFullWithRecentChange, latest);
+
+            Assert.Equal(new[] { oldFull }, new RetentionPolicyManager().GetExpiredData(database, 30));
+            Assert.Equal(new[] { oldFullWithRecentChange, oldFull }, new RetentionPolicyManager().GetExpiredData(database));
+            Assert.Empty(new RetentionPolicyManager().GetExpiredData(new Run("Sales", new Run("MACHINE__20200101000000__T")), 30));
         }
 
         [Fact]
@@ -168,6 +207,22 @@ namespace DorbeVex.SAgent.Tests
             finally
             {
                 ShadowProtectService.StopJob(job, (int)ShadowProtectJobStatus.Completed);
+            }
+        }
+
+        private sealed class Run : ContainerDataUnit
+        {
+            private readonly DataUnit[] runs;
+
+            public Run(string name, params DataUnit[] runs)
+                : base(name)
+            {
+                this.runs = runs;
+            }
+
+            public override IEnumerable<DataUnit> Children(bool recursive = false)
+            {
+                return runs;
             }
         }
 
