@@ -30,14 +30,14 @@ namespace Alphaleonis.Win32.Filesystem
             return System.IO.File.Exists(path);
         }
 
-        public static void Delete(string path)
-        {
-            System.IO.File.Delete(path);
-        }
-
         public static System.IO.FileAttributes GetAttributes(string path)
         {
             return System.IO.File.GetAttributes(path);
+        }
+
+        public static void Delete(string path)
+        {
+            System.IO.File.Delete(path);
         }
     }
 

@@ -94,3 +94,7 @@ namespace DorbeVex.SAgent.GlobalEvents.Items
 namespace SOS.Contracts.Exceptions
 {
 }
+
+namespace DorbeVex.Common.Settings
+{
+}
