@@ -13,6 +13,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 	using DorbeVex.Client.Library.Tools;
 	using DorbeVex.Common;
 	using DorbeVex.SAgent.Contracts;
+	using NativeMethods = Avg.AvgSos;
 
 	/// <summary>
 	/// Reports backup sessions to the native avgsos.dll; file scanning is not done by this class.
@@ -139,7 +140,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 			BackupType type = backupType.FinalBackupType();
 			switch (type)
 			{
-				case BackupType.Files:
+				case BackupType.FileAndFolder:
 					taskName = TaskService.GetOnlineBackupTaskName(Global.Account.Login);
 					break;
 				case BackupType.ImageStream:
@@ -149,7 +150,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 					taskName = ScheduledTaskNaming.GetExchangeTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, false);
 					exchangeTaskName = ScheduledTaskNaming.GetExchangeTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
 					break;
-				case BackupType.SQLServer:
+				case BackupType.SqlServer:
 					taskName = ScheduledTaskNaming.GetMsSqlTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, false);
 					exchangeTaskName = ScheduledTaskNaming.GetMsSqlTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
 					break;
@@ -218,7 +219,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 		/// Each entry point is imported under a name ending in 2 so it does not clash with the
 		/// public wrapper methods.
 		/// </summary>
-		private static class NativeMethods
+		private static class AvgsosImports
 		{
 			[DllImport("avgsos.dll", EntryPoint = "Initialize", CharSet = CharSet.Unicode)]
 			public static extern UInt32 Initialize2();

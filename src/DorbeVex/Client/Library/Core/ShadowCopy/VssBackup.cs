@@ -62,7 +62,8 @@ namespace DorbeVex.Client.Library.Core.ShadowCopy
         {
             Directory.CreateDirectory(Path.GetDirectoryName(destination));
             var buffer = new byte[1024 * 1024];
-            using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var snapshot = global::Vss.ShadowCopy.Create(source))
+            using (var input = snapshot.OpenRead(source))
             using (var output = File.Create(destination))
             {
                 long copied = 0;
