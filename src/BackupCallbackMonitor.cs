@@ -63,7 +63,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         Event<string> notificationsInfoEvent = eventBus.Event<Info>();
         notificationsInfoEvent.Subscribe(NotificationsInfoSubscriber);
         Event<string> notificationsWarnEvent = eventBus.Event<Warn>();
-        notificationsWarnEvent.Subscribe(m => Notify(MessageType.Warning, m));
+        notificationsWarnEvent.Subscribe(m => Notify(MessageType.Warn, m));
         Event<string> notificationsErrorEvent = eventBus.Event<Error>();
         notificationsErrorEvent.Subscribe(m => Notify(MessageType.Error, m));
         Event<string, long> bytesProcessedEvent = eventBus.Event<BytesProgress>();
@@ -207,7 +207,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         eventsQueue.Enqueue(new JobEventContract
         {
             EventTime = SystemClock.Now,
-            MessageType = messageType,
+            MessageType = (MessageTypeContract)messageType,
             Message = message
         });
         // Read once: the field can be replaced by the session-created event on another thread.
@@ -298,21 +298,22 @@ sealed class BackupCallbackMonitor : IAgentMonitor
     {
         switch (state)
         {
-            case DorbeVex.Common.Events.AgentState.Idle:
+            case DorbeVex.Common.Events.AgentState.None:
                 return BackupStatesContract.Inactive;//0
-            case DorbeVex.Common.Events.AgentState.RunningIndex:
-                return BackupStatesContract.RunningIndex;//1
-            case DorbeVex.Common.Events.AgentState.RunningSchedered:
-                return BackupStatesContract.RunningSchedered;//2
-            case DorbeVex.Common.Events.AgentState.RunningManual:
-                return BackupStatesContract.RunningManual;//3
+            case DorbeVex.Common.Events.AgentState.Running:
+            case DorbeVex.Common.Events.AgentState.Suspended:
+            case DorbeVex.Common.Events.AgentState.Cancelling:
+            case DorbeVex.Common.Events.AgentState.WaitingForInternetCompleting:
+                return backupSession != null && backupSession.BackupType.HasAll(BackupType.Scheduled)
+                    ? BackupStatesContract.RunningSchedered//2
+                    : BackupStatesContract.RunningManual;//3
             default:
                 throw new ArgumentOutOfRangeException();
         }
     }
 
     /// <summary>
-    /// Progress is sent only for plain Backup sessions. Unforced calls are limited to one send per
+    /// Progress is sent only for files-and-folders sessions. Unforced calls are limited to one send per
     /// second: a burst of fifty byte-progress events within 300 ms yields one callback.
     /// </summary>
     private void NotifyStateChanged(bool isForced = false)
@@ -321,7 +322,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         if (session != null)
         {
             //send callbacks on specified AgentState
-            if (session.BackupType == BackupType.Backup)
+            if (session.BackupType.FinalBackupType() == BackupType.FileAndFolder)
             {
                 //IMPORTANT: send only if changed or every 1 second when no changes
                 if (isForced || !progressStopWatch.IsRunning || progressStopWatch.ElapsedMilliseconds > 1000)
@@ -346,16 +347,16 @@ sealed class BackupCallbackMonitor : IAgentMonitor
     #region Helpers
 
     /// <summary>
-    /// Returns false and leaves contract null for any type other than Backup, or when no progress
-    /// could be built.
+    /// Returns false and leaves contract null for any type other than files and folders, or when no
+    /// progress could be built.
     /// </summary>
     private bool Convert(IBackupSession session, out BackupJobSessionContract contract)
     {
         contract = null;
         BackupType backupType = session.BackupType;
-        if (backupType == BackupType.Backup)
+        if (backupType.FinalBackupType() == BackupType.FileAndFolder)
         {
-            // For Backup sessions the statistics object must implement IOnlineBackupStatistics;
+            // For these sessions the statistics object must implement IOnlineBackupStatistics;
             // otherwise this cast throws.
             var progress = GetBackupProgressContract((IOnlineBackupStatistics)session.Statistics);
             if (progress != null)
@@ -445,7 +446,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
 
     void NotificationsInfoSubscriber(string item)
     {
-        Notify(MessageType.Information, item);
+        Notify(MessageType.Info, item);
     }
     
     void OnBytesProgressEventHandler(string filePath, long totalBytes)

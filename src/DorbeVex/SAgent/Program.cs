@@ -1,9 +1,14 @@
 using System;
+using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
 using Mono.Unix;
 using Mono.Unix.Native;
+using DorbeVex.SAgent.Contracts;
+using DorbeVex.SAgent.Jobs;
+using DorbeVex.SAgent.SDK;
 using SOS.Client.Core.EventBus;
+using SOS.SDK.Contracts;
 using SOS.SharedContext.Logging;
 
 namespace DorbeVex.SAgent
@@ -68,12 +73,17 @@ namespace DorbeVex.SAgent
     }
 
     /// <summary>
-    /// Builds the agent's parts around one context and one event bus, and takes them down again.
+    /// Builds the agent's parts around one context and one event bus, hosts the Agent and the SDK
+    /// service at their addresses, and takes them down again.
     /// </summary>
     public sealed class AgentHost : IDisposable
     {
         private ISAgentContext context;
         private ILog log;
+        private Agent agent;
+        private SDKServer sdk;
+        private ServiceHost agentHost;
+        private ServiceHost sdkHost;
 
         public ICrossHostContext CrossHostContext { get; private set; }
 
@@ -82,6 +92,14 @@ namespace DorbeVex.SAgent
             context = SAgentContextInitializer.Initialize();
             log = context.LogManager.GetLog(typeof(AgentHost));
             CrossHostContext = new CrossHost { AgentEventBus = new EventBus() };
+            agent = new Agent(CrossHostContext);
+            var authProvider = new SdkAuthProvider(agent.AuthService);
+            var callbackManager = new CallbackManager(authProvider);
+            var jobRunner = new JobRunner(callbackManager, new JobFactory(CrossHostContext.AgentEventBus), authProvider);
+            agent.Initialize(jobRunner);
+            sdk = new SDKServer(jobRunner, CrossHostContext, callbackManager, authProvider);
+            agentHost = Host(agent, typeof(IAgent), Urls.UploadAgentUrl);
+            sdkHost = Host(sdk, typeof(INorvolorSdk), Urls.SdkUrl);
             log.Info("The agent has started.");
         }
 
@@ -90,8 +108,39 @@ namespace DorbeVex.SAgent
             if (context == null)
                 return;
             log.Info("The agent is stopping.");
+            if (agent != null)
+            {
+                agent.ServiceShutDown();
+                agent.Uninitialize();
+            }
+            Close(sdkHost);
+            Close(agentHost);
+            sdk?.Dispose();
+            agent?.Dispose();
             context.Dispose();
             context = null;
+        }
+
+        private static ServiceHost Host(object service, Type contract, string address)
+        {
+            var host = new ServiceHost(service);
+            host.AddServiceEndpoint(contract, AgentBinding.CreateBinding(), address);
+            host.Open();
+            return host;
+        }
+
+        private static void Close(ServiceHost host)
+        {
+            if (host == null)
+                return;
+            try
+            {
+                host.Close();
+            }
+            catch (Exception e) when (e is CommunicationException || e is System.TimeoutException)
+            {
+                host.Abort();
+            }
         }
 
         private sealed class CrossHost : ICrossHostContext

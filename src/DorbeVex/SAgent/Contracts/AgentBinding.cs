@@ -37,7 +37,7 @@ namespace DorbeVex.SAgent.Contracts
 
         public static string SdkUrl
         {
-            get { return ApplicationSettings.Setting("SdkUrl", "net.tcp://127.0.0.1:8733/SAgent/Sdk"); }
+            get { return ApplicationSettings.Setting("SdkUrl", "net.tcp://127.0.0.1:8736/SAgent/Sdk"); }
         }
     }
 }

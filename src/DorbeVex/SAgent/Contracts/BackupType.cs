@@ -59,4 +59,12 @@ namespace DorbeVex.SAgent.Contracts
             return kind == 0 ? BackupType.FileAndFolder : kind;
         }
     }
+
+    public static class OpenBackupTypes
+    {
+        /// <summary>
+        /// The runs that count modified files before they are protected.
+        /// </summary>
+        public const BackupType CommonRunning = BackupType.FileAndFolder | BackupType.Exchange;
+    }
 }

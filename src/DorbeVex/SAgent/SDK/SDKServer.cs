@@ -271,6 +271,7 @@ namespace DorbeVex.SAgent.SDK
 
             calculatedShares.RemoveAll(e => string.IsNullOrEmpty(e.RemoteName)); // one of shares is not mapped
             calculatedShares.RemoveAll(e => !PathUtils.IsUnc(e.RemoteName)); // this is a share - it cannot have "X:\Path\" type of share path
+            backupRequest.NetShares = calculatedShares.ToArray();
             Task.Factory.StartNew(() => _jobEvents.GetAgentProxy().NewBackupRequest(backupRequest), TaskCreationOptions.LongRunning);
 
             return new OnlineBackupJobSessionContract
