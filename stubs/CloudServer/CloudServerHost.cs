@@ -50,7 +50,7 @@ namespace CloudServer
         public void Start()
         {
             Host<IUserAccountService>(new UserAccountService(Accounts));
-            Host<IRdssService>(new RdssService(Accounts, Files));
+            Host(new RdssService(Accounts, Files), typeof(IRdssService), typeof(IRecover));
             Host(Settings, typeof(IInfiniscaleService), typeof(IBackupDataService), typeof(ICentralManagementService), typeof(IRemoteControlHost));
             Host<IRecoveryService>(new RecoveryListingService(Accounts, Files));
             Uploads.Start();

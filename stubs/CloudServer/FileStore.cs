@@ -45,17 +45,37 @@ namespace CloudServer
         public DateTime ProtectedUtc { get; set; }
     }
 
+    /// <summary>
+    /// A file of an account whose last version was removed.
+    /// </summary>
+    public class DeletedFile
+    {
+        public long Id { get; set; }
+
+        public string Login { get; set; }
+
+        public string FolderPath { get; set; }
+
+        public string FileName { get; set; }
+
+        public DateTime DeletedUtc { get; set; }
+    }
+
     public class FileStore
     {
         private readonly string versionsPath;
         private readonly List<FileVersion> versions;
+        private readonly string deletedPath;
+        private readonly List<DeletedFile> deleted;
 
         public FileStore(string dataFolder)
         {
             UploadsFolder = Path.Combine(dataFolder, "Uploads");
             Directory.CreateDirectory(UploadsFolder);
             versionsPath = Path.Combine(dataFolder, "versions.xml");
-            versions = File.Exists(versionsPath) ? Read() : new List<FileVersion>();
+            versions = File.Exists(versionsPath) ? Read<FileVersion>(versionsPath) : new List<FileVersion>();
+            deletedPath = Path.Combine(dataFolder, "deleted.xml");
+            deleted = File.Exists(deletedPath) ? Read<DeletedFile>(deletedPath) : new List<DeletedFile>();
         }
 
         public string UploadsFolder { get; private set; }
@@ -97,10 +117,26 @@ namespace CloudServer
         {
             lock (versions)
             {
-                var ids = new HashSet<long>(removed.Select(v => v.Id));
+                var gone = removed.ToList();
+                var ids = new HashSet<long>(gone.Select(v => v.Id));
                 versions.RemoveAll(v => ids.Contains(v.Id));
+                foreach (var file in gone.GroupBy(v => v.Login + "|" + v.ClientFolderPath + "|" + v.ClientFileName, StringComparer.OrdinalIgnoreCase).Select(g => g.First()))
+                {
+                    if (!versions.Any(v => string.Equals(v.Login, file.Login, StringComparison.OrdinalIgnoreCase) && string.Equals(v.ClientFolderPath, file.ClientFolderPath, StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(v.ClientFileName, file.ClientFileName, StringComparison.OrdinalIgnoreCase)))
+                        deleted.Add(new DeletedFile { Id = deleted.Count + 1, Login = file.Login, FolderPath = file.ClientFolderPath, FileName = file.ClientFileName, DeletedUtc = DateTime.UtcNow });
+                }
                 Save();
             }
+        }
+
+        /// <summary>
+        /// The account's files whose last version was removed, in the order they went.
+        /// </summary>
+        public List<DeletedFile> Deleted(string login)
+        {
+            lock (versions)
+                return deleted.Where(d => string.Equals(d.Login, login, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         public static string Crc(string file)
@@ -123,12 +159,14 @@ namespace CloudServer
         {
             using (var stream = File.Create(versionsPath))
                 new XmlSerializer(typeof(List<FileVersion>)).Serialize(stream, versions);
+            using (var stream = File.Create(deletedPath))
+                new XmlSerializer(typeof(List<DeletedFile>)).Serialize(stream, deleted);
         }
 
-        private List<FileVersion> Read()
+        private static List<T> Read<T>(string path)
         {
-            using (var stream = File.OpenRead(versionsPath))
-                return (List<FileVersion>)new XmlSerializer(typeof(List<FileVersion>)).Deserialize(stream);
+            using (var stream = File.OpenRead(path))
+                return (List<T>)new XmlSerializer(typeof(List<T>)).Deserialize(stream);
         }
     }
 }

@@ -12,7 +12,7 @@ using SOS.Contracts.BackupServer.RDSS;
 namespace CloudServer
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class RdssService : IRdssService
+    public class RdssService : IRdssService, IRecover
     {
         private readonly AccountStore accounts;
         private readonly FileStore files;
@@ -140,6 +140,39 @@ namespace CloudServer
                 || Normalized(v.ClientFolderPath + "/" + v.ClientFileName) == path).ToList();
             files.Remove(removed);
             return removed.Count;
+        }
+
+        public GetMaxDeletedFileIdResult GetMaxDeletedFileId(GetMaxDeletedFileIdRequest request)
+        {
+            if (!Valid(request.UserName, request.Token))
+                return new GetMaxDeletedFileIdResult { Result = SOS.Contracts.Shared.ResultCode.AuthenticationFailed };
+            var last = files.Deleted(request.UserName).LastOrDefault();
+            return new GetMaxDeletedFileIdResult { MaxDeletedFileId = last == null ? 0 : last.Id, LastDeletedDate = last == null ? DateTime.MinValue : last.DeletedUtc };
+        }
+
+        /// <summary>
+        /// The files removed after the given one, a page at a time.
+        /// </summary>
+        public GetDeletedFilesListPagedResult GetDeletedFilesListPaged(GetDeletedFilesListPagedRequest request)
+        {
+            if (!Valid(request.UserName, request.Token))
+                return new GetDeletedFilesListPagedResult { Result = SOS.Contracts.Shared.ResultCode.AuthenticationFailed, DelitedFiles = new List<DeletedFileInfo>() };
+            var after = files.Deleted(request.UserName).Where(d => d.Id > request.LastIid).ToList();
+            var page = after.Take(request.PageSize).ToList();
+            var last = page.LastOrDefault();
+            return new GetDeletedFilesListPagedResult
+            {
+                DelitedFiles = page.Select(d => new DeletedFileInfo { FolderPath = d.FolderPath, FileName = d.FileName }).ToList(),
+                LastIid = last == null ? request.LastIid : last.Id,
+                LastDeletedDate = last == null ? request.LastDeletedDate : last.DeletedUtc,
+                IsLastPage = after.Count <= page.Count
+            };
+        }
+
+        private bool Valid(string login, string authToken)
+        {
+            var account = accounts.Find(login);
+            return account != null && account.AuthToken != null && account.AuthToken == authToken;
         }
 
         private void Check(string login, string authToken)

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -78,6 +79,63 @@ namespace DorbeVex.SAgent.Tests
                     }
                     return server;
                 }
+            }
+        }
+
+        /// <summary>
+        /// The agent program, started once as users start it (mono DorbeVex.SAgent.exe) from a copy
+        /// of its files whose config points at a data folder of its own, at the server stand-in and
+        /// at free ports; the test process's Urls point at it.
+        /// </summary>
+        public static string AgentDataFolder
+        {
+            get
+            {
+                lock (Sync)
+                {
+                    if (agent == null)
+                        StartAgent();
+                    return agentDataFolder;
+                }
+            }
+        }
+
+        private static Process agent;
+        private static string agentDataFolder;
+
+        private static void StartAgent()
+        {
+            var program = NewFolder("program");
+            agentDataFolder = NewFolder("agentdata");
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+            Urls.UploadAgentUrl = "net.tcp://127.0.0.1:" + FreePort() + "/SAgent/Agent";
+            Urls.SdkUrl = "net.tcp://127.0.0.1:" + FreePort() + "/SAgent/Sdk";
+            var settings = new[]
+            {
+                Tuple.Create("DataFolder", agentDataFolder), Tuple.Create("LogLevel", "Debug"), Tuple.Create("ServerUrl", Server.BaseUrl),
+                Tuple.Create("UploadUrl", Server.UploadUrl), Tuple.Create("UploadAgentUrl", Urls.UploadAgentUrl), Tuple.Create("SdkUrl", Urls.SdkUrl)
+            };
+            File.WriteAllText(Path.Combine(program, "DorbeVex.SAgent.exe.config"), "<configuration><appSettings>"
+                + string.Concat(settings.Select(e => "<add key=\"" + e.Item1 + "\" value=\"" + e.Item2 + "\" />")) + "</appSettings></configuration>");
+            agent = Process.Start(new ProcessStartInfo("mono", Path.Combine(program, "DorbeVex.SAgent.exe")) { UseShellExecute = false, RedirectStandardOutput = true });
+            agent.StandardOutput.ReadLine();
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => StopAgent();
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => StopAgent();
+        }
+
+        /// <summary>
+        /// Stops the agent as the console does on Ctrl+C, and waits for it to end.
+        /// </summary>
+        public static void StopAgent()
+        {
+            lock (Sync)
+            {
+                if (agent == null)
+                    return;
+                Process.Start("kill", "-TERM " + agent.Id).WaitForExit();
+                agent.WaitForExit(60000);
+                agent = null;
             }
         }
 

@@ -47,24 +47,16 @@ namespace SOS.SDK
             ((ICommunicationObject)Channel).Open();
         }
 
+        /// <summary>
+        /// Ends the session at once (a net.tcp session closed politely under Mono waits for the
+        /// close timeout).
+        /// </summary>
         public void Disconnect()
         {
             var channel = Channel as ICommunicationObject;
             Channel = null;
-            if (channel == null)
-                return;
-            try
-            {
-                channel.Close();
-            }
-            catch (CommunicationException)
-            {
+            if (channel != null)
                 channel.Abort();
-            }
-            catch (TimeoutException)
-            {
-                channel.Abort();
-            }
         }
 
         void INorvolorSdkCallback.JobStarted(JobSessionContract session)

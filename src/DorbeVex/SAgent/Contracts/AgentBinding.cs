@@ -30,14 +30,19 @@ namespace DorbeVex.SAgent.Contracts
     /// </summary>
     public static class Urls
     {
+        private static string uploadAgentUrl;
+        private static string sdkUrl;
+
         public static string UploadAgentUrl
         {
-            get { return ApplicationSettings.Setting("UploadAgentUrl", "net.tcp://127.0.0.1:8733/SAgent/Agent"); }
+            get { return uploadAgentUrl ?? ApplicationSettings.Setting("UploadAgentUrl", "net.tcp://127.0.0.1:8733/SAgent/Agent"); }
+            set { uploadAgentUrl = value; }
         }
 
         public static string SdkUrl
         {
-            get { return ApplicationSettings.Setting("SdkUrl", "net.tcp://127.0.0.1:8736/SAgent/Sdk"); }
+            get { return sdkUrl ?? ApplicationSettings.Setting("SdkUrl", "net.tcp://127.0.0.1:8736/SAgent/Sdk"); }
+            set { sdkUrl = value; }
         }
     }
 }
