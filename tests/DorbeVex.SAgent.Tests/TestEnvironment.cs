@@ -20,6 +20,7 @@ using DorbeVex.SAgent.Contracts;
 using DorbeVex.SAgent.FileFolder;
 using DorbeVex.SAgent.Transfer;
 using Ionic.Zip;
+using SOS.Client.Core;
 using SOS.Client.Core.DB;
 using SOS.Client.Core.DB.Repositories.Protect;
 using SOS.Client.Core.Domain;
@@ -102,26 +103,52 @@ namespace DorbeVex.SAgent.Tests
 
         private static Process agent;
         private static string agentDataFolder;
+        private static string program;
 
-        private static void StartAgent()
+        /// <summary>
+        /// Starts the agent; again after StopAgent, with the same files, data and addresses.
+        /// </summary>
+        public static void StartAgent()
         {
-            var program = NewFolder("program");
-            agentDataFolder = NewFolder("agentdata");
-            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-                File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
-            Urls.UploadAgentUrl = "net.tcp://127.0.0.1:" + FreePort() + "/SAgent/Agent";
-            Urls.SdkUrl = "net.tcp://127.0.0.1:" + FreePort() + "/SAgent/Sdk";
-            var settings = new[]
+            if (program == null)
             {
-                Tuple.Create("DataFolder", agentDataFolder), Tuple.Create("LogLevel", "Debug"), Tuple.Create("ServerUrl", Server.BaseUrl),
-                Tuple.Create("UploadUrl", Server.UploadUrl), Tuple.Create("UploadAgentUrl", Urls.UploadAgentUrl), Tuple.Create("SdkUrl", Urls.SdkUrl)
-            };
-            File.WriteAllText(Path.Combine(program, "DorbeVex.SAgent.exe.config"), "<configuration><appSettings>"
-                + string.Concat(settings.Select(e => "<add key=\"" + e.Item1 + "\" value=\"" + e.Item2 + "\" />")) + "</appSettings></configuration>");
+                program = NewFolder("program");
+                agentDataFolder = NewFolder("agentdata");
+                foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                    File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+                Urls.UploadAgentUrl = "net.tcp://127.0.0.1:" + FreePort() + "/SAgent/Agent";
+                Urls.SdkUrl = "net.tcp://127.0.0.1:" + FreePort() + "/SAgent/Sdk";
+                var settings = new[]
+                {
+                    Tuple.Create("DataFolder", agentDataFolder), Tuple.Create("LogLevel", "Debug"), Tuple.Create("ServerUrl", Server.BaseUrl),
+                    Tuple.Create("UploadUrl", Server.UploadUrl), Tuple.Create("UploadAgentUrl", Urls.UploadAgentUrl), Tuple.Create("SdkUrl", Urls.SdkUrl)
+                };
+                File.WriteAllText(Path.Combine(program, "DorbeVex.SAgent.exe.config"), "<configuration><appSettings>"
+                    + string.Concat(settings.Select(e => "<add key=\"" + e.Item1 + "\" value=\"" + e.Item2 + "\" />")) + "</appSettings></configuration>");
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => StopAgent();
+                AppDomain.CurrentDomain.DomainUnload += (sender, e) => StopAgent();
+            }
             agent = Process.Start(new ProcessStartInfo("mono", Path.Combine(program, "DorbeVex.SAgent.exe")) { UseShellExecute = false, RedirectStandardOutput = true });
             agent.StandardOutput.ReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => StopAgent();
-            AppDomain.CurrentDomain.DomainUnload += (sender, e) => StopAgent();
+        }
+
+        /// <summary>
+        /// The user's settings as the agent reads them, changed and saved.
+        /// </summary>
+        public static void ChangeAgentUserSettings(string login, Action<UserSettings> change)
+        {
+            var path = Path.Combine(AgentDataFolder, "Users", login + ".settings.xml");
+            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(UserSettings));
+            UserSettings settings;
+            if (File.Exists(path))
+                using (var stream = File.OpenRead(path))
+                    settings = (UserSettings)serializer.Deserialize(stream);
+            else
+                settings = new UserSettings { Login = login, ExcludedExtensions = new string[0] };
+            change(settings);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var stream = File.Create(path))
+                serializer.Serialize(stream, settings);
         }
 
         /// <summary>

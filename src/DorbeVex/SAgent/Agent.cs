@@ -431,7 +431,10 @@ namespace DorbeVex.SAgent
       LocalizationManager.SetAppCultureToCurrentThread();
       try
       {
-        Disconnect(OperationContext.Current.GetCallbackChannel<IAgentMonitor>());
+        // Mono gives each call a callback object of its own, so the session tells which
+        // monitor connected.
+        MonitorEntry entry = m_Monitors.FirstOrDefault(e => e.GetChannel().SessionId == OperationContext.Current.SessionId);
+        Disconnect(entry != null ? entry.GetMonitor() : OperationContext.Current.GetCallbackChannel<IAgentMonitor>());
       }
       catch (Exception ex)
       {
@@ -785,7 +788,7 @@ namespace DorbeVex.SAgent
     private IBackupSession GetSessionForShutDow()
     {
       IBackupSession session = m_BackupSession;
-      if (session == null || session.BackupType != BackupType.FileAndFolder && session.BackupType != BackupType.Exchange)
+      if (session == null || m_Status == AgentStatus.None || session.BackupType.FinalBackupType() != BackupType.FileAndFolder && session.BackupType.FinalBackupType() != BackupType.Exchange)
         return null;
       return session;
     }

@@ -1,5 +1,9 @@
 using System;
+using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.ServiceProcess;
 using System.Threading;
 using Mono.Unix;
@@ -124,7 +128,9 @@ namespace DorbeVex.SAgent
         private static ServiceHost Host(object service, Type contract, string address)
         {
             var host = new ServiceHost(service);
-            host.AddServiceEndpoint(contract, AgentBinding.CreateBinding(), address);
+            var endpoint = host.AddServiceEndpoint(contract, AgentBinding.CreateBinding(), address);
+            foreach (var operation in endpoint.Contract.Operations.Where(o => o.IsOneWay))
+                operation.Behaviors.Add(new OneWayOnItsOwnThread());
             host.Open();
             return host;
         }
@@ -140,6 +146,65 @@ namespace DorbeVex.SAgent
             catch (Exception e) when (e is CommunicationException || e is System.TimeoutException)
             {
                 host.Abort();
+            }
+        }
+
+        /// <summary>
+        /// Mono answers the messages of one session one at a time, so a long one-way operation
+        /// (a backup request) would hold back the client's next calls; it runs on a thread of its
+        /// own, and the session goes on as under .NET.
+        /// </summary>
+        private sealed class OneWayOnItsOwnThread : IOperationBehavior, IOperationInvoker
+        {
+            private IOperationInvoker invoker;
+
+            public bool IsSynchronous
+            {
+                get { return true; }
+            }
+
+            public void ApplyDispatchBehavior(OperationDescription operationDescription, DispatchOperation dispatchOperation)
+            {
+                invoker = dispatchOperation.Invoker;
+                dispatchOperation.Invoker = this;
+            }
+
+            public object[] AllocateInputs()
+            {
+                return invoker.AllocateInputs();
+            }
+
+            public object Invoke(object instance, object[] inputs, out object[] outputs)
+            {
+                outputs = new object[0];
+                new Thread(() =>
+                {
+                    object[] ignored;
+                    invoker.Invoke(instance, inputs, out ignored);
+                }) { IsBackground = true }.Start();
+                return null;
+            }
+
+            public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
+            {
+                throw new NotSupportedException();
+            }
+
+            public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
+            {
+                throw new NotSupportedException();
+            }
+
+            public void AddBindingParameters(OperationDescription operationDescription, BindingParameterCollection bindingParameters)
+            {
+            }
+
+            public void ApplyClientBehavior(OperationDescription operationDescription, ClientOperation clientOperation)
+            {
+            }
+
+            public void Validate(OperationDescription operationDescription)
+            {
             }
         }
 

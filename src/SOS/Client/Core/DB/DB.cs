@@ -80,7 +80,9 @@ namespace SOS.Client.Core.DB
         public Database(string path)
         {
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-            connectionString = "Data Source=" + path + ";Version=3;";
+            // No ambient transaction is joined: under Mono a net.tcp host or client leaves one on
+            // its thread, which would hold every later write uncommitted.
+            connectionString = "Data Source=" + path + ";Version=3;Enlist=false;";
         }
 
         public IDbConnection NewConnection()

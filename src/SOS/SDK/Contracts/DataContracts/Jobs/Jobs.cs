@@ -1,8 +1,16 @@
 using System;
+using System.Runtime.Serialization;
 using SOS.SDK.Contracts.DataContracts.Enums;
+using SOS.SDK.Contracts.DataContracts.Jobs.Backup;
+using SOS.SDK.Contracts.DataContracts.Jobs.Recovery;
+using SOS.SDK.Contracts.DataContracts.Jobs.ScanNtfs;
 
 namespace SOS.SDK.Contracts.DataContracts.Jobs
 {
+    // Mono reads no ServiceKnownType of a callback contract: the sessions a callback carries are
+    // known here.
+    [KnownType(typeof(RecoveryJobSessionContract)), KnownType(typeof(RefreshRecoveryInfoJobSessionContract))]
+    [KnownType(typeof(ScanNtfsVolumeJobSessionContract)), KnownType(typeof(OnlineBackupJobSessionContract))]
     public class JobSessionContract
     {
         public string JobId { get; set; }
