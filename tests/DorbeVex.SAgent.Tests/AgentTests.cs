@@ -178,15 +178,16 @@ namespace DorbeVex.SAgent.Tests
             proxy.NewBackupRequest(NewRequest());
             Assert.True(WaitFor(() => proxy.GetStatus() == AgentStatus.Running));
 
+            var data = TestEnvironment.AgentDataFolder;
             TestEnvironment.StopAgent();
-            var log = File.ReadAllText(Path.Combine(TestEnvironment.AgentDataFolder, "Logs", "SAgent.log"));
+            var log = File.ReadAllText(Path.Combine(data, "Logs", "SAgent.log"));
             var stopping = log.LastIndexOf("The agent is stopping.", StringComparison.Ordinal);
             Assert.Contains("The current operation will be cancelled", log.Substring(stopping));
             Assert.Contains("Backup cancelled.", log.Substring(stopping));
 
             TestEnvironment.Server.Accounts.Find(account.Login).Policy = new AccountBackupPolicyInfo { Folders = new List<string> { folder }, ScheduleStartTime = DateTime.Today.AddHours(23) };
             TestEnvironment.StartAgent();
-            var tasks = Path.Combine(TestEnvironment.AgentDataFolder, "ScheduledTasks.xml");
+            var tasks = Path.Combine(data, "ScheduledTasks.xml");
             Assert.True(WaitFor(() => File.Exists(tasks) && File.ReadAllText(tasks).Contains(account.Login), 300));
         }
 

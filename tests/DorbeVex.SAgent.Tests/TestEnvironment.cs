@@ -110,6 +110,8 @@ namespace DorbeVex.SAgent.Tests
         /// </summary>
         public static void StartAgent()
         {
+            if (agent != null)
+                return;
             if (program == null)
             {
                 program = NewFolder("program");
