@@ -13,7 +13,7 @@ namespace DorbeVex.SAgent.Contracts
     {
         public static Binding CreateBinding()
         {
-            return new NetTcpBinding(SecurityMode.None)
+            var binding = new CustomBinding(new NetTcpBinding(SecurityMode.None)
             {
                 MaxReceivedMessageSize = int.MaxValue,
                 MaxBufferSize = int.MaxValue,
@@ -21,7 +21,12 @@ namespace DorbeVex.SAgent.Contracts
                 ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max,
                 SendTimeout = TimeSpan.FromMinutes(1),
                 ReceiveTimeout = TimeSpan.MaxValue
-            };
+            });
+            // Mono's net.tcp binding always carries transaction flow, whose channel factory leaves an
+            // uncompleted transaction as the opening thread's ambient one: the local databases then
+            // lose what that thread writes. The agent's services flow no transactions.
+            binding.Elements.Remove<TransactionFlowBindingElement>();
+            return binding;
         }
     }
 
