@@ -1,8 +1,13 @@
 using System;
+using System.Runtime.Serialization;
 using SOS.SDK.Contracts.DataContracts.Enums;
 
 namespace SOS.SDK.Contracts.DataContracts.Jobs
 {
+    // Mono's duplex channels leave out the callback contract's service known types, so the
+    // sessions a callback carries are known here too.
+    [KnownType(typeof(RefreshRecoveryInfoJobSessionContract)), KnownType(typeof(Recovery.RecoveryJobSessionContract))]
+    [KnownType(typeof(ScanNtfs.ScanNtfsVolumeJobSessionContract)), KnownType(typeof(Backup.OnlineBackupJobSessionContract))]
     public class JobSessionContract
     {
         public string JobId { get; set; }
