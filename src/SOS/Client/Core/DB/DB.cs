@@ -80,9 +80,7 @@ namespace SOS.Client.Core.DB
         public Database(string path)
         {
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-            // No ambient transaction is joined: under Mono a net.tcp host or client leaves one on
-            // its thread, which would hold every later write uncommitted.
-            connectionString = "Data Source=" + path + ";Version=3;Enlist=false;";
+            connectionString = "Data Source=" + path + ";Version=3;";
         }
 
         public IDbConnection NewConnection()
