@@ -100,6 +100,17 @@ namespace DorbeVex.SAgent.Tests
         }
 
         [Fact]
+        public void AServerBackupTheAccountHasNotTurnedOnIsRefused()
+        {
+            proxy.Connect();
+
+            proxy.NewBackupRequest(NewRequest(BackupType.Exchange | BackupType.Manual));
+            Assert.True(monitor.Completed.Wait(TimeSpan.FromSeconds(60)));
+
+            Assert.Contains("BackupSessionCompleted " + Common.Resources.Agent_CantBackupDueToAccountEnabledFeatures, monitor.Calls);
+        }
+
+        [Fact]
         public void ARunningBackupPausesResumesAndCancelsAndARequestWaitsForIt()
         {
             Slow("slow.bin", 1);
