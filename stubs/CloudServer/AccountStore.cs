@@ -86,6 +86,15 @@ namespace CloudServer
                 return accounts.FirstOrDefault(a => string.Equals(a.Login, login, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The account, when the token is the one it holds; else null.
+        /// </summary>
+        public StoredAccount FindSignedIn(string login, string authToken)
+        {
+            var account = Find(login);
+            return account != null && account.AuthToken != null && account.AuthToken == authToken ? account : null;
+        }
+
         public StoredAccount FindByToken(string authToken)
         {
             lock (accounts)

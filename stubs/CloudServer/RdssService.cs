@@ -171,14 +171,12 @@ namespace CloudServer
 
         private bool Valid(string login, string authToken)
         {
-            var account = accounts.Find(login);
-            return account != null && account.AuthToken != null && account.AuthToken == authToken;
+            return accounts.FindSignedIn(login, authToken) != null;
         }
 
         private void Check(string login, string authToken)
         {
-            var account = accounts.Find(login);
-            if (account == null || account.AuthToken == null || account.AuthToken != authToken)
+            if (!Valid(login, authToken))
                 throw new FaultException("Invalid authentication token.");
         }
 

@@ -50,8 +50,7 @@ namespace CloudServer
 
         private void Check(string login, string authToken)
         {
-            var account = accounts.Find(login);
-            if (account == null || account.AuthToken == null || account.AuthToken != authToken)
+            if (accounts.FindSignedIn(login, authToken) == null)
                 throw new FaultException("Invalid authentication token.");
         }
     }

@@ -66,8 +66,7 @@ namespace CloudServer
         /// </summary>
         public GetReuploadFilesResult GetReuploadFiles(GetReuploadFilesRequest request)
         {
-            var account = accounts.Find(request.UserName);
-            if (account == null || account.AuthToken != request.Token)
+            if (accounts.FindSignedIn(request.UserName, request.Token) == null)
                 return new GetReuploadFilesResult { Result = GetReuploadFilesResultEnum.InvalidAuthToken };
             var lost = files.Versions(request.UserName)
                 .GroupBy(v => Path.Combine(v.ClientFolderPath ?? string.Empty, v.ClientFileName ?? string.Empty), StringComparer.OrdinalIgnoreCase)
@@ -84,8 +83,8 @@ namespace CloudServer
         /// </summary>
         public Settings GetSettings(string systemName, string login, string authToken)
         {
-            var account = accounts.Find(login);
-            return account == null || account.AuthToken != authToken ? null : account.CentralManagement ?? new Settings();
+            var account = accounts.FindSignedIn(login, authToken);
+            return account == null ? null : account.CentralManagement ?? new Settings();
         }
 
         public void LogEvent(Event e, string authToken)
@@ -124,8 +123,8 @@ namespace CloudServer
 
         private StoredAccount Check(string login, string authToken)
         {
-            var account = accounts.Find(login);
-            if (account == null || account.AuthToken == null || account.AuthToken != authToken)
+            var account = accounts.FindSignedIn(login, authToken);
+            if (account == null)
                 throw new FaultException("Invalid authentication token.");
             return account;
         }

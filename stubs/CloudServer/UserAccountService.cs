@@ -42,10 +42,7 @@ namespace CloudServer
         /// </summary>
         public List<License> GetLicenses(string login, string authToken)
         {
-            var account = accounts.Find(login);
-            if (account == null || account.AuthToken == null || account.AuthToken != authToken)
-                return null;
-            return new List<License>();
+            return accounts.FindSignedIn(login, authToken) == null ? null : new List<License>();
         }
     }
 }
