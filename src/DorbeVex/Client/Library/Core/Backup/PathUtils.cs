@@ -38,6 +38,24 @@ namespace DorbeVex.Client.Library.Core.Backup
         }
 
         /// <summary>
+        /// Whether the item lies inside the folder (the folder itself is not inside).
+        /// </summary>
+        public static bool IsInside(string item, string folder)
+        {
+            var root = folder.TrimEnd('\\', '/');
+            return item.Length > root.Length + 1 && item.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                && (item[root.Length] == '\\' || item[root.Length] == '/');
+        }
+
+        /// <summary>
+        /// Whether the path is the folder or lies inside it.
+        /// </summary>
+        public static bool IsAtOrUnder(string path, string folder)
+        {
+            return string.Equals(path.TrimEnd('\\', '/'), folder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase) || IsInside(path, folder);
+        }
+
+        /// <summary>
         /// Whether the path is on a drive letter mapped to a share.
         /// </summary>
         public static bool IsMapped(string path)

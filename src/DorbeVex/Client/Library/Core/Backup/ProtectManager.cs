@@ -41,8 +41,8 @@ namespace DorbeVex.Client.Library.Core.Backup
             Add(Fileset.IncludedDirs, path);
             if (replaceContained)
             {
-                Fileset.IncludedDirs.RemoveAll(d => IsInside(d, path));
-                Fileset.IncludedFiles.RemoveAll(f => IsInside(f, path));
+                Fileset.IncludedDirs.RemoveAll(d => PathUtils.IsInside(d, path));
+                Fileset.IncludedFiles.RemoveAll(f => PathUtils.IsInside(f, path));
             }
             Fileset.Exclusions.RemoveAll(e => Same(e, path));
         }
@@ -68,13 +68,6 @@ namespace DorbeVex.Client.Library.Core.Backup
         private static bool Same(string a, string b)
         {
             return string.Equals(a.TrimEnd('\\', '/'), b.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
-        }
-
-        private static bool IsInside(string item, string folder)
-        {
-            var root = folder.TrimEnd('\\', '/');
-            return item.Length > root.Length + 1 && item.StartsWith(root, StringComparison.OrdinalIgnoreCase)
-                && (item[root.Length] == '\\' || item[root.Length] == '/');
         }
     }
 }

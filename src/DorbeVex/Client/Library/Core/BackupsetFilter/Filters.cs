@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DorbeVex.Client.Library.Core.Backup;
 using SOS.Client.Core;
 using SOS.Client.Core.Domain;
 
@@ -55,7 +56,7 @@ namespace DorbeVex.Client.Library.Core.BackupsetFilter
         public OnlineBackupFilter(IUserSettings settings, IEnumerable<string> exclusions)
         {
             this.settings = settings;
-            this.exclusions = (exclusions ?? Enumerable.Empty<string>()).Select(e => e.TrimEnd('\\', '/')).ToList();
+            this.exclusions = (exclusions ?? Enumerable.Empty<string>()).ToList();
         }
 
         public string Description()
@@ -66,7 +67,7 @@ namespace DorbeVex.Client.Library.Core.BackupsetFilter
         public bool IsAllowed(DataUnit file)
         {
             var path = file.Path();
-            if (exclusions.Any(e => path.Equals(e, StringComparison.OrdinalIgnoreCase) || path.StartsWith(e + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+            if (exclusions.Any(e => PathUtils.IsAtOrUnder(path, e)))
                 return false;
             if ((settings.ExcludedExtensions ?? new string[0]).Any(x => string.Equals(x.StartsWith(".") ? x : "." + x, file.Extension, StringComparison.OrdinalIgnoreCase)))
                 return false;

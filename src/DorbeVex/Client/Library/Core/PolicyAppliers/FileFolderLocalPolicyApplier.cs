@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
+using DorbeVex.Client.Library.Core.Backup;
 using DorbeVex.Client.Library.Core.FileFolderPolicy;
 using DorbeVex.Client.Library.Core.FileSet;
 using DorbeVex.Client.Library.Events.FileFolder;
@@ -28,7 +28,7 @@ namespace DorbeVex.Client.Library.Core.PolicyAppliers
             var advancedFolders = imageStreamRepository.Load(session.Account, session.ImageStreamSettings, null).Select(u => u.Path()).ToList();
             var unchanged = DB.ProtectSync().ExecuteReader("SELECT path FROM fingerprints WHERE modified < ?", DateTime.UtcNow.AddDays(-days))
                 .Select(r => r.As<string>("path"))
-                .Where(p => roots.Any(r => IsAtOrUnder(p, r)) && !advancedFolders.Any(r => IsAtOrUnder(p, r)))
+                .Where(p => roots.Any(r => PathUtils.IsAtOrUnder(p, r)) && !advancedFolders.Any(r => PathUtils.IsAtOrUnder(p, r)))
                 .ToList();
             foreach (var notice in PolicyNotifications.Notify(PolicyNotifications.RemoveUnchanged, unchanged))
             {
@@ -36,12 +36,6 @@ namespace DorbeVex.Client.Library.Core.PolicyAppliers
                     return;
                 session.Bus.Event<FileToRemoveByRetentionPolicy>().Raise(notice.Key, days, notice.Value, RetentionPolicyType.RemoveUnchanged);
             }
-        }
-
-        private static bool IsAtOrUnder(string path, string root)
-        {
-            return string.Equals(path, root, StringComparison.OrdinalIgnoreCase)
-                || path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -41,9 +41,7 @@ namespace DorbeVex.Client.Library.Core.SmartScanner
         /// </summary>
         public void ExcludeFromResults(string path)
         {
-            var folder = path.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            ScannedFiles.RemoveAll(f => string.Equals(f.Path(), path, StringComparison.OrdinalIgnoreCase)
-                || f.Path().StartsWith(folder, StringComparison.OrdinalIgnoreCase));
+            ScannedFiles.RemoveAll(f => PathUtils.IsAtOrUnder(f.Path(), path));
         }
     }
 
