@@ -18,19 +18,7 @@ namespace SOS.Client.Core.DB
         /// </summary>
         public static void Reset(string policy, IEnumerable<string> paths)
         {
-            var database = DB.ProtectSync();
-            using (var connection = database.NewConnection())
-            using (var command = connection.CreateCommand())
-            {
-                connection.Open();
-                command.CommandText = "DELETE FROM policy_notifications WHERE policy = ? AND path = ?";
-                using (var transaction = connection.BeginTransaction())
-                {
-                    foreach (var path in paths)
-                        database.ExecuteNonQuery(command, policy, path);
-                    transaction.Commit();
-                }
-            }
+            ForEach(DB.ProtectSync(), "DELETE FROM policy_notifications WHERE policy = ? AND path = ?", paths.Select(p => new object[] { policy, p }));
         }
 
         /// <summary>
@@ -41,14 +29,33 @@ namespace SOS.Client.Core.DB
         {
             var database = DB.ProtectSync();
             var now = DateTime.UtcNow;
+            var list = paths.ToList();
+            ForEach(database, "INSERT OR IGNORE INTO policy_notifications (path, policy, notified) VALUES (?, ?, ?)", list.Select(p => new object[] { p, policy, now }));
+            var dates = database.ExecuteReader("SELECT path, notified FROM policy_notifications WHERE policy = ?", policy)
+                .ToDictionary(r => r.As<string>("path"), r => r.As<DateTime>("notified"), StringComparer.OrdinalIgnoreCase);
             var result = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-            foreach (var path in paths)
-            {
-                database.ExecuteNonQuery("INSERT OR IGNORE INTO policy_notifications (path, policy, notified) VALUES (?, ?, ?)", path, policy, now);
-                result[path] = database.ExecuteReader("SELECT notified FROM policy_notifications WHERE path = ? AND policy = ?", path, policy)
-                    .Select(r => r.As<DateTime>("notified")).First();
-            }
+            foreach (var path in list)
+                result[path] = dates[path];
             return result;
+        }
+
+        /// <summary>
+        /// Runs the statement once for each set of arguments, in one transaction.
+        /// </summary>
+        private static void ForEach(IDatabase database, string sql, IEnumerable<object[]> rows)
+        {
+            using (var connection = database.NewConnection())
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = sql;
+                using (var transaction = connection.BeginTransaction())
+                {
+                    foreach (var args in rows)
+                        database.ExecuteNonQuery(command, args);
+                    transaction.Commit();
+                }
+            }
         }
     }
 }
