@@ -62,10 +62,11 @@ namespace DorbeVex.SAgent.Tests
         {
             TestEnvironment.WriteFile(folder, "agent.txt", "through the agent");
             proxy.Connect();
+            proxy.Connect();
 
             proxy.NewBackupRequest(NewRequest());
             Assert.True(monitor.Completed.Wait(TimeSpan.FromSeconds(60)));
-            Assert.Contains("StatusChanged Running", monitor.Calls);
+            Assert.Single(monitor.Calls, c => c == "StatusChanged Running");
             Assert.Contains("BackupSessionStarted", monitor.Calls);
             Assert.Contains("SetBackupSummary", monitor.Calls);
             Assert.Contains("NotifyBackupStateChanged 1", monitor.Calls);
@@ -80,6 +81,23 @@ namespace DorbeVex.SAgent.Tests
             Assert.True(otherMonitor.Completed.Wait(TimeSpan.FromSeconds(60)));
             other.Disconnect();
             Assert.Equal(calls, monitor.Calls.Count);
+        }
+
+        [Fact]
+        public void WithNoAgentListeningTheProxyAnswersWithoutAChannel()
+        {
+            var address = Urls.UploadAgentUrl;
+            Urls.UploadAgentUrl = "net.tcp://127.0.0.1:" + TestEnvironment.FreePort() + "/SAgent/Agent";
+            try
+            {
+                var stopped = new AgentProxy(new Monitor());
+                Assert.Null(stopped.GetFailedFiles());
+                Assert.False(stopped.ProcessHasWritePermission(new ProcessHasWritePermissionRequest { ProcessId = 1, DirectoryPath = folder }));
+            }
+            finally
+            {
+                Urls.UploadAgentUrl = address;
+            }
         }
 
         [Fact]

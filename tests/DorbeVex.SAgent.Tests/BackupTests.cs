@@ -13,13 +13,14 @@ using DorbeVex.SAgent.FileFolder;
 using SOS.Client.Core;
 using SOS.Client.Core.Domain;
 using SOS.Client.Core.EventBus;
+using SOS.Contracts.Infiniscale.UserAccount;
 using Xunit;
 
 namespace DorbeVex.SAgent.Tests
 {
     public class BackupTests
     {
-        private readonly Account account = TestEnvironment.SignIn();
+        private readonly Account account = TestEnvironment.SignIn(new UserAccountInfo { CacheLevel = (int)CacheLevel.Full });
         private readonly string folder;
 
         public BackupTests()

@@ -399,7 +399,7 @@ namespace DorbeVex.SAgent
           {
             LocalizationManager.SetAppCultureToCurrentThread();
 
-            if (m_Monitors.Any(e => e.GetMonitor() == monitor) == false)
+            if (m_Monitors.Any(e => e.GetChannel().SessionId == channel.SessionId) == false)
             {
               m_Monitors.Add(new MonitorEntry(monitor, channel));
 

@@ -140,7 +140,17 @@ namespace DorbeVex.SAgent
       var agentFactory = new DuplexChannelFactory<IAgent>(this.monitor, AgentBinding.CreateBinding(),
         new EndpointAddress(Urls.UploadAgentUrl));
       agentFactory.SetMaxObjectItemsInGraph(int.MaxValue);
-      IAgent tempAgent = agentFactory.CreateChannel();
+      IAgent tempAgent;
+      try
+      {
+        tempAgent = agentFactory.CreateChannel();
+      }
+      catch (System.Net.Sockets.SocketException e)
+      {
+        // Mono connects as it makes the channel and reports a refused connection as a socket
+        // error, where .NET reports a missing endpoint.
+        throw new EndpointNotFoundException(e.Message, e);
+      }
       var connection = (IClientChannel)tempAgent;
       connection.OperationTimeout = TimeSpan.FromSeconds(60);
       connection.Open();

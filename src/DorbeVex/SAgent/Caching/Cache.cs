@@ -153,10 +153,10 @@ namespace DorbeVex.SAgent.Caching
                 _eventBus.Event<FileStatusChanged>().Raise(unit.Path(), FileStatus.Diffing);
 
                 var baseline = _factory.NewCacheFile(unit, info.CachedPath, info.Id);
-                var delta = _factory.NewDeltaFile(unit, info.Hash, info.Id);
 
                 try
                 {
+                    var delta = _factory.NewDeltaFile(unit, info.Hash, info.Id);
                     if (_log.IsInfoEnabled)
                         _log.Info("Create Delta File: {0}", unit.Path());
 
