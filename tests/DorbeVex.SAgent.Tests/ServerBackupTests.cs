@@ -88,7 +88,7 @@ namespace DorbeVex.SAgent.Tests
         [Fact]
         public void RetentionRemovesTheRunsOfADatabaseOlderThanItsSetting()
         {
-            var account = TestEnvironment.SignIn(new UserAccountInfo { EnabledFeatures = new AccountFeatures { Sql = true } });
+            var account = TestEnvironment.SignIn(new UserAccountInfo { ExchangeUser = "admin", ExchangePassword = "secret", EnabledFeatures = new AccountFeatures { Sql = true, Exchange = true } });
             ApplicationSettings.SqlServerDataFolder = TestEnvironment.NewFolder("sqlserver");
             TestEnvironment.WriteFile(ApplicationSettings.SqlServerDataFolder, "Sales/Sales.mdf", "rows");
             Select(new MsSqlRepository(account.Login), new MsSqlDatabase(new ServerUnit(Environment.MachineName), "Sales") { RetentionPolicyDays = 30 });
@@ -100,6 +100,21 @@ namespace DorbeVex.SAgent.Tests
             var run = server.Files.Versions(account.Login).Single();
             Assert.Equal(folder, run.ClientFolderPath);
             Assert.NotEqual("MACHINE__20200101000000__T", run.ClientFileName);
+
+            // An Exchange full run holds its files as well as its incremental runs.
+            ApplicationSettings.ExchangeDataFolder = TestEnvironment.NewFolder("exchange");
+            TestEnvironment.WriteFile(ApplicationSettings.ExchangeDataFolder, "Mail/Mail.edb", "mailboxes");
+            Select(new ExchangeRepository(account.Login, new WindowsCredentials("admin", "secret")), new ExchangeDatabase(new ServerUnit(Environment.MachineName), "Mail") { RetentionPolicyDays = 30 });
+            var oldRun = Path.Combine("Mail", "MACHINE__20200101000000__T");
+            foreach (var file in new[] { "Mail.edb", "E0000001.log", Path.Combine("MACHINE__20200102000000", "E0000002.log") })
+                server.Files.Add(new FileVersion { Login = account.Login, ClientFolderPath = Path.GetDirectoryName(Path.Combine(oldRun, file)), ClientFileName = Path.GetFileName(file), Size = 4, ModifyDateUtc = new DateTime(2020, 1, 1) });
+
+            using (var session = TestEnvironment.NewSession(account, BackupType.Exchange | BackupType.Manual, new EventBus()))
+                new MSExchangeBackupPerformer(session).RunBackup();
+
+            var runs = server.Files.Versions(account.Login).Where(v => v.ClientFolderPath.StartsWith("Mail")).Select(v => v.ClientFolderPath).ToList();
+            Assert.DoesNotContain(runs, path => path.StartsWith(oldRun));
+            Assert.Single(runs);
         }
 
         [Fact]

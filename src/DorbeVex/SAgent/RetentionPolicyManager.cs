@@ -67,10 +67,12 @@ namespace DorbeVex.SAgent
                         continue;
                     }
 
-                    // A run older than the cutoff is kept if any of its own children is newer than
-                    // the cutoff. A run with no children passes All and is treated as expired.
+                    // A run older than the cutoff is kept if any of its own runs (the children named
+                    // as runs, not its files) is newer than the cutoff. A run with no runs passes All
+                    // and is treated as expired.
                     if (child
                         .Children()
+                        .Where(e => BackupFolderNames.IsRun(e.Name))
                         .All(e => ParseName(e.Name) < limitDate))
                     {
                         dataUnits.Add(child);
