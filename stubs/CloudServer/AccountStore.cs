@@ -5,8 +5,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.ServiceModel;
 using System.Xml.Serialization;
 using SOS.Contracts.CentralManagement.DataContracts;
+using SOS.Contracts.CentralManagement.Faults;
 using SOS.Contracts.Infiniscale.BackupPolicy;
 using SOS.Contracts.Infiniscale.DataContracts.BareMetal.Business;
 using SOS.Contracts.Infiniscale.DataContracts.Ransomware.Business;
@@ -93,6 +95,17 @@ namespace CloudServer
         {
             var account = Find(login);
             return account != null && account.AuthToken != null && account.AuthToken == authToken ? account : null;
+        }
+
+        /// <summary>
+        /// The account, when the token is the one it holds; else the fault of a refused token.
+        /// </summary>
+        public StoredAccount CheckSignedIn(string login, string authToken)
+        {
+            var account = FindSignedIn(login, authToken);
+            if (account == null)
+                throw new FaultException<InvalidAuthenticationTokenFault>(new InvalidAuthenticationTokenFault(), "Invalid authentication token.");
+            return account;
         }
 
         public StoredAccount FindByToken(string authToken)

@@ -23,7 +23,7 @@ namespace CloudServer
 
         public List<FileVersionInfo> GetFileVersions(string login, string authToken)
         {
-            Check(login, authToken);
+            accounts.CheckSignedIn(login, authToken);
             return files.Versions(login).Select(v => new FileVersionInfo
             {
                 Id = v.Id, ClientFolderPath = v.ClientFolderPath, ClientFileName = v.ClientFileName, Size = v.Size,
@@ -33,7 +33,7 @@ namespace CloudServer
 
         public byte[] GetVersionData(string login, string authToken, long versionId, long offset, int count)
         {
-            Check(login, authToken);
+            accounts.CheckSignedIn(login, authToken);
             var version = files.Versions(login).FirstOrDefault(v => v.Id == versionId);
             if (version == null)
                 throw new FaultException("No version " + versionId + " of " + login + ".");
@@ -46,12 +46,6 @@ namespace CloudServer
                     read += stream.Read(buffer, read, buffer.Length - read);
                 return buffer;
             }
-        }
-
-        private void Check(string login, string authToken)
-        {
-            if (accounts.FindSignedIn(login, authToken) == null)
-                throw new FaultException("Invalid authentication token.");
         }
     }
 }

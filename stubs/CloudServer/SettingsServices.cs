@@ -109,14 +109,14 @@ namespace CloudServer
 
         public void Register(string login, string authToken, string systemName)
         {
-            Check(login, authToken);
+            accounts.CheckSignedIn(login, authToken);
             lock (registered)
                 registered.Add(login + "@" + systemName);
         }
 
         public void Unregister(string login, string authToken, string systemName)
         {
-            Check(login, authToken);
+            accounts.CheckSignedIn(login, authToken);
             lock (registered)
                 registered.Remove(login + "@" + systemName);
         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using DorbeVex.Client.Library.Core.User;
@@ -20,6 +21,7 @@ using SOS.SDK.Contracts.DataContracts.Jobs.Backup.Scheduling;
 using SOS.SDK.Contracts.DataContracts.Jobs.Recovery;
 using SOS.SDK.Contracts.DataContracts.Jobs.ScanNtfs;
 using SOS.SDK.Contracts.DataContracts.Requests;
+using SOS.SDK.Contracts.DataContracts.Responses;
 using SOS.SDK.Contracts.Faults;
 using Xunit;
 
@@ -30,7 +32,7 @@ namespace DorbeVex.SAgent.Tests
     /// </summary>
     public sealed class SdkTests : IDisposable
     {
-        private readonly Account account = TestEnvironment.SignIn(new UserAccountInfo { Email = "owner@example.org", AccountSize = 5L << 30, CacheLevel = 1 });
+        private readonly Account account = TestEnvironment.SignIn(new UserAccountInfo { Email = "owner@example.org", AccountSize = 5L << 30, CacheLevel = (int)CacheLevel.Bounded });
         private readonly Dictionary<string, JobSessionContract> completed = new Dictionary<string, JobSessionContract>();
         private readonly ConcurrentQueue<string> started = new ConcurrentQueue<string>();
         private readonly NorvolorClient client;
@@ -93,7 +95,7 @@ namespace DorbeVex.SAgent.Tests
             var info = Sdk.GetAccountInfo(new GetAccountInfoRequest { Identity = signedIn }).AccountInfo;
             var settings = Sdk.GetUserSettings(new GetUserSettingsRequest { Identity = signedIn }).UserSettings;
 
-            Assert.Equal(new object[] { account.Login, "owner@example.org", 5L << 30, CacheLevelContract.Full }, new object[] { info.Login, info.Email, info.AccountSize, info.CacheLevel });
+            Assert.Equal(new object[] { account.Login, "owner@example.org", 5L << 30, CacheLevelContract.Bounded }, new object[] { info.Login, info.Email, info.AccountSize, info.CacheLevel });
             Assert.Equal(Path.Combine(TestEnvironment.AgentDataFolder, "Cache", account.Login), settings.FolderCache);
             Assert.Equal(new[] { "tmp" }, settings.ExclusionFilesSettings.ExcludedExtensions);
             Assert.Equal(50, settings.OnlineBackupFilter.MaxFileSizeMb);
@@ -162,21 +164,39 @@ namespace DorbeVex.SAgent.Tests
             var folder = TestEnvironment.NewFolder("source");
             var files = new[] { Write(folder, "notes.txt", 300 * 1024), Write(Path.Combine(folder, "sub"), "photo.jpg", 70 * 1024) };
             SelectForBackup(new[] { folder }, new string[0], new string[0]);
+            // The backup signs in with the password, which ends the server token of the session's sign-in.
             WaitCompleted(Sdk.RunOnlineBackupJob(new RunOnlineBackupJobRequest { Identity = identity }).JobId);
-            // The backup signed in with the password, which ended the server token of the earlier sign-in.
-            var signedIn = SignIn(account.Login);
 
-            var refreshed = (RefreshRecoveryInfoJobSessionContract)WaitCompleted(Sdk.RunRefreshRecoveryInfoJob(new RunRefreshRecoveryInfoJobRequest { Identity = signedIn }).JobId);
-            var listed = Sdk.GetRecoveryItems(new GetRecoveryItemsRequest { Identity = signedIn, Path = folder }).Items;
+            var refreshed = (RefreshRecoveryInfoJobSessionContract)WaitCompleted(Sdk.RunRefreshRecoveryInfoJob(new RunRefreshRecoveryInfoJobRequest { Identity = identity }).JobId);
+            var listed = Sdk.GetRecoveryItems(new GetRecoveryItemsRequest { Identity = identity, Path = folder }).Items;
             var destination = TestEnvironment.NewFolder("restored");
-            var items = Sdk.GetRecoveryItems(new GetRecoveryItemsRequest { Identity = signedIn, Path = Path.GetDirectoryName(folder), Filter = Path.GetFileName(folder) }).Items;
-            var restored = WaitCompleted(Sdk.RunRecoveryJob(new RunRecoveryJobRequest { Identity = signedIn, Items = items, RestoreDestination = destination }).JobId);
+            var items = Sdk.GetRecoveryItems(new GetRecoveryItemsRequest { Identity = identity, Path = Path.GetDirectoryName(folder), Filter = Path.GetFileName(folder) }).Items;
+            SignIn(account.Login);
+            var restored = WaitCompleted(Sdk.RunRecoveryJob(new RunRecoveryJobRequest { Identity = identity, Items = items, RestoreDestination = destination }).JobId);
 
             Assert.Equal(2, refreshed.RefreshedCount);
             Assert.Equal(new[] { "sub/", "notes.txt" }, listed.Select(i => i.Name + (i.IsFolder ? "/" : string.Empty)));
             Assert.Equal(SessionStateContract.Success, restored.State);
             foreach (var file in files)
                 Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(destination, Path.GetFileName(folder), file.Substring(folder.Length + 1))));
+        }
+
+        [Fact]
+        public void ASessionSignedInByServerTokenAsksForANewOneWhenItsTokenIsReplaced()
+        {
+            var byToken = Sdk.SignIn(new SignInRequest { Credentials = new CredentialsContract { Login = account.Login, ServerAuthToken = SignInByPassword(account.Login).ServerAuthToken } }).Identity;
+            var fresh = SignInByPassword(account.Login).ServerAuthToken;
+            var asked = new ManualResetEventSlim();
+            client.TokenExpired += expired => Task.Run(() =>
+            {
+                asked.Set();
+                Sdk.UpdateServerAuthToken(new UpdateServerAuthTokenRequest { AccountLogin = expired.AccountLogin, NewServerAuthToken = fresh });
+            });
+
+            var refreshed = WaitCompleted(Sdk.RunRefreshRecoveryInfoJob(new RunRefreshRecoveryInfoJobRequest { Identity = byToken }).JobId);
+
+            Assert.True(asked.IsSet);
+            Assert.Equal(SessionStateContract.Success, refreshed.State);
         }
 
         [Fact]
@@ -208,7 +228,12 @@ namespace DorbeVex.SAgent.Tests
 
         private IdentityContract SignIn(string login)
         {
-            return Sdk.SignIn(new SignInRequest { Credentials = new CredentialsContract { Login = login, Password = "secret" } }).Identity;
+            return SignInByPassword(login).Identity;
+        }
+
+        private SignInResponse SignInByPassword(string login)
+        {
+            return Sdk.SignIn(new SignInRequest { Credentials = new CredentialsContract { Login = login, Password = "secret" } });
         }
 
         private ScanNtfsVolumeJobSessionContract Scan(string volume, params string[] inclusions)

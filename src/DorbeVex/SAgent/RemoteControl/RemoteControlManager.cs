@@ -4,6 +4,7 @@ using System.ServiceModel;
 using DorbeVex.Client.Library.AppServices;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Repositories;
+using SOS.Client.Core.Secure;
 using SOS.Contracts.RemoteControl;
 using SOS.SharedContext.Logging;
 
@@ -34,7 +35,7 @@ namespace DorbeVex.SAgent.RemoteControl
                 try
                 {
                     account.RefreshInformation(auth, true);
-                    Call(h => h.Register(account.Login, account.AuthToken, Environment.MachineName));
+                    Call(account, (h, c) => h.Register(c.Login, c.AuthToken, Environment.MachineName));
                     registered.Add(account);
                 }
                 catch (Exception e)
@@ -50,7 +51,7 @@ namespace DorbeVex.SAgent.RemoteControl
             {
                 try
                 {
-                    Call(h => h.Unregister(account.Login, account.AuthToken, Environment.MachineName));
+                    Call(account, (h, c) => h.Unregister(c.Login, c.AuthToken, Environment.MachineName));
                 }
                 catch (Exception e)
                 {
@@ -60,19 +61,27 @@ namespace DorbeVex.SAgent.RemoteControl
             registered.Clear();
         }
 
-        private void Call(Action<IRemoteControlHost> call)
+        /// <summary>
+        /// Calls the host with the account's token; a refused token is renewed and the call made
+        /// once more.
+        /// </summary>
+        private void Call(Account account, Action<IRemoteControlHost, Credentials> call)
         {
-            var factory = new ChannelFactory<IRemoteControlHost>(new BasicHttpBinding(), new EndpointAddress(url));
-            try
+            AuthHelper.CallWithTokenRenew(c => AuthHelper.ThrowIfTokenRefused(() =>
             {
-                call(factory.CreateChannel());
-                factory.Close();
-            }
-            catch
-            {
-                factory.Abort();
-                throw;
-            }
+                var factory = new ChannelFactory<IRemoteControlHost>(new BasicHttpBinding(), new EndpointAddress(url));
+                try
+                {
+                    call(factory.CreateChannel(), c);
+                    factory.Close();
+                }
+                catch
+                {
+                    factory.Abort();
+                    throw;
+                }
+                return true;
+            }), account, "Remote control");
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.ServiceModel;
+using SOS.Contracts.CentralManagement.Faults;
 
 namespace SOS.Contracts.RemoteControl
 {
@@ -8,10 +9,10 @@ namespace SOS.Contracts.RemoteControl
     [ServiceContract]
     public interface IRemoteControlHost
     {
-        [OperationContract]
+        [OperationContract, FaultContract(typeof(InvalidAuthenticationTokenFault))]
         void Register(string login, string authToken, string systemName);
 
-        [OperationContract]
+        [OperationContract, FaultContract(typeof(InvalidAuthenticationTokenFault))]
         void Unregister(string login, string authToken, string systemName);
     }
 }

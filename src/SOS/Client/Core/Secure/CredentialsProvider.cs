@@ -1,7 +1,9 @@
 using System;
+using System.ServiceModel;
 using System.Threading;
 using DorbeVex.Client.Library.Core.User;
 using SOS.Client.Core.Exceptions;
+using SOS.Contracts.CentralManagement.Faults;
 
 namespace SOS.Client.Core.Secure
 {
@@ -22,9 +24,9 @@ namespace SOS.Client.Core.Secure
             get { return account.Credentials; }
         }
 
-        public void Renew()
+        public void Renew(CancellationToken token)
         {
-            account.RefreshInformation(true);
+            account.Renew(token);
         }
     }
 
@@ -48,8 +50,24 @@ namespace SOS.Client.Core.Secure
             catch (InvalidAuthTokenException)
             {
                 token.ThrowIfCancellationRequested();
-                provider.Renew();
+                provider.Renew(token);
                 return call(provider.Credentials);
+            }
+        }
+
+        /// <summary>
+        /// Gives a service's refusal of the token as the exception on which CallWithTokenRenew
+        /// renews it.
+        /// </summary>
+        public static TResult ThrowIfTokenRefused<TResult>(Func<TResult> call)
+        {
+            try
+            {
+                return call();
+            }
+            catch (FaultException<InvalidAuthenticationTokenFault>)
+            {
+                throw new InvalidAuthTokenException();
             }
         }
     }

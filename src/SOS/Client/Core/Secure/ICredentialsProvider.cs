@@ -1,3 +1,4 @@
+using System.Threading;
 using DorbeVex.Client.Library.Core.User;
 
 namespace SOS.Client.Core.Secure
@@ -7,8 +8,8 @@ namespace SOS.Client.Core.Secure
         Credentials Credentials { get; }
 
         /// <summary>
-        /// Signs in again for a new token.
+        /// Signs in again for a new token; the token cancels a wait for one.
         /// </summary>
-        void Renew();
+        void Renew(CancellationToken token);
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using SOS.Contracts.CentralManagement.Faults;
 
 namespace SOS.Contracts.BackupServer.Recovery
 {
@@ -11,13 +12,13 @@ namespace SOS.Contracts.BackupServer.Recovery
     [ServiceContract]
     public interface IRecoveryService
     {
-        [OperationContract]
+        [OperationContract, FaultContract(typeof(InvalidAuthenticationTokenFault))]
         List<FileVersionInfo> GetFileVersions(string login, string authToken);
 
         /// <summary>
         /// Up to count bytes of the version's stored data from offset; fewer at its end.
         /// </summary>
-        [OperationContract]
+        [OperationContract, FaultContract(typeof(InvalidAuthenticationTokenFault))]
         byte[] GetVersionData(string login, string authToken, long versionId, long offset, int count);
     }
 

@@ -193,7 +193,8 @@ namespace SOS.SDK.Contracts.DataContracts.Enums
     public enum CacheLevelContract
     {
         Off,
-        Full
+        Full,
+        Bounded
     }
 
     public enum BackupStatesContract

@@ -11,6 +11,7 @@ using DorbeVex.Client.Library.Core.User;
 using DorbeVex.SAgent.Contracts;
 using Ionic.Zip;
 using SOS.Client.Core.Domain;
+using SOS.Client.Core.Secure;
 using SOS.Client.Core.Web;
 using SOS.Contracts.BackupServer.Recovery;
 
@@ -389,7 +390,8 @@ namespace DorbeVex.Client.Library.Core.Recovery
                     if (end)
                         return 0;
                     token.ThrowIfCancellationRequested();
-                    chunk = service.Channel.GetVersionData(account.Login, account.AuthToken, versionId, offset, ChunkSize);
+                    chunk = AuthHelper.CallWithTokenRenew(c => AuthHelper.ThrowIfTokenRefused(() => service.Channel.GetVersionData(c.Login, c.AuthToken, versionId, offset, ChunkSize)),
+                        account, token, "Get version data");
                     offset += chunk.Length;
                     position = 0;
                     end = chunk.Length < ChunkSize;

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using DorbeVex.Client.Library.Core.User;
+using SOS.Client.Core.Secure;
 using SOS.Contracts.BackupServer.Recovery;
 
 namespace DorbeVex.Client.Library.Core.Recovery
@@ -106,7 +107,8 @@ namespace DorbeVex.Client.Library.Core.Recovery
                 List<FileVersionInfo> versions;
                 using (var service = WS.Init<IRecoveryService>(600))
                 using (token.Register(service.Abort))
-                    versions = service.Channel.GetFileVersions(forAccount.Login, forAccount.AuthToken);
+                    versions = AuthHelper.CallWithTokenRenew(c => AuthHelper.ThrowIfTokenRefused(() => service.Channel.GetFileVersions(c.Login, c.AuthToken)),
+                        forAccount, token, "Get file versions");
                 token.ThrowIfCancellationRequested();
                 var latest = versions.GroupBy(v => RecoveryPaths.Join(v.ClientFolderPath, v.ClientFileName), StringComparer.OrdinalIgnoreCase)
                     .Select(g => g.OrderBy(v => v.Id).Last())

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using Caliburn.Micro;
 using DorbeVex.Client.Library.AppServices;
+using DorbeVex.Client.Library.Exceptions;
+using DorbeVex.SAgent;
 using SOS.Client.Core;
 using SOS.Client.Core.Secure;
 using SOS.Client.Core.Web;
@@ -174,9 +178,33 @@ namespace DorbeVex.Client.Library.Core.User
             Update(fresh.info);
         }
 
-        public void Renew()
+        /// <summary>
+        /// Signs in again for a new token. An account signed in with a server token alone cannot:
+        /// given a token that can be cancelled, it asks for a new one
+        /// (WaitingForRenewServerAuthTokenEvent) and waits until one comes for its login
+        /// (RenewServerAuthTokenEvent) or the token is cancelled.
+        /// </summary>
+        public void Renew(CancellationToken token)
         {
-            RefreshInformation(true);
+            try
+            {
+                RefreshInformation(true);
+            }
+            catch (AuthException) when (string.IsNullOrEmpty(Password) && token.CanBeCanceled)
+            {
+                var renewal = new ServerAuthTokenRenewal(Login);
+                Context.I.LogManager.EventAggregator.Subscribe(renewal);
+                try
+                {
+                    CaliburnExt.PublishOnCurrentThread(new WaitingForRenewServerAuthTokenEvent { AccountLogin = Login });
+                    renewal.Renewed.Wait(token);
+                    Credentials.AuthToken = renewal.NewToken;
+                }
+                finally
+                {
+                    Context.I.LogManager.EventAggregator.Unsubscribe(renewal);
+                }
+            }
         }
 
         /// <summary>
@@ -196,6 +224,30 @@ namespace DorbeVex.Client.Library.Core.User
         {
             info = accountInfo ?? new UserAccountInfo();
             refreshed = DateTime.UtcNow;
+        }
+
+        private sealed class ServerAuthTokenRenewal : IHandle<RenewServerAuthTokenEvent>
+        {
+            private readonly string login;
+
+            public ServerAuthTokenRenewal(string login)
+            {
+                this.login = login;
+                Renewed = new ManualResetEventSlim();
+            }
+
+            public ManualResetEventSlim Renewed { get; private set; }
+
+            public string NewToken { get; private set; }
+
+            public void Handle(RenewServerAuthTokenEvent message)
+            {
+                if (string.Equals(message.AccountLogin, login, StringComparison.OrdinalIgnoreCase))
+                {
+                    NewToken = message.NewServerAuthToken;
+                    Renewed.Set();
+                }
+            }
         }
     }
 }
