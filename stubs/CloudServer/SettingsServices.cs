@@ -43,22 +43,22 @@ namespace CloudServer
 
         public RansomwareSettings GetRansomwareSettings(string login, string authToken)
         {
-            return Check(login, authToken).Ransomware ?? new RansomwareSettings();
+            return accounts.CheckSignedIn(login, authToken).Ransomware ?? new RansomwareSettings();
         }
 
         public ImageStreamSettings GetImageStreamSettings(string login, string authToken)
         {
-            return Check(login, authToken).ImageStream ?? new ImageStreamSettings { ImageStreamFolders = new List<ImageStreamFolder>() };
+            return accounts.CheckSignedIn(login, authToken).ImageStream ?? new ImageStreamSettings { ImageStreamFolders = new List<ImageStreamFolder>() };
         }
 
         public AccountBackupPolicyInfo GetBackupPolicy(string login, string authToken)
         {
-            return Check(login, authToken).Policy;
+            return accounts.CheckSignedIn(login, authToken).Policy;
         }
 
         public BareMetalSettings GetBareMetalSettings(string login, string authToken)
         {
-            return Check(login, authToken).BareMetal ?? new BareMetalSettings { SourceVolumes = new List<string>() };
+            return accounts.CheckSignedIn(login, authToken).BareMetal ?? new BareMetalSettings { SourceVolumes = new List<string>() };
         }
 
         /// <summary>
@@ -119,14 +119,6 @@ namespace CloudServer
             accounts.CheckSignedIn(login, authToken);
             lock (registered)
                 registered.Remove(login + "@" + systemName);
-        }
-
-        private StoredAccount Check(string login, string authToken)
-        {
-            var account = accounts.FindSignedIn(login, authToken);
-            if (account == null)
-                throw new FaultException("Invalid authentication token.");
-            return account;
         }
     }
 }
