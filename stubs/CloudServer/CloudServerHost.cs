@@ -3,7 +3,11 @@
 // its data folder.
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using SOS.Contracts.BackupServer.FMS.BackupDataService;
 using SOS.Contracts.BackupServer.RDSS;
 using SOS.Contracts.CentralManagement.ServiceContracts;
@@ -88,10 +92,51 @@ namespace CloudServer
                     MaxReceivedMessageSize = int.MaxValue,
                     MaxBufferSize = int.MaxValue,
                     ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
-                }, BaseUrl + contract.Name);
+                }, BaseUrl + contract.Name).EndpointBehaviors.Add(new ConnectionClose());
             }
             host.Open();
             hosts.Add(host);
+        }
+
+        /// <summary>
+        /// Answers each call with "Connection: close". Mono's HttpListener drops a kept-alive
+        /// connection about 15 s after its last answer, while a client reuses it for longer; a call
+        /// sent on a connection being dropped would be reset.
+        /// </summary>
+        private sealed class ConnectionClose : IEndpointBehavior, IDispatchMessageInspector
+        {
+            public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+            {
+                endpointDispatcher.DispatchRuntime.MessageInspectors.Add(this);
+            }
+
+            public void BeforeSendReply(ref Message reply, object correlationState)
+            {
+                object property;
+                if (!reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out property))
+                {
+                    property = new HttpResponseMessageProperty();
+                    reply.Properties.Add(HttpResponseMessageProperty.Name, property);
+                }
+                ((HttpResponseMessageProperty)property).Headers[HttpResponseHeader.Connection] = "close";
+            }
+
+            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+            {
+                return null;
+            }
+
+            public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+            {
+            }
+
+            public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+            {
+            }
+
+            public void Validate(ServiceEndpoint endpoint)
+            {
+            }
         }
     }
 }
