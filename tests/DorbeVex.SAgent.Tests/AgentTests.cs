@@ -213,6 +213,8 @@ namespace DorbeVex.SAgent.Tests
             var stopping = log.LastIndexOf("The agent is stopping.", StringComparison.Ordinal);
             Assert.Contains("The current operation will be cancelled", log.Substring(stopping));
             Assert.Contains("Backup cancelled.", log.Substring(stopping));
+            // The ended session is not disposed once more when the agent stops.
+            Assert.Equal(log.IndexOf("Backup cancelled.", stopping, StringComparison.Ordinal), log.LastIndexOf("Backup cancelled.", StringComparison.Ordinal));
 
             TestEnvironment.Server.Accounts.Find(account.Login).Policy = new AccountBackupPolicyInfo { Folders = new List<string> { folder }, ScheduleStartTime = DateTime.Today.AddHours(23) };
             TestEnvironment.StartAgent();

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using DorbeVex.Client.Library.Core.CsvFileReport;
 using DorbeVex.Client.Library.Core.User;
+using DorbeVex.Client.Library.Events;
 using DorbeVex.Client.Library.Repositories;
 using DorbeVex.Common;
 using DorbeVex.Common.Events;
@@ -39,6 +40,15 @@ namespace DorbeVex.SAgent.Tests
             var events = TestEnvironment.Server.Settings.Events.Where(e => e.AccountName == account.Login).ToList();
             Assert.Equal(new[] { EventType.BackupStarted, EventType.BackupSuccessful }, events.Select(e => e.EventType).ToArray());
             Assert.Equal(1, events.Last().UploadedFilesCount);
+
+            // A start while a run is still sending ends that run under its own id and name.
+            var first = Guid.NewGuid();
+            using (var session = TestEnvironment.NewSession(account, BackupType.FileAndFolder | BackupType.Manual))
+            {
+                session.Bus.Event<BackupStarted>().Raise(new BackupStartedArgs(session.BackupType, account.Login, "first", first));
+                session.Bus.Event<BackupStarted>().Raise(new BackupStartedArgs(session.BackupType, account.Login, "second", Guid.NewGuid()));
+            }
+            Assert.Contains(TestEnvironment.Server.Settings.Events, e => e.EventType == EventType.BackupSuccessful && e.BackupId == first.ToString() && e.JobName == "first");
         }
 
         [Fact]

@@ -76,6 +76,7 @@ namespace DorbeVex.SAgent.Tests
                 channel.SignOut(new SignOutRequest { Identity = signedIn });
 
                 Assert.Throws<FaultException<NotSignedIn>>(() => channel.GetAccountInfo(new GetAccountInfoRequest { Identity = signedIn }));
+                Assert.Throws<FaultException<NotSignedIn>>(() => channel.CancelJob(new CancelJobRequest { Identity = signedIn, JobId = Guid.NewGuid().ToString() }));
             }
             finally
             {
@@ -206,6 +207,7 @@ namespace DorbeVex.SAgent.Tests
             foreach (var file in new[] { "docs/a.txt", "docs/b.txt", "docs/old/c.txt", "music/d.mp3" })
                 TestEnvironment.WriteFile(volume, file, file);
             var other = SignIn(TestEnvironment.SignIn().Login);
+            Sdk.SubscribeCallback(new SubscribeCallbackRequest { Identity = other });
             // A scan of a large folder keeps the jobs queued after it waiting.
             var running = Scan("/usr");
             var queued = Scan(volume);
@@ -213,8 +215,10 @@ namespace DorbeVex.SAgent.Tests
             var theirs = Sdk.ScanNtfsVolume(new ScanNtfsVolumeJobRequest { Identity = other, VolumeName = volume });
 
             var listed = Sdk.GetJobSessions(new GetJobSessionsRequest { Identity = identity }).JobSessions.Select(j => j.JobId).ToList();
-            Sdk.CancelJob(new CancelJobRequest { JobId = queued.JobId });
-            Sdk.CancelJob(new CancelJobRequest { JobId = running.JobId });
+            // A job of another account is not this sign-in's to cancel.
+            Sdk.CancelJob(new CancelJobRequest { Identity = identity, JobId = theirs.JobId });
+            Sdk.CancelJob(new CancelJobRequest { Identity = identity, JobId = queued.JobId });
+            Sdk.CancelJob(new CancelJobRequest { Identity = identity, JobId = running.JobId });
 
             Assert.Contains(queued.JobId, listed);
             Assert.Contains(scan.JobId, listed);
@@ -222,6 +226,7 @@ namespace DorbeVex.SAgent.Tests
             var canceled = (ScanNtfsVolumeJobSessionContract)WaitCompleted(queued.JobId);
             Assert.Equal(SessionStateContract.Canceled, canceled.State);
             Assert.Null(canceled.Folders);
+            Assert.Equal(SessionStateContract.Success, WaitCompleted(theirs.JobId).State);
             Assert.Equal(new[] { "docs: a.txt b.txt", "old: c.txt" },
                 ((ScanNtfsVolumeJobSessionContract)WaitCompleted(scan.JobId)).Folders.Select(f => Path.GetFileName(f.FolderPath) + ": " + string.Join(" ", f.FileNames)));
         }

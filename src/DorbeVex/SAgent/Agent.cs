@@ -433,7 +433,9 @@ namespace DorbeVex.SAgent
       {
         // Mono gives each call a callback object of its own, so the session tells which
         // monitor connected.
-        MonitorEntry entry = m_Monitors.FirstOrDefault(e => e.GetChannel().SessionId == OperationContext.Current.SessionId);
+        MonitorEntry entry;
+        lock (m_MonitorsSync)
+          entry = m_Monitors.FirstOrDefault(e => e.GetChannel().SessionId == OperationContext.Current.SessionId);
         Disconnect(entry != null ? entry.GetMonitor() : OperationContext.Current.GetCallbackChannel<IAgentMonitor>());
       }
       catch (Exception ex)
@@ -1280,9 +1282,9 @@ namespace DorbeVex.SAgent
     {
       var channel = (IContextChannel)sender;
       channel.Faulted -= Channel_Faulted;
-      var entries = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
       lock (m_MonitorsSync)
       {
+        var entries = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
         if (entries != null)
           m_Monitors.Remove(entries);
       }
@@ -1295,9 +1297,9 @@ namespace DorbeVex.SAgent
     {
       var channel = (IContextChannel)sender;
       channel.Closing -= Channel_Closing;
-      var entries = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
       lock (m_MonitorsSync)
       {
+        var entries = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
         if (entries != null)
           m_Monitors.Remove(entries);
       }
@@ -1335,7 +1337,9 @@ namespace DorbeVex.SAgent
     {
       m_RemotePolicyTimer?.Dispose();
       m_ConnectionTimer?.Dispose();
-      m_BackupSession?.Dispose();
+      // A session whose run has ended was disposed when it ended.
+      if (m_Status != AgentStatus.None)
+        m_BackupSession?.Dispose();
     }
 #endregion
 

@@ -154,7 +154,7 @@ namespace DorbeVex.SAgent
       var connection = (IClientChannel)tempAgent;
       connection.OperationTimeout = TimeSpan.FromSeconds(60);
       connection.Open();
-      while (connection.State != CommunicationState.Opened)
+      while (connection.State < CommunicationState.Opened)
         Thread.Sleep(10);
 
       return tempAgent;

@@ -136,11 +136,12 @@ namespace DorbeVex.SAgent
         // is reported as not disabled.
         permissionSet.Demand();
         const string queryString = "SELECT * FROM Win32_Service";
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString);
 
         // Every service is enumerated and matched by exact, case-sensitive name. Any WMI error
         // also leads to false.
-        foreach (ManagementBaseObject service in searcher.Get())
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString))
+        using (ManagementObjectCollection services = searcher.Get())
+        foreach (ManagementBaseObject service in services)
         {
           var serviceObj = service as ManagementObject;
           if (serviceObj != null &&

@@ -53,8 +53,8 @@ namespace DorbeVex.SAgent.CM
 
             this.statistics = statistics;
 
-            // Each BackupStarted resets the queue and session id; a missing session id is replaced
-            // by a new one.
+            // Each BackupStarted resets the session id, and the queue unless a previous backup is
+            // still sending; a missing session id is replaced by a new one.
             eventBus.Event<BackupStarted>()
                 .Subscribe(
                     e =>
@@ -66,20 +66,28 @@ namespace DorbeVex.SAgent.CM
                                 return;
                             }
 
+                            // If a previous backup is still running in this sender, it is reported
+                            // successful under its own id and name before the new start is sent,
+                            // and the queue, timer and worker are reused.
+                            var wasRunning = this.canRun;
+                            if (wasRunning)
+                            {
+                                this.SendEvent(EventType.BackupSuccessful);
+                            }
+
                             this.isScheduled = e.Type.HasAll(BackupType.Scheduled);
                             this.eventBackupType = e.Type.ToEventBackupType();
-                            this.eventQueue = new Queue<Event>();
+                            if (!wasRunning)
+                            {
+                                this.eventQueue = new Queue<Event>();
+                            }
                             this.backupSessionId = e.BackupSessionId == Guid.Empty
                                                    ? Guid.NewGuid()
                                                    : e.BackupSessionId;
                             this.jobName = e.JobName;
 
-                            // If a previous backup is still running in this sender, it is reported
-                            // successful before the new start is sent, and the timer and worker
-                            // are reused.
-                            if (this.canRun)
+                            if (wasRunning)
                             {
-                                this.SendEvent(EventType.BackupSuccessful);
                                 this.SendEvent(EventType.BackupStarted);
                                 return;
                             }

@@ -91,8 +91,8 @@ namespace DorbeVex.SAgent.Jobs
 			}
 			catch (Exception exception)
 			{
-				// Only the message is stored; State is not set to Error here, so OnComplete marks
-				// the job Success unless it was cancelled.
+				// Only the message is stored; OnComplete marks the job Error from it unless it was
+				// cancelled.
 				Session.ErrorMessage = exception.Message;
 			}
 			finally

@@ -129,19 +129,22 @@ namespace DorbeVex.SAgent.Jobs
 			Account account = _authProvider.GetAccount(jobRequest.Identity);
 
 			// Duplicates are looked for only among queued jobs, not the running one, so a matching
-			// request can run twice.
-			IJob existingJob = _queue.FirstOrDefault(e =>
+			// request can run twice. The look and the enqueue are one step for concurrent calls.
+			lock (_queue)
 			{
-			    return e.IsSameRequest(jobRequest, account);
-			});
-			if (existingJob != null)
-			{
-				return existingJob.GetJobSession();
-			}
+				IJob existingJob = _queue.FirstOrDefault(e =>
+				{
+				    return e.IsSameRequest(jobRequest, account);
+				});
+				if (existingJob != null)
+				{
+					return existingJob.GetJobSession();
+				}
 
-			IJob job = _jobFactory.CreateJob(jobRequest, account, _callbackManager);
-			EnqueueJob(job);
-			return job.GetJobSession();
+				IJob job = _jobFactory.CreateJob(jobRequest, account, _callbackManager);
+				EnqueueJob(job);
+				return job.GetJobSession();
+			}
 		}
 
 		public JobSessionContract[] GetJobs(ICredentialsProvider credentialsProvider = null)
@@ -151,7 +154,8 @@ namespace DorbeVex.SAgent.Jobs
 				throw new FaultException<SDKIsStopped>(new SDKIsStopped(), new FaultReason("SDK is stopped by SDK control command"));
 			}
 
-			return _queue
+			// The running job was taken out of the queue, so it is listed first on its own.
+			return new[] { _activeJob }.Where(e => e != null).Concat(_queue)
 				.Where(e => credentialsProvider == null || Equals(e.Account.Credentials, credentialsProvider.Credentials))
 				.Select(e => e.GetJobSession())
 				.ToArray();

@@ -116,7 +116,9 @@ namespace DorbeVex.SAgent.SDK
 
         public CancelJobResponse CancelJob(CancelJobRequest request)
         {
-            _jobRunner.CancelJob(request.JobId);
+            var account = GetAccount(request); // warning - see note at Cancel action; only a job of this account is cancelled
+            if (_jobRunner.GetJobs(account).Any(e => e.JobId == request.JobId))
+                _jobRunner.CancelJob(request.JobId);
             return new CancelJobResponse();
         }
 
@@ -263,8 +265,9 @@ namespace DorbeVex.SAgent.SDK
                     calculatedShares =
                         new FileSystemProvider().GetSharesForAccount(account.Login, true).ToList();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Log.Error(ex, "Failed to read the network shares of {0}.", account.Login);
                     impersonationContext.Logout();
                 }
             }

@@ -170,7 +170,8 @@ namespace DorbeVex.SAgent.SystemLogging
         {
             errorStartDate = DateTime.Now;
             // One-shot timer; a warning is written only if the connection is still down after the
-            // due time.
+            // due time. A timer left from an earlier loss goes first.
+            timer?.Dispose();
             timer = new Timer(NoInternetTimerFinished, null, GetNoInternetDueTime(), Timeout.Infinite);
         }
 

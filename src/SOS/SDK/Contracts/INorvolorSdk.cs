@@ -45,7 +45,7 @@ namespace SOS.SDK.Contracts
         [OperationContract, FaultContract(typeof(NotSignedIn)), FaultContract(typeof(SDKIsStopped))]
         RefreshRecoveryInfoJobSessionContract RunRefreshRecoveryInfoJob(RunRefreshRecoveryInfoJobRequest request);
 
-        [OperationContract, FaultContract(typeof(SDKIsStopped))]
+        [OperationContract, FaultContract(typeof(NotSignedIn)), FaultContract(typeof(SDKIsStopped))]
         CancelJobResponse CancelJob(CancelJobRequest request);
 
         [OperationContract]

@@ -98,9 +98,10 @@ namespace DorbeVex.SAgent.Jobs.Implementations
             finally
             {
                 // Handlers are detached even on failure so the runner no longer calls into this
-                // job.
+                // job, and the wait handle is released.
                 runner.Progress-=progress;
                 runner.Completed-=progress2;
+                signal.Dispose();
             }
         }
 

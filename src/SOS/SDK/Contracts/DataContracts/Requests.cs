@@ -87,7 +87,7 @@ namespace SOS.SDK.Contracts.DataContracts.Requests
         public string Filter { get; set; }
     }
 
-    public class CancelJobRequest
+    public class CancelJobRequest : AuthorizedRequest
     {
         public string JobId { get; set; }
     }
