@@ -2,8 +2,8 @@ using System;
 using System.IO;
 
 /// <summary>
-/// Pass-through stream that tallies bytes. Reads add the requested count, not the count actually
-/// returned, so a short read or end of stream still increases bytesRead.
+/// Pass-through stream that tallies bytes. Reads add the count actually returned, so a short read
+/// or end of stream adds only what it read.
 /// </summary>
 internal sealed class CountingStream : Stream
 {
@@ -40,8 +40,9 @@ internal sealed class CountingStream : Stream
 
     public override Int32 Read(Byte[] buffer, Int32 offset, Int32 count)
     {
-        bytesRead += count;
-        return inner.Read(buffer, offset, count);
+        Int32 read = inner.Read(buffer, offset, count);
+        bytesRead += read;
+        return read;
     }
 
     public override void Write(Byte[] buffer, Int32 offset, Int32 count)

@@ -7,12 +7,14 @@ using CloudServer;
 using DorbeVex.Client.Library.Core.Backup;
 using DorbeVex.Client.Library.Core.User;
 using DorbeVex.Client.Library.Exceptions;
+using DorbeVex.Common;
 using DorbeVex.SAgent.Caching;
 using DorbeVex.SAgent.Contracts;
 using DorbeVex.SAgent.Transfer;
 using SOS.Client.Core.Exceptions;
 using SOS.Client.Core.Upload;
 using SOS.Client.Core.Domain;
+using SOS.Contracts.Infiniscale.UserAccount;
 using Xunit;
 
 namespace DorbeVex.SAgent.Tests
@@ -111,6 +113,64 @@ namespace DorbeVex.SAgent.Tests
             Assert.Throws<CheckSumMismatchException>(() => stream.Write(new byte[200 * 1024], 0, 200 * 1024));
         }
 
+        [Fact]
+        public void StreamSendsTheRestOfATailTheServerTookOnlyPartOf()
+        {
+            var channel = new PartialChannel();
+            var data = new byte[1000];
+            new Random(1).NextBytes(data);
+
+            using (var stream = new CloudStream(channel, TestEnvironment.NewSession(account, BackupType.FileAndFolder), "http://127.0.0.1/", CancellationToken.None, new ManualResetEventSlim(true)))
+                stream.Write(data, 0, data.Length);
+
+            Assert.Equal(data, channel.Stored.ToArray());
+        }
+
+        [Fact]
+        public void AStuckUploadThatFailsLeavesTheNextStuckUploadToBeWaitedFor()
+        {
+            var failing = new FakePackage(true, (call, cancel, pause) => { Thread.Sleep(1000); throw new InvalidOperationException("The upload broke."); });
+            var queued = new FakePackage(true, (call, cancel, pause) => { while (pause.IsSet) Thread.Sleep(10); pause.Wait(cancel); });
+            var cloud = FakeCloud(failing, queued, new FakePackage(false, (call, cancel, pause) => { }));
+
+            cloud.ProtectAndWaitForPendingUploads(Fingerprints(3));
+
+            Assert.True(queued.Finished);
+        }
+
+        [Fact]
+        public void APackageRetriedAfterAStuckUploadIsUploadedOnce()
+        {
+            var waitMinutes = Config.Instance.MaxFailOverWaitForInactiveServerMin;
+            Config.Instance.MaxFailOverWaitForInactiveServerMin = 0;
+            try
+            {
+                var stuck = new FakePackage(true, (call, cancel, pause) => { if (call == 1) { cancel.WaitHandle.WaitOne(); cancel.ThrowIfCancellationRequested(); } });
+                var cloud = FakeCloud(stuck, new FakePackage(false, (call, cancel, pause) => { }));
+
+                cloud.ProtectAndWaitForPendingUploads(Fingerprints(2));
+                cloud.WaitForPendingUploads();
+
+                Assert.Equal(2, stuck.Calls);
+            }
+            finally
+            {
+                Config.Instance.MaxFailOverWaitForInactiveServerMin = waitMinutes;
+            }
+        }
+
+        private Cloud FakeCloud(params FakePackage[] packages)
+        {
+            var session = TestEnvironment.NewSession(TestEnvironment.SignIn(new UserAccountInfo { ThreadsCount = packages.Length }), BackupType.FileAndFolder);
+            return new Cloud(session, session.BackupServer, Cache.Empty, new FakeBuilder(packages));
+        }
+
+        private List<Fingerprint> Fingerprints(int count)
+        {
+            var session = TestEnvironment.NewSession(account, BackupType.FileAndFolder);
+            return Enumerable.Range(1, count).Select(i => session.FingerprintCalculator.Compute(new BackupsetFile(WriteFile("f" + i + ".bin", 1000 + i, false)))).ToList();
+        }
+
         private bool Protect(IEnumerable<string> paths)
         {
             return Protect(account, paths);
@@ -152,6 +212,74 @@ namespace DorbeVex.SAgent.Tests
                 random.NextBytes(bytes);
             File.WriteAllBytes(path, bytes);
             return path;
+        }
+
+        private sealed class PartialChannel : ITransferChannel
+        {
+            public readonly List<byte> Stored = new List<byte>();
+            private bool warned;
+
+            public string Name => "package";
+
+            public bool IsValid => true;
+
+            public Position GetPosition() => new Position(Stored.Count, CRC32.Calc(Stored.ToArray()));
+
+            public Position Transfer(byte[] bytes, long offset, bool isLast)
+            {
+                if (warned)
+                {
+                    Stored.AddRange(bytes);
+                    return GetPosition();
+                }
+                // The first chunk is stored only in half and answered with a warning.
+                warned = true;
+                Stored.AddRange(bytes.Take(bytes.Length / 2));
+                throw new RestransferWarningException("Only part of the chunk was stored.");
+            }
+        }
+
+        private sealed class FakePackage : ICloudPackage
+        {
+            private readonly Action<int, CancellationToken, ManualResetEventSlim> upload;
+            public int Calls;
+            public bool Finished;
+
+            public FakePackage(bool isStuck, Action<int, CancellationToken, ManualResetEventSlim> upload)
+            {
+                IsStuck = isStuck;
+                this.upload = upload;
+            }
+
+            public bool IsStuck { get; }
+
+            public long Size => 0;
+
+            public IEnumerable<DataUnit> Files => new DataUnit[0];
+
+            public void Upload(SOS.Client.Core.Secure.IEncKey encKey, CancellationToken forceCancel, ManualResetEventSlim uploadPauseEvent)
+            {
+                upload(Interlocked.Increment(ref Calls), forceCancel, uploadPauseEvent);
+                Finished = true;
+            }
+        }
+
+        private sealed class FakeBuilder : ICloudPackageBuilder
+        {
+            private readonly Queue<ICloudPackage> packages;
+
+            public FakeBuilder(IEnumerable<ICloudPackage> packages)
+            {
+                this.packages = new Queue<ICloudPackage>(packages);
+            }
+
+            public void Add(DataUnit unit)
+            {
+            }
+
+            public ICloudPackage NextPackage() => packages.Count > 0 ? packages.Dequeue() : null;
+
+            public ICloudPackage LastPackage() => null;
         }
 
         private sealed class WrongCrcChannel : ITransferChannel

@@ -110,6 +110,8 @@ namespace DorbeVex.SAgent {
 			// Each failure drops one step unless at the floor; ten failures in a row at the floor
 			// throw and set FloorChunkFailed.
 			int retries = ++failures[ size ];
+			// A failure ends the run of successes.
+			queue = 0;
 
 			if( log.IsDebugEnabled ) log.Debug( "Chunk Failed: {0}: {1}", size, failures[ size ] );
 

@@ -180,15 +180,15 @@ namespace DorbeVex.SAgent
 			{
 				throw new ConnectionException(string.Format("Disconnected from network location '{0}'.", target.Path));
 			}
-			var zipStream = packageStream as ZipOutputStream;
-			// When the outer stream is itself a zip, its entry is stored uncompressed, because the
-			// payload below is already compressed and encrypted.
-			if (zipStream != null) // don't compress the full package
-			{
-				zipStream.PutNextEntry(Name).CompressionLevel = CompressionLevel.None; // internal encryption
-			}
 			try
 			{
+				var zipStream = packageStream as ZipOutputStream;
+				// When the outer stream is itself a zip, its entry is stored uncompressed, because the
+				// payload below is already compressed and encrypted.
+				if (zipStream != null) // don't compress the full package
+				{
+					zipStream.PutNextEntry(Name).CompressionLevel = CompressionLevel.None; // internal encryption
+				}
 				long fileSize = target.Size;
 				// A size of zero is taken as unknown and read from the stream instead.
 				if(fileSize ==0) // when File.Copy has not been called and just represents a file path and name

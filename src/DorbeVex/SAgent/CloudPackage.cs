@@ -230,7 +230,7 @@ namespace DorbeVex.SAgent
                 if (!retry) Delete();
 
                 foreach (CloudFile file in cloudFiles)
-                    failedFiles.Add(file, e);
+                    failedFiles[file] = e;
 
                 throw new CloudPackageException(e, currentDataUnit ?? GetCurrentDataUnit());
             }
@@ -286,6 +286,8 @@ namespace DorbeVex.SAgent
             PreparePackagedFiles(Size);
 
             ProtectFiles(cloudFiles, progress);
+            // Files whose protection failed are returned as failed, not as uploaded.
+            cloudFiles.RemoveAll(failedFiles.ContainsKey);
 
             // Uploads of files that failed are removed so the server keeps only files that were
             // written in full.
@@ -326,11 +328,13 @@ namespace DorbeVex.SAgent
                     }
                 }
             }
-            finally
+            catch
             {
-                // Runs even on success, after the server has taken the package: the local object
-                // is released, and once Delete has run, later calls do nothing.
+                // Runs only on failure: the package is deleted and released, and once Delete has
+                // run, later calls do nothing. After success the caller deletes it once its files
+                // are protected and cached.
                 Delete();
+                throw;
             }
         }
 
@@ -359,7 +363,7 @@ namespace DorbeVex.SAgent
                     log.Error(b.ab(-817950564), file.Path, e.Message);
 
                     // A failure is retried only when connectivity was lost; if the connection is
-                    // up, the error is logged and the file is skipped.
+                    // up, the file is recorded as failed.
                     var internetConnection = new PingConnection(this);
                     if (!internetConnection.IsEstablished())
                     {
@@ -368,6 +372,10 @@ namespace DorbeVex.SAgent
                         progress.Notify(MessageType.Connect, b.ab(-817950420), true);
                         // This second attempt is not caught, so a further failure leaves the loop.
                         file.ga(progress);
+                    }
+                    else
+                    {
+                        failedFiles.Add(file, e);
                     }
                 }
             }

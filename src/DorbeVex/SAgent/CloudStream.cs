@@ -170,10 +170,11 @@ namespace DorbeVex.SAgent
                 // failed to send the last chunk raw. reconnect internet and try to send again
                 EstablishConnection();
                 new Net(logger).ReConnectNetworkDrives();
-                // Checking the server's size and CRC can find that the chunk already arrived; a
-                // null result lets the loop resend.
+                // Checking the server's size and CRC can find that the chunk already arrived and
+                // count it, which ends the flush; otherwise a null result lets the loop resend.
+                long sent = totalWrittenBytes;
                 lastException = CreateCloudException(lastBuffer);
-                if (!ContinueOnException(lastException))
+                if (!ContinueOnException(lastException) || totalWrittenBytes != sent)
                     return;
             }
         }
@@ -284,7 +285,8 @@ namespace DorbeVex.SAgent
                 return false;
             } 
 
-            return ContinueOnException(lastException);
+            // A warning is logged, but the server did not store the chunk: false sends it again.
+            return ContinueOnException(lastException) && lastException == null;
         }
 
         /// <summary>
@@ -327,7 +329,7 @@ namespace DorbeVex.SAgent
             var resend = true;
 
             if (logger.IsInfoEnabled)
-                logger.Info("Resending raw chunk: length=[{0}], position=[{1}]", totalWrittenBytes);
+                logger.Info("Resending raw chunk: length=[{0}], position=[{1}]", buffer.Length, totalWrittenBytes);
 
             // Retries until the server CRC can be read, reconnecting between attempts, so this can
             // block for as long as the network is down.
@@ -362,7 +364,7 @@ namespace DorbeVex.SAgent
             // overlap local stream position from the remote file sizes
             if (remoteFileSize > totalWrittenBytes)
             {
-                logger.Warn("Overlap stream, expected {0}, server was {1} - skipping end of buffer");
+                logger.Warn("Overlap stream, expected {0}, server was {1} - skipping end of buffer", totalWrittenBytes, remoteFileSize);
                 var exception = GetException(buffer, crc, remoteFileSize);
                 if (exception == null)
                     dataQueue.Dequeue();

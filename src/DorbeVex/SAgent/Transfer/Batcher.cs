@@ -75,6 +75,8 @@ namespace DorbeVex.SAgent.Transfer
         {
             var count = failedMap.GetValue(size) + 1;
             failedMap.SetValue(size, count);
+            // A failure ends the run of successes.
+            succeed = 0;
 
             // Only the floor size can fail fatally, after FailesFatal failures there with no
             // success between them.

@@ -181,6 +181,7 @@ namespace DorbeVex.SAgent.Transfer {
                 var excludedSizeUnderRetentionPolicy = 0L;
                 var fingerprints = new ConcurrentBag<Fingerprint>();
                 var filesWithModifiedProtectStatuses = new List<string>();
+                var unchangedNames = new List<string>();
 
                 using (this.Operation("Get files fingerprints" + (useCache ? " / cache comparison" : String.Empty), units.Count)) {
                     using (var fingerprintReader = this.protectRepository.OpenFingerprintReader()) {
@@ -259,10 +260,8 @@ namespace DorbeVex.SAgent.Transfer {
                     if (addUnchanged) {
                         ses.Bus.Event<FilesUnchanged>().Raise(unchanged, unchangedSize);
                     }
-                    // These are the names of the units going to upload, not of the unchanged ones.
-                    // The event is still raised only when at least one unit was unchanged.
-                    var fileNames = retVal.Select(u => u.Path());
-                    ses.Bus.Event<FilesProcessed>().Raise(fileNames, unchangedSize);
+                    // The names of the unchanged units, with their total size.
+                    ses.Bus.Event<FilesProcessed>().Raise(unchangedNames, unchangedSize);
                 }
                 if (excludedUnderRetentionPolicy > 0) {
                     ses.Bus.Event<FilesUnderRetentionPolicy>().Raise(excludedUnderRetentionPolicy, excludedSizeUnderRetentionPolicy);
@@ -274,6 +273,7 @@ namespace DorbeVex.SAgent.Transfer {
             void AddUnchangedUnit(DataUnit unit) {
                 ++unchanged;
                 unchangedSize += unit.Size;
+                unchangedNames.Add(unit.Path());
                 Skip(unit);
                 ses.Bus.Event<FileUnchanged>().Raise(unit.ProtectPath(), unit.Size, unit.ModificationTime);
             }
@@ -430,14 +430,16 @@ namespace DorbeVex.SAgent.Transfer {
                         return;
                     } finally {
                         // Blocking collection cannot be reused the next time as it's in completed state 
-                        this.activeUploadPackageTasks = new BlockingCollection<UploadPackageTaskData>();
+                        this.activeUploadPackageTasks = new BlockingCollection<UploadPackageTaskData>(20);
                         this.protectPackagesTask.Dispose();
                         this.protectPackagesTask = null;
                     }
                 } 
-                // Packages from cancelled or failed stuck uploads are retried. Passing false means
-                // nothing is handed off again, so this call waits for every upload itself.
-                this.Protect(this.packagesToProtect, false);
+                // Packages from cancelled or failed stuck uploads are retried once. Passing false
+                // means nothing is handed off again, so this call waits for every upload itself.
+                var retried = this.packagesToProtect.ToArray();
+                this.packagesToProtect.Clear();
+                this.Protect(retried, false);
             }
         }
 
@@ -880,8 +882,10 @@ namespace DorbeVex.SAgent.Transfer {
                                        ? this.cache.CreateBaseline(fingerprint.Owner)
                                        : this.cache.CreateDeltaOrBaseline(fingerprint.Owner);
                 } catch (IOException ex) {
-                    if (ex.FileIsLocked() && !(fingerprint.Owner is ITemporary) && !this.lockedUnits.Contains(fingerprint.Owner)) {
-                        this.lockedUnits.Add(fingerprint.Owner);
+                    if (ex.FileIsLocked() && !(fingerprint.Owner is ITemporary)) {
+                        if (!this.lockedUnits.Contains(fingerprint.Owner)) {
+                            this.lockedUnits.Add(fingerprint.Owner);
+                        }
                         continue;
                     }
                 }
@@ -924,7 +928,6 @@ namespace DorbeVex.SAgent.Transfer {
         /// </summary>
         private void WaitForStuckTasks() {
             using (var op = this.Operation("Wait for stuck tasks", ReportLogModes.TimingAndDuration)) {
-                var consecutiveFails = 0;
                 // The -1 timeout blocks until a task arrives, or until CompleteAdding has been
                 // called and the collection is empty.
                 while (this.activeUploadPackageTasks.TryTake(out var task, -1, CancellationToken.None)) {
@@ -932,18 +935,23 @@ namespace DorbeVex.SAgent.Transfer {
                     // wait.
                     task.GetPauseEvent().Set();
                     var completed = false;
+                    var consecutiveFails = 0;
                     do {
                         op.Debug("Wait for tasks with Size: {0}", task.GetCloudPackage().Size);
                         // A cancelled BackupTerminationToken makes this wait throw. The waiter
-                        // then stops, and WaitForPendingUploads sees the error.
-                        task.GetUploadTask().Wait(this.tasksWaitTimeout,session.BackupTerminationToken);
+                        // then stops, and WaitForPendingUploads sees the error. A faulted or
+                        // cancelled task only ends the wait.
+                        Task.WaitAny(new Task[] { task.GetUploadTask() }, this.tasksWaitTimeout, session.BackupTerminationToken);
 
                         op.Debug("Wait for tasks queue - finished waiting");
 
                         if (task.GetUploadTask().IsCompleted) {
                             op.Debug("Task is completed!");
-                            var failedPackages = task.GetUploadTask().Result;
-                            this.packagesToProtect.AddRange(failedPackages.ToArray());
+                            // A faulted or cancelled task gives no retry queue.
+                            if (!task.GetUploadTask().IsFaulted && !task.GetUploadTask().IsCanceled) {
+                                var failedPackages = task.GetUploadTask().Result;
+                                this.packagesToProtect.AddRange(failedPackages.ToArray());
+                            }
                             completed = true;
                             break;
                         }

@@ -196,8 +196,8 @@ namespace DorbeVex.SAgent.Transfer
 
             if (disposing && _transferChannel.IsValid)
             {
-                //NOTE: Flush last piece of bytes in queue
-                while (!TryToUpload(_queueBytes.PeekAll(), true))
+                //NOTE: Flush last piece of bytes in queue, again after a warning that kept part of it
+                while (!TryToUpload(_queueBytes.PeekAll(), true) || _queueBytes.Length > 0)
                 {
                 }
             }

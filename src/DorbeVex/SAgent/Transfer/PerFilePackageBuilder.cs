@@ -37,8 +37,13 @@ namespace DorbeVex.SAgent.Transfer
 
         public ICloudPackage LastPackage()
         {
-            // Every unit has already been returned by NextPackage, so nothing is left to flush.
-            return null;
+            // Units NextPackage has not returned go together, regardless of the one-unit limit.
+            if (_filesQueue.Count <= 0)
+                return null;
+
+            var units = new List<DataUnit>(_filesQueue);
+            _filesQueue.Clear();
+            return _factory.New(units);
         }
     }
 }
