@@ -105,6 +105,21 @@ namespace DorbeVex.SAgent.Tests
             for (var i = 0; i < 40 && File.Exists(path); i++)
                 Thread.Sleep(50);
             Assert.False(File.Exists(path));
+
+            // A file on a mapped drive is retried at its share, as it was first tried.
+            var share = TestEnvironment.NewFolder("share");
+            var remote = Path.Combine(share, "busy");
+            var mapped = new NetworkManager();
+            mapped.AddConnection(new DorbeVex.Client.Library.Core.NetworkConnection(share, null, "M:"));
+            Directory.CreateDirectory(remote);
+
+            new CacheFileRemover(mapped).DeleteFile("M:/busy");
+            Directory.Delete(remote);
+            File.WriteAllText(remote, "free now");
+
+            for (var i = 0; i < 40 && File.Exists(remote); i++)
+                Thread.Sleep(50);
+            Assert.False(File.Exists(remote));
         }
 
         private DataUnit CacheFile(string source)

@@ -176,7 +176,7 @@ namespace DorbeVex.SAgent {
 						removeCacheData.CommandText = "DELETE FROM CacheFileXRef WHERE BackupLogin = ? and File = ?  AND Baseline IN (SELECT Baselines.Id FROM Baselines, CacheFileXRef WHERE Baselines.Id = CacheFileXRef.Baseline AND CacheFileXRef.BackupLogin=?)";
 						removeCacheData.Prepare();
 						foreach( string file in onlyFilesNotExist ) {
-							conn.ExecuteNonQuery( removeCacheData, account.Hash(), file );
+							conn.ExecuteNonQuery( removeCacheData, account.Login, file, account.Login );
 						}
 					}
 				}

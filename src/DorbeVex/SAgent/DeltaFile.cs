@@ -56,7 +56,7 @@ namespace DorbeVex.SAgent
             }
             
             // Each call makes a folder under its own new GUID, which CleanupDeltas later deletes
-            // as a whole.
+            // as a whole; when no delta is made, the finally below deletes it.
             string engine = GetEngine(account);
                     
             // target for the delta program
@@ -77,6 +77,7 @@ namespace DorbeVex.SAgent
             var fileName = System.IO.Path.Combine(ApplicationSettings.ApplicationFolder, "deltaengine.exe");
             p.StartInfo.FileName = fileName;
             p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            bool bDeltaCreated = false;
             try
             {
                 var startTime = DateTime.Now;
@@ -106,12 +107,27 @@ namespace DorbeVex.SAgent
                 // cachePK must be a numeric string or this throws, which the catch below turns
                 // into a null result.
                 deltaFile.ID = long.Parse(cachePK);
+                bDeltaCreated = true;
                 return deltaFile;
             }
             catch (Exception ex)
             {
                 log.Error(ex, "Error while generating delta for source file [{0}].", target.Path);
                 return null;
+            }
+            finally
+            {
+                p.Dispose();
+                // No caller gets a DeltaFile to clean up, so the GUID folder (engine folder,
+                // unlocked copy, any partial delta) goes here.
+                if (!bDeltaCreated)
+                {
+                    try
+                    {
+                        System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(engine), true);
+                    }
+                    catch { }
+                }
             }
         }
 

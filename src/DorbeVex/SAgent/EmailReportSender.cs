@@ -99,10 +99,8 @@ namespace DorbeVex.SAgent
             if (!accumulator.HasErrors)
                 return String.Empty;
             
-            // The {0} markers stay in the text because they are only arguments, not the format
-            // string.
-            string message = String.Format("<div class=\"header1\">{0}{1}", "File(s) that caused ERROR(S) - Why they{0}",
-                " did'nt get backed up:{0}</div>");
+            string message = String.Format("<div class=\"header1\">{0}{1}", "File(s) that caused ERROR(S) - Why they",
+                " did'nt get backed up:</div>");
 
             const int INDEX = 0;
             int errorsSpentCount = 0;

@@ -29,9 +29,9 @@ namespace DorbeVex.SAgent
             {
                 using (var search = new ManagementObjectSearcher("SELECT * FROM Win32_LogicalDisk WHERE DriveType = 4"))
                 {
-                    ManagementObjectCollection results = search.Get();
-
+                    using (ManagementObjectCollection results = search.Get())
                     foreach (ManagementObject result in results)
+                    using (result)
                     {
                         Object unc = result["ProviderName"];
                         Object letter = result["DeviceID"];

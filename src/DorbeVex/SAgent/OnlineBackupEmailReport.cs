@@ -259,7 +259,7 @@ namespace DorbeVex.SAgent
                     string.IsNullOrEmpty(logoUrl)
                         ? string.Empty
                         : string.Format(
-                            "<td width=\"160\"><a href=\"{0}\"><img src=\"\" alt=\"\" width=\"160\" height=\"50\" border=\"0\" style=\"height:50px; width:160px;\"/></a></td>",
+                            "<td width=\"160\"><a href=\"{0}\"><img src=\"{0}\" alt=\"\" width=\"160\" height=\"50\" border=\"0\" style=\"height:50px; width:160px;\"/></a></td>",
                             logoUrl));
             }
             return _body;
@@ -285,25 +285,30 @@ namespace DorbeVex.SAgent
                 filesUnderRetentionPolicySize = backupStats.FilesUnderRetentionPolicySize;
             }
 
-            // Placeholders are not in numeric order: rows show 3-4, 5-6, 7-8, 12-13, 14-15, 9-10,
-            // 16-17, 18-19, and index 11 is never used. Adding or reordering arguments shifts
-            // every row after it.
+            // Placeholders follow the arguments: {0} the text color, the account name label {1}
+            // with its value {3} in color {2}, then one row per label and value pair, {4} to {21}.
+            // Adding or reordering arguments shifts every row after it.
             return string.Format(@"<tr><td style=""padding:10px; "">
 <table width=""100%"" cellspacing=""5"" cellpadding=""5"" border=""0"" style=""line-height:16px; color:{0}"">
     <tr>
-        <td colspan=""2"" style=""color:{1}; font-weight:bold;"">{2}</td>
+        <td width=""315"" style=""font-size:14px; "">{1}</td>
+        <td style=""color:{2}; font-size:14px; font-weight:bold"">{3}</td>
     </tr>
     <tr>
-        <td width=""315"" style=""font-size:14px; "">{3}</td>
-        <td style=""color:#202020; font-size:14px; font-weight:bold"">{4}</td>
+        <td width=""315"" style=""font-size:14px; "">{4}</td>
+        <td style=""color:#202020; font-size:14px; font-weight:bold"">{5}</td>
     </tr>
     <tr>
-        <td width=""315"" style=""font-size:14px; "">{5}</td>
-        <td style=""color:#202020; font-size:14px; font-weight:bold"">{6}</td>
+        <td width=""315"" style=""font-size:14px; "">{6}</td>
+        <td style=""color:#202020; font-size:14px; font-weight:bold"">{7}</td>
     </tr>
     <tr>
-        <td width=""315"" style=""font-size:14px; "">{7}</td>
-        <td style=""color:#202020; font-size:14px; font-weight:bold"">{8}</td>
+        <td width=""315"" style=""font-size:14px; "">{8}</td>
+        <td style=""color:#202020; font-size:14px; font-weight:bold"">{9}</td>
+    </tr>
+    <tr>
+        <td width=""315"" style=""font-size:14px; "">{10}</td>
+        <td style=""color:#202020; font-size:14px; font-weight:bold"">{11}</td>
     </tr>
     <tr>
         <td width=""315"" style=""font-size:14px; "">{12}</td>
@@ -314,16 +319,16 @@ namespace DorbeVex.SAgent
         <td style=""color:#202020; font-size:14px; font-weight:bold"">{15}</td>
     </tr>
     <tr>
-        <td width=""315"" style=""font-size:14px; "">{9}</td>
-        <td style=""color:#202020; font-size:14px; font-weight:bold"">{10}</td>
-    </tr>
-    <tr>
         <td width=""315"" style=""font-size:14px; "">{16}</td>
         <td style=""color:#202020; font-size:14px; font-weight:bold"">{17}</td>
     </tr>
     <tr>
         <td width=""315"" style=""font-size:14px; "">{18}</td>
         <td style=""color:#202020; font-size:14px; font-weight:bold"">{19}</td>
+    </tr>
+    <tr>
+        <td width=""315"" style=""font-size:14px; "">{20}</td>
+        <td style=""color:#202020; font-size:14px; font-weight:bold"">{21}</td>
     </tr>
 </table>
 </td></tr>",

@@ -594,6 +594,9 @@ namespace DorbeVex.SAgent
 		/// </summary>
 		public void Dispose()
 		{
+			// Undoes the constructor's subscription, so a finished session gets no more
+			// maintenance messages.
+			Context.I.LogManager.EventAggregator.Unsubscribe(this);
 			// The last backup time is saved on every dispose, whether the run completed, failed or
 			// was canceled.
 			this.account.LastBackupTime = DateTime.Now;

@@ -95,7 +95,7 @@ namespace DorbeVex.SAgent.BackupPerforming
         }
         cycleOperation.Operation("generating data enc key", () => this.GetEncKey(), 0L, ReportLogModes.ReportStart, LogLevel.Detailed, null, false);
         cycleOperation.Operation("Prepare to process backup", () => this.PrepareToProcessBackup(), 0L, ReportLogModes.ReportStart, LogLevel.Detailed, null, false);
-        using (this.Operation("Processing {0} item(s) to backup", 0L, ReportLogModes.ReportStart | ReportLogModes.ReportEnd, LogLevel.Detailed, null, false))
+        using (this.Operation(string.Format("Processing {0} item(s) to backup", itemsToBackup.Count), 0L, ReportLogModes.ReportStart | ReportLogModes.ReportEnd, LogLevel.Detailed, null, false))
         {
           foreach (var itemToBackup in itemsToBackup)
           {

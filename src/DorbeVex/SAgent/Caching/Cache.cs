@@ -209,7 +209,7 @@ namespace DorbeVex.SAgent.Caching
             {
                 var prefix = path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // Prefix ends with a separator so a folder such as C:\a does not also match C:\ab.
-                foreach (var key in _cachedFiles.Keys.Where(f => f.StartsWith(prefix)))
+                foreach (var key in _cachedFiles.Keys.Where(f => f.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
                 {
                     _cachedFiles[key].IsValid = true;
                     _log.Debug("Keep file: {0}", key);
@@ -237,7 +237,7 @@ namespace DorbeVex.SAgent.Caching
             if (unit.IsContainer)
             {
                 var prefix = path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                foreach (var key in _cachedFiles.Keys.Where(f => f.StartsWith(prefix)))
+                foreach (var key in _cachedFiles.Keys.Where(f => f.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
                 {
                     _cachedFiles[key].IsValid = false;
                     _log.Debug("Invalidate file: {0}", key);

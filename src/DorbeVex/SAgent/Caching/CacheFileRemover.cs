@@ -50,9 +50,8 @@ namespace DorbeVex.SAgent.Caching
                     }
                     catch
                     {
-                        // Retry runs in the background on the original path, not the remote form
-                        // used above.
-                        Task.Run(() => RemoveFileWithRetries(path));
+                        // Retry runs in the background on the same remote form used above.
+                        Task.Run(() => RemoveFileWithRetries(netCon.GetRemotePathFrom(path)));
                     }
                 }
                 else

@@ -543,8 +543,11 @@ namespace DorbeVex.SAgent.FileFolder
 					}
 					// Reparse files are counted here, because the background total only covers the
 					// main file walk.
-					session.Statistics.BackupsetFilesCount += readOnlyCollection.Count;
-					session.Statistics.BackupsetFilesSize += readOnlyCollection.Sum(e => e.Size);
+					lock (session.Statistics)
+					{
+						session.Statistics.BackupsetFilesCount += readOnlyCollection.Count;
+						session.Statistics.BackupsetFilesSize += readOnlyCollection.Sum(e => e.Size);
+					}
 					backupBatch.Add(readOnlyCollection);
 					if (ProcessBatch(session, cloud, backupBatch, true))
 					{
@@ -606,12 +609,14 @@ namespace DorbeVex.SAgent.FileFolder
 					{
 						if (list.Count > 0)
 						{
-							ICache cache = ReuploadFileCache.New(reuploadSession, SOS.Client.Core.DB.DB.Config());
-							operation.Operation("Sync.", delegate
+							using (ICache cache = ReuploadFileCache.New(reuploadSession, SOS.Client.Core.DB.DB.Config()))
 							{
-								ProcessFiles(reuploadSession, new ReuploadFilter(), list, CreateCloud(cache, reuploadSession), false);
-							}, (list.Count));
-							cache.Cleanup();
+								operation.Operation("Sync.", delegate
+								{
+									ProcessFiles(reuploadSession, new ReuploadFilter(), list, CreateCloud(cache, reuploadSession), false);
+								}, (list.Count));
+								cache.Cleanup();
+							}
 						}
 						if (cancelation.IsCanceled())
 						{
@@ -646,8 +651,8 @@ namespace DorbeVex.SAgent.FileFolder
 				{
 					operation.Debug("Requesting {0} files for reupload to the server, starting from id {1}.", new object[]
 					{
-						request.FileId,
-						request.FilesCount
+						request.FilesCount,
+						request.FileId
 					});
 				}
 				GetReuploadFilesResult getReuploadFilesResult;
@@ -819,7 +824,8 @@ namespace DorbeVex.SAgent.FileFolder
 			{
 				// Each skipped unit still counts toward the backup set, so totals match what was
 				// attempted.
-				backupSession.Statistics.BackupsetFilesCount += 1;
+				lock (backupSession.Statistics)
+					backupSession.Statistics.BackupsetFilesCount += 1;
 				backupSession.Bus.Event<FileFailed>().Raise(Args.FileFailed(dataUnit, error));
 				cloud.Skip(dataUnit, true);
 			}
@@ -1291,8 +1297,11 @@ namespace DorbeVex.SAgent.FileFolder
 					// count are dropped so a finished summary is not changed.
 					if (!summaryFinalized)
 					{
-						backupSession.Statistics.BackupsetFilesCount += (fileEnumerator.TotalCount + fileEnumerator.TotalFailedCount);
-						backupSession.Statistics.BackupsetFilesSize += fileEnumerator.TotalSize;
+						lock (backupSession.Statistics)
+						{
+							backupSession.Statistics.BackupsetFilesCount += (fileEnumerator.TotalCount + fileEnumerator.TotalFailedCount);
+							backupSession.Statistics.BackupsetFilesSize += fileEnumerator.TotalSize;
+						}
 						backupSession.Bus.Event<BackupSummaryEvent>().Raise(backupSession.GetSummary());
 					}
 				}
