@@ -42,12 +42,20 @@ namespace DorbeVex.SAgent.Tests
             var exchange = ApplicationSettings.ExchangeDataFolder = TestEnvironment.NewFolder("exchange");
             var files = new[] { TestEnvironment.WriteFile(exchange, "Mail/Mail.edb", "mailboxes"), TestEnvironment.WriteFile(exchange, "Mail/E0000001.log", "log") };
             TestEnvironment.WriteFile(exchange, "Archive/Archive.edb", "old mailboxes");
+            TestEnvironment.WriteFile(exchange, "Drafts/Drafts.edb", "drafts");
             ExchangeServer.SetStatus(exchange, "Archive", DatabaseStatus.Dismounted);
             var repository = new ExchangeRepository(account.Login, new WindowsCredentials("admin", "secret"));
-            Select(repository, new ExchangeDatabase(new ServerUnit(Environment.MachineName), "Mail"), new ExchangeDatabase(new ServerUnit(Environment.MachineName), "Archive"));
+            var drafts = new ExchangeDatabase(new ServerUnit(Environment.MachineName), "Drafts");
+            Select(repository, new ExchangeDatabase(new ServerUnit(Environment.MachineName), "Mail"), new ExchangeDatabase(new ServerUnit(Environment.MachineName), "Archive"), drafts);
+            // Drafts, backed up before Mail, has a backup left pending that is uploaded again first.
+            var pending = Path.Combine("Drafts", "MACHINE__20240101000000__T");
+            TestEnvironment.WriteFile(drafts.TempBackupFolder, Path.Combine(pending, "Drafts.edb"), "drafts");
+            repository.SavePendingBackupFolder(drafts, pending);
             var bus = new EventBus();
             var unavailable = new List<string>();
             bus.Event<DatabaseUnavailable>().Subscribe(unavailable.Add);
+            var uploaded = new List<string>();
+            bus.Event<DatabaseUploaded>().Subscribe((name, size, bytes) => uploaded.Add(name));
 
             var session = TestEnvironment.NewSession(account, BackupType.Exchange | BackupType.Manual, bus);
             using (session)
@@ -57,6 +65,7 @@ namespace DorbeVex.SAgent.Tests
                 Assert.Equal(File.ReadAllBytes(file), TestEnvironment.StoredContent(account, file));
             Assert.Equal(new[] { "Archive" }, unavailable);
             Assert.Equal(1, ((IDatabaseBackupStatistics)session.Statistics).UnavailableDatabasesCount);
+            Assert.Equal(new[] { Environment.MachineName + " Drafts", Environment.MachineName + "\\Mail" }, uploaded);
         }
 
         [Fact]

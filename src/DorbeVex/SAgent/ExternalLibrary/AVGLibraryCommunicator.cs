@@ -179,8 +179,8 @@ namespace DorbeVex.SAgent.ExternalLibrary
 					{
 						var exchangeNextRunTime = task.NextRunTime.ToUniversalTime();
 						// If the first task was missing, nextRunTime is still the default value,
-						// so the second task's later time never replaces it.
-						if (exchangeNextRunTime < nextRunTime)
+						// so the second task's time replaces it.
+						if (nextRunTime == default(DateTime) || exchangeNextRunTime < nextRunTime)
 						{
 							nextRunTime = exchangeNextRunTime;
 						}

@@ -61,7 +61,7 @@ namespace DorbeVex.SAgent.MSExchange
 
             public int GetHashCode(string obj)
             {
-                return Path.GetFileName(obj).GetHashCode();
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(Path.GetFileName(obj));
             }
         }
 
@@ -163,6 +163,7 @@ namespace DorbeVex.SAgent.MSExchange
             // cancel this one.
             Session.ResetCancellationToken();
             Exception = null;
+            fullBackupPerformed = false;
 
             if (Session.IsUserCanceled)
             {
@@ -261,15 +262,16 @@ namespace DorbeVex.SAgent.MSExchange
 
                 Session.Bus.Event<FileStatusChanged>().Raise(string.Empty, FileStatus.Initial);
 
-                // This flag is false only after an inconsistent pending folder. FinalizeItemBackup
-                // uses it to decide whether to raise DatabaseUploaded, so the event is not raised
-                // a second time after a successful re-upload.
+                // This flag is false after an inconsistent pending folder, as for a database with
+                // no pending folder. FinalizeItemBackup uses it to decide whether to raise
+                // DatabaseUploaded, so the event is not raised a second time after a successful
+                // re-upload.
                 fullBackupPerformed = !potentialModifyDates;
 
                 if (reuploadofBackupFolder)
                 {
                     Session.Bus.Event<DatabaseUploaded>().Raise($"{database.ServerUnit.Name} {database.Name}",
-                        database.Size, databaseNameDBSizeMap[database.Name].Size);
+                        database.Size, pendingDBSize?.Size ?? 0);
                 }
                 else
                 {
@@ -425,68 +427,79 @@ namespace DorbeVex.SAgent.MSExchange
             Exception failReason = new Exception();
 
             // Any ProtectFileFailed or FileFailed event during the upload marks the batch for
-            // purge and stops further uploading. These handlers are subscribed on every call.
-            Session.Bus.Event<ProtectFileFailed>().Subscribe(e =>
+            // purge and stops further uploading. These handlers are subscribed on every call and
+            // removed when it ends.
+            Action<FileArgs> onProtectFileFailed = e =>
             {
                 isPurgeRequired = true;
                 Session.StopUpload();
                 failReason = new ServerTooBusyException("Request was interrupted on server");
-            });
+            };
+            Session.Bus.Event<ProtectFileFailed>().Subscribe(onProtectFileFailed);
 
-            Session.Bus.Event<FileFailed>().Subscribe(e =>
+            Action<FileArgs> onFileFailed = e =>
             {
                 isPurgeRequired = true;
                 Session.StopUpload();
                 failReason = new ServerTooBusyException("Request was interrupted on server");
-            });
+            };
+            Session.Bus.Event<FileFailed>().Subscribe(onFileFailed);
 
-            // Files are sent in groups of at most 2000 files or 10 GB. Reading the next group is
-            // retried up to 5 times.
-            foreach (IReadOnlyCollection<DataUnit> fileGroup in new FileEnumerator(backupsetUnits,
-                    new NullBackupFilter(), Session.Bus).NextFiles(FILES_PER_GROUP, MAX_GROUP_SIZE,
-                    NEXT_FILES_READ_RETRY_COUNT, new FileErrorHandler(Session.Bus)))
+            try
             {
-                // Cancellation returns false without raising the purge warning.
-                if (Session.IsUserCanceled)
+                // Files are sent in groups of at most 2000 files or 10 GB. Reading the next group is
+                // retried up to 5 times.
+                foreach (IReadOnlyCollection<DataUnit> fileGroup in new FileEnumerator(backupsetUnits,
+                        new NullBackupFilter(), Session.Bus).NextFiles(FILES_PER_GROUP, MAX_GROUP_SIZE,
+                        NEXT_FILES_READ_RETRY_COUNT, new FileErrorHandler(Session.Bus)))
                 {
-                    return false;
-                }
-
-                try
-                {
-                    List<Fingerprint> fileGroupFingerprints = new List<Fingerprint>();
-
-                    foreach (DataUnit file in fileGroup)
-                    {
-                        if (Session.IsUserCanceled)
-                        {
-                            return false;
-                        }
-
-                        // Each fingerprint is stored on its file and also collected for the
-                        // group's protect call.
-                        fileGroupFingerprints.Add(file.Fingerprint = Session.FingerprintCalculator.Compute(file));
-                    }
-
+                    // Cancellation returns false without raising the purge warning.
                     if (Session.IsUserCanceled)
                     {
                         return false;
                     }
 
-                    if (!cloud.ProtectAndWaitForPendingUploads(fileGroupFingerprints, true, true))
+                    try
                     {
+                        List<Fingerprint> fileGroupFingerprints = new List<Fingerprint>();
+
+                        foreach (DataUnit file in fileGroup)
+                        {
+                            if (Session.IsUserCanceled)
+                            {
+                                return false;
+                            }
+
+                            // Each fingerprint is stored on its file and also collected for the
+                            // group's protect call.
+                            fileGroupFingerprints.Add(file.Fingerprint = Session.FingerprintCalculator.Compute(file));
+                        }
+
+                        if (Session.IsUserCanceled)
+                        {
+                            return false;
+                        }
+
+                        if (!cloud.ProtectAndWaitForPendingUploads(fileGroupFingerprints, true, true))
+                        {
+                            isPurgeRequired = true;
+                            Session.StopUpload();
+                            failReason = new ServerTooBusyException("Request was interrupted on server");
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error(e);
+
                         isPurgeRequired = true;
-                        Session.StopUpload();
-                        failReason = new ServerTooBusyException("Request was interrupted on server");
+                        failReason = e;
                     }
                 }
-                catch (Exception e)
-                {
-                    Log.Error(e);
-
-                    isPurgeRequired = true;
-                    failReason = e;
-                }
+            }
+            finally
+            {
+                Session.Bus.Event<ProtectFileFailed>().Unsubscribe(onProtectFileFailed);
+                Session.Bus.Event<FileFailed>().Unsubscribe(onFileFailed);
             }
 
             if (isPurgeRequired)

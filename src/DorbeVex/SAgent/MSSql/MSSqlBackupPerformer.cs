@@ -203,7 +203,7 @@ namespace DorbeVex.SAgent.MSSql
         {
             Session.Bus.Event<Info>().Raise(Resources.MSSqlBackupPerformer_RunBackup_Uploading___EventMsg);
             var fileFailed = false;
-            var protectConfirmed = false;
+            var protectConfirmed = files.Count > 0;
             // Cancellation is checked before each file, so files already protected stay uploaded
             // when a cancel returns false.
             foreach (var file in files.Cast<BackupsetFile>())
@@ -211,21 +211,22 @@ namespace DorbeVex.SAgent.MSSql
                 if (Session.IsUserCanceled)
                     return false;
 
-                // These handlers are added once per file and are not removed, so any
-                // ProtectFileFailed or FileFailed raised later in the session also sets
+                // These handlers are added for each file and removed once it is processed, so only
+                // a ProtectFileFailed or FileFailed raised while a file is processed sets
                 // fileFailed.
+                Action<FileArgs> setFileFailed = e => fileFailed = true;
                 Session.Bus.Event<ProtectFileFailed>()
-                    .Subscribe(e => fileFailed = true);
+                    .Subscribe(setFileFailed);
                 Session.Bus.Event<FileFailed>()
-                    .Subscribe(e => fileFailed = true);
+                    .Subscribe(setFileFailed);
 
                 try
                 {
                     file.Fingerprint = Session.FingerprintCalculator.Compute(file);
 
-                    // protectConfirmed is overwritten for each file, so the returned value
-                    // reflects the last file only.
-                    protectConfirmed = cloud.ProtectAndWaitForPendingUploads(new List<Fingerprint>() { file.Fingerprint }, true, true);
+                    // protectConfirmed stays true only while the protect of every file is
+                    // confirmed; an empty set is never confirmed.
+                    protectConfirmed &= cloud.ProtectAndWaitForPendingUploads(new List<Fingerprint>() { file.Fingerprint }, true, true);
                 }
                 catch (Exception ex)
                 {
@@ -236,6 +237,11 @@ namespace DorbeVex.SAgent.MSSql
                     Session.Bus.Event<Warn>().Raise(message);
                     return false;
                 }
+                finally
+                {
+                    Session.Bus.Event<ProtectFileFailed>().Unsubscribe(setFileFailed);
+                    Session.Bus.Event<FileFailed>().Unsubscribe(setFileFailed);
+                }
             }
 
             if (fileFailed)
@@ -244,7 +250,7 @@ namespace DorbeVex.SAgent.MSSql
                 Session.Bus.Event<Warn>().Raise(message);
             }
 
-            // Success needs no cancel, no failure event and a confirmed protect for the last file.
+            // Success needs no cancel, no failure event and a confirmed protect for every file.
             return !Session.IsUserCanceled && !fileFailed && protectConfirmed;
         }
 

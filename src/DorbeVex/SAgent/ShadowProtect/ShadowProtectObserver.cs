@@ -145,11 +145,17 @@ namespace DorbeVex.SAgent.ShadowProtect
             if (shadowProtect.Jobs.Any(job => job.IsRunning))
                 return;
 
+            // Checked again under the lock, so the WMI stop event and a timer tick cannot both
+            // finish the same observation.
+            lock (sync)
+            {
+                if (!isObserving || isFinishing)
+                    return;
+                isFinishing = true;
+            }
+
             try
             {
-                lock (sync)
-                    isFinishing = true;
-
                 log.Info("ShadowProtect backup process shutdown detected - observer is finishing");
                 // Stops polling first so ObserveJobs cannot report the same jobs while they are
                 // being finalised here.
