@@ -77,10 +77,6 @@ namespace DorbeVex.SAgent.CM
 
                             this.isScheduled = e.Type.HasAll(BackupType.Scheduled);
                             this.eventBackupType = e.Type.ToEventBackupType();
-                            if (!wasRunning)
-                            {
-                                this.eventQueue = new Queue<Event>();
-                            }
                             this.backupSessionId = e.BackupSessionId == Guid.Empty
                                                    ? Guid.NewGuid()
                                                    : e.BackupSessionId;
@@ -91,6 +87,8 @@ namespace DorbeVex.SAgent.CM
                                 this.SendEvent(EventType.BackupStarted);
                                 return;
                             }
+
+                            this.eventQueue = new Queue<Event>();
 
                             // Without settings nothing is started and canRun stays false, so every
                             // later SendEvent is ignored.
