@@ -139,24 +139,24 @@ namespace DorbeVex.SAgent
         m_EventBus.Event<Error>().Subscribe(e => NotifyMonitors(m => m.Notify(MessageType.Error, e)));
 
         m_EventBus.Event<Info>().Subscribe(e => Log.Info(e));
-        m_EventBus.Event<Warn>().Subscribe(OnWarn_);
-        m_EventBus.Event<Error>().Subscribe(OnError_);
+        m_EventBus.Event<Warn>().Subscribe(LogWarn);
+        m_EventBus.Event<Error>().Subscribe(LogError);
 
         m_EventBus.Event<BytesProgress>().Subscribe(OnBytesProgress);
-        m_EventBus.Event<BytesUploaded>().Subscribe(OnBytesUploaded_);
+        m_EventBus.Event<BytesUploaded>().Subscribe(OnBytesUploaded);
         m_EventBus.Event<FileStarted>().Subscribe(OnFileStarted);
         m_EventBus.Event<FileStatusChanged>().Subscribe(OnFileStatusChanged);
         m_EventBus.Event<FileUploaded>().Subscribe(OnFileUploaded);
-        m_EventBus.Event<FileFailed>().Subscribe(e => OnBytesUploaded_(0));
-        m_EventBus.Event<BackupStateChangedEvent>().Subscribe(() => OnBytesUploaded_(0));
+        m_EventBus.Event<FileFailed>().Subscribe(e => OnBytesUploaded(0));
+        m_EventBus.Event<BackupStateChangedEvent>().Subscribe(() => OnBytesUploaded(0));
         m_EventBus.Event<ProtectFileFailed>().Subscribe(e =>
         {
           if (!m_BackupSession.BackupType.HasAny(BackupType.FileAndFolder | BackupType.Exchange))
           {
-            OnBytesUploaded_(0);
+            OnBytesUploaded(0);
           }
         });
-        m_EventBus.Event<UploadedFileFailed>().Subscribe(e => OnBytesUploaded_(0));
+        m_EventBus.Event<UploadedFileFailed>().Subscribe(e => OnBytesUploaded(0));
         m_EventBus.Event<FileProcessed>().Subscribe(OnFileProcessed);
         m_EventBus.Event<FilesUnchanged>().Subscribe(OnFileUnchanged);
 
@@ -166,11 +166,11 @@ namespace DorbeVex.SAgent
 
         m_EventBus.Event<BytesToProcess>().Subscribe(OnBytesToProcess);
         m_EventBus.Event<DatabaseUploaded>().Subscribe(OnDatabaseUploaded);
-        m_EventBus.Event<DatabaseUnavailable>().Subscribe(e => OnBytesUploaded_(0));
+        m_EventBus.Event<DatabaseUnavailable>().Subscribe(e => OnBytesUploaded(0));
         m_EventBus.Event<DatabaseFailed>().Subscribe(OnDatabaseFailed);
         m_EventBus.Event<InstantSpeedChanged>().Subscribe(e => NotifyMonitors(m => m.NotifyInstantSpeedChanged(e)));
 
-        m_EventBus.Event<FileProtectedLocally>().Subscribe((e, args) => OnBytesUploaded_(0));
+        m_EventBus.Event<FileProtectedLocally>().Subscribe((e, args) => OnBytesUploaded(0));
 
         InternetService.Init(new SystemInternetConnection(m_EventBus));
 
@@ -201,7 +201,7 @@ namespace DorbeVex.SAgent
       return new ExponentialGrowthBatcher(Config.Instance.MaxChunkSize, 32 * 1024, 128 * 1024, 2);
     }
 
-    private void OnBytesUploaded_(long bytesArg)
+    private void OnBytesUploaded(long bytesArg)
     {
       m_BytesUploaded += bytesArg;
       if (!m_MonitorSendStopWatch.IsRunning || m_MonitorSendStopWatch.ElapsedMilliseconds > 1000)
@@ -484,9 +484,9 @@ namespace DorbeVex.SAgent
       {
         using (WindowsUserContext.ImpersonateToUserIfNecessary(req.WindowsUser, req.CallingProcessName))
         {
-          using (var c = new NetworkManager())
+          using (var networkManager = new NetworkManager())
           {
-            ICache cache = Caching.Cache.Load(m_EventBus, SOS.Client.Core.DB.DB.Config(), c, account, new EmptyCancelation(), new FingerprintCalculator(new Sha256HashCalculator()));
+            ICache cache = Caching.Cache.Load(m_EventBus, SOS.Client.Core.DB.DB.Config(), networkManager, account, new EmptyCancelation(), new FingerprintCalculator(new Sha256HashCalculator()));
 
             var cacheFilter = new CacheFilter(account.CacheLevel);
             foreach (
@@ -562,11 +562,9 @@ namespace DorbeVex.SAgent
       }
     }
 
-    private void HandleBackup([NotNull]Request request)
+    private void HandleBackup([NotNull]Request req)
     {
-      Request req = request;
-      var operation = this.Operation();
-      using(operation)
+      using (var operation = this.Operation())
       {
         InternetSettings.Instance = null;
 
@@ -744,9 +742,9 @@ namespace DorbeVex.SAgent
         {
           try
           {
-            string envDirName = Path.Combine(request.DirectoryPath, Guid.NewGuid().ToString());
-            File.Create(envDirName).Dispose();
-            File.Delete(envDirName);
+            string testFilePath = Path.Combine(request.DirectoryPath, Guid.NewGuid().ToString());
+            File.Create(testFilePath).Dispose();
+            File.Delete(testFilePath);
             return true;
           }
           catch (Exception ex)
@@ -881,9 +879,9 @@ namespace DorbeVex.SAgent
               }
             }
           }
-          catch (Exception blah)
+          catch (Exception ex)
           {
-            Log.Error(blah);
+            Log.Error(ex);
           }
         }
         else
@@ -930,8 +928,7 @@ namespace DorbeVex.SAgent
 
     private void PerformBackup(IBackupSession session)
     {
-      var operation = this.Operation();
-      using(operation)
+      using (var operation = this.Operation())
       {
         operation.WriteStatisticsOnFinished = true;
 
@@ -1083,8 +1080,8 @@ namespace DorbeVex.SAgent
       try
       {
         session.Bus.Event<Info>().Raise(Resources.CleanupFingerprintStorage);
-        var c = new FingerprintCleaner(session);
-        c.CleanDeletedFiles();
+        var cleaner = new FingerprintCleaner(session);
+        cleaner.CleanDeletedFiles();
       }
       catch (Exception ex)
       {
@@ -1109,8 +1106,7 @@ namespace DorbeVex.SAgent
 
         NotifyMonitors(m =>
         {
-          IAgentMonitor monitor = m;
-          Task.Factory.StartNew(() => monitor.StatusChanged(status))
+          Task.Factory.StartNew(() => m.StatusChanged(status))
             .ContinueWith(
               task => Log.Error(task.Exception, "NotifyMonitors statusChanged exception ocurred. "),
               TaskContinuationOptions.OnlyOnFaulted);
@@ -1151,10 +1147,10 @@ namespace DorbeVex.SAgent
           m_EventBus.Event<Info>().Raise(Resources.Agent_Authenticate_Authentication_is_successful_EventMsg);
           return acc;
         }
-        catch (AuthException exw)
+        catch (AuthException ex)
         {
-          Log.Warn(exw.Message);
-          m_EventBus.Event<Warn>().Raise(exw.Message);
+          Log.Warn(ex.Message);
+          m_EventBus.Event<Warn>().Raise(ex.Message);
           return null;
         }
         catch (Exception ex)
@@ -1234,15 +1230,15 @@ namespace DorbeVex.SAgent
 
     private void NotifyMonitors(Action<IAgentMonitor> action)
     {
-      var problematicConnections = new List<MonitorEntry>();
+      var monitorsCopy = new List<MonitorEntry>();
 
       lock (m_MonitorsSync)
       {
-        problematicConnections.AddRange(m_Monitors);
+        monitorsCopy.AddRange(m_Monitors);
       }
 
       var logged = false;
-      foreach (MonitorEntry entry in problematicConnections)
+      foreach (MonitorEntry entry in monitorsCopy)
       {
         try
         {
@@ -1284,9 +1280,9 @@ namespace DorbeVex.SAgent
       channel.Faulted -= Channel_Faulted;
       lock (m_MonitorsSync)
       {
-        var entries = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
-        if (entries != null)
-          m_Monitors.Remove(entries);
+        var entry = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
+        if (entry != null)
+          m_Monitors.Remove(entry);
       }
 
       if (Log.IsWarnEnabled)
@@ -1299,9 +1295,9 @@ namespace DorbeVex.SAgent
       channel.Closing -= Channel_Closing;
       lock (m_MonitorsSync)
       {
-        var entries = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
-        if (entries != null)
-          m_Monitors.Remove(entries);
+        var entry = m_Monitors.FirstOrDefault(x => x.GetChannel() == channel);
+        if (entry != null)
+          m_Monitors.Remove(entry);
       }
 
       if (Log.IsWarnEnabled)
@@ -1344,44 +1340,44 @@ namespace DorbeVex.SAgent
 #endregion
 
 #region event Handlers
-    private void OnWarn_(string s)
+    private void LogWarn(string s)
     {
       Log.Warn(s);
     }
 
-    private void OnError_(string s)
+    private void LogError(string s)
     {
       Log.Error(s);
     }
 
     private void OnBytesProgress(string file, long bytes)
     {
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     private void OnFileStarted(string file, long bytes, FileStatus status)
     {
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     private void OnFileStatusChanged(string file, FileStatus status)
     {
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     private void OnFileUploaded(FileUploadedArgs e)
     {
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     private void OnFileProcessed(string file, long bytes)
     {
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     private void OnFileUnchanged(long files, long bytes)
     {
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     private void OnBackupStarted(BackupStartedArgs e)
@@ -1406,20 +1402,19 @@ namespace DorbeVex.SAgent
 
     private void OnBytesToProcess(long cacheBytesToProcess)
     {
-      var bytesToProcess = cacheBytesToProcess;
-      NotifyMonitors(m => m.SetBytesToProcess(bytesToProcess));
+      NotifyMonitors(m => m.SetBytesToProcess(cacheBytesToProcess));
     }
 
     private void OnDatabaseUploaded(string login, long uploadCount, long skippedCount)
     {
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     private void OnDatabaseFailed(string login, string description)
     {
       Log.Debug("+++++++++++++++DatabaseFailed+++++++++++++login={0} description={1}++++++++++++++++++++++++",
         login, description);
-      OnBytesUploaded_(0);
+      OnBytesUploaded(0);
     }
 
     #endregion

@@ -15,7 +15,7 @@ namespace DorbeVex.SAgent
   [DeliveryRequirements(RequireOrderedDelivery = true)]
   public class AgentProxy : IAgent
   {
-    private IAgent heap;
+    private IAgent channel;
     private readonly IAgentMonitor monitor;
     private bool connected;
     private static readonly ILog log = Context.I.LogManager.GetLog(ResourceStringDecoder.ResolveString(-1705427108));
@@ -111,26 +111,26 @@ namespace DorbeVex.SAgent
     /// </summary>
     private IAgent GetChannel()
     {
-      if (this.heap == null)
+      if (this.channel == null)
       {
-        this.heap = CreatePipe();
+        this.channel = CreatePipe();
       }
 
-      var p = this.heap as ICommunicationObject;
-      if (p != null)
+      var communicationObject = this.channel as ICommunicationObject;
+      if (communicationObject != null)
       {
-        if (!p.State.Equals(CommunicationState.Opened))
+        if (!communicationObject.State.Equals(CommunicationState.Opened))
         {
-          if (p.State.Equals(CommunicationState.Faulted))
+          if (communicationObject.State.Equals(CommunicationState.Faulted))
           {
-            p.Abort();
+            communicationObject.Abort();
           }
 
-          this.heap = CreatePipe();
+          this.channel = CreatePipe();
         }
       }
 
-      return this.heap;
+      return this.channel;
     }
 
     private IAgent CreatePipe()
@@ -168,7 +168,7 @@ namespace DorbeVex.SAgent
       }
       catch (EndpointNotFoundException e)
       {
-        log.Error("error while getting failed files", new object[] { e });
+        log.Error("error while getting failed files", e);
       }
       
       // A missing endpoint is signalled with null, not with an empty array.
@@ -197,7 +197,7 @@ namespace DorbeVex.SAgent
       }
       catch (EndpointNotFoundException e)
       {
-        log.Error("agent is performing another backup", new object[] { e });
+        log.Error("agent is performing another backup", e);
       }
     }
 
@@ -213,7 +213,7 @@ namespace DorbeVex.SAgent
       }
       catch (EndpointNotFoundException e)
       {
-        log.Error("agent is performing another backup", new object[] { e });
+        log.Error("agent is performing another backup", e);
       }
 
       return default(TResult);

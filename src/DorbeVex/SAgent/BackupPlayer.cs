@@ -7,7 +7,7 @@ namespace DorbeVex.SAgent
   public class BackupPlayer : ICancelation, IBackupPlayer
   {
     private bool canceled;
-    private readonly ManualResetEvent @event = new ManualResetEvent(true);
+    private readonly ManualResetEvent runEvent = new ManualResetEvent(true);
 
     public BackupPlayer()
     {
@@ -21,27 +21,26 @@ namespace DorbeVex.SAgent
     /// </summary>
     public bool IsCanceled()
     {
-      var isCanceled = this.@event.WaitOne();
-      return isCanceled && this.canceled;
+      return this.runEvent.WaitOne() && this.canceled;
     }
 
     public void Resume()
     {
       this.canceled = false;
-      this.@event.Set();
+      this.runEvent.Set();
     }
 
     public void Pause()
     {
       // Pausing clears any pending cancel.
       this.canceled = false;
-      this.@event.Reset();
+      this.runEvent.Reset();
     }
 
     public void Cancel()
     {
       this.canceled = true;
-      this.@event.Set();
+      this.runEvent.Set();
       this.OnCancelRequested();
     }
 

@@ -25,7 +25,7 @@ namespace DorbeVex.SAgent {
 		private readonly int step;
 
 		private readonly Dictionary<int, int> failures = new Dictionary<int, int>();
-		private int queue;
+		private int successesInRow;
 		private int size;
 
 		private ChunkQueue chunkQueue;
@@ -75,14 +75,14 @@ namespace DorbeVex.SAgent {
 		/// <returns>Int. Chunk Queue Size.</returns>
 		public int Succeed() {
 			// Every fifth success in a row tries to grow by one step, then the run count restarts.
-			queue++;
+			successesInRow++;
 
 			// A success clears the failure count for the current size.
 			failures[ size ] = 0;
 
-			if( log.IsDebugEnabled ) log.Debug( "Chunk Succeeded: {0}: {1}", size, queue );
+			if( log.IsDebugEnabled ) log.Debug( "Chunk Succeeded: {0}: {1}", size, successesInRow );
 
-			if( queue == 5 ) {
+			if( successesInRow == 5 ) {
 				int nextSize = size + step;
 
 				// A size that failed three or more times in a row is not grown into again; a size
@@ -94,12 +94,12 @@ namespace DorbeVex.SAgent {
 					if( log.IsInfoEnabled ) log.Info( "Incremented to size: {0}", size );
 				}
 
-				queue = 0;
+				successesInRow = 0;
 
 				return 5;
 			}
 
-			return queue;
+			return successesInRow;
 		}
 
 		/// <summary>
@@ -111,7 +111,7 @@ namespace DorbeVex.SAgent {
 			// throw and set FloorChunkFailed.
 			int retries = ++failures[ size ];
 			// A failure ends the run of successes.
-			queue = 0;
+			successesInRow = 0;
 
 			if( log.IsDebugEnabled ) log.Debug( "Chunk Failed: {0}: {1}", size, failures[ size ] );
 

@@ -105,11 +105,10 @@ namespace DorbeVex.SAgent
 
 			#region Compile list of files and versions
 
-			// This local is a CloudRepository and hides the cacheRepository field; cache lookups
-			// here go through it, while deletes and ShouldCache go through the CacheRepository
-			// property.
-			var cacheRepository = new CloudRepository();
-			long unchangedFilesCount = 0, totalFilesSize = 0;
+			// Cache lookups here go through a CloudRepository, while deletes and ShouldCache go
+			// through the CacheRepository property.
+			var cloudRepository = new CloudRepository();
+			long unchangedFilesCount = 0;
 			foreach (BackupsetFile file in backupset)
 			{
 				string errorMessage = GetStatus(file);
@@ -141,7 +140,7 @@ namespace DorbeVex.SAgent
 					if (ShouldCache(file))
 					{
 						fullCacheList.Add(file);
-						DatabaseRow cache = cacheRepository.GetCache(Account.Login, file.Path);
+						DatabaseRow cache = cloudRepository.GetCache(Account.Login, file.Path);
 						if (cache != null)
 						{
 							progress.Progress(file, "delta");
@@ -155,7 +154,6 @@ namespace DorbeVex.SAgent
 					// A delta replaces its baseline in the upload list; the size added is the
 					// delta's, not the original file's.
 					var toProcess = version ?? file;
-					totalFilesSize += toProcess.Size;
 					totalFileSize += toProcess.Size;
 					fullList.Add(toProcess);
 				}

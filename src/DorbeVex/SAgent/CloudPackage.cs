@@ -356,7 +356,7 @@ namespace DorbeVex.SAgent
                     // A changed path stops protection; the files left over are not handled here.
                     if (IsUploadPathChanged()) break;
 
-                    file.ga(progress);
+                    file.SetProtected(progress);
                 }
                 catch (Exception e)
                 {
@@ -371,7 +371,7 @@ namespace DorbeVex.SAgent
                         internetConnection.Establish();
                         progress.Notify(MessageType.Connect, b.ab(-817950420), true);
                         // This second attempt is not caught, so a further failure leaves the loop.
-                        file.ga(progress);
+                        file.SetProtected(progress);
                     }
                     else
                     {
@@ -394,7 +394,7 @@ namespace DorbeVex.SAgent
         {
             // A package sends its own metadata, a single file sends that file's; the single-file
             // case needs currentCloudFile to be set.
-            var metadata = HasMoreThanOneFile ? GetMetadata() : currentCloudFile.fx();
+            var metadata = HasMoreThanOneFile ? GetMetadata() : currentCloudFile.CloudMetadata;
 
             HttpWebRequest request = CreateWebRequest();
             request.Proxy = InternetSettings.Instance.WebProxy();
@@ -415,7 +415,7 @@ namespace DorbeVex.SAgent
             // A negative length would be an invalid ContentLength; zero is allowed.
             if (length < 0) throw new ArgumentException(b.ab(-817950279));
 
-            var metadata = HasMoreThanOneFile ? GetMetadata() : currentCloudFile.fx();
+            var metadata = HasMoreThanOneFile ? GetMetadata() : currentCloudFile.CloudMetadata;
 
             var request = CreateWebRequest();
             request.Method = b.ab(-817950311);

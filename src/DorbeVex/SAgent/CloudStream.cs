@@ -254,14 +254,14 @@ namespace DorbeVex.SAgent
             {
                 // The request carries the chunk length and the offset already on the server, so
                 // the server can place the chunk at the right position.
-                var resend = package.BuildUploadRequest(buffer.Length, totalWrittenBytes);
+                var request = package.BuildUploadRequest(buffer.Length, totalWrittenBytes);
 
-                using (Stream userRequestStream = resend.GetRequestStream())
+                using (Stream userRequestStream = request.GetRequestStream())
                 {
                     userRequestStream.Write(buffer, 0, buffer.Length);
                 }
 
-                using (WebResponse userResponse = resend.GetResponse())
+                using (WebResponse userResponse = request.GetResponse())
                 {
                     if (userResponse.IsSuccessfull())
                     {

@@ -75,8 +75,7 @@ namespace DorbeVex.SAgent
             eventBus.Event<DatabaseUnavailable>().Subscribe((name) =>
                                                          {
                                                              AddFail(name, string.Format(Resources.MSExchangeBackupPerformer_CheckOfflineDatabases__0__Database_is_unavailable, name));
-                                                             int unavail = UnavailableDatabasesCount;
-                                                             SetUnavailable(unavail + 1);
+                                                             SetUnavailable(UnavailableDatabasesCount + 1);
                                                              _uploadedDatabasesSize += _databaseSize;
                                                          });
             eventBus.Event<BytesToProcess>().Subscribe(BackupStepStartedHandler);
@@ -132,7 +131,7 @@ namespace DorbeVex.SAgent
         {
             _databaseSize = dbSize;
             FilesInProgress.Clear();
-            Interlocked.Exchange(ref _currentProgress, (long)0);
+            Interlocked.Exchange(ref _currentProgress, 0L);
         }
 
         protected override void FileProcessingCompleted(FileState file)

@@ -119,38 +119,38 @@ namespace DorbeVex.SAgent
 
             foreach (KeyValuePair<string, List<string>> errorsPair in accumulator.FilesErrors)
             {
-                foreach (var errorMessage in errorsPair.Value)
+                foreach (var filePath in errorsPair.Value)
                 {
-                    if (!errFilePath.Contains(errorMessage))
+                    if (!errFilePath.Contains(filePath))
                     {
                         if (errorsSpentCount++ >= errorFilesLimit)
                             break;
 
-                        errFilePath.Add(errorMessage);
-                        message += GenerateFileDetailLine(errorsPair, errorMessage);
+                        errFilePath.Add(filePath);
+                        message += GenerateFileDetailLine(errorsPair, filePath);
                     }
                 }
             }
             
-            message += String.Format("</table>");
+            message += "</table>";
             return message;
         }
-        static string GenerateFileDetailLine(KeyValuePair<string, List<string>> keyValuePair, string key)
+        static string GenerateFileDetailLine(KeyValuePair<string, List<string>> keyValuePair, string filePath)
         {
             string cellHead = "<td class=\"celltext\">";
-            string strLogEntryFormat = String.Format("<span><ul><li>", new object[] { });
+            string listItemStart = "<span><ul><li>";
             var logText = new System.Text.StringBuilder();
             logText.Append("<tr>");
             logText.Append(cellHead);
-            logText.Append(strLogEntryFormat);
-            logText.Append(key);
+            logText.Append(listItemStart);
+            logText.Append(filePath);
             logText.Append("</span></li></ul></td>");
             logText.Append(cellHead);
-            logText.Append(strLogEntryFormat);
+            logText.Append(listItemStart);
             logText.Append(keyValuePair.Key);
             logText.Append("</span></li></ul></td>");
             logText.Append(cellHead);
-            logText.Append(strLogEntryFormat);
+            logText.Append(listItemStart);
             logText.Append(keyValuePair.Value.Count);
             logText.Append("</span></li></ul></td></tr>");
             return logText.ToString();

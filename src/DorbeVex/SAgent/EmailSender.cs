@@ -91,8 +91,7 @@ namespace DorbeVex.SAgent
 		/// </summary>
 		private static SendBackupReportResult SendEmail(Account account, SendBackupReportRequest request, IWebService<IEmailUtilities> service)
 		{
-			SendBackupReportResult result = null;
-			result = service.Channel.SendBackupReport(request);
+			SendBackupReportResult result = service.Channel.SendBackupReport(request);
 
 			if ((result != null) && (result.Result != null))
 			{

@@ -84,7 +84,7 @@ namespace DorbeVex.SAgent
                         {
                             // Each page is requested from the position saved after the previous
                             // page.
-                            resultFileList = operation.Operation(@"Get delete file list",() => GetLastCleanedFileInfoFromCloud(service, fileInfo),0,ReportLogModes.Default,LogLevel.Debug,null,false);
+                            resultFileList = operation.Operation(@"Get delete file list",() => GetDeletedFilesPage(service, fileInfo),0,ReportLogModes.Default,LogLevel.Debug,null,false);
 
                             var pathsWithFileNames = new List<string>();
                             var pathsWithoutFileNames = new List<string>();
@@ -151,16 +151,16 @@ namespace DorbeVex.SAgent
             {
                 var maxDeletedRequest = new GetMaxDeletedFileIdRequest();
 
-                var result = AuthHelper.CallWithTokenRenew(method =>
+                var result = AuthHelper.CallWithTokenRenew(credentials =>
                                                    {
-                                                       maxDeletedRequest.UserName = method.Login;
-                                                       maxDeletedRequest.Token = method.AuthToken;
+                                                       maxDeletedRequest.UserName = credentials.Login;
+                                                       maxDeletedRequest.Token = credentials.AuthToken;
 
-                                                       GetMaxDeletedFileIdResult result2 = service.Channel.GetMaxDeletedFileId(maxDeletedRequest);
+                                                       GetMaxDeletedFileIdResult maxDeletedResult = service.Channel.GetMaxDeletedFileId(maxDeletedRequest);
 
-                                                       ResultCodeExtensions.ThrowIfInvalidToken(result2.Result);
+                                                       ResultCodeExtensions.ThrowIfInvalidToken(maxDeletedResult.Result);
 
-                                                       return result2;
+                                                       return maxDeletedResult;
                                                    }, _credentialsProvider, CancellationToken.None, "Get max deleted file id");
 
                 CloudDeletedFileInfo fileInfo = new CloudDeletedFileInfo();
@@ -192,22 +192,22 @@ namespace DorbeVex.SAgent
             _repository.StoreProtectedDbConfig(fileInfo);
         }
 
-        private GetDeletedFilesListPagedResult GetLastCleanedFileInfoFromCloud([NotNull] IWebService<IRecover> service, CloudDeletedFileInfo fileInfo)
+        private GetDeletedFilesListPagedResult GetDeletedFilesPage([NotNull] IWebService<IRecover> service, CloudDeletedFileInfo fileInfo)
         {
-            var windowsBackupRequest = new GetDeletedFilesListPagedRequest() { PageSize = ApplicationSettings.RecoveryBatchSize };
-            windowsBackupRequest.Password = _backupSession.Account.Password;
-            windowsBackupRequest.UserName = _backupSession.Account.Login;
-            windowsBackupRequest.SystemName = Computer.GetComputerName();
-            windowsBackupRequest.LastIid = fileInfo.CloudDeletedLastId;
-            windowsBackupRequest.LastDeletedDate = fileInfo.CloudDeletedLastDate;
+            var request = new GetDeletedFilesListPagedRequest() { PageSize = ApplicationSettings.RecoveryBatchSize };
+            request.Password = _backupSession.Account.Password;
+            request.UserName = _backupSession.Account.Login;
+            request.SystemName = Computer.GetComputerName();
+            request.LastIid = fileInfo.CloudDeletedLastId;
+            request.LastDeletedDate = fileInfo.CloudDeletedLastDate;
             Log.Info("Getting file list to be removed.");
             
-            return AuthHelper.CallWithTokenRenew(c => 
+            return AuthHelper.CallWithTokenRenew(credentials => 
                                          {
-                                             windowsBackupRequest.UserName = c.Login;
-                                             windowsBackupRequest.Token = c.AuthToken;
+                                             request.UserName = credentials.Login;
+                                             request.Token = credentials.AuthToken;
 
-                                             var result = service.Channel.GetDeletedFilesListPaged(windowsBackupRequest);
+                                             var result = service.Channel.GetDeletedFilesListPaged(request);
                                              ResultCodeExtensions.ThrowIfInvalidToken(result.Result);
                                              return result;
                                          }, _credentialsProvider, "Get deleted files list");

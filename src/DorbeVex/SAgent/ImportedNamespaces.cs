@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import although nothing they use lives there.
+// Namespaces that some files import although nothing they use lives there.
 namespace Common
 {
 }

@@ -9,17 +9,17 @@ namespace DorbeVex.SAgent
 	internal sealed class MonitorEntry
 	{
 		private readonly IContextChannel _contextChannel;
-		private readonly IAgentMonitor _agent;
+		private readonly IAgentMonitor _monitor;
 
-		public MonitorEntry(IAgentMonitor agent, IContextChannel contextChannel)
+		public MonitorEntry(IAgentMonitor monitor, IContextChannel contextChannel)
 		{
-			_agent = agent;
+			_monitor = monitor;
 			_contextChannel = contextChannel;
 		}
 
 		public IAgentMonitor GetMonitor()
 		{
-			return _agent;
+			return _monitor;
 		}
 
 		public IContextChannel GetChannel()

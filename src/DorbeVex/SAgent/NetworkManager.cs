@@ -116,7 +116,7 @@ namespace DorbeVex.SAgent
 
             foreach (string f in folders)
             {
-                if (StringExtensions.IsUnc(f))
+                if (f.IsUnc())
                 {
                     // A connection already in the set for this path is reused, otherwise a guest
                     // one is added. Non-UNC entries are skipped without error.
@@ -186,7 +186,7 @@ namespace DorbeVex.SAgent
                             }
                             catch(Exception ex)
                             {
-                                _logger.Error(ex, Strings.CanNotConnectToSharedFolder, new object[] { s.RemoteName });
+                                _logger.Error(ex, Strings.CanNotConnectToSharedFolder, s.RemoteName);
                             }
                         }
                     }

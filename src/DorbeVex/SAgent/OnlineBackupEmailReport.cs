@@ -159,7 +159,7 @@ namespace DorbeVex.SAgent
                 // inside it (for example in the user name or machine name) would itself be
                 // replaced by later steps.
                 _body = _body.Replace("OnlineBackupEmailReport_Body_BackupReportContent",
-                    OnlineBackupEmailReport_BackupReportContent());
+                    BackupReportContent());
 
                 _body = _body.Replace("OnlineBackupEmailReport_Body_BackupDate",
                     WebUtility.HtmlEncode(backupStatistics.DateCreated.ToString(CultureInfo.CurrentCulture)));
@@ -202,9 +202,8 @@ namespace DorbeVex.SAgent
                     {
                         // The heading text is fixed English, unlike the surrounding localized
                         // texts.
-                        deletionPolicyFilesAction = StringExtensions.F(
-                            "<h3>Files were deleted by the retention policy:</h3>" + Environment.NewLine + "{0}",
-                            new object[] { LocalizedResources.GetMessage11() });
+                        deletionPolicyFilesAction = ("<h3>Files were deleted by the retention policy:</h3>" + Environment.NewLine + "{0}")
+                            .F(LocalizedResources.GetMessage11());
 
                         // Inverts the path-to-location map into location-to-paths, so each
                         // location renders its own section. Example: three paths in Archive and
@@ -265,7 +264,7 @@ namespace DorbeVex.SAgent
             return _body;
         }
 
-        private string OnlineBackupEmailReport_BackupReportContent()
+        private string BackupReportContent()
         {
             var dbBackupStats = backupStatistics as IDatabaseBackupStatistics;
             var backupStats = backupStatistics as IOnlineBackupStatistics;

@@ -95,14 +95,14 @@ namespace DorbeVex.SAgent
 
 		public OnlineBackupSession([NotNull] Account account, [NotNull] Request request, [NotNull] IBatcher batcher, [NotNull] ICancelation userCancelation, [NotNull] IEventBus eventBus, [NotNull] IProtectRepository protectRepository, [NotNull] IBackupStatistics statistics, [NotNull] IInstantSpeedCalculator instantSpeedCalculator, [NotNull] IThrottler throttler, Guid backupSessionId)
 		{
-			Guard.AgainstNull<Account>(account, ResourceStringDecoder.ResolveString(-1705434250));
-			Guard.AgainstNull<Request>(request, ResourceStringDecoder.ResolveString(-1705439540));
-			Guard.AgainstNull<IBatcher>(batcher, ResourceStringDecoder.ResolveString(-1705439566));
-			Guard.AgainstNull<ICancelation>(userCancelation, ResourceStringDecoder.ResolveString(-1705439584));
-			Guard.AgainstNull<IEventBus>(eventBus, ResourceStringDecoder.ResolveString(-1705434037));
-			Guard.AgainstNull<IProtectRepository>(protectRepository, ResourceStringDecoder.ResolveString(-1705439586));
-			Guard.AgainstNull<IInstantSpeedCalculator>(instantSpeedCalculator, ResourceStringDecoder.ResolveString(-1705439626));
-			Guard.AgainstNull<IThrottler>(throttler, ResourceStringDecoder.ResolveString(-1705439659));
+			Guard.AgainstNull(account, ResourceStringDecoder.ResolveString(-1705434250));
+			Guard.AgainstNull(request, ResourceStringDecoder.ResolveString(-1705439540));
+			Guard.AgainstNull(batcher, ResourceStringDecoder.ResolveString(-1705439566));
+			Guard.AgainstNull(userCancelation, ResourceStringDecoder.ResolveString(-1705439584));
+			Guard.AgainstNull(eventBus, ResourceStringDecoder.ResolveString(-1705434037));
+			Guard.AgainstNull(protectRepository, ResourceStringDecoder.ResolveString(-1705439586));
+			Guard.AgainstNull(instantSpeedCalculator, ResourceStringDecoder.ResolveString(-1705439626));
+			Guard.AgainstNull(throttler, ResourceStringDecoder.ResolveString(-1705439659));
 			this.backupSessionId = backupSessionId;
 			// The session subscribes itself so it receives maintenance state messages through
 			// Handle.
@@ -122,16 +122,14 @@ namespace DorbeVex.SAgent
 			this.startTime = request.StartTime;
 			// A default EndTime means no window; endTime then stays default and the end-time
 			// checks treat it as unset.
-			bool flag = request.EndTime != default(DateTime);
-			if (flag)
+			if (request.EndTime != default(DateTime))
 			{
 				// An end time given only as a time of day is anchored to the start: the difference
 				// of the two times of day, plus a day when the end is not later. Example: start
 				// 22:00, end 02:00 gives -20h + 24h = 4h, so the run ends at 02:00 next day.
 				TimeSpan duration = request.EndTime.TimeOfDay - this.startTime.TimeOfDay;
 				// Equal times of day count as a full 24-hour window, not an empty one.
-				bool flag2 = request.EndTime.TimeOfDay <= this.startTime.TimeOfDay;
-				if (flag2)
+				if (request.EndTime.TimeOfDay <= this.startTime.TimeOfDay)
 				{
 					duration += new TimeSpan(24, 0, 0);
 				}
@@ -165,8 +163,7 @@ namespace DorbeVex.SAgent
 			}
 			set
 			{
-				bool flag = value == null;
-				if (flag)
+				if (value == null)
 				{
 					throw new ArgumentNullException(ResourceStringDecoder.ResolveString(-1705427041));
 				}
@@ -274,17 +271,15 @@ namespace DorbeVex.SAgent
 		{
 			// Zero is returned both when no end time is set and when it has passed; callers cannot
 			// tell these apart from the result alone.
-			bool flag = this.endTime == default(DateTime);
 			TimeSpan result;
-			if (flag)
+			if (this.endTime == default(DateTime))
 			{
 				result = default(TimeSpan);
 			}
 			else
 			{
 				// Past the end time the result is clamped to zero rather than going negative.
-				bool flag2 = when > this.endTime;
-				if (flag2)
+				if (when > this.endTime)
 				{
 					result = default(TimeSpan);
 				}
@@ -357,21 +352,11 @@ namespace DorbeVex.SAgent
 			get
 			{
 				// Before any token is assigned, a token that can never be canceled is returned.
-				CancellationToken? obj = this.backupTerminationToken;
-				CancellationToken result;
-				if (obj == null)
-				{
-					result = CancellationToken.None;
-				}
-				else
-				{
-					result = obj.GetValueOrDefault();
-				}
-				return result;
+				return this.backupTerminationToken ?? CancellationToken.None;
 			}
 			set
 			{
-				this.backupTerminationToken = new CancellationToken?(value);
+				this.backupTerminationToken = value;
 			}
 		}
 
@@ -421,7 +406,7 @@ namespace DorbeVex.SAgent
 			{
 				// The session counts as canceled when either the user or the application side has
 				// canceled.
-				return new OnlineBackupSession.CombinedCancelation(this.userCancelation, this.appCancelation);
+				return new CombinedCancelation(this.userCancelation, this.appCancelation);
 			}
 		}
 
@@ -453,8 +438,7 @@ namespace DorbeVex.SAgent
 		{
 			get
 			{
-				bool flag = this.fileReader == null;
-				if (flag)
+				if (this.fileReader == null)
 				{
 					this.fileReader = new RetryingFileReader(this.NetworkManager);
 				}
@@ -470,8 +454,7 @@ namespace DorbeVex.SAgent
 		{
 			get
 			{
-				bool flag = this.networkManager == null;
-				if (flag)
+				if (this.networkManager == null)
 				{
 					this.networkManager = new NetworkManager(this.request.NetShares);
 				}
@@ -528,9 +511,8 @@ namespace DorbeVex.SAgent
 		{
 			// Accounts allowed to upload over their size never exceed, whatever the statistics
 			// say.
-			bool allowUploadOverAccountSize = this.account.AllowUploadOverAccountSize;
 			bool result;
-			if (allowUploadOverAccountSize)
+			if (this.account.AllowUploadOverAccountSize)
 			{
 				result = false;
 			}
@@ -571,21 +553,19 @@ namespace DorbeVex.SAgent
 		public string Name()
 		{
 			BackupType backupType = this.request.Type.FinalBackupType();
-			string text = (backupType == BackupType.FileAndFolder) ? Resources.BackupTypes_FileFolderOnline : backupType.Description();
-			string text2 = string.Format(Resources.OnlineBackupSession_Name__0__backup, text);
+			string typeName = (backupType == BackupType.FileAndFolder) ? Resources.BackupTypes_FileFolderOnline : backupType.Description();
+			string name = string.Format(Resources.OnlineBackupSession_Name__0__backup, typeName);
 			// Only image backups with an Id look up their folder units; the first unit's path is
 			// added to the name, and an empty list keeps the plain name.
-			bool flag = backupType == BackupType.ImageStream && !string.IsNullOrEmpty(this.Id);
-			if (flag)
+			if (backupType == BackupType.ImageStream && !string.IsNullOrEmpty(this.Id))
 			{
-				List<ImageStreamFolderUnit> list = this.imageStreamRepository.Load(this.Account, this.ImageStreamSettings, this.Id);
-				bool flag2 = list.Count > 0;
-				if (flag2)
+				List<ImageStreamFolderUnit> units = this.imageStreamRepository.Load(this.Account, this.ImageStreamSettings, this.Id);
+				if (units.Count > 0)
 				{
-					text2 = string.Format(Resources.OnlineBackupSession_Name__0__for_folder___1__, text2, list[0].PathWeak());
+					name = string.Format(Resources.OnlineBackupSession_Name__0__for_folder___1__, name, units[0].PathWeak());
 				}
 			}
-			return text2;
+			return name;
 		}
 
 		/// <summary>
@@ -601,47 +581,40 @@ namespace DorbeVex.SAgent
 			// was canceled.
 			this.account.LastBackupTime = DateTime.Now;
 			AccountRepository.Save(this.account);
-			bool isUserCanceled = this.IsUserCanceled;
-			if (isUserCanceled)
+			if (this.IsUserCanceled)
 			{
 				this.eventBus.Event<Warn>().Raise(Resources.BackupCancelled);
 				this.eventBus.Event<FileStatusChanged>().Raise(string.Empty, FileStatus.Cancelled);
 			}
-			bool flag = this.statistics.FailedFilesCount > 0L;
-			if (flag)
+			if (this.statistics.FailedFilesCount > 0L)
 			{
-				string text = string.Format(Resources.OnlineBackupSession_Dispose_Failed_to_backup__0__file_s__1__See_more_details_in_backup_session_info_EventMsg, this.statistics.FailedFilesCount, this.statistics.FailedFilesSize.ToSizeString());
-				this.eventBus.Event<Error>().Raise(text);
+				string message = string.Format(Resources.OnlineBackupSession_Dispose_Failed_to_backup__0__file_s__1__See_more_details_in_backup_session_info_EventMsg, this.statistics.FailedFilesCount, this.statistics.FailedFilesSize.ToSizeString());
+				this.eventBus.Event<Error>().Raise(message);
 			}
-			bool flag2 = true;
+			bool reportWanted = true;
 			// For disk image, system state and VMware runs the report is sent only when one was
 			// requested or the user canceled; other types always qualify.
-			bool flag3 = this.request.Type.HasAny(BackupType.DiskImage | BackupType.SystemState | BackupType.VMware);
-			if (flag3)
+			if (this.request.Type.HasAny(BackupType.DiskImage | BackupType.SystemState | BackupType.VMware))
 			{
-				flag2 = (this.IsReportRequired || this.IsUserCanceled);
+				reportWanted = (this.IsReportRequired || this.IsUserCanceled);
 			}
-			bool flag4 = BuildSettings.BackupReportsEnabled && this.account.SendEmailReport && this.account.HasEmail && flag2;
-			if (flag4)
+			if (BuildSettings.BackupReportsEnabled && this.account.SendEmailReport && this.account.HasEmail && reportWanted)
 			{
 				string applicationCaptionBranded = ApplicationSettings.ApplicationCaptionBranded;
 				OnlineBackupEmailReport emailMessage = new OnlineBackupEmailReport(this.statistics, this.request.Credo.Login, applicationCaptionBranded)
 				{
-					Subject = string.Format(ResourceStringDecoder.ResolveString(-1705439675), new object[]
-					{
+					Subject = string.Format(ResourceStringDecoder.ResolveString(-1705439675),
 						applicationCaptionBranded,
 						Resources.OnlineBackupSession_Dispose_Report,
 						Environment.MachineName,
 						this.request.Credo.Login,
-						this.Name()
-					}),
+						this.Name()),
 					BackupName = this.Name()
 				};
 				// Account information is refreshed before sending so the e-mail goes to the
 				// current address.
 				this.account.RefreshInformation(false);
-				bool flag5 = EmailSender.Send(emailMessage, this.account);
-				if (flag5)
+				if (EmailSender.Send(emailMessage, this.account))
 				{
 					this.eventBus.Event<Info>().Raise(string.Format(Resources.OnlineBackupSession_Dispose_Email_report_is_sent_to___0__EventMsg, this.account.Email));
 				}
@@ -650,20 +623,17 @@ namespace DorbeVex.SAgent
 					this.eventBus.Event<Warn>().Raise(string.Format(Resources.OnlineBackupSession_Dispose_Failed_to_send_email_to___0__EventMsg, this.account.Email));
 				}
 			}
-			bool flag6 = this.centralManagementEventSender != null;
-			if (flag6)
+			if (this.centralManagementEventSender != null)
 			{
 				this.centralManagementEventSender.Dispose();
 			}
-			bool flag7 = this.networkManager != null;
-			if (flag7)
+			if (this.networkManager != null)
 			{
 				this.networkManager.Dispose();
 			}
 			// The completed message is raised only when the run was not canceled by the user and
 			// did not stop because the end time had passed.
-			bool flag8 = !this.IsUserCanceled && !this.IsEndTimeReached(DateTime.Now);
-			if (flag8)
+			if (!this.IsUserCanceled && !this.IsEndTimeReached(DateTime.Now))
 			{
 				string msg = string.Format(Resources.OnlineBackupSession_Dispose__0__for__1__completed_, this.Name(), this.request.Credo.Login);
 				this.eventBus.Event<Info>().Raise(msg);
@@ -675,9 +645,9 @@ namespace DorbeVex.SAgent
 
 		public void StopUpload()
 		{
-			this.log.Warn(ResourceStringDecoder.ResolveString(-1705439707), new object[0]);
+			this.log.Warn(ResourceStringDecoder.ResolveString(-1705439707));
 			// The caller's stack is logged to show who stopped the upload.
-			this.log.Warn(new StackTrace().ToString(), new object[0]);
+			this.log.Warn(new StackTrace().ToString());
 			// Cancels only the app side; user cancelation is not touched, so IsUserCanceled stays
 			// false.
 			this.cancellationTokenSource.Cancel();
@@ -717,7 +687,7 @@ namespace DorbeVex.SAgent
 		{
 			this.cancellationTokenSource = new CancellationTokenSource();
 			this.BackupTerminationToken = this.cancellationTokenSource.Token;
-			this.appCancelation = new OnlineBackupSession.TokenCancelation(this.BackupTerminationToken);
+			this.appCancelation = new TokenCancelation(this.BackupTerminationToken);
 		}
 
 		/// <summary>
@@ -726,10 +696,9 @@ namespace DorbeVex.SAgent
 		public void Handle(MaitenanceStateMessage message)
 		{
 			MaitenanceStateMessage.States state = message.State;
-			MaitenanceStateMessage.States states = state;
-			if (states != MaitenanceStateMessage.States.Started)
+			if (state != MaitenanceStateMessage.States.Started)
 			{
-				if (states != MaitenanceStateMessage.States.Completed)
+				if (state != MaitenanceStateMessage.States.Completed)
 				{
 					throw new ArgumentOutOfRangeException();
 				}

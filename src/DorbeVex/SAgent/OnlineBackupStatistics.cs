@@ -132,7 +132,7 @@ namespace DorbeVex.SAgent
                 throw new ArgumentNullException(nameof(eventBus));
             }
 
-            (eventBus).Event<BackupSummaryEvent>().Subscribe(e =>
+            eventBus.Event<BackupSummaryEvent>().Subscribe(e =>
             {
                 BackupsetFilesCount = e.FilesTotal.Count;
                 BackupsetFilesSize = e.FilesTotal.Size;
@@ -159,7 +159,7 @@ namespace DorbeVex.SAgent
                             FileState fileState;
                             if (FilesInProgress.TryGetValue(filePath, out fileState))
                             {
-                                fileState.Status = ((FileStatus)FileStatus.Uploaded).Description();
+                                fileState.Status = FileStatus.Uploaded.Description();
                                 lastUpdatedFile = fileState;
                                 RemoveCompletedFile(fileState);
                             }
@@ -173,9 +173,9 @@ namespace DorbeVex.SAgent
 
         public string BackupSummary => this.summary;
 
-        private void SetBackupSummary(string e)
+        private void SetBackupSummary(string summary)
         {
-            this.summary = e;
+            this.summary = summary;
         }
 
         public virtual int ProgressPercent
@@ -334,18 +334,18 @@ namespace DorbeVex.SAgent
         public IEnumerable<KeyValuePair<string, FailedItemsDetails>> GetWarningFilesDetails()
         {
             var list = new List<KeyValuePair<string, FailedItemsDetails>>();
-            foreach (var groups in this.GetWarningFileGroups(Int32.MaxValue))
+            foreach (var group in this.GetWarningFileGroups(Int32.MaxValue))
             {
                 // Gives each warning reason an id once and reuses it on later calls. If another
                 // thread adds the same reason first, TryAdd fails and that thread's id is read
                 // back, so the reason keeps a single id. Ids come from the same counter as failure
                 // ids, so the two sets never collide.
-                if (!this.warningFilesDetailsMap.TryGetValue(groups.Item1, out var errorId))
+                if (!this.warningFilesDetailsMap.TryGetValue(group.Item1, out var errorId))
                 {
                     var newErrorId = Interlocked.Increment(ref this.errorCounter);
-                    if (!this.warningFilesDetailsMap.TryAdd(groups.Item1, newErrorId))
+                    if (!this.warningFilesDetailsMap.TryAdd(group.Item1, newErrorId))
                     {
-                        this.warningFilesDetailsMap.TryGetValue(groups.Item1, out errorId);
+                        this.warningFilesDetailsMap.TryGetValue(group.Item1, out errorId);
                     }
                     else
                     {
@@ -353,8 +353,8 @@ namespace DorbeVex.SAgent
                     }
                 }
                 var value = new FailedItemsDetails(errorId);
-                groups.Item2.ForEach(e => value.AffectedItems.Add(e));
-                list.Add(new KeyValuePair<string, FailedItemsDetails>(groups.Item1, value));
+                group.Item2.ForEach(e => value.AffectedItems.Add(e));
+                list.Add(new KeyValuePair<string, FailedItemsDetails>(group.Item1, value));
             }
 
             // Groups are rebuilt from the queue on every call, so the counts reflect all warnings
@@ -367,10 +367,9 @@ namespace DorbeVex.SAgent
             // The handlers passed to AddOrUpdate run as callbacks inside the dictionary.
             // AddOrUpdate may call the add delegate more than once under contention, so an id can
             // be taken from the counter and then dropped.
-            var itemNameCopy = itemName;
             Func<FailedItemsDetails, FailedItemsDetails> func = e =>
                 {
-                    e.AffectedItems.Add(itemNameCopy);
+                    e.AffectedItems.Add(itemName);
                     return e;
                 };
 
@@ -414,7 +413,7 @@ namespace DorbeVex.SAgent
             // Adds the bytes already sent for files still in flight to the finished total, so the
             // value moves during a long upload. Files whose status is Processed are left out.
             state.CurrentProgress = TotalFilesSize +
-                                    filesInProgress.Where(e => e.Status != ((FileStatus)FileStatus.Processed).Description())
+                                    filesInProgress.Where(e => e.Status != FileStatus.Processed.Description())
                                         .Sum(e => e.Progress);
             state.FileStatuses = filesInProgress;
             state.LastUpdatedFile = this.lastUpdatedFile;
@@ -507,7 +506,7 @@ namespace DorbeVex.SAgent
                 // Sets progress to the full size so the file reports complete in the status it
                 // briefly holds before removal.
                 existingFile.Progress = existingFile.Size;
-                existingFile.Status = ((FileStatus)FileStatus.Uploaded).Description();
+                existingFile.Status = FileStatus.Uploaded.Description();
                 this.lastUpdatedFile = existingFile;
                 RemoveCompletedFile(existingFile);
             }
@@ -521,7 +520,7 @@ namespace DorbeVex.SAgent
             if (this.FilesInProgress.TryGetValue(fileName, out existingFile))
             {                
                 existingFile.Progress = existingFile.Size;
-                existingFile.Status = ((FileStatus)FileStatus.Uploaded).Description();
+                existingFile.Status = FileStatus.Uploaded.Description();
                 this.lastUpdatedFile = existingFile;
                 RemoveCompletedFile(existingFile);
             }
@@ -587,7 +586,7 @@ namespace DorbeVex.SAgent
             FileState existingFile;
             if (this.FilesInProgress.TryGetValue(e.Path, out existingFile))
             {
-                existingFile.Status = ((FileStatus)FileStatus.Failed).Description();
+                existingFile.Status = FileStatus.Failed.Description();
                 this.lastUpdatedFile = existingFile;
                 RemoveCompletedFile(existingFile);
             }

@@ -48,21 +48,21 @@ namespace DorbeVex.SAgent
                     .ToList();
 
                 var dataUnits = new List<DataUnit>();
-                DataUnit latestNotEmpty = null;
+                DataUnit latestRun = null;
                 var latestDateTime = new DateTime();
                 for (var i = 0; i < executions.Count; i++)
                 {
                     var child = executions[i];
-                    var name = ParseName(child.Name);
+                    var runDate = ParseName(child.Name);
                     // Tracks the newest run over all children, including runs inside the retention
                     // window, so it can be removed from the result at the end.
-                    if (name > latestDateTime)
+                    if (runDate > latestDateTime)
                     {
-                        latestNotEmpty = child;
-                        latestDateTime = name;
+                        latestRun = child;
+                        latestDateTime = runDate;
                     }
 
-                    if (name >= limitDate)
+                    if (runDate >= limitDate)
                     {
                         continue;
                     }
@@ -81,15 +81,14 @@ namespace DorbeVex.SAgent
 
                 // Remove does nothing when the newest run is not in the list, or when the list is
                 // empty and the reference is null.
-                dataUnits.Remove(latestNotEmpty);
+                dataUnits.Remove(latestRun);
 
                 return dataUnits;
             }
             catch (Exception e)
             {
                 log.Error(e,
-                    "Failed to read expired data",
-                    new object[0]);
+                    "Failed to read expired data");
                 return null;
             }
         }
@@ -116,8 +115,7 @@ namespace DorbeVex.SAgent
             catch (Exception e)
             {
                 log.Error(e,
-                    "Failed to read expired data",
-                    new object[0]);
+                    "Failed to read expired data");
                 return null;
             }
         }

@@ -30,7 +30,7 @@ namespace DorbeVex.SAgent
         /// Uploaded bytes are written to the store after every 10 MB, so that many bytes can go
         /// uncounted if the process stops.
         /// </summary>
-        private readonly long limitSavePerMb = LongExtensions.MB(10);
+        private readonly long saveStepBytes = LongExtensions.MB(10);
         /// <summary>
         /// How much bytes were uploaded but not saved yet.
         /// </summary>
@@ -53,7 +53,7 @@ namespace DorbeVex.SAgent
             if (player == null) throw new ArgumentNullException("player");
 
             settings = UserSettings.Load(username);
-            // When throttling is off or the limit is 0, nothing is set up; Handler is never
+            // When throttling is off or the limit is 0, nothing is set up; OnBytesUploaded is never
             // subscribed, so the unset fields are never used.
             if (!settings.ThrottlingEnabled || settings.ThrottlingMbPerDay == 0)
                 return; // Disabled
@@ -71,17 +71,17 @@ namespace DorbeVex.SAgent
             UpdateTotalAndCurrentDate();
             CheckThreshold();
 
-            bus.Event<BytesUploaded>().Subscribe(Handler);
+            bus.Event<BytesUploaded>().Subscribe(OnBytesUploaded);
         }
 
-        private void Handler(long bytes)
+        private void OnBytesUploaded(long bytes)
         {
             UpdateTotalAndCurrentDate();
             unsavedBytes += bytes;
 
             // Saves early when the pending bytes would pass the limit, so the threshold check sees
             // them at once.
-            if (unsavedBytes >= limitSavePerMb || total + unsavedBytes > LongExtensions.MB(settings.ThrottlingMbPerDay))
+            if (unsavedBytes >= saveStepBytes || total + unsavedBytes > LongExtensions.MB(settings.ThrottlingMbPerDay))
                 Save();
         }
 
