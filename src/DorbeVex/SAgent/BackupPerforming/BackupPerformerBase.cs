@@ -308,8 +308,7 @@ namespace DorbeVex.SAgent.BackupPerforming
 
         if (fingerprints.Length > 0)
         {
-          var uploadFilesMessage = this.UploadingMessage;
-          customSession.Bus.Event<DorbeVex.Client.Library.Events.Notifications.Info>().Raise(uploadFilesMessage);
+          customSession.Bus.Event<DorbeVex.Client.Library.Events.Notifications.Info>().Raise(this.UploadingMessage);
           cloud.ProtectAndWaitForPendingUploads(fingerprints, true, true);
         }
       }
@@ -329,22 +328,22 @@ namespace DorbeVex.SAgent.BackupPerforming
       }, files.Count, Context.I.LogManager.LogSettings.LogDetectRansomware ? ReportLogModes.ReportStart : ReportLogModes.ReportExit);
     }
 
-    protected virtual Fingerprint CalcFingerprint(IBackupSession ses, DataUnit u, Cloud cloud)
+    protected virtual Fingerprint CalcFingerprint(IBackupSession ses, DataUnit unit, Cloud cloud)
     {
       try
       {
         // The fingerprint is stored on the unit as well as returned. If Compute throws, the unit
         // keeps its previous Fingerprint, a FileFailed event is raised and null is returned.
-        u.Fingerprint = ses.FingerprintCalculator.Compute(u);
+        unit.Fingerprint = ses.FingerprintCalculator.Compute(unit);
       }
       catch (Exception ex)
       {
-        ses.Bus.Event<FileFailed>().Raise(DorbeVex.Client.Library.Events.Args.FileFailed(u, ex.Message));
-        base.Log.Error(ex, ex.Message);
+        ses.Bus.Event<FileFailed>().Raise(DorbeVex.Client.Library.Events.Args.FileFailed(unit, ex.Message));
+        Log.Error(ex, ex.Message);
         return null;
       }
 
-      return u.Fingerprint;
+      return unit.Fingerprint;
     }
 
     /// <summary>
@@ -352,7 +351,6 @@ namespace DorbeVex.SAgent.BackupPerforming
     /// </summary>
     private RunWorkerCompletedEventHandler RunWorkerCompleted(T item)
     {
-      T backupSet = item;
       return new RunWorkerCompletedEventHandler((sender, eventArgs) =>
       {
         try
@@ -363,7 +361,7 @@ namespace DorbeVex.SAgent.BackupPerforming
           var enumerator = eventArgs.Result as FileEnumerator;
           if (enumerator != null)
           {
-            var name = this.GetName(backupSet);
+            var name = this.GetName(item);
 
             // The completion handler can run more than once for the same name. The previous totals
             // are subtracted before the new ones are added, so the item is not counted twice. For

@@ -55,7 +55,7 @@ namespace DorbeVex.SAgent.Caching
             get { throw new NotSupportedException("DeltaFile.FileSize"); }
         }
 
-        DataUnit ICacheFile.CreateCache(SOS.Client.Core.ICancelation e)
+        DataUnit ICacheFile.CreateCache(SOS.Client.Core.ICancelation cancelation)
         {
             throw new NotSupportedException("DeltaFile.CreateCache");
         }

@@ -31,7 +31,7 @@ namespace DorbeVex.SAgent.Caching
         private readonly ICacheFactory factory;
         private readonly SOS.Client.Core.EventBus.IEventBus eventBus;
         private IBackupSession session;
-        private readonly string account;
+        private readonly string login;
 
         // Mapping of SHA256 -> original path
         private readonly Dictionary<string, string> mapping = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
@@ -70,7 +70,7 @@ namespace DorbeVex.SAgent.Caching
             this.factory = factory ??
                 new CacheFileFactory(this, session.NetworkManager, session.FingerprintCalculator, session.Account);
             this.eventBus = session.Bus;
-            this.account = session.Account.Login;
+            this.login = session.Account.Login;
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ select  files.path as path,
 from    files 
 where   files.account = ? and 
         files.originalPath = ?",
-                            this.account,
+                            this.login,
                             cacheData.SourcePath).FirstOrDefault();
 
                         if (cached != null)
@@ -273,7 +273,7 @@ where   files.account = ? and
                             var oldData = ToRecord(cached);
                             // The old cached copy is queued only when no other source row shares
                             // its path, so a copy still used by another file is kept.
-                            if (this.database.ExecuteScalar<int>("select count(path) from files where account = ? and path = ?", this.account, oldData.CachedPath) == 1)
+                            if (this.database.ExecuteScalar<int>("select count(path) from files where account = ? and path = ?", this.login, oldData.CachedPath) == 1)
                             {
                                 files.Add(oldData); // Old cache, queue for deletion
                             }
@@ -286,7 +286,7 @@ where account = ? and
                                             cacheData.CachedPath,
                                             cacheData.Id,
                                             cacheData.Hash,
-                                            this.account,
+                                            this.login,
                                             cacheData.SourcePath);
                         }
                         else
@@ -361,14 +361,13 @@ where account = ? and
         /// </summary>
         internal static Cache.CacheEntry ToRecord(DatabaseRow row)
         {
-            var cacheData = new Cache.CacheEntry()
+            return new Cache.CacheEntry()
             {
                 CachedPath = row.As<string>("path"),
                 IsValid = false,
                 SourcePath = row.As<string>("originalPath"),
                 Hash = row.As<string>("sha256"),
             };
-            return cacheData;
         }
     }
 }

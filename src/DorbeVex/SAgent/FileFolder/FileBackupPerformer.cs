@@ -65,10 +65,10 @@ namespace DorbeVex.SAgent.FileFolder
 
 			private readonly IBackupSession session;
 
-			public BackupCancelation(FileBackupPerformer e, IBackupSession f)
+			public BackupCancelation(FileBackupPerformer performer, IBackupSession session)
 			{
-				performer = e;
-				session = f;
+				this.performer = performer;
+				this.session = session;
 			}
 
 			public bool IsCanceled()
@@ -197,27 +197,26 @@ namespace DorbeVex.SAgent.FileFolder
 					ICache cache = Cache.Load(backupSession.Bus, SOS.Client.Core.DB.DB.Config(), backupSession.NetworkManager, backupSession.Account, backupSession.UserCancelation, backupSession.FingerprintCalculator);
 					Transfer.Cloud cloud = CreateCloud(cache, backupSession);
 					Fileset fileset = null;
-					IEnumerable<DataUnit> enumerable;
-					if ((backupOption & BackupOption.ContainerImage) == BackupOption.ContainerImage)
+					IEnumerable<DataUnit> loadedUnits;
+					if (backupOption.Has(BackupOption.ContainerImage))
 					{
-						enumerable = imageStreamRepository.Load(backupSession.Account, backupSession.ImageStreamSettings, backupSession.Id);
+						loadedUnits = imageStreamRepository.Load(backupSession.Account, backupSession.ImageStreamSettings, backupSession.Id);
 					}
 					else
 					{
-						List<DataUnit> list = backupsetRepository.LoadUnits(backupSession.Account.Login, backupOption, out fileset).ToList();
-						enumerable = list;
+						loadedUnits = backupsetRepository.LoadUnits(backupSession.Account.Login, backupOption, out fileset).ToList();
 					}
-					List<DataUnit> allUnits = new List<DataUnit>(enumerable);
+					List<DataUnit> allUnits = new List<DataUnit>(loadedUnits);
 					List<DataUnit> uncUnits = new List<DataUnit>();
 					// Network units are those with a UNC path plus those on drives mapped to
 					// shares. They are kept apart from local units and processed per connection.
-					uncUnits.AddRange(allUnits.Where((DataUnit e) => PathUtils.IsUnc(e.Path())));
+					uncUnits.AddRange(allUnits.Where(e => PathUtils.IsUnc(e.Path())));
 					uncUnits.AddRange(backupSession.NetworkManager.GetUncMappedUnits(allUnits));
 					windowsContext.Logon();
 					VssFilesCopy.CleanupOldVssCopies(backupSession.Account.Settings.FolderTemp);
 					// Existence is checked under the user's impersonation, because the paths may
 					// be visible only to that user.
-					List<DataUnit> localUnits = allUnits.Except(uncUnits).Where((DataUnit e) => e.Exists()).ToList();
+					List<DataUnit> localUnits = allUnits.Except(uncUnits).Where(e => e.Exists()).ToList();
 					windowsContext.Logout();
 					// Units that are missing, not UNC and not on a local drive are kept in the
 					// cache, so an unreachable drive does not make their backed-up data look
@@ -229,30 +228,30 @@ namespace DorbeVex.SAgent.FileFolder
 							cache.Keep(unit, true);
 						}
 					}
-					Action<IEnumerable<DataUnit>> action = null;
+					Action<IEnumerable<DataUnit>> postBackupAction = null;
 					IBackupsetFilter filter = null;
-					Func<IReadOnlyCollection<DataUnit>, IReadOnlyCollection<DataUnit>> func;
-					if ((backupOption & BackupOption.ContainerImage) == BackupOption.ContainerImage)
+					Func<IReadOnlyCollection<DataUnit>, IReadOnlyCollection<DataUnit>> processFolders;
+					if (backupOption.Has(BackupOption.ContainerImage))
 					{
 						// Container image backups do not use the file cache, so the cloud is built
 						// again with the empty cache.
 						cache = Cache.Empty;
 						cloud = CreateCloud(cache, backupSession);
 						bool backupOstFiles = backupSession.Account.Settings.BackupOstFiles;
-						func = ((IReadOnlyCollection<DataUnit> e) => {
-							ImageStreamFolderUnit imageStreamFolderUnit = e.OfType<ImageStreamFolderUnit>().FirstOrDefault<ImageStreamFolderUnit>();
+						processFolders = (e => {
+							ImageStreamFolderUnit imageStreamFolderUnit = e.OfType<ImageStreamFolderUnit>().FirstOrDefault();
 							// The first image stream folder in the collection sets the age window
 							// used by the filter for the whole collection.
 							filter = imageStreamFolderUnit != null ? new AdvancedFolderBackupFilter(imageStreamFolderUnit.UseBackupWithinDays ? new int?(imageStreamFolderUnit.BackupWithinDays) : null, backupOstFiles) : new AdvancedFolderBackupFilter(backupOstFiles);
 							return ProcessFiles(backupSession, filter, e, cloud, true);
 						});
-						action = ApplyImageStreamPolicy;
+						postBackupAction = ApplyImageStreamPolicy;
 					}
 					else
 					{
 						// The smart scanner runs only for plain file backups that are not a
 						// scan-for-protection run. Scanned files are added to the local units.
-						if ((backupOption & BackupOption.Files) == BackupOption.Files && (backupOption & BackupOption.ScanForProtection) != BackupOption.ScanForProtection && !BuildSettings.IsPmu)
+						if (backupOption.Has(BackupOption.Files) && !backupOption.Has(BackupOption.ScanForProtection) && !BuildSettings.IsPmu)
 						{
 							try
 							{
@@ -265,7 +264,7 @@ namespace DorbeVex.SAgent.FileFolder
 								windowsContext.Logout();
 							}
 						}
-						func = ((IReadOnlyCollection<DataUnit> e) => {
+						processFolders = (e => {
 							filter = new OnlineBackupFilter(backupSession.Account.Settings, fileset?.GetExclusions());
 							return ProcessFiles(backupSession, filter, e, cloud, true);
 						});
@@ -278,19 +277,19 @@ namespace DorbeVex.SAgent.FileFolder
 							List<DataUnit> reparsePoints = new List<DataUnit>();
 							// This fills filter, which ProcessReparsePoints uses next, so the
 							// local pass has to run before the reparse pass.
-							IReadOnlyCollection<DataUnit> readOnlyCollection = func(localUnits);
-							IReadOnlyCollection<DataUnit> readOnlyCollection2 = null;
+							IReadOnlyCollection<DataUnit> localReparsePoints = processFolders(localUnits);
+							IReadOnlyCollection<DataUnit> uncReparsePoints = null;
 							if (!BuildSettings.IsPmu)
 							{
-								readOnlyCollection2 = ProcessUncUnits(cloud, uncUnits, func);
+								uncReparsePoints = ProcessUncUnits(cloud, uncUnits, processFolders);
 							}
-							if (readOnlyCollection != null)
+							if (localReparsePoints != null)
 							{
-								reparsePoints.AddRange(readOnlyCollection);
+								reparsePoints.AddRange(localReparsePoints);
 							}
-							if (readOnlyCollection2 != null)
+							if (uncReparsePoints != null)
 							{
-								reparsePoints.AddRange(readOnlyCollection2);
+								reparsePoints.AddRange(uncReparsePoints);
 							}
 							if (reparsePoints.Count > 0)
 							{
@@ -317,17 +316,17 @@ namespace DorbeVex.SAgent.FileFolder
 							cloud.WaitForPendingUploads();
 							operation.Operation("BackupsetProcessing", () => ProcessLockedFiles(cloud, windowsContext));
 
-							if (action != null)
+							if (postBackupAction != null)
 							{
 								operation.Info("Queue image processing");
-								action(localUnits.Concat(uncUnits));
+								postBackupAction(localUnits.Concat(uncUnits));
 							}
 						}
 						// The final summary is raised before the policy and cache steps, and
 						// summaryFinalized stops the background count from changing it after that.
 						backupSession.Bus.Event<BackupSummaryEvent>().Raise(backupSession.GetSummary());
 						summaryFinalized = true;
-						if (!cancelation.IsCanceled() && (backupOption & BackupOption.Files) == BackupOption.Files)
+						if (!cancelation.IsCanceled() && backupOption.Has(BackupOption.Files))
 						{
 							FileFolderLocalPolicyApplier.ApplyPolicy(backupSession, imageStreamRepository, backupsetRepository, cache, cancelation);
 						}
@@ -353,12 +352,10 @@ namespace DorbeVex.SAgent.FileFolder
 						}
 						if (unauthorizedUnits.Count > 0 && operation.IsDebugEnabled)
 						{
-							operation.Debug("UnauthorizedAccessExceptions for {0} files: {1}", new object[]
-							{
+							operation.Debug("UnauthorizedAccessExceptions for {0} files: {1}",
 								unauthorizedUnits.Count,
 								string.Join("\r\n", from e in unauthorizedUnits.Values
-								select string.Format(Environment.NewLine + "  {0}", e.Path()))
-							});
+								select string.Format(Environment.NewLine + "  {0}", e.Path())));
 						}
 					}
 				}
@@ -366,7 +363,7 @@ namespace DorbeVex.SAgent.FileFolder
 				{
 					if (windowsContext != null)
 					{
-						((IDisposable)windowsContext).Dispose();
+						windowsContext.Dispose();
 					}
 				}
 			}
@@ -416,7 +413,7 @@ namespace DorbeVex.SAgent.FileFolder
 			// For image stream backups, locked files left in the cloud are only reported, and only
 			// when shadow copies are off or the file is a ShadowProtect temp file. Otherwise they
 			// are dropped without a retry.
-			if (!(backupSession is ReuploadBackupSession) && (backupSession.BackupType & BackupType.ImageStream) == BackupType.ImageStream)
+			if (!(backupSession is ReuploadBackupSession) && backupSession.BackupType.HasAll(BackupType.ImageStream))
 			{
 				foreach (DataUnit unit in lockedDataUnits)
 				{
@@ -443,14 +440,8 @@ namespace DorbeVex.SAgent.FileFolder
 				return;
 			}
 			string folderTemp = backupSession.Account.Settings.FolderTemp;
-			Operation.Current?.Info(ResourceStringDecoder.ResolveString(-1705431993), new object[]
-			{
-				units.Length
-			});
-			Operation.Current?.Debug(ResourceStringDecoder.ResolveString(-1705432028), new object[]
-			{
-				folderTemp
-			});
+			Operation.Current?.Info(ResourceStringDecoder.ResolveString(-1705431993), units.Length);
+			Operation.Current?.Debug(ResourceStringDecoder.ResolveString(-1705432028), folderTemp);
 			// The impersonation is dropped while locked files are processed and restored after, so
 			// the shadow copy runs under the service's own identity. The caller expects the
 			// context to be logged on again afterwards.
@@ -469,15 +460,8 @@ namespace DorbeVex.SAgent.FileFolder
 				localLockedUnits = new List<DataUnit>();
 				lockedUnits = new List<DataUnit>();
 				unauthorizedUnits = new ConcurrentDictionary<string, DataUnit>();
-				operation.Info(ResourceStringDecoder.ResolveString(-1705432068), new object[]
-				{
-					backupOption
-				});
-				operation.Debug(ResourceStringDecoder.ResolveString(-1705432111) + (backupSession.Account.Settings.SpeedThrottlingEnabled ? ResourceStringDecoder.ResolveString(-1705432129) : string.Empty), new object[]
-				{
-					backupSession.Account.Settings.SpeedThrottlingEnabled,
-					backupSession.Account.Settings.SpeedThrottlingKbPerSecond
-				});
+				operation.Info(ResourceStringDecoder.ResolveString(-1705432068), backupOption);
+				operation.Debug(ResourceStringDecoder.ResolveString(-1705432111) + (backupSession.Account.Settings.SpeedThrottlingEnabled ? ResourceStringDecoder.ResolveString(-1705432129) : string.Empty), backupSession.Account.Settings.SpeedThrottlingEnabled, backupSession.Account.Settings.SpeedThrottlingKbPerSecond);
 				// A zero option means there is nothing to back up, so the run stops before any
 				// summary is raised.
 				if (backupOption == 0)
@@ -614,7 +598,7 @@ namespace DorbeVex.SAgent.FileFolder
 								operation.Operation("Sync.", delegate
 								{
 									ProcessFiles(reuploadSession, new ReuploadFilter(), list, CreateCloud(cache, reuploadSession), false);
-								}, (list.Count));
+								}, list.Count);
 								cache.Cleanup();
 							}
 						}
@@ -630,7 +614,7 @@ namespace DorbeVex.SAgent.FileFolder
 				{
 					if (reuploadSession != null)
 					{
-						((IDisposable)reuploadSession).Dispose();
+						reuploadSession.Dispose();
 					}
 				}
 			}
@@ -649,11 +633,7 @@ namespace DorbeVex.SAgent.FileFolder
 				};
 				if (operation.IsDebugEnabled)
 				{
-					operation.Debug("Requesting {0} files for reupload to the server, starting from id {1}.", new object[]
-					{
-						request.FilesCount,
-						request.FileId
-					});
+					operation.Debug("Requesting {0} files for reupload to the server, starting from id {1}.", request.FilesCount, request.FileId);
 				}
 				GetReuploadFilesResult getReuploadFilesResult;
 				try
@@ -678,7 +658,7 @@ namespace DorbeVex.SAgent.FileFolder
 					{
 						if (webService != null)
 						{
-							((IDisposable)webService).Dispose();
+							webService.Dispose();
 						}
 					}
 				}
@@ -691,10 +671,7 @@ namespace DorbeVex.SAgent.FileFolder
 				{
 					if (operation.IsDebugEnabled)
 					{
-						operation.Debug("Received {0} files.", new object[]
-						{
-							getReuploadFilesResult.Files.Count
-						});
+						operation.Debug("Received {0} files.", getReuploadFilesResult.Files.Count);
 					}
 					List<DataUnit> list = new List<DataUnit>();
 					foreach (ReuploadFileInfo reuploadFileInfo in getReuploadFilesResult.Files)
@@ -712,17 +689,11 @@ namespace DorbeVex.SAgent.FileFolder
 					}
 					if (operation.IsDebugEnabled)
 					{
-						operation.Debug("Found max id {0}.", new object[]
-						{
-							maxId
-						});
+						operation.Debug("Found max id {0}.", maxId);
 					}
 					return list;
 				}
-				operation.Error("Failed to get list of reupload files. ({0}).", new object[]
-				{
-					getReuploadFilesResult.Result
-				});
+				operation.Error("Failed to get list of reupload files. ({0}).", getReuploadFilesResult.Result);
 				return new List<DataUnit>();
 			}
 		}
@@ -731,48 +702,45 @@ namespace DorbeVex.SAgent.FileFolder
 		{
 			using (Operation operation = this.Operation(0L, "ProcessUncUnits"))
 			{
-				Dictionary<INetworkConnection, List<DataUnit>> dictionary = new Dictionary<INetworkConnection, List<DataUnit>>();
+				Dictionary<INetworkConnection, List<DataUnit>> unitsByConnection = new Dictionary<INetworkConnection, List<DataUnit>>();
 				foreach (DataUnit dataUnit in uncUnits)
 				{
-					string text = dataUnit.Path();
+					string folderPath = dataUnit.Path();
 					// File units are grouped by their parent folder, since a connection is made to
 					// a folder share.
 					if (!dataUnit.IsContainer)
 					{
-						text = System.IO.Path.GetDirectoryName(text);
+						folderPath = System.IO.Path.GetDirectoryName(folderPath);
 					}
-					if (PathUtils.IsUnc(text))
+					if (PathUtils.IsUnc(folderPath))
 					{
 						ImageStreamFolderUnit imageStreamFolderUnit = dataUnit as ImageStreamFolderUnit;
 						// Folder units that carry credentials register their own connection, so
 						// the lookup below finds it before falling back to a guest connection.
 						if (imageStreamFolderUnit != null && imageStreamFolderUnit.Credentials != null)
 						{
-                            INetworkConnection conn = new NetworkConnection(text, imageStreamFolderUnit.Credentials);
+                            INetworkConnection conn = new NetworkConnection(folderPath, imageStreamFolderUnit.Credentials);
 							backupSession.NetworkManager.AddConnection(conn);
 						}
 						
-						INetworkConnection netConnection = backupSession.NetworkManager.GetNetConnection(text) ?? backupSession.NetworkManager.NewGuestNetConnection(text);
-						List<DataUnit> value;
+						INetworkConnection netConnection = backupSession.NetworkManager.GetNetConnection(folderPath) ?? backupSession.NetworkManager.NewGuestNetConnection(folderPath);
+						List<DataUnit> connectionUnits;
 						// Units are grouped by connection so each share is opened once and its
 						// units are processed together.
-						if (!dictionary.TryGetValue(netConnection, out value))
+						if (!unitsByConnection.TryGetValue(netConnection, out connectionUnits))
 						{
-							value = new List<DataUnit>();
-							dictionary[netConnection] = value;
+							connectionUnits = new List<DataUnit>();
+							unitsByConnection[netConnection] = connectionUnits;
 						}
-						value.Add(dataUnit);
+						connectionUnits.Add(dataUnit);
 					}
 					else
 					{
-						operation.Warn("UNC path expected {0}", new object[]
-						{
-							text
-						});
+						operation.Warn("UNC path expected {0}", folderPath);
 					}
 				}
-				List<DataUnit> list = new List<DataUnit>();
-				foreach (KeyValuePair<INetworkConnection, List<DataUnit>> keyValuePair in dictionary)
+				List<DataUnit> allReparsePoints = new List<DataUnit>();
+				foreach (KeyValuePair<INetworkConnection, List<DataUnit>> keyValuePair in unitsByConnection)
 				{
 					INetworkConnection connection = keyValuePair.Key;
 					List<DataUnit> units = keyValuePair.Value;
@@ -808,13 +776,13 @@ namespace DorbeVex.SAgent.FileFolder
 						SkipUnits(cloud, units, ex2.Message);
 						continue;
 					}
-					IReadOnlyCollection<DataUnit> readOnlyCollection = folderProcessProc(units);
-					if (readOnlyCollection != null)
+					IReadOnlyCollection<DataUnit> reparsePoints = folderProcessProc(units);
+					if (reparsePoints != null)
 					{
-						list.AddRange(readOnlyCollection);
+						allReparsePoints.AddRange(reparsePoints);
 					}
 				}
-				return list.ToArray();
+				return allReparsePoints.ToArray();
 			}
 		}
 
@@ -866,7 +834,7 @@ namespace DorbeVex.SAgent.FileFolder
 		{
 			// Scan settings are loaded one way when the run is neither scheduled nor under a
 			// remote policy, and the other way otherwise.
-			SmartScannerSettings smartScannerSettings = new ScanSettingsRepository(backupSession.Account, SOS.Client.Core.DB.DB.Config()).Load(!remotePolicyApplied && (backupSession.BackupType & BackupType.Scheduled) != BackupType.Scheduled);
+			SmartScannerSettings smartScannerSettings = new ScanSettingsRepository(backupSession.Account, SOS.Client.Core.DB.DB.Config()).Load(!remotePolicyApplied && !backupSession.BackupType.HasAll(BackupType.Scheduled));
 			SmartScanner smartScanner = (smartScannerSettings == null) ? null : new SmartScanner(smartScannerSettings);
 			if (smartScanner == null || smartScanner.SmartScannerSettings.DoNotScan)
 			{
@@ -912,7 +880,7 @@ namespace DorbeVex.SAgent.FileFolder
 				// Progress totals are counted on a background task so that the backup does not
 				// wait for a full walk. Re-uploads skip this so they do not add to the backup set
 				// statistics.
-				if ((session.BackupOption & BackupOption.ReUpload) != BackupOption.ReUpload)
+				if (!session.BackupOption.Has(BackupOption.ReUpload))
 				{
 					Task.Factory.StartNew(() =>
 					{
@@ -920,10 +888,10 @@ namespace DorbeVex.SAgent.FileFolder
 						ReportProgress(fileEnumerator);
 					});
 				}
-				string text = filter.Description();
-				if (!string.IsNullOrEmpty(text))
+				string filterDescription = filter.Description();
+				if (!string.IsNullOrEmpty(filterDescription))
 				{
-					session.Bus.Event<Info>().Raise(text);
+					session.Bus.Event<Info>().Raise(filterDescription);
 				}
 				FileErrorHandler fileErrorHandler = new FileErrorHandler(session.Bus);
 				fileErrorHandler.FileError += OnFileError;
@@ -966,7 +934,7 @@ namespace DorbeVex.SAgent.FileFolder
 			}
 		}
 
-		private void ProcessLockedUnitsLocally(DataUnit[] fail, Transfer.Cloud cloud, string copyLocation)
+		private void ProcessLockedUnitsLocally(DataUnit[] units, Transfer.Cloud cloud, string copyLocation)
 		{
 			using (Operation operation = this.Operation(0L, "ProcessLockedUnits"))
 			{
@@ -976,7 +944,7 @@ namespace DorbeVex.SAgent.FileFolder
 					return;
 				}
 				operation.Info("Preparing local backup for lockef files.");
-				DataUnit[] localUnits = fail.Where(e => PathUtils.IsLocal(e.Path())).ToArray<DataUnit>();
+				DataUnit[] localUnits = units.Where(e => PathUtils.IsLocal(e.Path())).ToArray();
 
 
                 VssFilesCopy vssFilesCopy;
@@ -989,7 +957,7 @@ namespace DorbeVex.SAgent.FileFolder
 					Log.Error(ex);
 					// If the shadow copy cannot be created, every input unit is failed, including
 					// non-local ones that were never passed to it.
-					foreach (DataUnit dataUnit in fail)
+					foreach (DataUnit dataUnit in units)
 					{
 						backupSession.Bus.Event<FileFailed>().Raise(Args.FileFailed(dataUnit, Resources.FileBackupPerformer_ProcessLockedUnits_Cannot_create_a_VSS_copy));
 					}
@@ -1005,8 +973,8 @@ namespace DorbeVex.SAgent.FileFolder
 
                     // Re-upload copies are left out, because re-uploads go to the cloud and not to
                     // local backup.
-                    DataUnit[] toBack = vssFilesCopy.Copies.Where(on => on.BackupOption != BackupOption.ReUpload).ToArray<DataUnit>();
-                    if (toBack.Any<DataUnit>())
+                    DataUnit[] toBack = vssFilesCopy.Copies.Where(copy => copy.BackupOption != BackupOption.ReUpload).ToArray();
+                    if (toBack.Any())
                     {
                         backupSession.Bus.Event<Info>().Raise(Resources.FileBackupPerformer_ProcessBatch_Protecting_files_locally___);
                         ILocalBackupUploader localBackupUploader = localBackupManager.CreateLocalBackupUploader(backupSession);
@@ -1017,23 +985,23 @@ namespace DorbeVex.SAgent.FileFolder
             }
 		}
 
-		private void ProcessLockedUnits(DataUnit[] fail, Transfer.Cloud cloud, string copyLocation)
+		private void ProcessLockedUnits(DataUnit[] units, Transfer.Cloud cloud, string copyLocation)
 		{
-			using (Operation operation = this.Operation((long)fail.Length, "ProcessLockedUnits"))
+			using (Operation operation = this.Operation(units.Length, "ProcessLockedUnits"))
 			{
 				// Only units on local drives are passed to the shadow copy.
-				DataUnit[] array = (from dataUnit in fail
+				DataUnit[] localUnits = (from dataUnit in units
 				where PathUtils.IsLocal(dataUnit.Path())
-				select dataUnit).ToArray<DataUnit>();
+				select dataUnit).ToArray();
 				VssFilesCopy vssFilesCopy;
 				try
 				{
-					vssFilesCopy = VssFilesCopy.Create(array, copyLocation);
+					vssFilesCopy = VssFilesCopy.Create(localUnits, copyLocation);
 				}
 				catch (Exception ex)
 				{
 					operation.Error(ex);
-					foreach (DataUnit dataUnit in fail)
+					foreach (DataUnit dataUnit in units)
 					{
 						backupSession.Bus.Event<FileFailed>().Raise(Args.FileFailed(dataUnit, Resources.FileBackupPerformer_ProcessLockedUnits_Cannot_create_a_VSS_copy));
 					}
@@ -1048,17 +1016,17 @@ namespace DorbeVex.SAgent.FileFolder
 					}
 					// Copies are split by re-upload flag. Normal ones go through a final batch,
 					// and re-upload ones go through the online view sync.
-					Dictionary<bool, List<DataUnit>> dictionary = vssFilesCopy.Copies.GroupBy(e => e.BackupOption == BackupOption.ReUpload).ToDictionary((IGrouping<bool, DataUnit> e) => e.Key, (IGrouping<bool, DataUnit> e) => e.ToList<DataUnit>());
-					if (dictionary.ContainsKey(false))
+					Dictionary<bool, List<DataUnit>> copiesByIsReupload = vssFilesCopy.Copies.GroupBy(e => e.BackupOption == BackupOption.ReUpload).ToDictionary(e => e.Key, e => e.ToList());
+					if (copiesByIsReupload.ContainsKey(false))
 					{
 						BackupBatch backupBatch = new BackupBatch
 						{
 							IsLast = true
 						};
-						backupBatch.Add(dictionary[false]);
+						backupBatch.Add(copiesByIsReupload[false]);
 						ProcessBatch(backupSession, cloud, backupBatch, true);
 					}
-					if (dictionary.ContainsKey(true))
+					if (copiesByIsReupload.ContainsKey(true))
 					{
 						bool returned = false;
 						// The delegate hands over the re-upload copies on the first call and an
@@ -1069,16 +1037,16 @@ namespace DorbeVex.SAgent.FileFolder
 							if (!returned)
 							{
 								returned = true;
-								return dictionary[true];
+								return copiesByIsReupload[true];
 							}
 							return new List<DataUnit>();
 						});
 					}
 					// Shadow copies cover local drives only, so locked files elsewhere are
 					// reported as failed.
-					foreach (DataUnit dataUnit2 in fail.Except(array))
+					foreach (DataUnit unit in units.Except(localUnits))
 					{
-						backupSession.Bus.Event<FileFailed>().Raise(Args.FileFailed(dataUnit2, Resources.FileBackupPerformer_ProcessLockedUnits_Cannot_backup_locked_files_from_not_local_drives_evtmsg));
+						backupSession.Bus.Event<FileFailed>().Raise(Args.FileFailed(unit, Resources.FileBackupPerformer_ProcessLockedUnits_Cannot_backup_locked_files_from_not_local_drives_evtmsg));
 					}
 				}
 			}
@@ -1101,7 +1069,7 @@ namespace DorbeVex.SAgent.FileFolder
 							// Image stream backups retry locked files only when shadow copies are
 							// enabled for them, and never for ShadowProtect temp files. Re-upload
 							// sessions always take the normal locked-file path.
-							if (!(x is ReuploadBackupSession) && ((x.BackupType & BackupType.ImageStream) == BackupType.ImageStream))
+							if (!(x is ReuploadBackupSession) && x.BackupType.HasAll(BackupType.ImageStream))
 							{
 								if (!ApplicationSettings.EnableVssForImageStream)
 								{
@@ -1121,15 +1089,11 @@ namespace DorbeVex.SAgent.FileFolder
 							// from a shadow copy, and returning null keeps it out of this upload
 							// batch.
 							lockedUnits.Add(e);
-							Log.Warn("File {0} is locked. Error: {1}", new object[]
-							{
-								e.Path(),
-								exception.Message
-							});
+							Log.Warn("File {0} is locked. Error: {1}", e.Path(), exception.Message);
 							return null;
 						}
 						x.Bus.Event<FileFailed>().Raise(Args.FileFailed(e, exception.Message));
-						Log.Error(exception, exception.Message, new object[0]);
+						Log.Error(exception, exception.Message);
 						return null;
 					}
 					catch (LockedFileBackupNotSupportedException ex)
@@ -1146,14 +1110,14 @@ namespace DorbeVex.SAgent.FileFolder
 						{
 							unauthorizedUnits.TryAdd(e.Path(), e);
 							x.Bus.Event<FileFailed>().Raise(new FileArgs(e.Path(), e.Size, e.ModificationTime, ex2.Message));
-							Log.Error(ex2, ex2.Message, new object[0]);
+							Log.Error(ex2, ex2.Message);
 						}
 						return null;
 					}
 					catch (Exception ex3)
 					{
 						x.Bus.Event<FileFailed>().Raise(Args.FileFailed(e, ex3.Message));
-						Log.Error(ex3, ex3.Message, new object[0]);
+						Log.Error(ex3, ex3.Message);
 						return null;
 					}
 					
@@ -1163,15 +1127,11 @@ namespace DorbeVex.SAgent.FileFolder
 					if (this.externalLibraryManager != null && !e.BackupOption.Has(BackupOption.ReUpload))
 					{
 						LibScanResult libScanResult = this.externalLibraryManager.ScanFile(e.Path());
-						string text = string.Format(Resources.FileBackupPerformer_CalcFingerprints_The_file_is_infected_with_num_evtmsg, libScanResult.InfectionName);
+						string infectionMessage = string.Format(Resources.FileBackupPerformer_CalcFingerprints_The_file_is_infected_with_num_evtmsg, libScanResult.InfectionName);
 						if (libScanResult.Infected)
 						{
-							Log.Error("File {0} is infected with {1}.", new object[]
-							{
-								e.Path(),
-								text
-							});
-							x.Bus.Event<FileFailed>().Raise(Args.FileFailed(e, text));
+							Log.Error("File {0} is infected with {1}.", e.Path(), infectionMessage);
+							x.Bus.Event<FileFailed>().Raise(Args.FileFailed(e, infectionMessage));
 							return null;
 						}
 					}
@@ -1209,7 +1169,6 @@ namespace DorbeVex.SAgent.FileFolder
 
 		private void ProtectLocally(IBackupSession session, BackupBatch batch)
 		{
-			BackupBatch tbatch = batch;
 			if (session.Account.IsLocalBackupOn && !(session is ReuploadBackupSession))
 			{
 				ILocalBackupUploader localBackupUploader = null;
@@ -1220,11 +1179,11 @@ namespace DorbeVex.SAgent.FileFolder
 					// Items being analyzed that are not in the current upload set are handed to
 					// the local uploader with the true flag. Items that are in the upload set, and
 					// not in that first group, go with false, so each path is sent once per call.
-					List<DataUnit> list = (from e in tbatch.ItemsToAnalyze
-					where tbatch.BatchCurrent.ToUpload.All(t => ((ProtectRecordBase)t.Fingerprint).Path != e.Path())
-					select e).ToList<DataUnit>();
+					List<DataUnit> list = (from e in batch.ItemsToAnalyze
+					where batch.BatchCurrent.ToUpload.All(t => t.Fingerprint.Path != e.Path())
+					select e).ToList();
 					localBackupUploader.Protect(list, true);
-					localBackupUploader.Protect(from e in tbatch.BatchCurrent.ToUpload
+					localBackupUploader.Protect(from e in batch.BatchCurrent.ToUpload
 					where list.All(u => u.Path() != e.Path())
 					select e, false);
 				}
@@ -1253,7 +1212,7 @@ namespace DorbeVex.SAgent.FileFolder
 						session.Bus.Event<Warn>().Raise(string.Format("{0}: {1}", Resources.FileBackupPerformer_The_file_ransomware_evtmsg, unit.Path()));
 					}
 				}
-			}, (long)files.Count, Context.I.LogManager.LogSettings.LogDetectRansomware ? ReportLogModes.Modified : ReportLogModes.Debug);
+			}, files.Count, Context.I.LogManager.LogSettings.LogDetectRansomware ? ReportLogModes.Modified : ReportLogModes.Debug);
 		}
 
 		private bool IsIgnoredReparsePoint(DataUnit e, UnauthorizedAccessException ex)
@@ -1262,11 +1221,11 @@ namespace DorbeVex.SAgent.FileFolder
 			{
 				var filesystemInfo = new FileInfo(e.Path());
 				var attributes = filesystemInfo.Attributes;
-				bool flag = (attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
-				bool flag2 = (attributes & FileAttributes.System) == FileAttributes.System;
+				bool isReparsePoint = (attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
+				bool isSystem = (attributes & FileAttributes.System) == FileAttributes.System;
 				// Only entries that are both a reparse point and a system file are ignored. If the
 				// attributes cannot be read, the error is reported as usual.
-				if (flag && flag2)
+				if (isReparsePoint && isSystem)
 				{
 					Log.Warn(ex, "Ignore reparse point and don't report. " + ex.Message);
 					return true;
@@ -1274,10 +1233,7 @@ namespace DorbeVex.SAgent.FileFolder
 			}
 			catch (Exception ex2)
 			{
-				Log.Error(ex2, "Failed to load file attributes for mapped network drive {0}.", new object[]
-				{
-					e.Path()
-				});
+				Log.Error(ex2, "Failed to load file attributes for mapped network drive {0}.", e.Path());
 			}
 			return false;
 		}
@@ -1320,28 +1276,27 @@ namespace DorbeVex.SAgent.FileFolder
 			{
 				try
 				{
-					string text = Alphaleonis.Win32.Filesystem.Path.IsLongPath(error.Path) ? Alphaleonis.Win32.Filesystem.Path.GetRegularPath(error.Path) : error.Path;
+					string path = Alphaleonis.Win32.Filesystem.Path.IsLongPath(error.Path) ? Alphaleonis.Win32.Filesystem.Path.GetRegularPath(error.Path) : error.Path;
 					DataUnit dataUnit;
 					// If the attributes cannot be read, the catch below logs it and the error is
 					// left unhandled.
-					if ((Alphaleonis.Win32.Filesystem.File.GetAttributes(text) & System.IO.FileAttributes.Directory) != System.IO.FileAttributes.Directory)
+					if ((Alphaleonis.Win32.Filesystem.File.GetAttributes(path) & System.IO.FileAttributes.Directory) != System.IO.FileAttributes.Directory)
 					{
-						dataUnit = new BackupsetFile(text);
+						dataUnit = new BackupsetFile(path);
 					}
 					else
 					{
-						dataUnit = new BackupsetFolder(text);
+						dataUnit = new BackupsetFolder(path);
 					}
-					DataUnit dataUnit2 = dataUnit;
-					error.ErrorHandled = IsIgnoredReparsePoint(dataUnit2, ex);
+					error.ErrorHandled = IsIgnoredReparsePoint(dataUnit, ex);
 					if (!error.ErrorHandled)
 					{
-						unauthorizedUnits.TryAdd(dataUnit2.Path(), dataUnit2);
+						unauthorizedUnits.TryAdd(dataUnit.Path(), dataUnit);
 					}
 				}
 				catch (Exception ex2)
 				{
-					Log.Error(ex2, "Failed to decrypt unauthorised access object.", new object[0]);
+					Log.Error(ex2, "Failed to decrypt unauthorised access object.");
 				}
 			}
 		}

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using SOS.Client.Core.EventBus;
 using DorbeVex.Client.Library.Core;
 using DorbeVex.Client.Library.Events.FileFolder;
@@ -11,10 +10,6 @@ namespace DorbeVex.SAgent.FileFolder
     public class FileErrorHandler : IFileErrorHandler
     {
         private readonly IEventBus _eventBus;
-
-        private EventHandler<FileErrorArgs> _fileError;
-
-        private EventHandler<FileErrorArgs> _unhandledFileError;
 
         public FileErrorHandler(IEventBus eventBus)
         {
@@ -29,69 +24,12 @@ namespace DorbeVex.SAgent.FileFolder
         /// Will be raised when a file fails
         /// Events to this event MUST set ErrorHandled to true if they are handled locally
         /// </summary>
-        public event EventHandler<FileErrorArgs> FileError
-        {
-            // Lock-free subscribe: retry the combine until no other thread has swapped the
-            // delegate in between, so concurrent adds are never lost.
-            add
-            {
-                EventHandler<FileErrorArgs> eventHandler;
-                EventHandler<FileErrorArgs> value2;
-                do
-                {
-                    eventHandler = _fileError;
-                    EventHandler<FileErrorArgs> value3 = (EventHandler<FileErrorArgs>)Delegate.Combine(eventHandler,value);
-                    value2 = Interlocked.CompareExchange(ref _fileError,value3,eventHandler);
-                }
-                while (value2 != eventHandler);
-            }
-            // Same compare-and-swap loop as add; removing a handler that was never added leaves
-            // the list unchanged.
-            remove
-            {
-                EventHandler<FileErrorArgs> eventHandler;
-                EventHandler<FileErrorArgs> value2;
-                do
-                {
-                    eventHandler = _fileError;
-                    EventHandler<FileErrorArgs> value3 = (EventHandler<FileErrorArgs>)Delegate.Remove(eventHandler,value);
-                    value2 = Interlocked.CompareExchange(ref _fileError,value3,eventHandler);
-                }
-                while (value2 != eventHandler);
-            }
-        }
+        public event EventHandler<FileErrorArgs> FileError;
 
         /// <summary>
         /// Will be raised after FileError has been raised - when no ErrorHandled is set
         /// </summary>
-        public event EventHandler<FileErrorArgs> UnhandledFileError
-        {
-            // Lock-free subscribe with the same retry rule as FileError.
-            add
-            {
-                EventHandler<FileErrorArgs> eventHandler;
-                EventHandler<FileErrorArgs> value2;
-                do
-                {
-                    eventHandler = _unhandledFileError;
-                    EventHandler<FileErrorArgs> value3 = (EventHandler<FileErrorArgs>)Delegate.Combine(eventHandler,value);
-                    value2 = Interlocked.CompareExchange(ref _unhandledFileError,value3,eventHandler);
-                }
-                while (value2 != eventHandler);
-            }
-            remove
-            {
-                EventHandler<FileErrorArgs> eventHandler;
-                EventHandler<FileErrorArgs> value2;
-                do
-                {
-                    eventHandler = _unhandledFileError;
-                    EventHandler<FileErrorArgs> value3 = (EventHandler<FileErrorArgs>)Delegate.Remove(eventHandler,value);
-                    value2 = Interlocked.CompareExchange(ref _unhandledFileError,value3,eventHandler);
-                }
-                while (value2 != eventHandler);
-            }
-        }
+        public event EventHandler<FileErrorArgs> UnhandledFileError;
 
         /// <summary>
         /// Order matters: FileError handlers run first and may set ErrorHandled; only if none did
@@ -101,14 +39,14 @@ namespace DorbeVex.SAgent.FileFolder
         public void OnFailed(string path,Exception e)
         {
             var fileErrorArgs = new FileErrorArgs{Exception = e,Path = path};
-            OnEvent(_fileError,fileErrorArgs);
+            OnEvent(FileError,fileErrorArgs);
             if (!fileErrorArgs.ErrorHandled)
             {
                 // UnhandledFileError subscribers take the place of the bus event; when any exist,
                 // FileFailed is not raised.
-                if (_unhandledFileError != null)
+                if (UnhandledFileError != null)
                 {
-                    OnEvent(_unhandledFileError,fileErrorArgs);
+                    OnEvent(UnhandledFileError,fileErrorArgs);
                 }
                 else
                 {

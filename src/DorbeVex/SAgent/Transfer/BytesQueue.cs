@@ -21,18 +21,18 @@ namespace DorbeVex.SAgent.Transfer
 
         private byte[] ReadFromHead(int count, bool isRemove)
         {
-            byte[] dst = new byte[count];
-            Buffer.BlockCopy(this.data, 0, dst, 0, count);
+            byte[] head = new byte[count];
+            Buffer.BlockCopy(this.data, 0, head, 0, count);
             if (isRemove)
             {
                 // Removal reallocates the whole backing array minus count, so every Dequeue copies
                 // all remaining bytes. The array can also shrink below one capacity step.
-                byte[] buffer2 = new byte[this.data.Length - count];
-                Buffer.BlockCopy(this.data, count, buffer2, 0, buffer2.Length);
-                this.data = buffer2;
+                byte[] remaining = new byte[this.data.Length - count];
+                Buffer.BlockCopy(this.data, count, remaining, 0, remaining.Length);
+                this.data = remaining;
                 this.bytesInQueue -= count;
             }
-            return dst;
+            return head;
         }
 
         public void Enqueue(byte[] bytes)
@@ -50,16 +50,16 @@ namespace DorbeVex.SAgent.Transfer
             {
                 throw new ArgumentNullException(ResourceStringDecoder.ResolveString(-1705412087));
             }
-            int num = this.data.Length - this.bytesInQueue;
-            if (num < count)
+            int freeSpace = this.data.Length - this.bytesInQueue;
+            if (freeSpace < count)
             {
-                int num2 = this.data.Length;
+                int oldLength = this.data.Length;
                 // Grows by one capacity step, or by capacity plus count when count alone exceeds
                 // capacity. With the default step of 0x100000 and a count of 0x180000, the buffer
                 // grows by 0x280000. Only queued bytes are kept; the new array starts empty past
                 // them.
-                byte[] buffer = new byte[num2 + ((count > this.capacity) ? (this.capacity + count) : this.capacity)];
-                Buffer.BlockCopy(this.data, 0, buffer, 0, num2);
+                byte[] buffer = new byte[oldLength + ((count > this.capacity) ? (this.capacity + count) : this.capacity)];
+                Buffer.BlockCopy(this.data, 0, buffer, 0, oldLength);
                 this.data = buffer;
             }
             Buffer.BlockCopy(bytes, offset, this.data, this.bytesInQueue, count);

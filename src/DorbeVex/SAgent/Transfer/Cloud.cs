@@ -196,10 +196,10 @@ namespace DorbeVex.SAgent.Transfer {
                                 retVal.Add(unit);
                                 continue;
                             }
-                            var bagFp = useCache ? fingerprintReader.ReadWithCache(unit) : fingerprintReader.Read(unit);
+                            var storedFingerprint = useCache ? fingerprintReader.ReadWithCache(unit) : fingerprintReader.Read(unit);
                             // This is set before the retention check, so IsNew is true for a
                             // first-seen file even when that file is excluded by retention.
-                            unit.IsNew = (bagFp == null);
+                            unit.IsNew = (storedFingerprint == null);
                             var skipFileSuccess = true;
                             var removeUnchangedEnabled = ses.Account.Settings.FileFolderRemoveUnchangedEnabled;
                             var removeUnchangedAfterDays = ses.Account.Settings.RemoveUnchangedFilesAfterDays;
@@ -209,12 +209,12 @@ namespace DorbeVex.SAgent.Transfer {
                                 unit.IsUnderRetentionPolicy = true;
                                 ++excludedUnderRetentionPolicy;
                                 excludedSizeUnderRetentionPolicy += unit.Size;
-                            } else if (bagFp == null || bagFp.ModifyDateUtc == default(DateTime)) {
+                            } else if (storedFingerprint == null || storedFingerprint.ModifyDateUtc == default(DateTime)) {
                                 remains.Add(new FingerprintWork(unit, null));
                                 skipFileSuccess = false;
-                            } else if (bagFp.ModifyDateUtc != unit.ModificationTimeUtc()) {
-                                remains.Add(new FingerprintWork(unit, bagFp));
-                                filesWithModifiedProtectStatuses.Add(bagFp.Path);
+                            } else if (storedFingerprint.ModifyDateUtc != unit.ModificationTimeUtc()) {
+                                remains.Add(new FingerprintWork(unit, storedFingerprint));
+                                filesWithModifiedProtectStatuses.Add(storedFingerprint.Path);
                                 skipFileSuccess = false;
                             }
 
@@ -232,13 +232,13 @@ namespace DorbeVex.SAgent.Transfer {
                         CalculateFingerprintsMultiThreaded(ses, calculateFingerprint, remains, fingerprints);
                     }
 
-                    foreach (var dataUnitReadMode in remains) {
+                    foreach (var work in remains) {
                         // A null result means no hash step set a value. It counts as unchanged,
                         // the same as false.
-                        if (dataUnitReadMode.GetResult().GetValueOrDefault()) {
-                            retVal.Add(dataUnitReadMode.GetDataUnit());
+                        if (work.GetResult().GetValueOrDefault()) {
+                            retVal.Add(work.GetDataUnit());
                         } else {
-                            AddUnchangedUnit(dataUnitReadMode.GetDataUnit());
+                            AddUnchangedUnit(work.GetDataUnit());
                         }
                     }
                 }
@@ -280,26 +280,24 @@ namespace DorbeVex.SAgent.Transfer {
             }
         }
 
-        private void CalculateFingerprintsSingleThreaded(IBackupSession                             ses,
+        private void CalculateFingerprintsSingleThreaded(IBackupSession                             session,
                                                          Func<IBackupSession, DataUnit, Cloud, Fingerprint> calculateFingerprint,
-                                                         List<FingerprintWork>                              dataUnitToReadMode,
+                                                         List<FingerprintWork>                              works,
                                                          ConcurrentBag<Fingerprint>                         fingerprints) {
-            var session = ses;
-            using (this.Operation(dataUnitToReadMode.Count, "CalcFingerprints single thread ")) {
+            using (this.Operation(works.Count, "CalcFingerprints single thread ")) {
                 this.notifyThrottler.Execute(() =>
                     session.Bus.Event<Info>().Raise(Resources.FileBackupPerformer_CalcFingerprints_Calculating_checksums_EventMsg), false);
-                foreach (var dataUnitReadMode in dataUnitToReadMode) {
-                    CalculateFingerprint(session, calculateFingerprint, fingerprints, dataUnitReadMode);
+                foreach (var work in works) {
+                    CalculateFingerprint(session, calculateFingerprint, fingerprints, work);
                 }
             }
         }
 
-        private void CalculateFingerprintsMultiThreaded(IBackupSession                             ses,
+        private void CalculateFingerprintsMultiThreaded(IBackupSession                             session,
                                                         Func<IBackupSession, DataUnit, Cloud, Fingerprint> calculateFingerprint,
-                                                        List<FingerprintWork>                              dataUnitToReadMode,
+                                                        List<FingerprintWork>                              works,
                                                         ConcurrentBag<Fingerprint>                         fingerprints) {
-            var session = ses;
-            using (var operation = this.Operation(dataUnitToReadMode.Count, "CalcFingerprints multi thread ")) {
+            using (var operation = this.Operation(works.Count, "CalcFingerprints multi thread ")) {
                 this.notifyThrottler.Execute(() =>
                     session.Bus.Event<Info>().Raise(Resources.FileBackupPerformer_CalcFingerprints_Calculating_checksums_EventMsg), false);
                 var hashesThreadLimit = ApplicationSettings.HashesThreadLimit;
@@ -308,11 +306,10 @@ namespace DorbeVex.SAgent.Transfer {
                 // hint here, because the custom scheduler decides which threads run the work.
                 var taskScheduler = new LimitedConcurrencyLevelTaskScheduler(hashesThreadLimit);
                 var listOfTasks = new List<Task>();
-                foreach (var dataUnitReadMode in dataUnitToReadMode) {
-                    var local = dataUnitReadMode;
+                foreach (var work in works) {
                     listOfTasks.Add(Task.Factory.StartNew(
                                                           () => {
-                                                              CalculateFingerprint(session, calculateFingerprint, fingerprints, local);
+                                                              CalculateFingerprint(session, calculateFingerprint, fingerprints, work);
                                                           },
                                                           CancellationToken.None,
                                                           TaskCreationOptions.LongRunning,
@@ -334,18 +331,18 @@ namespace DorbeVex.SAgent.Transfer {
         private void CalculateFingerprint(IBackupSession                             ses,
                                           Func<IBackupSession, DataUnit, Cloud, Fingerprint> calculateFingerprint,
                                           ConcurrentBag<Fingerprint>                         fingerprints,
-                                          FingerprintWork                                    dataUnitReadMode) {
+                                          FingerprintWork                                    work) {
             using (this.Operation("CalcFingerprint", ReportLogModes.Timing)) {
-                var du = dataUnitReadMode.GetDataUnit();
-                var bagFp = dataUnitReadMode.GetFingerprint();
+                var du = work.GetDataUnit();
+                var storedFingerprint = work.GetFingerprint();
                 var fingerprint = calculateFingerprint != null ? calculateFingerprint(ses, du, this) : null;
-                if (fingerprint == null || bagFp == null || du.Fingerprint.Hash != bagFp.Hash) {
-                    dataUnitReadMode.SetResult(true);
+                if (fingerprint == null || storedFingerprint == null || du.Fingerprint.Hash != storedFingerprint.Hash) {
+                    work.SetResult(true);
                     return;
                 }
-                var fp = new Fingerprint(du, bagFp.FileSize, bagFp.Hash, du.ModificationTimeUtc());
+                var fp = new Fingerprint(du, storedFingerprint.FileSize, storedFingerprint.Hash, du.ModificationTimeUtc());
                 fingerprints.Add(fp);
-                dataUnitReadMode.SetResult(false);
+                work.SetResult(false);
             }
         }
 
@@ -356,9 +353,8 @@ namespace DorbeVex.SAgent.Transfer {
                 var fingerprintsHashCache = new HashSet<string>();
                 // This keeps every fingerprint whose non-empty hash was already seen earlier in
                 // the batch. HashSet.Add returns false on a repeat. For hashes A, B, A, only the
-                // second A is held back. Despite the name, these are the repeats, not the unique
-                // ones.
-                IReadOnlyCollection<Fingerprint> uniqueFingerprints = !uploadOnlyUnique
+                // second A is held back.
+                IReadOnlyCollection<Fingerprint> duplicateFingerprints = !uploadOnlyUnique
                                                 ? new Fingerprint[0]
                                                 : processed.Where(
                                                                   f =>
@@ -367,25 +363,25 @@ namespace DorbeVex.SAgent.Transfer {
                                                            .ToArray();
                 // The first file of each hash, and every file with no hash, is sent. The repeats
                 // are excluded from upload.
-                var fingerprintsToSend    = processed.Except(uniqueFingerprints).ToList();
+                var fingerprintsToSend    = processed.Except(duplicateFingerprints).ToList();
                 op.Info("Fingerprints to protect: {0}, {1}",
                         fingerprintsToSend.Count,
                         uploadOnlyUnique ? "unique only" : String.Empty);
                 // Stuck uploads may be handed to the background waiter here. WaitForPendingUploads
                 // collects them.
-                var hasErrors             = this.Protect(this.GetPackages(fingerprintsToSend, false), true);
-                if (uniqueFingerprints.Count > 0) {
+                var allUploaded           = this.Protect(this.GetPackages(fingerprintsToSend, false), true);
+                if (duplicateFingerprints.Count > 0) {
                     op.Info("Notifying that {0} files failed to be protected because they are duplicates",
-                            uniqueFingerprints.Count);
+                            duplicateFingerprints.Count);
                     // The repeats are confirmed with the server a second time. Only those it still
                     // does not report as protected or uploaded are raised as failed duplicates.
-                    foreach (var uf in this.FilterProcessed(uniqueFingerprints)) {
-                        var fileInfo = new FileArgs(uf.Path, uf.FileSize, uf.ModifyDateUtc.ToLocalTime(),
+                    foreach (var duplicate in this.FilterProcessed(duplicateFingerprints)) {
+                        var fileInfo = new FileArgs(duplicate.Path, duplicate.FileSize, duplicate.ModifyDateUtc.ToLocalTime(),
                                                     Resources.Cloud_Protect_Failed_to_protect_as_duplicate);
                         this.session.Bus.Event<FileFailed>().Raise(fileInfo);
                     }
                 }
-                return hasErrors;
+                return allUploaded;
             }
         }
 
@@ -419,11 +415,11 @@ namespace DorbeVex.SAgent.Transfer {
                             this.protectPackagesTask.Wait();
                         }
                     } catch (AggregateException e) {
-                        var tcancelEx = e.HasInnerException<TaskCanceledException>();
+                        var wasCanceled = e.HasInnerException<TaskCanceledException>();
                         op.Error(e);
                         // Task dependent on this can be successful if files were already uploaded if any.
                         // Just rethrow in all other cases.
-                        if (!tcancelEx) {
+                        if (!wasCanceled) {
                             throw;
                         }
                         // On a cancelled wait, the packages kept for retry are not protected here.
@@ -521,11 +517,11 @@ namespace DorbeVex.SAgent.Transfer {
                 return fingerprints.ToList();
             }
 
-            var upSize = 0L;
-            var unCounter = 0L;
-            var unSize = 0L;
-            var imeUp = new List<Fingerprint>();
-            Fingerprint lastFError = null;
+            var uploadedSize = 0L;
+            var unchangedCount = 0L;
+            var unchangedSize = 0L;
+            var confirmed = new List<Fingerprint>();
+            Fingerprint lastConfirmed = null;
             foreach (var info in results) {
                 Fingerprint fingerprint;
                 if (!infoToFingerprintIndex.TryGetValue(info.Index, out fingerprint)) {
@@ -551,8 +547,8 @@ namespace DorbeVex.SAgent.Transfer {
                         remaining.Add(fingerprint);
                         break;
                     case ProtectByHashFileStatus.Uploaded:
-                        imeUp.Add(fingerprint);
-                        upSize += fingerprint.FileSize;
+                        confirmed.Add(fingerprint);
+                        uploadedSize += fingerprint.FileSize;
                         this.TrackBaselineData(fingerprint, info);
                         this.session.Bus.Event<FileUploaded>().Raise(new FileUploadedArgs(fingerprint.Owner.Path(),
                                                                                        fingerprint.FileSize,
@@ -561,36 +557,36 @@ namespace DorbeVex.SAgent.Transfer {
                                                                                        fingerprint.IsNew));
                         // Only the last processed fingerprint is remembered. A single Protected
                         // status event is raised for the whole batch rather than one per file.
-                        lastFError = fingerprint;
+                        lastConfirmed = fingerprint;
                         break;
                     case ProtectByHashFileStatus.Protected:
-                        imeUp.Add(fingerprint);
-                        unCounter++;
-                        unSize += fingerprint.FileSize;
+                        confirmed.Add(fingerprint);
+                        unchangedCount++;
+                        unchangedSize += fingerprint.FileSize;
                         this.TrackBaselineData(fingerprint, info);
                         this.session.Bus.Event<FileUnchanged>().Raise(fingerprint.Owner.Path(),
                                                                       fingerprint.FileSize,
                                                                       fingerprint.ModifyDateUtc.ToLocalTime());
-                        lastFError = fingerprint;
+                        lastConfirmed = fingerprint;
                         break;
                 }
             }
-            var totalSize = upSize + unSize;
+            var totalSize = uploadedSize + unchangedSize;
             if (totalSize > 0) {
-                var processedFilesNames = imeUp.Select(bitm => bitm.Path).ToList();
+                var processedFilesNames = confirmed.Select(f => f.Path).ToList();
                 this.session.Bus.Event<FilesProcessed>().Raise(processedFilesNames, totalSize);
             }
-            if (unCounter > 0) {
-                this.session.Bus.Event<FilesUnchanged>().Raise(unCounter, unSize);
+            if (unchangedCount > 0) {
+                this.session.Bus.Event<FilesUnchanged>().Raise(unchangedCount, unchangedSize);
             }
 
-            if (lastFError != null) {
-                this.session.Bus.Event<FileStatusChanged>().Raise(lastFError.Path, FileStatus.Protected);
+            if (lastConfirmed != null) {
+                this.session.Bus.Event<FileStatusChanged>().Raise(lastConfirmed.Path, FileStatus.Protected);
             }
-            if (imeUp.Count > 0) {
+            if (confirmed.Count > 0) {
                 // Files confirmed by the server are recorded, so the next Exclude finds a stored
                 // fingerprint for them.
-                this.protectRepository.Write(imeUp);
+                this.protectRepository.Write(confirmed);
             }
             if (infoToFingerprintIndex.Count > 0) {
                 remaining.AddRange(infoToFingerprintIndex.Values);
@@ -641,7 +637,7 @@ namespace DorbeVex.SAgent.Transfer {
                     op.Warn(e);
                 }
 
-                var hasErrors   = true;
+                var allUploaded = true;
                 // Every time main thread provides a task to execute they remove it from ring buffer
 
                 var threadsCount = this.session.Account.ThreadsCount;
@@ -755,7 +751,7 @@ namespace DorbeVex.SAgent.Transfer {
                             var tce   = exception as TaskCanceledException;
                             // Once any inner exception is seen, the result becomes false, whether
                             // or not it was a cancelation.
-                            hasErrors = false;
+                            allUploaded = false;
                             if (exception != null && tce == null) {
                                 op.Error(exception);
                                 this.session.Bus.Event<Error>().Raise(exception.FriendlyMessage());
@@ -777,7 +773,7 @@ namespace DorbeVex.SAgent.Transfer {
                                                             this.session.Statistics.UploadAndUnchangedSize,
                                                             exceededSize);
                 }
-                return hasErrors;
+                return allUploaded;
             }
         }
 

@@ -160,7 +160,7 @@ namespace DorbeVex.SAgent.Transfer {
 				using(var requestStream = request.GetRequestStream()) {
 					// The write size is recomputed before each slice so a throttling change takes
 					// effect inside one request.
-					var actualLength = GetRequestCode();
+					var actualLength = GetWriteSliceSize();
 					if(Context.I.LogManager.LogSettings.LogCloudPackageTransfering) {
 						Log.Debug("Going to send {0} bytes in chunks of {1} bytes", data.Length, actualLength);
 					}
@@ -170,7 +170,7 @@ namespace DorbeVex.SAgent.Transfer {
 					while(offset+actualLength < data.Length) {
 						WriteChunk(offset, actualLength, data, requestStream);
 						offset += actualLength;
-						actualLength = GetRequestCode();
+						actualLength = GetWriteSliceSize();
 					}
 					if(offset < data.Length) {
 						WriteChunk(offset, data.Length - offset, data, requestStream);
@@ -452,8 +452,8 @@ namespace DorbeVex.SAgent.Transfer {
 		}
 
 		private HttpWebRequest NewPositionRequest() {
-			var name_ = UseCompression ? name : currentFile.Name;
-			var encodedname = Convert.ToBase64String(Encoding.UTF8.GetBytes(name_));
+			var fileName = UseCompression ? name : currentFile.Name;
+			var encodedname = Convert.ToBase64String(Encoding.UTF8.GetBytes(fileName));
 			var request = NewWebRequest();
 			request.Headers[WS.ClientMethodHeader] = WS.Method.Position;
 			request.Headers[WS.FileNameHeader] = encodedname;
@@ -468,8 +468,8 @@ namespace DorbeVex.SAgent.Transfer {
 		protected virtual HttpWebRequest NewUploadRequest(int length, long offset, bool isLast, string crc) {
 			if(length < 0) throw new ArgumentException();
 
-			var name_ = UseCompression ? name : currentFile.Name;
-			var encodedname = Convert.ToBase64String(Encoding.UTF8.GetBytes(name_));
+			var fileName = UseCompression ? name : currentFile.Name;
+			var encodedname = Convert.ToBase64String(Encoding.UTF8.GetBytes(fileName));
 			var request = NewWebRequest();
 			request.Method = WebRequestMethods.Http.Put;
 			request.ContentLength = length;
@@ -552,9 +552,9 @@ namespace DorbeVex.SAgent.Transfer {
 		/// reported as failed and none is recorded locally.
 		/// </summary>
 		private void UpdateBatch(IReadOnlyCollection<ProtectFileInfo> infos, Dictionary<int, CloudFile> map, List<DataUnit> failed) {
-			var results = new IReadOnlyCollection<ProtectFileInfoResult>[1];
+			IReadOnlyCollection<ProtectFileInfoResult> results;
 			try { 
-				results[0] = server.Protect(infos, session.BackupTerminationToken);
+				results = server.Protect(infos, session.BackupTerminationToken);
 			} catch(Exception exception) {
 				Log.Error(exception);
 				var protectionFailed = exception as ProtectionFailedException;
@@ -567,7 +567,7 @@ namespace DorbeVex.SAgent.Transfer {
 				return;
 			}
 			var protectedFiles = new List<Fingerprint>();
-			foreach(var result in results.SelectMany(e => e)) {
+			foreach(var result in results) {
 				var cloudFile = map[result.Index];
 				var dataUnit = cloudFile.Localfile;
 
@@ -623,7 +623,7 @@ namespace DorbeVex.SAgent.Transfer {
 		/// With throttling on, each write is one sixty-fourth of the allowed bytes per second, for
 		/// example 1,048,576 B/s gives 16,384-byte writes; otherwise 131,072 bytes.
 		/// </summary>
-		private int GetRequestCode() {//default 131072 =  128 * 1024
+		private int GetWriteSliceSize() {//default 131072 =  128 * 1024
 			return session.Throttler.IsSwitchedOn() ? (int) (IUserSettingsExt.SpeedThrottlingBytesPerSecond(session.Account.Settings) / 64) : 131072;
 		}
 	}

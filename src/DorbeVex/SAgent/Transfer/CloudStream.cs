@@ -123,13 +123,13 @@ namespace DorbeVex.SAgent.Transfer
         private bool _disposed;
         private bool _writeIsActive;
         private IBatcher _currentBatcher;
-        private int _upTime;
+        private int _retryDelayMs;
 
         private readonly ITransferChannel _transferChannel;
         private readonly IBackupSession _session;
         private readonly BytesQueue _queueBytes = new BytesQueue(1024*1024);
         private CRC32 _crc32Calculator = new CRC32();
-        private int _maxUpTimeInMs = 60*1000; //one minute
+        private int _maxRetryDelayMs = 60*1000; //one minute
         private readonly string _uploadUrl;
         
         private volatile bool _uploadFailed;
@@ -288,28 +288,28 @@ namespace DorbeVex.SAgent.Transfer
 
                 _uploadFailed = true;
 
-                var pc = new PingConnection(_uploadUrl);
+                var pingConnection = new PingConnection(_uploadUrl);
 
                 // While online, or during an outage that is already being tracked, each retry adds
                 // 1 to 10 s of random wait, capped at 60 s. For example, 8 s + 7 s gives 15 s.
-                if (pc.IsEstablished() || _offlinePeriodStart.HasValue)
+                if (pingConnection.IsEstablished() || _offlinePeriodStart.HasValue)
                 {
                     //NOTE: backoff with random timeout
-                    _upTime += random.Next(1000, 10*1000);
-                    if (_upTime > _maxUpTimeInMs)
-                        _upTime = _maxUpTimeInMs;
+                    _retryDelayMs += random.Next(1000, 10*1000);
+                    if (_retryDelayMs > _maxRetryDelayMs)
+                        _retryDelayMs = _maxRetryDelayMs;
                 }
                 else
                 {
                     // First outage: wait for the connection to return, then pick a random delay of
                     // 1 to 60 s.
-                    pc.Establish(_jobCanceled);
+                    pingConnection.Establish(_jobCanceled);
 
-                    _upTime = random.Next(1000, _maxUpTimeInMs);
+                    _retryDelayMs = random.Next(1000, _maxRetryDelayMs);
                 }
 
-                Log.Info("Waiting next connection try: {0} msecs", _upTime);
-                Thread.Sleep(_upTime);
+                Log.Info("Waiting next connection try: {0} msecs", _retryDelayMs);
+                Thread.Sleep(_retryDelayMs);
 
                 if (Log.IsInfoEnabled)
                     Log.Info("Uploading cited file on packet. Length: {0}", _currentBatcher.PacketSize);
@@ -346,7 +346,7 @@ namespace DorbeVex.SAgent.Transfer
                 throw new WebCommunicationException(ex.Message, ex);
         }
 
-        private void UpdateOfflinePeriod()
+        private void ResetOfflinePeriod()
         {
             _offlinePeriodStart = null;
         }
@@ -374,7 +374,7 @@ namespace DorbeVex.SAgent.Transfer
             // count as a success.
             if (bytes.Length != 0)
             {
-                UpdateOfflinePeriod();
+                ResetOfflinePeriod();
 
                 _currentBatcher.Succeed();
 
@@ -384,7 +384,7 @@ namespace DorbeVex.SAgent.Transfer
 
             //NOTE: upload finished
             _writeIsActive = false;
-            _upTime = 0;
+            _retryDelayMs = 0;
         }
 
 

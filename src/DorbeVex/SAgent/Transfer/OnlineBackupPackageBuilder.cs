@@ -78,8 +78,7 @@ namespace DorbeVex.SAgent.Transfer
                 if (totalSize > _maxSinglePackageSize || totalCount > _maxSinglePackageFilesCount)
                     break;
 
-                var deFiled = _filesQueue.Dequeue();
-                components.Add(deFiled);
+                components.Add(_filesQueue.Dequeue());
             }
             var package = _factory.New(components);
             // The queue total is reduced by what the factory reports as the package size.

@@ -11,7 +11,7 @@ namespace DorbeVex.SAgent.Transfer
     /// </summary>
     internal sealed class UploadPackageTaskData : IDisposable
     {
-        private Task<Queue<ICloudPackage>> _nextPackageTask;
+        private Task<Queue<ICloudPackage>> _uploadTask;
         private ICloudPackage _uploadedPackage;
         private ManualResetEventSlim _uploadPauseEvent;
         /// <summary>
@@ -20,10 +20,10 @@ namespace DorbeVex.SAgent.Transfer
         public CancellationTokenSource cancellationSource;
         private bool _disposed;
 
-        public UploadPackageTaskData(Task<Queue<ICloudPackage>> nextPackageTask, ICloudPackage uploadedPackage,
+        public UploadPackageTaskData(Task<Queue<ICloudPackage>> uploadTask, ICloudPackage uploadedPackage,
             CancellationTokenSource forceCancell, ManualResetEventSlim uploadPauseEvent)
         {
-            SetUploadTask(nextPackageTask);
+            SetUploadTask(uploadTask);
             SetCloudPackage(uploadedPackage);
             SetPauseEvent(uploadPauseEvent);
             cancellationSource = forceCancell;
@@ -31,12 +31,12 @@ namespace DorbeVex.SAgent.Transfer
 
         public Task<Queue<ICloudPackage>> GetUploadTask()
         {
-            return _nextPackageTask;
+            return _uploadTask;
         }
 
-        private void SetUploadTask(Task<Queue<ICloudPackage>> nextPackageTask)
+        private void SetUploadTask(Task<Queue<ICloudPackage>> uploadTask)
         {
-            _nextPackageTask = nextPackageTask;
+            _uploadTask = uploadTask;
         }
 
         public ICloudPackage GetCloudPackage()
