@@ -312,7 +312,6 @@ namespace DorbeVex.SAgent.CM
 
         private List<FileLevelErrorDetails> BuildFileLevelErrorDetails(int maxColumnLen, IEnumerable<KeyValuePair<string, FailedItemsDetails>> failedFiles)
         {
-            var maxColLen = maxColumnLen;
             return failedFiles.Aggregate(
                 new List<FileLevelErrorDetails>(),
                 (list, pair) =>
@@ -322,7 +321,7 @@ namespace DorbeVex.SAgent.CM
                         BackupId = this.backupSessionId.ToString(),
                         BackupScopeErrorId = pair.Value.BackupScopeErrorId,
                         ErrorDescription = pair.Key,
-                        TopItemsAffected = pair.Value.AffectedItems.Take(maxColLen).ToArray(),
+                        TopItemsAffected = pair.Value.AffectedItems.Take(maxColumnLen).ToArray(),
                         TotalItemsAffected = pair.Value.AffectedItems.Count,
                     });
 

@@ -32,7 +32,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 
 		#endregion init
 
-		public string DllName { get { return "avgsos.dll"; } }
+		public string DllName { get { return DllNameConst; } }
 
 		public UInt32 Initialize()
 		{
@@ -133,7 +133,7 @@ namespace DorbeVex.SAgent.ExternalLibrary
 			// With no task found the default date of year 1, January 1 is reported.
 			DateTime nextRunTime = default(DateTime);
 			string taskName = String.Empty;
-			string exchangeTaskName = String.Empty;
+			string fullTaskName = String.Empty;
 
 			// Exchange and SQL Server have a second task; the earlier of the two run times is
 			// used.
@@ -148,11 +148,11 @@ namespace DorbeVex.SAgent.ExternalLibrary
 					break;
 				case BackupType.Exchange:
 					taskName = ScheduledTaskNaming.GetExchangeTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, false);
-					exchangeTaskName = ScheduledTaskNaming.GetExchangeTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
+					fullTaskName = ScheduledTaskNaming.GetExchangeTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
 					break;
 				case BackupType.SqlServer:
 					taskName = ScheduledTaskNaming.GetMsSqlTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, false);
-					exchangeTaskName = ScheduledTaskNaming.GetMsSqlTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
+					fullTaskName = ScheduledTaskNaming.GetMsSqlTaskName(ApplicationSettings.ApplicationCaptionEmbedded, Global.Account.Login, true);
 					break;
 				case BackupType.ControlPanel:
 				case BackupType.None:
@@ -170,19 +170,19 @@ namespace DorbeVex.SAgent.ExternalLibrary
 				}
 			}
 
-			if (!String.IsNullOrEmpty(exchangeTaskName))
+			if (!String.IsNullOrEmpty(fullTaskName))
 			{
 				using (var scheduler = new SOS.Integration.Scheduler2.Scheduler())
 				{
-					var task = scheduler.OpenTask(exchangeTaskName);
+					var task = scheduler.OpenTask(fullTaskName);
 					if (task != null)
 					{
-						var exchangeNextRunTime = task.NextRunTime.ToUniversalTime();
+						var fullTaskNextRunTime = task.NextRunTime.ToUniversalTime();
 						// If the first task was missing, nextRunTime is still the default value,
 						// so the second task's time replaces it.
-						if (nextRunTime == default(DateTime) || exchangeNextRunTime < nextRunTime)
+						if (nextRunTime == default(DateTime) || fullTaskNextRunTime < nextRunTime)
 						{
-							nextRunTime = exchangeNextRunTime;
+							nextRunTime = fullTaskNextRunTime;
 						}
 					}
 				}

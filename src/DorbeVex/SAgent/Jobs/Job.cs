@@ -166,7 +166,7 @@ namespace DorbeVex.SAgent.Jobs
 
 		protected virtual TEvents CreateEventsContract()
 		{
-			TEvents eventsContract = (TEvents)Activator.CreateInstance(typeof(TEvents));
+			TEvents eventsContract = new TEvents();
 			eventsContract.AccountLogin = Session.AccountLogin;
 			eventsContract.CompletedUtc = Session.CompletedUtc;
 			eventsContract.CreatedUtc = Session.CreatedUtc;

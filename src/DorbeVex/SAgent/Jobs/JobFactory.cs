@@ -39,10 +39,10 @@ namespace DorbeVex.SAgent.Jobs
 				return new RecoveryJob(recoveryJobRequest, account, callbackManager, _eventBus);
 			}
 
-            var smartScanJobRequest = jobRequest as ScanNtfsVolumeJobRequest;
-		    if (smartScanJobRequest != null)
+            var scanNtfsVolumeJobRequest = jobRequest as ScanNtfsVolumeJobRequest;
+		    if (scanNtfsVolumeJobRequest != null)
 		    {
-                return new ScanNtfsVolumeJob(smartScanJobRequest, account, callbackManager, _eventBus);
+                return new ScanNtfsVolumeJob(scanNtfsVolumeJobRequest, account, callbackManager, _eventBus);
             }
 
 			// Unknown request kinds are refused here rather than queued.

@@ -132,10 +132,7 @@ namespace DorbeVex.SAgent.Jobs
 			// request can run twice. The look and the enqueue are one step for concurrent calls.
 			lock (_queue)
 			{
-				IJob existingJob = _queue.FirstOrDefault(e =>
-				{
-				    return e.IsSameRequest(jobRequest, account);
-				});
+				IJob existingJob = _queue.FirstOrDefault(e => e.IsSameRequest(jobRequest, account));
 				if (existingJob != null)
 				{
 					return existingJob.GetJobSession();

@@ -210,7 +210,7 @@ namespace DorbeVex.SAgent.MSExchange
 
             Session.Bus.Event<DatabaseBackupStarted>().Raise(database.Name, database.Size);
 
-            Log.Debug("Reupload previous backup: {0}", hasPendingFiles.ToString());
+            Log.Debug("Reupload previous backup: {0}", hasPendingFiles);
 
             // A pending folder means an earlier upload did not finish. It is re-uploaded before a
             // new snapshot is taken, because the purge below would otherwise discard those files.
@@ -222,7 +222,7 @@ namespace DorbeVex.SAgent.MSExchange
                 }
 
                 bool reuploadofBackupFolder = false;
-                bool potentialModifyDates = false;
+                bool pendingBackupInconsistent = false;
 
                 try
                 {
@@ -233,7 +233,7 @@ namespace DorbeVex.SAgent.MSExchange
                     }
 
                     // After a successful re-upload, the full/incremental choice is made again from
-                    // the database itself. The OnceOnly override used at line 180 does not apply
+                    // the database itself. The OnceOnly override used above does not apply
                     // here.
                     exchangeBackupManager.IsFullBackup = isExchangeBackupFull = database.IsFullBackup(Session.BackupType);
                 }
@@ -244,7 +244,7 @@ namespace DorbeVex.SAgent.MSExchange
                     isExchangeBackupFull = true;
                     exchangeBackupManager.IsFullBackup = true;
 
-                    potentialModifyDates = true;
+                    pendingBackupInconsistent = true;
                 }
                 catch (Exception e)
                 {
@@ -266,7 +266,7 @@ namespace DorbeVex.SAgent.MSExchange
                 // no pending folder. FinalizeItemBackup uses it to decide whether to raise
                 // DatabaseUploaded, so the event is not raised a second time after a successful
                 // re-upload.
-                fullBackupPerformed = !potentialModifyDates;
+                fullBackupPerformed = !pendingBackupInconsistent;
 
                 if (reuploadofBackupFolder)
                 {
@@ -277,7 +277,7 @@ namespace DorbeVex.SAgent.MSExchange
                 {
                     // Here the re-upload failed with no inconsistency. The database is reported
                     // failed and skipped, and the pending folder is kept for the next run.
-                    if (!potentialModifyDates)
+                    if (!pendingBackupInconsistent)
                     {
                         Session.Bus.Event<DatabaseFailed>().Raise(database.Name, Resources.MSExchangeBackupPerformer_RunBackup_Error_occured_during_database_reupload);
 
@@ -757,7 +757,7 @@ namespace DorbeVex.SAgent.MSExchange
             // The database count in the summary comes from every database selected on the server,
             // including offline ones. It does not come from the online list.
             IEnumerable<ServerDatabase> selectedForBackup = exchangeServerDatabases.Where(e => e.SelectedForBackup);
-            CountSize databasesToBackup = new CountSize();
+            CountSize unchangedDatabases = new CountSize();
 
             // Only legacy scheduling reports unchanged databases: those that do not need a backup
             // for this backup type. Otherwise FilesUnchanged stays empty.
@@ -767,18 +767,18 @@ namespace DorbeVex.SAgent.MSExchange
                 int filteredCount = filteredDatabases.Count;
                 long filteredSize = filteredDatabases.Sum(e => e.Size);
 
-                databasesToBackup = new CountSize {Count = filteredCount, Size = filteredSize};
+                unchangedDatabases = new CountSize {Count = filteredCount, Size = filteredSize};
             }
 
             // The total size is the live database sizes plus the pending files waiting to be
             // re-uploaded. For example, two 50 GB databases plus 3 GB pending give 103 GB.
-            long atAllSize = itemsForLoad.Sum(e => e.Size) + databaseNameDBSizeMap.Sum(e => e.Value.Size);
-            long databasesCountWithPendingFolder = selectedForBackup.Count();
+            long totalSize = itemsForLoad.Sum(e => e.Size) + databaseNameDBSizeMap.Sum(e => e.Value.Size);
+            long selectedDatabasesCount = selectedForBackup.Count();
 
-            BackupSummary dbUnselected = GetDatabaseSummary(databasesCountWithPendingFolder, atAllSize);
-            dbUnselected.FilesUnchanged = databasesToBackup;
+            BackupSummary summary = GetDatabaseSummary(selectedDatabasesCount, totalSize);
+            summary.FilesUnchanged = unchangedDatabases;
 
-            Session.Bus.Event<BackupSummaryEvent>().Raise(dbUnselected);
+            Session.Bus.Event<BackupSummaryEvent>().Raise(summary);
         }
 
         private BackupSummary GetDatabaseSummary(long databasesCount, long databasesSize)
@@ -1061,8 +1061,8 @@ namespace DorbeVex.SAgent.MSExchange
 
             string cloudFolderPath = ExchangeBackupManager.GetLocalCopyFolderPath(database.Name, database);
             cloudFolderPath = Session.NetworkManager.GetUncFromMappedPath(cloudFolderPath);
-            string backFolderNameFromTempfull = Path.GetFileName(source);
-            bool isFull = backFolderNameFromTempfull != null && backFolderNameFromTempfull.Contains(ExchangeBackupManager.FOLDER_NAME_SUFIX);
+            string folderName = Path.GetFileName(source);
+            bool isFull = folderName != null && folderName.Contains(ExchangeBackupManager.FOLDER_NAME_SUFIX);
 
             if (isFull && Directory.Exists(cloudFolderPath))
             {
@@ -1138,7 +1138,7 @@ namespace DorbeVex.SAgent.MSExchange
 
             if (Log.IsDebugEnabled)
             {
-                Log.Debug("Reusable backupset files: {0}", string.Join(Environment.NewLine, pendingFiles.Select(e => $"{e}")));
+                Log.Debug("Reusable backupset files: {0}", string.Join(Environment.NewLine, pendingFiles));
             }
 
             string source = ExchangeBackupManager.GetTempFolderPath(path.TrimStart(Path.DirectorySeparatorChar), serverDatabase);
@@ -1171,7 +1171,7 @@ namespace DorbeVex.SAgent.MSExchange
             if (Log.IsDebugEnabled)
             {
                 Log.Debug("All backupset files: {0}",
-                    string.Join(Environment.NewLine, allTempfolderFilesOnSingleDatabase.Select(file => $"{file}")));
+                    string.Join(Environment.NewLine, allTempfolderFilesOnSingleDatabase));
             }
 
             IEqualityComparer<string> comparer = new FileNameComparer();
@@ -1179,13 +1179,12 @@ namespace DorbeVex.SAgent.MSExchange
             // Files that the recovery store already holds are skipped by file name alone, ignoring
             // directory and case. Only the rest are uploaded again.
             string[] remainingToUpload = allTempfolderFilesOnSingleDatabase.Except(pendingFiles, comparer)
-                .Select(on => on)
                 .ToArray();
 
             if (Log.IsDebugEnabled)
             {
                 Log.Debug(nameof(this.GetLocalFilesForReupload) + ". Remaining to upload: {0}",
-                    string.Join(Environment.NewLine, remainingToUpload.Select(file => $"{file}")));
+                    string.Join(Environment.NewLine, remainingToUpload));
             }
 
             if (pendingBackupSetFiles != null)
@@ -1236,8 +1235,8 @@ namespace DorbeVex.SAgent.MSExchange
                 return Enumerable.Empty<string>();
             }
 
-            DataUnit actualServer = system.Children(true).FirstOrDefault(e => e.Name.Equals(database.Name, StringComparison.OrdinalIgnoreCase));
-            if (actualServer == null)
+            DataUnit databaseUnit = system.Children(true).FirstOrDefault(e => e.Name.Equals(database.Name, StringComparison.OrdinalIgnoreCase));
+            if (databaseUnit == null)
             {
                 return retVal;
             }
@@ -1246,7 +1245,7 @@ namespace DorbeVex.SAgent.MSExchange
             // under a parent entry named like its parent directory.
             if (Path.GetFileName(path).Contains(ExchangeBackupManager.FOLDER_NAME_SUFIX))
             {
-                DataUnit db = actualServer.Children(true).FirstOrDefault(e => e.Name.Equals(Path.GetFileName(path), StringComparison.OrdinalIgnoreCase));
+                DataUnit db = databaseUnit.Children(true).FirstOrDefault(e => e.Name.Equals(Path.GetFileName(path), StringComparison.OrdinalIgnoreCase));
 
                 if (db == null)
                 {
@@ -1263,7 +1262,7 @@ namespace DorbeVex.SAgent.MSExchange
             {
                 string dbDiffParentFolderName = Directory.GetParent(path).Name;
 
-                DataUnit parentDiff = actualServer.Children(true).FirstOrDefault(e => e.Name.Equals(dbDiffParentFolderName, StringComparison.OrdinalIgnoreCase));
+                DataUnit parentDiff = databaseUnit.Children(true).FirstOrDefault(e => e.Name.Equals(dbDiffParentFolderName, StringComparison.OrdinalIgnoreCase));
                 if (parentDiff == null)
                 {
                     return retVal;

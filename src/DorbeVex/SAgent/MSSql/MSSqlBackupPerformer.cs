@@ -35,9 +35,9 @@ namespace DorbeVex.SAgent.MSSql
     {
         private IList<ServerDatabase> _allDatabases;
         private MsSqlBackupManager _backupManager;
-        private string _filePreparedFile;
+        private string _preparingFileName;
         private long _currentDatabaseServerSize;
-        private List<long> _failedSizes = new List<long>();
+        private List<long> _uploadedSizes = new List<long>();
         private IVssBackup _vssBackup;
 
         public MSSqlBackupPerformer(IBackupSession session)
@@ -45,7 +45,7 @@ namespace DorbeVex.SAgent.MSSql
         {
             // Every FileUploaded size is collected here; CleanupFailedBackup later re-reports
             // these sizes as UploadedFileFailed when the database upload as a whole fails.
-            Session.Bus.Event<FileUploaded>().Subscribe(e => _failedSizes.Add(e.Size));
+            Session.Bus.Event<FileUploaded>().Subscribe(e => _uploadedSizes.Add(e.Size));
         }
 
         protected override bool NeedsCalculateTotalFilesCountAndSize
@@ -78,7 +78,7 @@ namespace DorbeVex.SAgent.MSSql
         protected override List<DataUnit> PrepareFolder(ServerDatabase database)
         {
             Log.Debug("Preparing backup for database '{0}'", database.Name);
-            // A database already on Contract scheduling keeps it; any other database takes the
+            // A database already on OnceOnly scheduling keeps it; any other database takes the
             // session's schedule type.
             database.ScheduleType = database.ScheduleType == ScheduleTypes.OnceOnly ? ScheduleTypes.OnceOnly : Session.ScheduleType;
             // Differential is tested as a flag, so a BackupType that combines several flags still
@@ -105,7 +105,7 @@ namespace DorbeVex.SAgent.MSSql
             _backupManager = null;
             // Reset per database so that only sizes uploaded for the current database are rolled
             // back on failure.
-            _failedSizes = new List<long>();
+            _uploadedSizes = new List<long>();
 
             try
             {
@@ -173,13 +173,13 @@ namespace DorbeVex.SAgent.MSSql
             {
                 // Retry only when an incremental backup fails with SQL Server's "too early to
                 // apply" LSN error; the chain of earlier backups cannot take this one, so the
-                // database is switched to Contract scheduling and prepared again as a full backup.
+                // database is switched to OnceOnly scheduling and prepared again as a full backup.
                 if (!isFull && exc.InnerException != null && 
                     new System.Text.RegularExpressions.Regex(@"The log in this backup set terminates at LSN \d+, which is too early to apply to the database. A more recent log backup that includes LSN.*? can be restored.").IsMatch(exc.InnerException.Message)
                     ) // we can not perform restore if point user PIT from inside previous log file 
                 {
                     Session.Bus.Event<Error>().Raise(string.Format(Resources.MSSqlBackupPerformer_Cant_Perform_Differential_Backup, database.Name));
-                    // Contract forces isFull on the retry, so the LSN branch cannot match again
+                    // OnceOnly forces isFull on the retry, so the LSN branch cannot match again
                     // and the recursion ends after one extra call.
                     database.ScheduleType = ScheduleTypes.OnceOnly;
                     return PrepareFolder(database);
@@ -283,7 +283,7 @@ namespace DorbeVex.SAgent.MSSql
                     // not retried.
                     if (InternetService.IsUp)
                     {
-                        Log.Error(e, "Couldn't complete purge pending backup", new object[] { pendingFolder });
+                        Log.Error(e, "Couldn't complete purge pending backup", pendingFolder);
 
                         var message = string.Format(Resources.MSSqlBackupPerformer_PurgePendingFolder_Couldn_t_complete_cleanup_for__0_1_2_EventMsg, server, dbName, e.Message);
                         Session.Bus.Event<Warn>().Raise(message);
@@ -351,7 +351,7 @@ namespace DorbeVex.SAgent.MSSql
             var errorMessage = string.Format("[{0}\\{1}] Database backup failed: ", database.ServerUnit.Name, database.Name);
 
             // Reverses the counted sizes of files that were uploaded before the failure.
-            foreach (var failedSize in _failedSizes)
+            foreach (var failedSize in _uploadedSizes)
             {
                 Session.Bus.Event<UploadedFileFailed>().Raise(failedSize);
             }
@@ -418,7 +418,7 @@ namespace DorbeVex.SAgent.MSSql
         {
             try
             {
-                var summary = new BackupSummary()
+                return new BackupSummary()
                 {
                     AccountName = Session.Account.Login,
                     BackupType = Session.BackupType,
@@ -431,7 +431,6 @@ namespace DorbeVex.SAgent.MSSql
                             Size = databases.Sum(e => e.Size)
                         }
                     };
-                return summary;
             }
             catch (Exception )
             {
@@ -466,7 +465,7 @@ namespace DorbeVex.SAgent.MSSql
                                                 {
                                                     // Kept so progress events, which carry no file name,
                                                     // can be reported against the file being prepared.
-                                                    _filePreparedFile = e.FileName;
+                                                    _preparingFileName = e.FileName;
                                                     Session.Bus.Event<FileStarted>().Raise(e.FileName, e.Size, FileStatus.Preparing);
                                                     Session.Bus.Event<FileStatusChanged>().Raise(e.FileName, FileStatus.Preparing);
                                                     var info = string.Format(Resources.MSSqlBackupPerformer_PrepareBackupStarted_Creating_temporary_backup_file_of__0__database_EventMsg, e.FileName);
@@ -480,7 +479,7 @@ namespace DorbeVex.SAgent.MSSql
 
         private void PreparingBackupQueryProgress(object o, BackupProgressEventArgs e)
         {
-            Session.Bus.Event<PreparingBytesProgress>().Raise(_filePreparedFile, e.Progress);
+            Session.Bus.Event<PreparingBytesProgress>().Raise(_preparingFileName, e.Progress);
         }
 
         private void PrepareBackupCompleted(object sender, PrepareBackupCompletedEventArgs e)

@@ -54,7 +54,7 @@ namespace DorbeVex.SAgent.Paragon
     /// Matches any unit whose file name equals the marker name, ignoring case, so the enumerator
     /// can tell finished image folders apart.
     /// </summary>
-    private static readonly Func<DataUnit, bool> completedMarkerFilter = user => string.Compare(Path.GetFileName(user.Name), ResourceStringDecoder.ResolveString(-1705439728), StringComparison.OrdinalIgnoreCase) == 0;
+    private static readonly Func<DataUnit, bool> completedMarkerFilter = unit => string.Compare(Path.GetFileName(unit.Name), ResourceStringDecoder.ResolveString(-1705439728), StringComparison.OrdinalIgnoreCase) == 0;
 
     protected override bool SkipUploadToCloud
     {
@@ -270,7 +270,7 @@ namespace DorbeVex.SAgent.Paragon
 
       // Blocks are looked up only under the system entry whose name equals this machine's name,
       // ignoring case.
-      var machineDataUnit = new RecoveryStore().GetSystems(true, null).FirstOrDefault(@as => @as.Name.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase));
+      var machineDataUnit = new RecoveryStore().GetSystems(true, null).FirstOrDefault(unit => unit.Name.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase));
       if (machineDataUnit == null)
       {
         return false;
@@ -317,10 +317,10 @@ namespace DorbeVex.SAgent.Paragon
       {
         // Units with no fingerprint data, or whose block is not found in the catalog, are dropped
         // rather than failing the whole deletion.
-        return units.Select(y => reader.ReadData(y))
-          .Where(la => la != null)
-          .Select(u => FindBlock(machineDataUnit, u))
-          .Where(la => la != null)
+        return units.Select(unit => reader.ReadData(unit))
+          .Where(data => data != null)
+          .Select(data => FindBlock(machineDataUnit, data))
+          .Where(block => block != null)
           .ToArray();
       }
     }
@@ -342,17 +342,16 @@ namespace DorbeVex.SAgent.Paragon
         return result;
       }
 
-      var local = Session.NetworkManager.GetMappedPathFromUnc(fingerprint.Path);
+      var mappedPath = Session.NetworkManager.GetMappedPathFromUnc(fingerprint.Path);
       // No mapping, or a mapping equal to the original path, means there is nothing else to try.
-      if (string.IsNullOrEmpty(local) || local == fingerprint.Path)
+      if (string.IsNullOrEmpty(mappedPath) || mappedPath == fingerprint.Path)
       {
         return null;
       }
 
-      var nativeImagePathLocal = string.Format(ResourceStringDecoder.ResolveString(-1705438174), Environment.MachineName, local);
+      var nativeImagePathLocal = string.Format(ResourceStringDecoder.ResolveString(-1705438174), Environment.MachineName, mappedPath);
 
-      result = machineDataUnit.FindRelativelyToMe(nativeImagePathLocal);
-      return result;
+      return machineDataUnit.FindRelativelyToMe(nativeImagePathLocal);
     }
 
     private void CreateCompletedMarker(ParagonStorageUnit storageUnit)
@@ -361,7 +360,7 @@ namespace DorbeVex.SAgent.Paragon
       var lastFolderPath = storageManager.GetLastFolderPath(storageUnit);
       char directorySeparatorChar = System.IO.Path.DirectorySeparatorChar;
       // Trailing separators are trimmed so the marker path never contains a doubled separator.
-      var completed = new FileInfo(lastFolderPath.TrimEnd(new[] { directorySeparatorChar }) + directorySeparatorChar + ResourceStringDecoder.ResolveString(-1705439728));
+      var completed = new FileInfo(lastFolderPath.TrimEnd(directorySeparatorChar) + directorySeparatorChar + ResourceStringDecoder.ResolveString(-1705439728));
       // An existing marker is left untouched, so repeating this step keeps one marker per folder.
       if (!completed.Exists)
       {

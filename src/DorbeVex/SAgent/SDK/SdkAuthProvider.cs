@@ -129,20 +129,20 @@ namespace DorbeVex.SAgent.SDK
 
             var response = new GetAccountInfoResponse();
             var accountInfo = account.CloneData<AccountInfoContract>(
-                e => false,
-                (e, f) =>
+                property => false,
+                (property, value) =>
                 {
                     // Enum-typed properties are matched by name and cast to their contract enums.
                     // Other values are copied unchanged. A new enum property needs its own case
                     // here.
-                    switch (e.Name)
+                    switch (property.Name)
                     {
                         case "Security":
-                            return (SecurityTypeContract) f;
+                            return (SecurityTypeContract) value;
                         case "CacheLevel":
-                            return (CacheLevelContract) f;
+                            return (CacheLevelContract) value;
                         default:
-                            return f;
+                            return value;
                     }
                 });
             // Login is assigned after cloning, so the clone does not supply it.

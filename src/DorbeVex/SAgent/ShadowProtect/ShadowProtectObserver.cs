@@ -159,7 +159,7 @@ namespace DorbeVex.SAgent.ShadowProtect
                 log.Info("ShadowProtect backup process shutdown detected - observer is finishing");
                 // Stops polling first so ObserveJobs cannot report the same jobs while they are
                 // being finalised here.
-                timer.Change(-1, -1);
+                timer.Change(Timeout.Infinite, Timeout.Infinite);
 
                 foreach (var job in shadowProtect.Jobs)
                 {

@@ -81,35 +81,35 @@ namespace DorbeVex.SAgent.SystemLogging
             completedError = e.Error;
             EventLogEntryType type;
             SystemEventId eventId;
-            string str;
+            string statusText;
             // Cancellation is checked before errors, so a cancelled run is logged as cancelled
             // even if it also carries an error.
             if (isCanceled)
             {
-                str = Resources.SystemEventLogger_Cancel;
+                statusText = Resources.SystemEventLogger_Cancel;
                 type = EventLogEntryType.Information;
                 eventId = SystemEventId.CancelId;
             }
             else if (completedError != null)
             {
-                str = Resources.SystemEventLogger_Fail;
+                statusText = Resources.SystemEventLogger_Fail;
                 type = EventLogEntryType.Error;
                 eventId = SystemEventId.FailId;
             }
             else if (filesErrorsCount > 0)
             {
-                str = Resources.SystemEventLogger_CompletedWithErrors;
+                statusText = Resources.SystemEventLogger_CompletedWithErrors;
                 type = EventLogEntryType.Warning;
                 eventId = SystemEventId.CompletedWithErrorsId;
             }
             else
             {
-                str = Resources.SystemEventLogger_Success;
+                statusText = Resources.SystemEventLogger_Success;
                 type = EventLogEntryType.Information;
                 eventId = SystemEventId.SuccessId;
             }
 
-            var status = Resources.SystemEventLogger_Status_OSO_ + str;
+            var status = Resources.SystemEventLogger_Status_OSO_ + statusText;
 
             if (!entryWriter.SourceExists(application))
                 entryWriter.CreateEventSource(application);
@@ -140,7 +140,7 @@ namespace DorbeVex.SAgent.SystemLogging
             filesErrorsSize += e.Size;
         }
 
-        private void HandleFileUnchanged(string e, long size, DateTime lwt)
+        private void HandleFileUnchanged(string path, long size, DateTime lwt)
         {
             filesUnsuccessfulCount += 1;
             filesUnsuccessfulSize += size;
@@ -150,10 +150,10 @@ namespace DorbeVex.SAgent.SystemLogging
         /// An uploaded file that later fails is taken back out of the success totals; the size
         /// never drops below zero.
         /// </summary>
-        private void HandleUploadedFileFailed(long e)
+        private void HandleUploadedFileFailed(long size)
         {
             filesSuccessfulCount -= 1;
-            filesSuccessfulSize -= e;
+            filesSuccessfulSize -= size;
             if (filesSuccessfulSize < 0)
                 filesSuccessfulSize = 0;
         }

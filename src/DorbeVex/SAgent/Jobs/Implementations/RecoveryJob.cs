@@ -80,7 +80,7 @@ namespace DorbeVex.SAgent.Jobs.Implementations
             CancelationToken.Register(() => runner.Cancel());
 
             EventHandler<IRecoveryProgress> progress = (sender,args) => OperationProgress(sender,args);
-            EventHandler<IRecoveryProgress> progress2 = (sender,args) =>
+            EventHandler<IRecoveryProgress> completed = (sender,args) =>
                                                         {
                                                             OperationProgressComplete(sender,args);
                                                             signal.Set();
@@ -88,7 +88,7 @@ namespace DorbeVex.SAgent.Jobs.Implementations
             try
             {
                 runner.Progress+=progress;
-                runner.Completed+=progress2;
+                runner.Completed+=completed;
                 runner.Run();
 
                 // Blocks the job thread until Completed fires; Run alone is not relied on to
@@ -100,7 +100,7 @@ namespace DorbeVex.SAgent.Jobs.Implementations
                 // Handlers are detached even on failure so the runner no longer calls into this
                 // job, and the wait handle is released.
                 runner.Progress-=progress;
-                runner.Completed-=progress2;
+                runner.Completed-=completed;
                 signal.Dispose();
             }
         }

@@ -54,7 +54,7 @@ namespace DorbeVex.SAgent.Jobs.Implementations
                         CancelationToken.ThrowIfCancellationRequested();
                         // The trailing separator is trimmed so that paths compare as plain
                         // prefixes against the inclusions.
-                        var rootPath = dataUnit.Path().TrimEnd(Convert.ToChar(Path.DirectorySeparatorChar));
+                        var rootPath = dataUnit.Path().TrimEnd(Path.DirectorySeparatorChar);
                         var folderContract = new NtfsFolderContract {FolderPath = rootPath};
                         // Only folders under an inclusion are reported; a folder with no files is
                         // never added to the list.
