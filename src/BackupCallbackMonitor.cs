@@ -76,9 +76,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
             NotifyStateChanged(false);
         });
 
-        Event<string, long, FileStatus> fileStartedEvent;
-
-        fileStartedEvent = eventBus.Event<FileStarted>();
+        Event<string, long, FileStatus> fileStartedEvent = eventBus.Event<FileStarted>();
         fileStartedEvent.Subscribe(FileStartedEventHandler);
         Event<string, FileStatus> fileStatusChangedEvent = eventBus.Event<FileStatusChanged>();
         fileStatusChangedEvent.Subscribe(FileStatusChangedEventHandler);
@@ -104,10 +102,10 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         backupStartedEvent.Subscribe(BackupStartedEventHandler);
         Event<BackupCompletedArgs> backupCompletedEvent = eventBus.Event<BackupCompleted>();
         backupCompletedEvent.Subscribe(BackupCompletedEventHandler);
-        Event<BackupSummary> BackupSummaryEvent = eventBus.Event<BackupSummaryEvent>();
-        BackupSummaryEvent.Subscribe(SetBackupSummary);
-        Event<long> BytesToProcessEvent = eventBus.Event<BytesToProcess>();
-        BytesToProcessEvent.Subscribe(SetBytesToProcess);
+        Event<BackupSummary> backupSummaryEvent = eventBus.Event<BackupSummaryEvent>();
+        backupSummaryEvent.Subscribe(SetBackupSummary);
+        Event<long> bytesToProcessEvent = eventBus.Event<BytesToProcess>();
+        bytesToProcessEvent.Subscribe(SetBytesToProcess);
         Event<string, long, long> databaseUploadedEvent = eventBus.Event<DatabaseUploaded>();
         databaseUploadedEvent.Subscribe(DatabaseUploadedEventHandler);
         Event<string> databaseUnavailableEvent = eventBus.Event<DatabaseUnavailable>();
@@ -126,7 +124,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
     /// Common runs count modified files in advance, so a protect failure there adds nothing new to
     /// report.
     /// </summary>
-    void ProtectFileFailedHandler(FileArgs obj)
+    void ProtectFileFailedHandler(FileArgs args)
     {
         //common runs are always perform ModifiedFilesCount suppositionally
         if (backupSession != null && !backupSession.BackupType.HasAny(OpenBackupTypes.CommonRunning))
@@ -266,7 +264,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         NotifyStateChanged();
     }
 
-    public void DatabaseUploaded(string uploadFilteredFilesOnly)
+    public void DatabaseUploaded(string databaseName)
     {
         NotifyStateChanged();
     }
@@ -377,8 +375,8 @@ sealed class BackupCallbackMonitor : IAgentMonitor
     private OnlineBackupJobProgressContract GetBackupProgressContract(IOnlineBackupStatistics statistics)
     {
         // Taken once so every counter in the contract comes from the same snapshot.
-        var state = statistics.GetCurrentState();
-        var contract = GetProgressContract<OnlineBackupJobProgressContract>(state);
+        var counters = statistics.GetCurrentState();
+        var contract = GetProgressContract<OnlineBackupJobProgressContract>(counters);
         contract.FilesUnderRetentionPolicy = new CountAndSizeContract
         {
             Count = statistics.FilesUnderRetentionPolicyCount,
@@ -388,47 +386,47 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         return contract;
     }
 
-    private T GetProgressContract<T>(BackupStateCounters state)
+    private T GetProgressContract<T>(BackupStateCounters counters)
         where T : OnlineBackupJobProgressContract, new()
     {
         var progress = new T
         {
             Failed = new CountAndSizeContract
             {
-                Count = state.FailedFilesCount,
-                SizeBytes = state.FailedFilesSize
+                Count = counters.FailedFilesCount,
+                SizeBytes = counters.FailedFilesSize
             },
             Uploaded = new CountAndSizeContract
             {
-                Count = state.UploadedFilesCount,
-                SizeBytes = state.UploadedFilesSize
+                Count = counters.UploadedFilesCount,
+                SizeBytes = counters.UploadedFilesSize
             },
             Unchanged = new CountAndSizeContract
             {
-                Count = state.UnchangedFilesCount,
-                SizeBytes = state.UnchangedFilesSize
+                Count = counters.UnchangedFilesCount,
+                SizeBytes = counters.UnchangedFilesSize
             },
             Total = new CountAndSizeContract
             {
-                Count = state.TotalFilesCount,
-                SizeBytes = state.TotalFilesSize
+                Count = counters.TotalFilesCount,
+                SizeBytes = counters.TotalFilesSize
             },
-            FileStates = new FileStateContract[state.FileStatuses.Length],
+            FileStates = new FileStateContract[counters.FileStatuses.Length],
             BackupSet = new CountAndSizeContract
             {
-                Count = state.BackupsetFilesCount,
-                SizeBytes = state.BackupsetFilesSize
+                Count = counters.BackupsetFilesCount,
+                SizeBytes = counters.BackupsetFilesSize
             },
             Modified = new CountAndSizeContract
             {
-                Count = state.ModifiedFilesCount,
-                SizeBytes = state.ModifiedFilesSize
+                Count = counters.ModifiedFilesCount,
+                SizeBytes = counters.ModifiedFilesSize
             }
         };
         // One entry per file status in the snapshot, in the same order.
-        for (int i = 0; i < state.FileStatuses.Length; i++)
+        for (int i = 0; i < counters.FileStatuses.Length; i++)
         {
-            FileState item = state.FileStatuses[i];
+            FileState item = counters.FileStatuses[i];
             var fileState = new FileStateContract
             {
                 Name = item.Name,
@@ -469,7 +467,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         NotifyStateChanged(false);
     }
 
-    void FileFailedEventHandler(FileArgs obj)
+    void FileFailedEventHandler(FileArgs args)
     {
         NotifyStateChanged(false);
     }
@@ -538,7 +536,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
     }
 
 
-    void DatabaseUploadedEventHandler(string arg1, long arg2, long arg3)
+    void DatabaseUploadedEventHandler(string databaseName, long size, long uploaded)
     {
         NotifyStateChanged(false);
     }
@@ -548,7 +546,7 @@ sealed class BackupCallbackMonitor : IAgentMonitor
         NotifyStateChanged(false);
     }
 
-    void DatabaseFailedEventHandler(string arg1, string arg2)
+    void DatabaseFailedEventHandler(string databaseName, string reason)
     {
         NotifyStateChanged(false);
     }

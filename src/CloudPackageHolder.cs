@@ -23,9 +23,9 @@ internal sealed class CloudPackageHolder
         return package;
     }
 
-    public void SetPackage(ICloudPackage fld)
+    public void SetPackage(ICloudPackage value)
     {
-        package = fld;
+        package = value;
     }
 
 	#endregion

@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import although nothing they use lives there. A namespace
+// Namespaces that some files import although nothing they use lives there. A namespace
 // exists in an assembly only with a type in it, hence the empty internal classes.
 namespace DorbeVex.Client.Library.Core.Events.Throttling
 {
