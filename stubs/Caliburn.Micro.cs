@@ -1,5 +1,6 @@
 // Stand-in for Caliburn.Micro's event aggregator (the old synchronous IHandle API that the agent
-// uses; the registry serves only a later version with another API). Subscribers are held weakly
+// uses; the registry's Caliburn.Micro.Core 2.0.2 has it, but its namespace also declares an ILog,
+// which makes the agent's own ILog ambiguous in OnlineBackupSession). Subscribers are held weakly
 // and handled on the publishing thread.
 using System;
 using System.Collections.Generic;

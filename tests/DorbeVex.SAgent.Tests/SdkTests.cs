@@ -124,13 +124,13 @@ namespace DorbeVex.SAgent.Tests
         public void OnlineBackupSettingsComeBackAsSetUntilRemoved()
         {
             var folder = TestEnvironment.NewFolder("selection");
-            var files = Path.Combine(folder, "report.doc");
-            SelectForBackup(new[] { folder }, new[] { files }, new[] { Path.Combine(folder, "tmp") }, new NetShareContract { RemoteName = @"\\files\team", Credentials = new CredentialsContract { Login = "bob", Password = "pw" } });
+            var file = Path.Combine(folder, "report.doc");
+            SelectForBackup(new[] { folder }, new[] { file }, new[] { Path.Combine(folder, "tmp") }, new NetShareContract { RemoteName = @"\\files\team", Credentials = new CredentialsContract { Login = "bob", Password = "pw" } });
 
             var settings = GetSelection();
 
             Assert.Equal(new[] { folder }, settings.ProtectFileset.IncludedDirs.Select(d => d.DirectoryPath));
-            Assert.Equal(new[] { files }, settings.ProtectFileset.IncludedFiles.Select(f => f.FilePath));
+            Assert.Equal(new[] { file }, settings.ProtectFileset.IncludedFiles.Select(f => f.FilePath));
             Assert.Equal(new[] { Path.Combine(folder, "tmp") }, settings.ProtectFileset.Excludes.Select(e => e.ExcludePath));
             Assert.Equal(new[] { @"\\files\team bob pw" }, settings.NetShares.Select(s => s.RemoteName + " " + s.Credentials.Login + " " + s.Credentials.Password));
             Sdk.RemoveOnlineBackupSettings(new RemoveOnlineBackupSettingsRequest { Identity = identity });

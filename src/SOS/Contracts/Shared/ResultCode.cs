@@ -1,5 +1,3 @@
-using System.Security.Authentication;
-
 namespace SOS.Contracts.Shared
 {
     public enum ResultCode

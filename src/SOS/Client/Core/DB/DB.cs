@@ -79,7 +79,7 @@ namespace SOS.Client.Core.DB
 
         public Database(string path)
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             connectionString = "Data Source=" + path + ";Version=3;";
         }
 

@@ -1,5 +1,3 @@
-using SOS.Client.Core.Exceptions;
-
 namespace SOS.Client.Core.Exceptions
 {
     /// <summary>

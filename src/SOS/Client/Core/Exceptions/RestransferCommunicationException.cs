@@ -1,5 +1,4 @@
 using System;
-using SOS.Client.Core.Exceptions;
 
 namespace SOS.Client.Core.Exceptions
 {

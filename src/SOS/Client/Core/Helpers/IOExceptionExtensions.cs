@@ -27,23 +27,23 @@ namespace SOS.Client.Core.Helpers
         private const int NetworkNameDeleted = 64;
         private const int BadNetName = 67;
 
-        public static bool NetworkDriveNotAvailable(this System.IO.IOException exception)
+        public static bool NetworkDriveNotAvailable(this IOException exception)
         {
             return Code(exception) == NetworkNameDeleted;
         }
 
-        public static bool NetworkPathNotFound(this System.IO.IOException exception)
+        public static bool NetworkPathNotFound(this IOException exception)
         {
             var code = Code(exception);
             return code == BadNetPath || code == BadNetName;
         }
 
-        public static bool UnexpectedNetworkErrorOccurred(this System.IO.IOException exception)
+        public static bool UnexpectedNetworkErrorOccurred(this IOException exception)
         {
             return Code(exception) == UnexpectedNetworkError;
         }
 
-        private static int Code(System.IO.IOException exception)
+        private static int Code(IOException exception)
         {
             return exception.HResult & 0xFFFF;
         }
