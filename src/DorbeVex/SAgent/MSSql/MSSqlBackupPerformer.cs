@@ -299,7 +299,7 @@ namespace DorbeVex.SAgent.MSSql
                 }
                 catch (Exception e)
                 {
-                    Log.Error(e, "Couldn't complete purge pending backup", new object[] {pendingFolder});
+                    Log.Error(e, "Couldn't complete purge pending backup", pendingFolder);
 
                     var message = string.Format(Resources.MSSqlBackupPerformer_PurgePendingFolder_Couldn_t_complete_cleanup_for__0_1_2_EventMsg, server, dbName, e.Message);
                     Session.Bus.Event<Warn>().Raise(message);
